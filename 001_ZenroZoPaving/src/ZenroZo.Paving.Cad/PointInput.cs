@@ -1,0 +1,14 @@
+using ZenroZo.Paving.Core.Geom;
+using Autodesk.AutoCAD.EditorInput;
+
+namespace ZenroZo.Paving.Cad;
+
+internal static class PointInput
+{
+    public static Pt2? Pick(Editor ed, string prompt)
+    {
+        PromptPointResult res = ed.GetPoint(prompt);
+        if (res.Status != PromptStatus.OK) return null;
+        return new Pt2(res.Value.X, res.Value.Y);
+    }
+}

@@ -1,0 +1,5 @@
+namespace Clipper2Lib;
+
+public enum JoinType { Miter, Square, Bevel, Round }
+
+public enum EndType { Polygon, Joined, Butt, Square, Round }

@@ -1,0 +1,3 @@
+namespace ZenroZo.Sdk;
+
+internal enum BtnKind { Primary, Secondary, Ghost }

@@ -1,0 +1,9 @@
+namespace ZenroZo.Cartogram.Ui
+{
+    internal enum SheetDocumentKind
+    {
+        Form7,
+
+        CellRegister
+    }
+}

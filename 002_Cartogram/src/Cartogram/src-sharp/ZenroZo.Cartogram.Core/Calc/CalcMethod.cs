@@ -1,0 +1,11 @@
+namespace ZenroZo.Cartogram.Core.Calc
+{
+    internal enum CalcMethod
+    {
+        Squares,
+
+        Mean,
+
+        Exact
+    }
+}

@@ -1,0 +1,600 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Globalization;
+using System.Windows.Forms;
+using ZenroZo.Cartogram.Core.Model;
+using Cartogram;
+
+namespace Cartogram2
+{
+    internal sealed class CartogramSettingsForm : Form
+    {
+        private readonly ComboBox firstSourceCombo = new ComboBox();
+
+        private readonly ComboBox secondSourceCombo = new ComboBox();
+
+        private readonly TextBox firstRangeBox = new TextBox();
+
+        private readonly TextBox secondRangeBox = new TextBox();
+
+        private readonly TextBox firstNumberBox = new TextBox();
+
+        private readonly TextBox secondNumberBox = new TextBox();
+
+        private readonly TextBox thirdNumberBox = new TextBox();
+
+        private readonly TextBox fourthNumberBox = new TextBox();
+
+        private readonly TextBox fifthNumberBox = new TextBox();
+
+        private readonly ComboBox modeCombo = new ComboBox();
+
+        private readonly CheckBox flagCheck = new CheckBox();
+
+        private readonly TextBox percentBox = new TextBox();
+
+        private readonly Label firstCountLabel = new Label();
+
+        private readonly Label secondCountLabel = new Label();
+
+        private readonly Label thirdCountLabel = new Label();
+
+        private readonly ComboBox styleCombo = new ComboBox();
+
+        private readonly ComboBox scaleCombo = new ComboBox();
+
+        private readonly TextBox elevationHeightBox = new TextBox();
+
+        private readonly TextBox volumeHeightBox = new TextBox();
+
+        private readonly TextBox elevationDigitsBox = new TextBox();
+
+        private readonly TextBox volumeDigitsBox = new TextBox();
+
+        private readonly CheckBox hatchCutCheck = new CheckBox();
+
+        private readonly CheckBox hatchFillCheck = new CheckBox();
+
+        private readonly CheckBox showAreasCheck = new CheckBox();
+
+        private readonly CheckBox showVolumesCheck = new CheckBox();
+
+        private readonly CheckBox showCellNumberCheck = new CheckBox();
+
+        private readonly CheckBox autoLayoutCheck = new CheckBox();
+
+        private readonly CheckBox hatchOverlayCheck = new CheckBox();
+
+        private readonly StyleSettingsRepository styleRepository;
+
+        private readonly ToolTip toolTip = new ToolTip();
+
+        public Func<string> newItemProvider;
+
+        public Func<RangeValues> valuesProvider;
+
+        public Func<double?> nullableValueProvider;
+
+        public Func<int> firstCountProvider;
+
+        public Func<int> secondCountProvider;
+
+        public Func<int> thirdCountProvider;
+
+        public Func<int> firstSumProvider;
+
+        public Func<int> secondSumProvider;
+
+        public Func<int> thirdSumProvider;
+
+        public string FirstSourceName()
+        {
+            return this.firstSourceCombo.Text;
+        }
+
+        public string SecondSourceName()
+        {
+            return this.secondSourceCombo.Text;
+        }
+
+        public string FirstRangeText()
+        {
+            return this.firstRangeBox.Text;
+        }
+
+        public string SecondRangeText()
+        {
+            return this.secondRangeBox.Text;
+        }
+
+        public double FirstNumericValue()
+        {
+            return ParseNumber(this.firstNumberBox.Text, 20.0);
+        }
+
+        public double SecondNumericValue()
+        {
+            return ParseNumber(this.secondNumberBox.Text, 20.0);
+        }
+
+        public double ThirdNumericValue()
+        {
+            return ParseNumber(this.thirdNumberBox.Text, 0.0);
+        }
+
+        public double FourthNumericValue()
+        {
+            return ParseNumber(this.fourthNumberBox.Text, 0.0);
+        }
+
+        public double FifthNumericValue()
+        {
+            return ParseNumber(this.fifthNumberBox.Text, 0.0);
+        }
+
+        public Channel SelectedMode()
+        {
+            return (Channel)this.modeCombo.SelectedIndex;
+        }
+
+        public int CheckedFlagIndex()
+        {
+            if (!this.flagCheck.Checked)
+            {
+                return -1;
+            }
+            return 2;
+        }
+
+        public double PercentValue()
+        {
+            return ParseNumber(this.percentBox.Text, 25.0) / 100.0;
+        }
+
+        public StyleSettings BuildStyleSettings()
+        {
+            StyleSettings named = this.styleRepository.Load(this.styleCombo.Text);
+            StyleSettings style = (named != null) ? named.Clone() : DefaultStyles.CreateDefault();
+            style.PlotScale = CartogramSettingsForm.ParseScale(this.scaleCombo.Text, 500.0);
+            style.ElevationHeightMm = ParseNumber(this.elevationHeightBox.Text, 2.5);
+            style.VolumeHeightMm = ParseNumber(this.volumeHeightBox.Text, 3.5);
+            style.ElevationDigits = (int)ParseNumber(this.elevationDigitsBox.Text, 2.0);
+            style.VolumeDigits = (int)ParseNumber(this.volumeDigitsBox.Text, 0.0);
+            style.HatchCut = this.hatchCutCheck.Checked;
+            style.HatchFill = this.hatchFillCheck.Checked;
+            style.HatchOverlayEnabled = this.hatchOverlayCheck.Checked;
+            style.ShowAreas = this.showAreasCheck.Checked;
+            style.ShowVolumes = this.showVolumesCheck.Checked;
+            style.ShowCellNumber = this.showCellNumberCheck.Checked;
+            style.AutoLayout = this.autoLayoutCheck.Checked;
+            return style;
+        }
+
+        public CartogramSettingsForm(IList<string> surfaceLayers, StyleSettingsRepository styleManager)
+        {
+            this.styleRepository = styleManager;
+            this.Text = Resources.StringTable.GetString185();
+            base.ClientSize = new Size(520, 500);
+            base.FormBorderStyle = FormBorderStyle.FixedDialog;
+            base.StartPosition = FormStartPosition.CenterParent;
+            base.MaximizeBox = false;
+            base.MinimizeBox = false;
+            this.Font = new Font(Resources.StringTable.GetString30(), 9f);
+            base.Icon = WindowIconHelper.LoadEmbeddedIcon();
+            foreach (string item in surfaceLayers)
+            {
+                this.firstSourceCombo.Items.Add(item);
+                this.secondSourceCombo.Items.Add(item);
+            }
+            this.firstSourceCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.secondSourceCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            if (this.firstSourceCombo.Items.Count > 0)
+            {
+                this.firstSourceCombo.SelectedIndex = 0;
+            }
+            if (this.secondSourceCombo.Items.Count > 1)
+            {
+                this.secondSourceCombo.SelectedIndex = 1;
+            }
+            this.modeCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.modeCombo.Items.Add(Resources.StringTable.GetString186());
+            this.modeCombo.Items.Add(Resources.StringTable.GetString187());
+            this.modeCombo.Items.Add(Resources.StringTable.GetString188());
+            this.modeCombo.SelectedIndex = 2;
+            this.styleCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            foreach (string name in this.styleRepository.ListNames())
+            {
+                this.styleCombo.Items.Add(name);
+            }
+            if (this.styleCombo.Items.Count == 0)
+            {
+                this.styleCombo.Items.Add(Resources.StringTable.GetString189());
+            }
+            this.styleCombo.SelectedIndex = 0;
+            StyleSettings activeStyle = DefaultStyles.CreateDefault();
+            this.firstRangeBox.Text = Resources.StringTable.GetString48();
+            this.firstNumberBox.Text = Resources.StringTable.GetString190();
+            this.secondNumberBox.Text = Resources.StringTable.GetString190();
+            this.thirdNumberBox.Text = Resources.StringTable.GetString191();
+            this.fourthNumberBox.Text = Resources.StringTable.GetString191();
+            this.fifthNumberBox.Text = Resources.StringTable.GetString191();
+            this.percentBox.Text = Resources.StringTable.GetString192();
+            this.flagCheck.Text = Resources.StringTable.GetString193();
+            this.firstCountLabel.Text = Resources.StringTable.GetString194();
+            this.secondCountLabel.Text = Resources.StringTable.GetString195();
+            this.thirdCountLabel.Text = Resources.StringTable.GetString195();
+            this.elevationHeightBox.Text = activeStyle.ElevationHeightMm.ToString(CultureInfo.InvariantCulture);
+            this.volumeHeightBox.Text = activeStyle.VolumeHeightMm.ToString(CultureInfo.InvariantCulture);
+            this.elevationDigitsBox.Text = activeStyle.ElevationDigits.ToString();
+            this.volumeDigitsBox.Text = activeStyle.VolumeDigits.ToString();
+            this.hatchCutCheck.Text = Resources.StringTable.GetString196();
+            this.hatchCutCheck.Checked = activeStyle.HatchCut;
+            this.hatchFillCheck.Text = Resources.StringTable.GetString197();
+            this.hatchFillCheck.Checked = activeStyle.HatchFill;
+            this.hatchOverlayCheck.Text = Resources.StringTable.GetString198();
+            this.hatchOverlayCheck.Checked = activeStyle.HatchOverlayEnabled;
+            this.showCellNumberCheck.Text = Resources.StringTable.GetString199();
+            this.showCellNumberCheck.Checked = activeStyle.ShowCellNumber;
+            this.showVolumesCheck.Text = Resources.StringTable.GetString200();
+            this.showVolumesCheck.Checked = activeStyle.ShowVolumes;
+            this.showAreasCheck.Text = Resources.StringTable.GetString201();
+            this.showAreasCheck.Checked = activeStyle.ShowAreas;
+            this.autoLayoutCheck.Text = Resources.StringTable.GetString202();
+            this.autoLayoutCheck.Checked = activeStyle.AutoLayout;
+            this.scaleCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.scaleCombo.Items.Add(Resources.StringTable.GetString203());
+            this.scaleCombo.Items.Add(Resources.StringTable.GetString204());
+            this.scaleCombo.Items.Add(Resources.StringTable.GetString205());
+            this.scaleCombo.Items.Add(Resources.StringTable.GetString206());
+            this.scaleCombo.Items.Add(Resources.StringTable.GetString207());
+            this.scaleCombo.SelectedItem = Resources.StringTable.GetString208() + ((int)activeStyle.PlotScale).ToString(CultureInfo.InvariantCulture);
+            if (this.scaleCombo.SelectedIndex < 0)
+            {
+                this.scaleCombo.SelectedIndex = 1;
+            }
+            TabControl tabControl = new TabControl();
+            tabControl.SetBounds(8, 8, 504, 440);
+            tabControl.TabPages.Add(CreatePage(Resources.StringTable.GetString209(), new Control[][]
+            {
+                CreateRow(Resources.StringTable.GetString210(), this.firstSourceCombo, this.CreateBoxButton(Resources.StringTable.GetString211(), new Action(this.OnPickFirstSource))),
+                CreateRow(Resources.StringTable.GetString212(), this.secondSourceCombo, this.CreateBoxButton(Resources.StringTable.GetString211(), new Action(this.OnPickSecondSource))),
+                CreateRow(Resources.StringTable.GetString213(), this.firstRangeBox),
+                CreateRow(Resources.StringTable.GetString214(), this.secondRangeBox)
+            }));
+            tabControl.TabPages.Add(CreatePage(Resources.StringTable.GetString215(), new Control[][]
+            {
+                CreateRow(Resources.StringTable.GetString216(), this.firstNumberBox),
+                CreateRow(Resources.StringTable.GetString217(), this.secondNumberBox),
+                CreateRow(Resources.StringTable.GetString218(), this.thirdNumberBox, this.CreateBoxButton(Resources.StringTable.GetString219(), new Action(this.OnPickValues))),
+                CreateRow(Resources.StringTable.GetString220(), this.fourthNumberBox),
+                CreateRow(Resources.StringTable.GetString221(), this.fifthNumberBox, this.CreateBoxButton(Resources.StringTable.GetString222(), new Action(this.OnPickNullable)))
+            }));
+            tabControl.TabPages.Add(CreatePage(Resources.StringTable.GetString223(), new Control[][]
+            {
+                CreateRow(Resources.StringTable.GetString224(), this.firstCountLabel, this.CreateBoxButton(Resources.StringTable.GetString225(), new Action(this.OnFirstCount)), this.CreateCrossButton(Resources.StringTable.GetString226(), new Action(this.OnFirstSum))),
+                CreateRow(Resources.StringTable.GetString227(), this.secondCountLabel, this.CreateBoxButton(Resources.StringTable.GetString228(), new Action(this.OnSecondCount)), this.CreateCrossButton(Resources.StringTable.GetString229(), new Action(this.OnSecondSum))),
+                CreateRow(Resources.StringTable.GetString230(), this.thirdCountLabel, this.CreateBoxButton(Resources.StringTable.GetString231(), new Action(this.OnThirdCount)), this.CreateCrossButton(Resources.StringTable.GetString232(), new Action(this.OnThirdSum)))
+            }));
+            tabControl.TabPages.Add(CreatePage(Resources.StringTable.GetString233(), new Control[][]
+            {
+                CreateRow(Resources.StringTable.GetString234(), this.modeCombo),
+                this.CreateRowWithTip(Resources.StringTable.GetString235(), this.percentBox, Resources.StringTable.GetString236()),
+                CreateFullRow(this.flagCheck)
+            }));
+            tabControl.TabPages.Add(CreatePage(Resources.StringTable.GetString237(), new Control[][]
+            {
+                CreateRow(Resources.StringTable.GetString238(), this.styleCombo),
+                CreateRow(Resources.StringTable.GetString239(), this.scaleCombo),
+                CreateRow(Resources.StringTable.GetString240(), this.elevationHeightBox),
+                CreateRow(Resources.StringTable.GetString241(), this.volumeHeightBox),
+                CreateRow(Resources.StringTable.GetString242(), this.elevationDigitsBox),
+                CreateRow(Resources.StringTable.GetString243(), this.volumeDigitsBox),
+                CreateFullRow(this.hatchCutCheck),
+                CreateFullRow(this.hatchFillCheck),
+                CreateFullRow(this.hatchOverlayCheck),
+                CreateFullRow(this.showCellNumberCheck),
+                CreateFullRow(this.showVolumesCheck),
+                CreateFullRow(this.showAreasCheck),
+                CreateFullRow(this.autoLayoutCheck)
+            }));
+            base.Controls.Add(tabControl);
+            Button button = new Button();
+            button.Text = Resources.StringTable.GetString244();
+            button.SetBounds(320, 458, 90, 28);
+            button.FlatStyle = FlatStyle.System;
+            button.DialogResult = DialogResult.OK;
+            base.Controls.Add(button);
+            Button button2 = new Button();
+            button2.Text = Resources.StringTable.GetString245();
+            button2.SetBounds(420, 458, 90, 28);
+            button2.FlatStyle = FlatStyle.System;
+            button2.DialogResult = DialogResult.Cancel;
+            base.Controls.Add(button2);
+            base.AcceptButton = button;
+            base.CancelButton = button2;
+        }
+
+        private void RunHidden(Action aa)
+        {
+            base.Hide();
+            try
+            {
+                aa();
+            }
+            finally
+            {
+                base.Show();
+            }
+        }
+
+        private void PickNewItem(ComboBox aa)
+        {
+            if (this.newItemProvider == null)
+            {
+                return;
+            }
+            this.RunHidden(delegate ()
+            {
+                string text = this.newItemProvider();
+                if (string.IsNullOrEmpty(text))
+                {
+                    return;
+                }
+                if (!aa.Items.Contains(text))
+                {
+                    aa.Items.Add(text);
+                }
+                aa.SelectedItem = text;
+            });
+        }
+
+        private void PickValues()
+        {
+            if (this.valuesProvider == null)
+            {
+                return;
+            }
+            this.RunHidden(new Action(this.ApplyPickedValues));
+        }
+
+        private void PickNullableValue()
+        {
+            if (this.nullableValueProvider == null)
+            {
+                return;
+            }
+            this.RunHidden(new Action(this.ApplyPickedNullable));
+        }
+
+        private void RefreshCount(Func<int> aa, Label ab)
+        {
+            if (aa == null)
+            {
+                return;
+            }
+            this.RunHidden(delegate ()
+            {
+                int num = aa();
+                ab.Text = ((num > 0) ? (Resources.StringTable.GetString454() + num.ToString()) : Resources.StringTable.GetString195());
+            });
+        }
+
+        private Button CreateBoxButton(string aa, Action ab)
+        {
+            Button button = new Button();
+            button.Image = IconFactory.BoxIcon();
+            button.FlatStyle = FlatStyle.Standard;
+            button.Click += delegate (object _, EventArgs __)
+            {
+                ab();
+            };
+            this.toolTip.SetToolTip(button, aa);
+            return button;
+        }
+
+        private Button CreateCrossButton(string aa, Action ab)
+        {
+            Button button = new Button();
+            button.Image = IconFactory.CrossIcon();
+            button.FlatStyle = FlatStyle.Standard;
+            button.Click += delegate (object _, EventArgs __)
+            {
+                ab();
+            };
+            this.toolTip.SetToolTip(button, aa);
+            return button;
+        }
+
+        private static string FormatNumber(double aa)
+        {
+            return aa.ToString(Resources.StringTable.GetString246(), CultureInfo.InvariantCulture);
+        }
+
+        private static double ParseScale(string aa, double ab)
+        {
+            if (string.IsNullOrEmpty(aa))
+            {
+                return ab;
+            }
+            int num = aa.IndexOf(':');
+            return CartogramSettingsForm.ParseNumber(((num >= 0) ? aa.Substring(num + 1) : aa).Trim(), ab);
+        }
+
+        private static Control[] CreateRow(string aa, Control ab)
+        {
+            Label label = new Label();
+            label.Text = aa;
+            label.Size = new Size(180, 20);
+            ab.Size = new Size(280, 22);
+            return new Control[]
+            {
+                label,
+                ab
+            };
+        }
+
+        private Control[] CreateRowWithTip(string aa, Control ab, string ac)
+        {
+            Control[] array = CartogramSettingsForm.CreateRow(aa, ab);
+            this.toolTip.SetToolTip(array[0], ac);
+            this.toolTip.SetToolTip(array[1], ac);
+            return array;
+        }
+
+        private static Control[] CreateRow(string aa, Control ab, Button ac)
+        {
+            Control[] array = CartogramSettingsForm.CreateRow(aa, ab);
+            ab.Size = new Size(250, 22);
+            ac.Size = new Size(26, 24);
+            return new Control[]
+            {
+                array[0],
+                array[1],
+                ac
+            };
+        }
+
+        private static Control[] CreateRow(string aa, Label ab, Button ac, Button ad)
+        {
+            Control[] array = CartogramSettingsForm.CreateRow(aa, (Control)ab, ac);
+            ab.AutoSize = false;
+            ab.AutoEllipsis = true;
+            ab.TextAlign = ContentAlignment.MiddleLeft;
+            ab.Size = new Size(218, 22);
+            ad.Size = new Size(26, 24);
+            return new Control[]
+            {
+                array[0],
+                array[1],
+                ac,
+                ad
+            };
+        }
+
+        private static Control[] CreateFullRow(Control aa)
+        {
+            aa.Size = new Size(464, (aa is Button) ? 26 : 22);
+            return new Control[]
+            {
+                aa
+            };
+        }
+
+        private static TabPage CreatePage(string aa, params Control[][] rows)
+        {
+            TabPage tabPage = new TabPage(aa);
+            tabPage.AutoScroll = true;
+            int num = 14;
+            foreach (Control[] array in rows)
+            {
+                if (array.Length >= 2)
+                {
+                    array[0].Location = new Point(12, num + 3);
+                    array[1].Location = new Point(198, num);
+                    if (array.Length >= 3)
+                    {
+                        array[2].Location = new Point(452, num - 1);
+                    }
+                    if (array.Length >= 4)
+                    {
+                        array[3].Location = new Point(422, num - 1);
+                    }
+                }
+                else
+                {
+                    array[0].Location = new Point(12, num);
+                }
+                foreach (Control control in array)
+                {
+                    tabPage.Controls.Add(control);
+                }
+                num += 30;
+            }
+            return tabPage;
+        }
+
+        private static double ParseNumber(string aa, double ab)
+        {
+            aa = (aa ?? Resources.StringTable.GetString7()).Replace(',', '.');
+            double result;
+            if (double.TryParse(aa, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            {
+                return result;
+            }
+            return ab;
+        }
+
+        private void OnPickFirstSource()
+        {
+            this.PickNewItem(this.firstSourceCombo);
+        }
+
+        private void OnPickSecondSource()
+        {
+            this.PickNewItem(this.secondSourceCombo);
+        }
+
+        private void OnPickValues()
+        {
+            this.PickValues();
+        }
+
+        private void OnPickNullable()
+        {
+            this.PickNullableValue();
+        }
+
+        private void OnFirstCount()
+        {
+            this.RefreshCount(this.firstCountProvider, this.firstCountLabel);
+        }
+
+        private void OnFirstSum()
+        {
+            this.RefreshCount(this.firstSumProvider, this.firstCountLabel);
+        }
+
+        private void OnSecondCount()
+        {
+            this.RefreshCount(this.secondCountProvider, this.secondCountLabel);
+        }
+
+        private void OnSecondSum()
+        {
+            this.RefreshCount(this.secondSumProvider, this.secondCountLabel);
+        }
+
+        private void OnThirdCount()
+        {
+            this.RefreshCount(this.thirdCountProvider, this.thirdCountLabel);
+        }
+
+        private void OnThirdSum()
+        {
+            this.RefreshCount(this.thirdSumProvider, this.thirdCountLabel);
+        }
+
+        private void ApplyPickedValues()
+        {
+            RangeValues values = this.valuesProvider();
+            if (values == null)
+            {
+                return;
+            }
+            this.thirdNumberBox.Text = FormatNumber(values.Minimum);
+            this.fourthNumberBox.Text = FormatNumber(values.Maximum);
+        }
+
+        private void ApplyPickedNullable()
+        {
+            double? num = this.nullableValueProvider();
+            if (num == null)
+            {
+                return;
+            }
+            this.fifthNumberBox.Text = FormatNumber(num.Value);
+        }
+    }
+}

@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using Cartogram;
+using Resources;
+
+namespace Cartogram2;
+
+/// <summary>
+/// Contains label placement results together with the number of overlapping labels.
+/// </summary>
+internal sealed class LabelLayout
+{
+
+	/// <summary>
+	/// The immutable placement list.
+	/// </summary>
+	private readonly IReadOnlyList<Placement> labels;
+
+	/// <summary>
+	/// Gets the placement list.
+	/// </summary>
+	public IReadOnlyList<Placement> Labels()
+	{
+		return labels;
+	}
+
+	/// <summary>
+	/// The number of labels that overlap another label.
+	/// </summary>
+	private readonly int conflictCount;
+
+	/// <summary>
+	/// Gets the number of labels that overlap another label.
+	/// </summary>
+	public int ConflictCount()
+	{
+		return conflictCount;
+	}
+
+	/// <summary>
+	/// Initializes a new instance of the <see cref="LabelLayout"/> class.
+	/// </summary>
+	/// <param name="labels">The placement list.</param>
+	/// <param name="conflictCount">The number of labels that overlap another label.</param>
+	private LabelLayout(List<Placement> labels, int conflictCount)
+	{
+		this.labels = labels.AsReadOnly();
+		this.conflictCount = conflictCount;
+	}
+
+	/// <summary>
+	/// Calculates label positions and leader lines for the supplied requests.
+	/// </summary>
+	/// <param name="requests">The label placement requests.</param>
+	/// <param name="scale">The drawing scale passed to the solver.</param>
+	/// <param name="tolerance">The clearance tolerance.</param>
+	public static LabelLayout Create(IList<PlacementInfo> requests, double scale, double tolerance)
+	{
+		if (requests == null)
+		{
+			throw new ArgumentNullException(StringTable.GetString383());
+		}
+		List<Label2> labels = new List<Label2>(requests.Count);
+		bool needsLegibility = false;
+		foreach (PlacementInfo item in requests)
+		{
+			if (item == null)
+			{
+				throw new ArgumentException(StringTable.GetString384(), StringTable.GetString383());
+			}
+			Geometry2.ValidatePoint(item.End);
+			Geometry2.ValidatePoint(item.Control1);
+			if (string.IsNullOrEmpty(item.Label))
+			{
+				throw new ArgumentException(StringTable.GetString385(), StringTable.GetString383());
+			}
+			bool locked = item.IsClosed;
+			Point2D origin = ((!locked) ? new Point2D(item.End.X - item.Control1.X, item.End.Y - item.Control1.Y) : item.End);
+			if (!locked && ExceedsScale(item, origin))
+			{
+				locked = true;
+				origin = item.End;
+			}
+			double quarterTurns = item.EndAngle / (Math.PI / 2.0);
+			bool rotated = Math.Abs(quarterTurns - Math.Round(quarterTurns)) > 1E-10;
+			Label2 label = new Label2
+			{
+				Anchor = item.Start
+			};
+			Dimensions footprint;
+			footprint = default(Dimensions);
+			footprint.Grade = origin;
+			footprint.Area = item.Length;
+			footprint.Width = item.Radius;
+			label.Footprint = footprint;
+			label.Locked = locked;
+			label.Offset = item.Control2;
+			label.Margin = item.StartAngle;
+			label.Padding = item.EndAngle;
+			label.Scale = item.Scale;
+			label.Sticky = rotated;
+			labels.Add(label);
+			if (!locked && !rotated)
+			{
+				needsLegibility = true;
+			}
+		}
+		Align align = (needsLegibility ? Align.Right : Align.Left);
+		List<Handle> handles = LabelSolver.Solve(labels, scale, tolerance, align, LabelSolver.SearchMode.Full);
+		SpatialIndex index = new SpatialIndex(Geometry2.ComputeCellSize(labels, tolerance));
+		Bounds[] bounds = new Bounds[labels.Count];
+		for (int i = 0; i < labels.Count; i++)
+		{
+			bounds[i] = Bounds.FromLabel(labels[i], handles[i].Position());
+			index.Insert(i, bounds[i]);
+		}
+		List<Placement> placements = new List<Placement>(labels.Count);
+		int conflicts = 0;
+		for (int j = 0; j < labels.Count; j++)
+		{
+			bool overlaps = false;
+			HashSet<int> nearby = index.Query(bounds[j]);
+			foreach (int other in nearby)
+			{
+				if (other != j && bounds[j].Intersects(bounds[other]))
+				{
+					overlaps = true;
+					break;
+				}
+			}
+			if (overlaps)
+			{
+				conflicts++;
+			}
+			Point2D position = handles[j].Position();
+			placements.Add(new Placement(position, new Point2D(position.X - requests[j].End.X, position.Y - requests[j].End.Y), handles[j].Target(), overlaps));
+		}
+		return new LabelLayout(placements, conflicts);
+	}
+
+	/// <summary>
+	/// Determines whether the proposed origin lies farther from the request start than its scale allows.
+	/// </summary>
+	/// <param name="info">The placement request.</param>
+	/// <param name="origin">The proposed origin.</param>
+	private static bool ExceedsScale(PlacementInfo info, Point2D origin)
+	{
+		double dx = origin.X + info.Control2.X - info.Start.X;
+		double dy = origin.Y + info.Control2.Y - info.Start.Y;
+		return Math.Sqrt(dx * dx + dy * dy) > (double)info.Scale;
+	}
+}

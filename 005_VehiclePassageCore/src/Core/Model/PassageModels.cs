@@ -1,0 +1,7 @@
+namespace ZenroZo.VehiclePassage.Core.Model;
+
+internal enum PassageSource
+{
+    Path,
+    Drive
+}

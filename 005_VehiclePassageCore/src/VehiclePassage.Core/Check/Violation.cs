@@ -1,0 +1,3 @@
+namespace ZenroZo.VehiclePassage.Core.Check;
+
+internal enum ViolationKind { Radius, Fold }

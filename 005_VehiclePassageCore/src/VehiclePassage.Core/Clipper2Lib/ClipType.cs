@@ -1,0 +1,10 @@
+namespace Clipper2Lib;
+
+public enum ClipType
+{
+    NoClip,
+    Intersection,
+    Union,
+    Difference,
+    Xor
+};

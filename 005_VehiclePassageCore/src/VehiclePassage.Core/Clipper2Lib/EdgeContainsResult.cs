@@ -1,0 +1,4 @@
+namespace Clipper2Lib
+{
+  internal enum EdgeContainsResult { neither, left, right };
+}

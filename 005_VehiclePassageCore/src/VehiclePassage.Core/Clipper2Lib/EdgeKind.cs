@@ -1,0 +1,4 @@
+namespace Clipper2Lib
+{
+  internal enum EdgeKind { loose, ascend, descend };
+}

@@ -1,0 +1,10 @@
+namespace Clipper2Lib;
+
+public enum EndType
+{
+    Polygon,
+    Joined,
+    Butt,
+    Square,
+    Round
+}

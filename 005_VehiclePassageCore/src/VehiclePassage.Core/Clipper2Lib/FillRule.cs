@@ -1,0 +1,9 @@
+namespace Clipper2Lib;
+
+public enum FillRule
+{
+    EvenOdd,
+    NonZero,
+    Positive,
+    Negative
+};

@@ -1,0 +1,3 @@
+namespace Clipper2Lib;
+
+internal enum HorzPosition { Bottom, Middle, Top };

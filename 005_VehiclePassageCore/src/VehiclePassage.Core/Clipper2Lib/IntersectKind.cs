@@ -1,0 +1,4 @@
+namespace Clipper2Lib
+{
+  internal enum IntersectKind { none, collinear, intersect };
+}

@@ -1,0 +1,9 @@
+namespace Clipper2Lib;
+
+public enum JoinType
+{
+    Miter,
+    Square,
+    Bevel,
+    Round
+}

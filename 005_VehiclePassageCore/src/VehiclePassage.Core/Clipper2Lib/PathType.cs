@@ -1,0 +1,3 @@
+namespace Clipper2Lib;
+
+public enum PathType { Subject, Clip };

@@ -1,0 +1,4 @@
+namespace Clipper2Lib
+{
+  public enum TriangulateResult { success, fail, noPolygons, pathsIntersect };
+}

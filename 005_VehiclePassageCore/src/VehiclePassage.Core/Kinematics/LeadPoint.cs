@@ -1,0 +1,10 @@
+namespace ZenroZo.VehiclePassage.Core.Kinematics;
+
+/// <summary>
+/// К какой оси привязывается проезд.
+/// </summary>
+internal enum LeadPoint
+{
+    FrontAxle,
+    RearAxle,
+}

@@ -1,0 +1,8 @@
+namespace ZenroZo.VehiclePassage.Core.Model;
+
+internal enum AxleType
+{
+    Steered,
+    Fixed,
+    Turntable,
+}
