@@ -1,0 +1,131 @@
+// Stand-in of AutoCAD's Autodesk.AutoCAD.ApplicationServices (+ .Core) (acmgd / accoremgd): the application,
+// its one open document with database and editor, document locks, system variables and modal dialogs.
+using System.Collections;
+using System.Collections.Generic;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using StandIn;
+using AcException = Autodesk.AutoCAD.Runtime.Exception;
+
+namespace Autodesk.AutoCAD.ApplicationServices
+{
+    public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
+
+    public class SystemVariableChangedEventArgs : EventArgs
+    {
+        internal SystemVariableChangedEventArgs(string name) { Name = name; }
+        public string Name { get; }
+        public bool Changed => true;
+    }
+
+    public sealed class DocumentLock : IDisposable
+    {
+        public void Dispose() { }
+    }
+
+    public enum DocumentLockMode { NotLocked = 0, Read = 1, ProtectedAutoWrite = 2, AutoWrite = 4, Write = 8, ExclusiveWrite = 16 }
+
+    public sealed class Document
+    {
+        internal Document(string name)
+        {
+            Name = name;
+            Database = new Database();
+            Editor = new Editor(this);
+        }
+
+        public string Name { get; }
+        public Database Database { get; }
+        public Editor Editor { get; }
+        public Hashtable UserData { get; } = new Hashtable();
+        public bool IsActive => true;
+        public bool IsReadOnly => false;
+        public string CommandInProgress => Host.RunningCommand ?? "";
+
+        public DocumentLock LockDocument() => new DocumentLock();
+        public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock();
+
+        /// <summary>Queues the text for the command line; it runs when the current command has ended.</summary>
+        public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => Host.Send(command);
+    }
+
+    public sealed class DocumentCollection : IEnumerable<Document>
+    {
+        private readonly List<Document> _documents = new List<Document>();
+        public Document MdiActiveDocument { get; internal set; }
+        public int Count => _documents.Count;
+        public bool IsApplicationContext => false;
+
+        internal Document Open(string name)
+        {
+            var doc = new Document(name);
+            _documents.Add(doc);
+            MdiActiveDocument = doc;
+            return doc;
+        }
+
+        internal void CloseAll()
+        {
+            _documents.Clear();
+            MdiActiveDocument = null;
+        }
+
+        public IEnumerator<Document> GetEnumerator() => _documents.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public static class Application
+    {
+        public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
+
+        public static event SystemVariableChangedEventHandler SystemVariableChanged
+        {
+            add => Core.Application.SystemVariableChanged += value;
+            remove => Core.Application.SystemVariableChanged -= value;
+        }
+
+        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
+        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
+
+        /// <summary>Shows the form through the host's handler (a real modal window, or a test's answer).</summary>
+        public static DialogResult ShowModalDialog(Form form) => Host.ShowModal(form);
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => Host.ShowModal(form);
+        public static DialogResult ShowModalDialog(IWin32Window owner, Form form, bool persist) => Host.ShowModal(form);
+        public static void ShowModelessDialog(Form form) => form.Show();
+        public static void ShowAlertDialog(string message) => Host.Write("\n" + message + "\n");
+    }
+}
+
+namespace Autodesk.AutoCAD.ApplicationServices.Core
+{
+    public static class Application
+    {
+        private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["COLORTHEME"] = (short)0,
+            ["CMDECHO"] = (short)1,
+            ["FILEDIA"] = (short)1,
+            ["DWGPREFIX"] = "",
+            ["DWGNAME"] = "Drawing1.dwg",
+            ["PICKFIRST"] = (short)1,
+        };
+
+        internal static readonly DocumentCollection Documents = new DocumentCollection();
+
+        public static DocumentCollection DocumentManager => Documents;
+        public static event SystemVariableChangedEventHandler SystemVariableChanged;
+
+        public static object GetSystemVariable(string name) =>
+            Variables.TryGetValue(name, out var v) ? v : throw new AcException(Runtime.ErrorStatus.InvalidInput, "Нет системной переменной " + name);
+
+        public static void SetSystemVariable(string name, object value)
+        {
+            if (!Variables.ContainsKey(name)) throw new AcException(Runtime.ErrorStatus.InvalidInput, "Нет системной переменной " + name);
+            Variables[name] = value;
+            SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant()));
+        }
+
+        public static DialogResult ShowModalDialog(Form form) => Host.ShowModal(form);
+    }
+}

@@ -1,0 +1,80 @@
+// Stand-in of AutoCAD's Autodesk.AutoCAD.Runtime (acdbmgd / accoremgd): errors, commands, extension applications, RX classes.
+using System.Collections.Generic;
+
+namespace Autodesk.AutoCAD.Runtime
+{
+    public enum ErrorStatus
+    {
+        OK = 0,
+        NotApplicable = 3,
+        InvalidInput = 5,
+        KeyNotFound = 52,
+        DuplicateKey = 53,
+        WasErased = 57,
+        NullObjectId = 82,
+        InvalidKey = 84,
+        UnknownHandle = 123,
+        NotOpenForWrite = 84 + 1000,
+        RegappIdNotFound = 145,
+        InvalidExtents = 301,
+        UserBreak = 1000 + 2,
+    }
+
+    public class Exception : System.Exception
+    {
+        public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
+        public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
+        public ErrorStatus ErrorStatus { get; }
+    }
+
+    [Flags]
+    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoHistory = 8, Session = 0x200000 }
+
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    public sealed class CommandMethodAttribute : Attribute
+    {
+        public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) { Flags = flags; }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) : this(globalName, flags) { GroupName = groupName; }
+        public string GlobalName { get; }
+        public string GroupName { get; }
+        public CommandFlags Flags { get; }
+    }
+
+    public interface IExtensionApplication
+    {
+        void Initialize();
+        void Terminate();
+    }
+
+    public class RXClass
+    {
+        private static readonly Dictionary<Type, RXClass> Classes = new Dictionary<Type, RXClass>();
+        private RXClass(Type type) { Type = type; }
+        internal Type Type { get; }
+        public string Name => Type.Name;
+        public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
+
+        internal static RXClass Of(Type type)
+        {
+            lock (Classes)
+            {
+                if (!Classes.TryGetValue(type, out var c)) Classes[type] = c = new RXClass(type);
+                return c;
+            }
+        }
+    }
+
+    public class RXObject : IDisposable
+    {
+        public static RXClass GetClass(Type type) => RXClass.Of(type);
+        public bool IsDisposed { get; private set; }
+        public void Dispose() { Dispose(true); IsDisposed = true; }
+        protected virtual void Dispose(bool disposing) { }
+        public virtual object Clone() => MemberwiseClone();
+    }
+
+    public class DisposableWrapper : RXObject
+    {
+    }
+}
