@@ -12,21 +12,21 @@ namespace Autodesk.AutoCAD.ApplicationServices
 {
     public delegate void SystemVariableChangedEventHandler(object sender, SystemVariableChangedEventArgs e);
 
-    public class SystemVariableChangedEventArgs : EventArgs
+    public partial class SystemVariableChangedEventArgs : EventArgs
     {
         internal SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
         public bool Changed => true;
     }
 
-    public sealed class DocumentLock : IDisposable
+    public sealed partial class DocumentLock : IDisposable
     {
         public void Dispose() { }
     }
 
     public enum DocumentLockMode { NotLocked = 0, Read = 1, ProtectedAutoWrite = 2, AutoWrite = 4, Write = 8, ExclusiveWrite = 16 }
 
-    public sealed class Document
+    public sealed partial class Document
     {
         internal Document(string name)
         {
@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => Host.Send(command);
     }
 
-    public sealed class DocumentCollection : IEnumerable<Document>
+    public sealed partial class DocumentCollection : IEnumerable<Document>
     {
         private readonly List<Document> _documents = new List<Document>();
         public Document MdiActiveDocument { get; internal set; }
@@ -75,7 +75,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
 
@@ -99,7 +99,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    public static class Application
+    public static partial class Application
     {
         private static readonly Dictionary<string, object> Variables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase)
         {

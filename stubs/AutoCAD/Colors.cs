@@ -3,7 +3,7 @@ namespace Autodesk.AutoCAD.Colors
 {
     public enum ColorMethod : short { ByBlock = 0xC0, ByLayer = 0xC0 + 1, ByColor = 0xC2, ByAci = 0xC3, None = 0xC8 }
 
-    public sealed class Color
+    public sealed partial class Color
     {
         private Color(ColorMethod method, short index, byte r, byte g, byte b)
         {
@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.Colors
         }
     }
 
-    public struct Transparency
+    public partial struct Transparency
     {
         public Transparency(byte alpha) { Alpha = alpha; Method = TransparencyMethod.ByAlpha; }
         public Transparency(TransparencyMethod method) { Alpha = 255; Method = method; }

@@ -10,7 +10,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public enum OpenMode { ForRead = 0, ForWrite = 1, ForNotify = 2 }
 
-    public struct Handle : IEquatable<Handle>
+    public partial struct Handle : IEquatable<Handle>
     {
         public Handle(long value) { Value = value; }
         public long Value { get; }
@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => Value.ToString("X");
     }
 
-    public struct ObjectId : IEquatable<ObjectId>
+    public partial struct ObjectId : IEquatable<ObjectId>
     {
         internal ObjectId(Database db, long handle) { Database = db; _handle = handle; }
         private readonly long _handle;
@@ -43,13 +43,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBObject GetObject(OpenMode mode) => Database.TransactionManager.TopTransaction.GetObject(this, mode);
     }
 
-    public class ObjectIdCollection : List<ObjectId>
+    public partial class ObjectIdCollection : List<ObjectId>
     {
         public ObjectIdCollection() { }
         public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
     }
 
-    public class Database : IDisposable
+    public partial class Database : IDisposable
     {
         private readonly Dictionary<long, DBObject> _objects = new Dictionary<long, DBObject>();
         private long _nextHandle = 1;
@@ -134,7 +134,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public enum UnitsValue { Undefined = 0, Inches = 1, Feet = 2, Millimeters = 4, Centimeters = 5, Meters = 6, Kilometers = 7 }
 
-    public class TransactionManager
+    public partial class TransactionManager
     {
         private readonly Database _db;
         private readonly List<Transaction> _stack = new List<Transaction>();
@@ -163,7 +163,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// Records the state of each object it opens and of each object created under it;
     /// disposing without Commit (or Abort) puts them back.
     /// </summary>
-    public class Transaction : RXObject
+    public partial class Transaction : RXObject
     {
         private readonly Database _db;
         private readonly TransactionManager _manager;
@@ -276,7 +276,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         object CloneState();
     }
 
-    public class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable
+    public partial class DBObject : Autodesk.AutoCAD.GraphicsInterface.Drawable
     {
         private Database _database;
         private ObjectId _id;
@@ -366,7 +366,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class DBObjectCollection : List<DBObject>, IDisposable
+    public partial class DBObjectCollection : List<DBObject>, IDisposable
     {
         public void Dispose() { }
     }
@@ -398,7 +398,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         ExtendedDataInteger32 = 1071,
     }
 
-    public struct TypedValue
+    public partial struct TypedValue
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
         public TypedValue(int typeCode) : this(typeCode, null) { }
@@ -407,7 +407,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => "(" + TypeCode + "," + Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture) + ")";
     }
 
-    public class ResultBuffer : IEnumerable<TypedValue>, IDisposable
+    public partial class ResultBuffer : IEnumerable<TypedValue>, IDisposable
     {
         private readonly List<TypedValue> _values = new List<TypedValue>();
         public ResultBuffer() { }
@@ -420,7 +420,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public class ResultBufferEnumerator : IEnumerator<TypedValue>
+    public partial class ResultBufferEnumerator : IEnumerator<TypedValue>
     {
         private readonly List<TypedValue> _values;
         private int _index = -1;
@@ -432,7 +432,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public class Xrecord : DBObject
+    public partial class Xrecord : DBObject
     {
         private TypedValue[] _data;
         public ResultBuffer Data
@@ -442,14 +442,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public struct DBDictionaryEntry
+    public partial struct DBDictionaryEntry
     {
         public DBDictionaryEntry(string key, ObjectId value) { Key = key; Value = value; }
         public string Key { get; }
         public ObjectId Value { get; }
     }
 
-    public class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
+    public partial class DBDictionary : DBObject, IEnumerable<DBDictionaryEntry>
     {
         private SortedDictionary<string, ObjectId> _entries = new SortedDictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
@@ -492,7 +492,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
+    public abstract partial class SymbolTable : DBObject, IEnumerable<ObjectId>
     {
         private Dictionary<string, ObjectId> _records = new Dictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
         private List<ObjectId> _order = new List<ObjectId>();
@@ -526,7 +526,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class SymbolTableRecord : DBObject
+    public abstract partial class SymbolTableRecord : DBObject
     {
         private string _name;
         public string Name
@@ -541,20 +541,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class BlockTable : SymbolTable { }
-    public class LayerTable : SymbolTable { }
-    public class RegAppTable : SymbolTable { }
-    public class TextStyleTable : SymbolTable { }
-    public class LinetypeTable : SymbolTable { }
-    public class RegAppTableRecord : SymbolTableRecord { }
+    public partial class BlockTable : SymbolTable { }
+    public partial class LayerTable : SymbolTable { }
+    public partial class RegAppTable : SymbolTable { }
+    public partial class TextStyleTable : SymbolTable { }
+    public partial class LinetypeTable : SymbolTable { }
+    public partial class RegAppTableRecord : SymbolTableRecord { }
 
-    public class LinetypeTableRecord : SymbolTableRecord
+    public partial class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; } = "";
         public string Comments { get; set; } = "";
     }
 
-    public class TextStyleTableRecord : SymbolTableRecord
+    public partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
         public string BigFontFileName { get; set; } = "";
@@ -563,7 +563,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double ObliquingAngle { get; set; }
     }
 
-    public class LayerTableRecord : SymbolTableRecord
+    public partial class LayerTableRecord : SymbolTableRecord
     {
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
@@ -576,7 +576,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Description { get; set; } = "";
     }
 
-    public class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
+    public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";

@@ -13,7 +13,7 @@ namespace Autodesk.AutoCAD.EditorInput
 {
     public enum PromptStatus { None = 5000, Modeless = 5027, Other = 5028, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
 
-    public class Keyword
+    public partial class Keyword
     {
         internal Keyword(string global, string local) { GlobalName = global; LocalName = local; }
         public string GlobalName { get; }
@@ -23,7 +23,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool Enabled { get; set; } = true;
     }
 
-    public class KeywordCollection : IEnumerable<Keyword>
+    public partial class KeywordCollection : IEnumerable<Keyword>
     {
         private readonly List<Keyword> _items = new List<Keyword>();
         public string Default { get; set; }
@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.EditorInput
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public abstract class PromptOptions
+    public abstract partial class PromptOptions
     {
         protected PromptOptions(string message) { Message = message; }
         protected PromptOptions(string messageAndKeywords, string globalKeywords) { Message = messageAndKeywords; }
@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.EditorInput
         internal string Text => Message + (AppendKeywordsToMessage && Keywords.Count > 0 ? " " + Keywords.GetDisplayString(true) + ": " : "");
     }
 
-    public class PromptPointOptions : PromptOptions
+    public partial class PromptPointOptions : PromptOptions
     {
         public PromptPointOptions(string message) : base(message) { }
         public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
@@ -69,12 +69,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool LimitsChecked { get; set; }
     }
 
-    public class PromptCornerOptions : PromptPointOptions
+    public partial class PromptCornerOptions : PromptPointOptions
     {
         public PromptCornerOptions(string message, Point3d basePoint) : base(message) { BasePoint = basePoint; UseBasePoint = true; }
     }
 
-    public class PromptEntityOptions : PromptOptions
+    public partial class PromptEntityOptions : PromptOptions
     {
         private readonly List<(Type type, bool exact)> _allowed = new List<(Type, bool)>();
         private string _reject = "\nНедопустимый объект.";
@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.EditorInput
             _allowed.Count == 0 || _allowed.Any(a => a.exact ? obj.GetType() == a.type : a.type.IsInstanceOfType(obj));
     }
 
-    public class PromptKeywordOptions : PromptOptions
+    public partial class PromptKeywordOptions : PromptOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
         public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
@@ -98,7 +98,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool AllowArbitraryInput { get; set; }
     }
 
-    public class PromptStringOptions : PromptOptions
+    public partial class PromptStringOptions : PromptOptions
     {
         public PromptStringOptions(string message) : base(message) { }
         public bool AllowSpaces { get; set; }
@@ -106,7 +106,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
-    public class PromptDoubleOptions : PromptOptions
+    public partial class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
@@ -116,7 +116,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseDefaultValue { get; set; }
     }
 
-    public class PromptIntegerOptions : PromptOptions
+    public partial class PromptIntegerOptions : PromptOptions
     {
         public PromptIntegerOptions(string message) : base(message) { }
         public bool AllowNone { get; set; }
@@ -128,7 +128,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public int UpperLimit { get; set; } = int.MaxValue;
     }
 
-    public class PromptSelectionOptions
+    public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "Выберите объекты: ";
         public string MessageForRemoval { get; set; }
@@ -138,7 +138,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
-    public class PromptResult
+    public partial class PromptResult
     {
         internal PromptResult(PromptStatus status, string text) { Status = status; StringResult = text; }
         public PromptStatus Status { get; }
@@ -146,44 +146,44 @@ namespace Autodesk.AutoCAD.EditorInput
         public override string ToString() => Status + " " + StringResult;
     }
 
-    public class PromptPointResult : PromptResult
+    public partial class PromptPointResult : PromptResult
     {
         internal PromptPointResult(PromptStatus status, string text, Point3d value) : base(status, text) { Value = value; }
         public Point3d Value { get; }
     }
 
-    public class PromptEntityResult : PromptResult
+    public partial class PromptEntityResult : PromptResult
     {
         internal PromptEntityResult(PromptStatus status, string text, ObjectId id, Point3d picked) : base(status, text) { ObjectId = id; PickedPoint = picked; }
         public ObjectId ObjectId { get; }
         public Point3d PickedPoint { get; }
     }
 
-    public class PromptDoubleResult : PromptResult
+    public partial class PromptDoubleResult : PromptResult
     {
         internal PromptDoubleResult(PromptStatus status, string text, double value) : base(status, text) { Value = value; }
         public double Value { get; }
     }
 
-    public class PromptIntegerResult : PromptResult
+    public partial class PromptIntegerResult : PromptResult
     {
         internal PromptIntegerResult(PromptStatus status, string text, int value) : base(status, text) { Value = value; }
         public int Value { get; }
     }
 
-    public class PromptSelectionResult : PromptResult
+    public partial class PromptSelectionResult : PromptResult
     {
         internal PromptSelectionResult(PromptStatus status, SelectionSet value) : base(status, null) { Value = value; }
         public SelectionSet Value { get; }
     }
 
-    public class SelectedObject
+    public partial class SelectedObject
     {
         internal SelectedObject(ObjectId id) { ObjectId = id; }
         public ObjectId ObjectId { get; }
     }
 
-    public class SelectionSet : IEnumerable<SelectedObject>
+    public partial class SelectionSet : IEnumerable<SelectedObject>
     {
         private readonly List<SelectedObject> _items;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _items = ids.Select(id => new SelectedObject(id)).ToList(); }
@@ -195,13 +195,13 @@ namespace Autodesk.AutoCAD.EditorInput
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public sealed class EditorUserInteraction : IDisposable
+    public sealed partial class EditorUserInteraction : IDisposable
     {
         public void End() { }
         public void Dispose() { }
     }
 
-    public sealed class Editor
+    public sealed partial class Editor
     {
         private readonly ApplicationServices.Document _document;
         private List<ObjectId> _implied = new List<ObjectId>();

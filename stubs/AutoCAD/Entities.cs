@@ -9,7 +9,7 @@ using AcException = Autodesk.AutoCAD.Runtime.Exception;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public struct Extents3d
+    public partial struct Extents3d
     {
         public Extents3d(Point3d min, Point3d max) { MinPoint = min; MaxPoint = max; _set = true; }
         private bool _set;
@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override string ToString() => MinPoint + "-" + MaxPoint;
     }
 
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         private string _layer = "0";
 
@@ -159,7 +159,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         internal abstract List<Span> Spans();
         public virtual bool Closed { get; set; }
@@ -252,7 +252,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override IEnumerable<Point3d> ExtentPoints() => Spans().SelectMany(s => s.Samples());
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         public Line() { }
         public Line(Point3d start, Point3d end) { _start = start; _end = end; }
@@ -266,7 +266,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() => $"{_start} -> {_end}";
     }
 
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle)
@@ -316,7 +316,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() => FormattableString.Invariant($"center {Center} r={Radius} {StartAngle}..{EndAngle} rad");
     }
 
-    public class Circle : Curve
+    public partial class Circle : Curve
     {
         public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
@@ -344,7 +344,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() => FormattableString.Invariant($"center {Center} r={Radius}");
     }
 
-    public class Polyline : Curve
+    public partial class Polyline : Curve
     {
         private List<Point2d> _points = new List<Point2d>();
         private List<double> _bulges = new List<double>();
@@ -424,18 +424,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         Default = 0, External = 1, Polyline = 2, Derived = 4, Textbox = 8, Outermost = 16, NotClosed = 32, SelfIntersecting = 64,
     }
 
-    public class BulgeVertex
+    public partial class BulgeVertex
     {
         public BulgeVertex(Point2d vertex, double bulge) { Vertex = vertex; Bulge = bulge; }
         public Point2d Vertex { get; set; }
         public double Bulge { get; set; }
     }
 
-    public class BulgeVertexCollection : List<BulgeVertex>
+    public partial class BulgeVertexCollection : List<BulgeVertex>
     {
     }
 
-    public class HatchLoop
+    public partial class HatchLoop
     {
         public HatchLoop(HatchLoopTypes type) { LoopType = type; }
         public HatchLoopTypes LoopType { get; set; }
@@ -444,7 +444,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Curve2dCollection Curves { get; } = new Curve2dCollection();
     }
 
-    public class Hatch : Entity
+    public partial class Hatch : Entity
     {
         private List<HatchLoop> _loops = new List<HatchLoop>();
 
@@ -509,7 +509,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum TextVerticalMode { TextBase = 0, TextBottom = 1, TextVerticalMid = 2, TextTop = 3 }
     public enum AttachmentPoint { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
 
-    public class DBText : Entity
+    public partial class DBText : Entity
     {
         public string TextString { get; set; } = "";
         public Point3d Position { get; set; }
@@ -550,7 +550,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() => FormattableString.Invariant($"\"{TextString}\" at {(IsDefaultAlignment ? Position : AlignmentPoint)} h={Height}");
     }
 
-    public class AttributeDefinition : DBText
+    public partial class AttributeDefinition : DBText
     {
         public string Tag { get; set; } = "";
         public string Prompt { get; set; } = "";
@@ -562,7 +562,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() => "tag " + Tag + " " + base.Describe();
     }
 
-    public class AttributeReference : DBText
+    public partial class AttributeReference : DBText
     {
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
@@ -592,7 +592,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() => "tag " + Tag + " " + base.Describe();
     }
 
-    public class AttributeCollection : IEnumerable<ObjectId>
+    public partial class AttributeCollection : IEnumerable<ObjectId>
     {
         private readonly BlockReference _owner;
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
@@ -613,7 +613,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class BlockReference : Entity
+    public partial class BlockReference : Entity
     {
         internal List<ObjectId> AttributeIds = new List<ObjectId>();
 

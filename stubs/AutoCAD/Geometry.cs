@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.AutoCAD.Geometry
 {
-    public class Tolerance
+    public partial class Tolerance
     {
         public static Tolerance Global { get; } = new Tolerance(1e-10, 1e-10);
         public Tolerance(double equalVector, double equalPoint) { EqualVector = equalVector; EqualPoint = equalPoint; }
@@ -11,7 +11,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double EqualVector { get; }
     }
 
-    public struct Point2d
+    public partial struct Point2d
     {
         public Point2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
@@ -25,7 +25,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X},{Y})";
     }
 
-    public struct Vector2d
+    public partial struct Vector2d
     {
         public Vector2d(double x, double y) { X = x; Y = y; }
         public double X { get; }
@@ -34,7 +34,7 @@ namespace Autodesk.AutoCAD.Geometry
         public double Angle => Math.Atan2(Y, X) < 0 ? Math.Atan2(Y, X) + 2 * Math.PI : Math.Atan2(Y, X);
     }
 
-    public struct Point3d
+    public partial struct Point3d
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
@@ -53,7 +53,7 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => FormattableString.Invariant($"({X},{Y},{Z})");
     }
 
-    public struct Vector3d
+    public partial struct Vector3d
     {
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public double X { get; }
@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.Geometry
     }
 
     /// <summary>Affine 4x4 matrix, row-major; points are columns.</summary>
-    public struct Matrix3d
+    public partial struct Matrix3d
     {
         private readonly double[] _m;
         private Matrix3d(double[] m) { _m = m; }
@@ -149,7 +149,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public struct Scale3d
+    public partial struct Scale3d
     {
         public Scale3d(double factor) : this(factor, factor, factor) { }
         public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
@@ -158,47 +158,47 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; }
     }
 
-    public class Point2dCollection : List<Point2d>
+    public partial class Point2dCollection : List<Point2d>
     {
         public Point2dCollection() { }
         public Point2dCollection(int capacity) : base(capacity) { }
         public Point2dCollection(Point2d[] points) : base(points) { }
     }
 
-    public class Point3dCollection : List<Point3d>
+    public partial class Point3dCollection : List<Point3d>
     {
         public Point3dCollection() { }
         public Point3dCollection(Point3d[] points) : base(points) { }
     }
 
-    public class DoubleCollection : List<double>
+    public partial class DoubleCollection : List<double>
     {
         public DoubleCollection() { }
         public DoubleCollection(int capacity) : base(capacity) { }
         public DoubleCollection(double[] values) : base(values) { }
     }
 
-    public class IntegerCollection : List<int>
+    public partial class IntegerCollection : List<int>
     {
     }
 }
 
 namespace Autodesk.AutoCAD.Geometry
 {
-    public class Interval
+    public partial class Interval
     {
         public Interval(double lower, double upper, double tolerance) { LowerBound = lower; UpperBound = upper; }
         public double LowerBound { get; }
         public double UpperBound { get; }
     }
 
-    public class PointOnCurve2d
+    public partial class PointOnCurve2d
     {
         public PointOnCurve2d(Point2d point) { Point = point; }
         public Point2d Point { get; }
     }
 
-    public abstract class Curve2d
+    public abstract partial class Curve2d
     {
         public abstract Point2d StartPoint { get; }
         public abstract Point2d EndPoint { get; }
@@ -214,7 +214,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class LineSegment2d : Curve2d
+    public partial class LineSegment2d : Curve2d
     {
         public LineSegment2d(Point2d start, Point2d end) { _s = start; _e = end; }
         private readonly Point2d _s, _e;
@@ -223,7 +223,7 @@ namespace Autodesk.AutoCAD.Geometry
         internal override Point2d At(double t) => new Point2d(_s.X + (_e.X - _s.X) * t, _s.Y + (_e.Y - _s.Y) * t);
     }
 
-    public class CircularArc2d : Curve2d
+    public partial class CircularArc2d : Curve2d
     {
         public CircularArc2d(Point2d center, double radius, double startAngle, double endAngle, Vector2d refVec, bool isClockWise)
         {
@@ -244,7 +244,7 @@ namespace Autodesk.AutoCAD.Geometry
         }
     }
 
-    public class Curve2dCollection : List<Curve2d>
+    public partial class Curve2dCollection : List<Curve2d>
     {
     }
 }

@@ -8,20 +8,20 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public abstract class Drawable : RXObject
+    public abstract partial class Drawable : RXObject
     {
         public virtual ObjectId Id => ObjectId.Null;
         public virtual bool IsPersistent => !Id.IsNull;
     }
 
-    public abstract class WorldGeometry
+    public abstract partial class WorldGeometry
     {
         public abstract bool WorldLine(Point3d start, Point3d end);
         public abstract bool Draw(Drawable drawable);
         public abstract bool Polyline(Point3dCollection points, Vector3d normal, IntPtr subEntityMarker);
     }
 
-    public abstract class WorldDraw
+    public abstract partial class WorldDraw
     {
         public abstract WorldGeometry Geometry { get; }
         public virtual bool RegenAbort => false;
@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
     public enum TransientDrawingMode { DirectShortTerm = 0, DirectTopmost = 1, Main = 2, Sprite = 3, Highlight = 4, Contrast = 5 }
 
-    public class TransientManager
+    public partial class TransientManager
     {
         private static readonly TransientManager Current = new TransientManager();
         private readonly List<Drawable> _shown = new List<Drawable>();
@@ -50,7 +50,7 @@ namespace Autodesk.AutoCAD.GraphicsInterface
 
 namespace Autodesk.AutoCAD.Runtime
 {
-    public abstract class Overrule : RXObject
+    public abstract partial class Overrule : RXObject
     {
         private static readonly List<KeyValuePair<RXClass, Overrule>> Registered = new List<KeyValuePair<RXClass, Overrule>>();
         private string _xdataFilter;
@@ -87,13 +87,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     [Flags] public enum GetGripPointsFlags { GripPointsOnly = 1, CyclableGripsOnly = 2, DynamicDimMode = 4, DisableRubberBandLine = 8 }
     [Flags] public enum MoveGripPointsFlags { Osnapped = 1, Polar = 2, Otrack = 4, Zdir = 8, Keyboard = 16, DragCrossing = 32 }
 
-    public class GripData : RXObject
+    public partial class GripData : RXObject
     {
         public Point3d GripPoint { get; set; }
         public object AppData { get; set; }
     }
 
-    public class GripDataCollection : List<GripData>
+    public partial class GripDataCollection : List<GripData>
     {
     }
 
@@ -101,7 +101,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// Default grips of the stand-in's entities: the insertion point of a block reference, the vertices of a polyline,
     /// the ends of a line. Moving one moves the whole insert, or that vertex or end.
     /// </summary>
-    public abstract class GripOverrule : Overrule
+    public abstract partial class GripOverrule : Overrule
     {
         public virtual void GetGripPoints(Entity entity, GripDataCollection grips, double curViewUnitSize, int gripSize,
             Vector3d curViewDir, GetGripPointsFlags bitFlags)

@@ -8,18 +8,18 @@ namespace Autodesk.Windows
 {
     public enum RibbonItemSize { Standard = 0, Large = 1 }
 
-    public class RibbonItemEventArgs : EventArgs
+    public partial class RibbonItemEventArgs : EventArgs
     {
         public RibbonItem Item { get; set; }
     }
 
-    public static class ComponentManager
+    public static partial class ComponentManager
     {
         public static RibbonControl Ribbon => null;
         public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
     }
 
-    public class RibbonItem
+    public partial class RibbonItem
     {
         private int _orientation;
         private object _image, _largeImage;
@@ -37,31 +37,31 @@ namespace Autodesk.Windows
         public System.Windows.Media.ImageSource LargeImage { get => (System.Windows.Media.ImageSource)_largeImage; set => _largeImage = value; }
     }
 
-    public class RibbonCommandItem : RibbonItem
+    public partial class RibbonCommandItem : RibbonItem
     {
         public object CommandParameter { get; set; }
         public ICommand CommandHandler { get; set; }
     }
 
-    public class RibbonButton : RibbonCommandItem { }
-    public class RibbonMenuItem : RibbonButton { }
-    public class RibbonRowBreak : RibbonItem { }
-    public class RibbonPanelBreak : RibbonItem { }
-    public class RibbonSeparator : RibbonItem { }
+    public partial class RibbonButton : RibbonCommandItem { }
+    public partial class RibbonMenuItem : RibbonButton { }
+    public partial class RibbonRowBreak : RibbonItem { }
+    public partial class RibbonPanelBreak : RibbonItem { }
+    public partial class RibbonSeparator : RibbonItem { }
 
-    public class RibbonMenuButton : RibbonButton
+    public partial class RibbonMenuButton : RibbonButton
     {
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
     }
 
-    public class RibbonSplitButton : RibbonMenuButton { }
+    public partial class RibbonSplitButton : RibbonMenuButton { }
 
-    public class RibbonRowPanel : RibbonItem
+    public partial class RibbonRowPanel : RibbonItem
     {
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
     }
 
-    public class RibbonPanelSource
+    public partial class RibbonPanelSource
     {
         public string Id { get; set; }
         public string Title { get; set; }
@@ -69,13 +69,13 @@ namespace Autodesk.Windows
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
     }
 
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; }
         public bool IsVisible { get; set; } = true;
     }
 
-    public class RibbonTab
+    public partial class RibbonTab
     {
         public string Id { get; set; }
         public string Title { get; set; }
@@ -84,7 +84,7 @@ namespace Autodesk.Windows
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
     }
 
-    public class RibbonControl
+    public partial class RibbonControl
     {
         public List<RibbonTab> Tabs { get; } = new List<RibbonTab>();
         public RibbonTab FindTab(string id) => Tabs.FirstOrDefault(t => t.Id == id);

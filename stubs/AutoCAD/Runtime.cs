@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.Runtime
         UserBreak = 1000 + 2,
     }
 
-    public class Exception : System.Exception
+    public partial class Exception : System.Exception
     {
         public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
         public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
@@ -31,7 +31,7 @@ namespace Autodesk.AutoCAD.Runtime
     public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoHistory = 8, Session = 0x200000 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class CommandMethodAttribute : Attribute
+    public sealed partial class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
         public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) { Flags = flags; }
@@ -47,7 +47,7 @@ namespace Autodesk.AutoCAD.Runtime
         void Terminate();
     }
 
-    public class RXClass
+    public partial class RXClass
     {
         private static readonly Dictionary<Type, RXClass> Classes = new Dictionary<Type, RXClass>();
         private RXClass(Type type) { Type = type; }
@@ -65,7 +65,7 @@ namespace Autodesk.AutoCAD.Runtime
         }
     }
 
-    public class RXObject : IDisposable
+    public partial class RXObject : IDisposable
     {
         public static RXClass GetClass(Type type) => RXClass.Of(type);
         public bool IsDisposed { get; private set; }
@@ -74,7 +74,7 @@ namespace Autodesk.AutoCAD.Runtime
         public virtual object Clone() => MemberwiseClone();
     }
 
-    public class DisposableWrapper : RXObject
+    public partial class DisposableWrapper : RXObject
     {
     }
 }

@@ -12,7 +12,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum RotationAngle { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
     public enum FlowDirection { TopToBottom = 0, BottomToTop = 1 }
 
-    public class TableStyle : DBObject
+    public partial class TableStyle : DBObject
     {
         public string Name { get; set; } = "Standard";
         public void SetGridLineWeight(LineWeight weight, int gridLineTypes, int rowTypes) { }
@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A block of cells; Cell, Row and Column are ranges of one cell, one row, one column.</summary>
-    public class CellRange
+    public partial class CellRange
     {
         internal CellRange(Table table, int topRow, int leftColumn, int bottomRow, int rightColumn)
         {
@@ -66,7 +66,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Style { get; set; }
     }
 
-    public class Cell : CellRange
+    public partial class Cell : CellRange
     {
         internal Cell(Table table, int row, int column) : base(table, row, column, row, column) { }
         public string TextString { get => Table.DataAt(TopRow, LeftColumn).Text; set => Table.DataAt(TopRow, LeftColumn).Text = value ?? ""; }
@@ -74,25 +74,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsMerged => Table.MergeOf(TopRow, LeftColumn) != null;
     }
 
-    public class Row : CellRange
+    public partial class Row : CellRange
     {
         internal Row(Table table, int row) : base(table, row, 0, row, Math.Max(0, table.NumColumns - 1)) { }
         public double Height { get => Table.RowHeights[TopRow]; set => Table.RowHeights[TopRow] = value; }
     }
 
-    public class Column : CellRange
+    public partial class Column : CellRange
     {
         internal Column(Table table, int column) : base(table, 0, column, Math.Max(0, table.NumRows - 1), column) { }
         public double Width { get => Table.ColumnWidths[LeftColumn]; set => Table.ColumnWidths[LeftColumn] = value; }
     }
 
-    public class CellsCollection : CellRange
+    public partial class CellsCollection : CellRange
     {
         internal CellsCollection(Table table) : base(table, 0, 0, Math.Max(0, table.NumRows - 1), Math.Max(0, table.NumColumns - 1)) { }
         public Cell this[int row, int column] => Table.CheckCell(row, column);
     }
 
-    public class RowsCollection
+    public partial class RowsCollection
     {
         private readonly Table _table;
         internal RowsCollection(Table table) { _table = table; }
@@ -100,7 +100,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _table.NumRows;
     }
 
-    public class ColumnsCollection
+    public partial class ColumnsCollection
     {
         private readonly Table _table;
         internal ColumnsCollection(Table table) { _table = table; }
@@ -108,7 +108,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int Count => _table.NumColumns;
     }
 
-    public class Table : BlockReference
+    public partial class Table : BlockReference
     {
         internal sealed class CellData : ICloneableState
         {
