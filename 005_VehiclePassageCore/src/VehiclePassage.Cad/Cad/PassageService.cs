@@ -93,7 +93,9 @@ internal static class PassageService
             ObjectId id = ResolveHandle(db, model.PathHandle);
             if (!id.IsNull && !id.IsErased)
             {
-                PathReadResult read = PathReader.Read(tr, id, model.Settings.SagTolerance);
+                PathReadResult read = model.StationTo > model.StationFrom
+                    ? PathReader.ReadAlignmentRange(tr, id, model.StationFrom, model.StationTo, model.Settings.SagTolerance)
+                    : PathReader.Read(tr, id, model.Settings.SagTolerance);
                 if (read.Ok) points = read.Points;
             }
         }

@@ -29,7 +29,7 @@ internal static class PathReader
         // Характерная линия Civil 3D: её точки берутся как есть, без сгущения
         if (entity is FeatureLine featureLine)
         {
-            foreach (Point3d p in featureLine.GetPoints(FeatureLinePointType.ElevationPoint))
+            foreach (Point3d p in featureLine.GetPoints(FeatureLinePointType.AllPoints))
                 result.Points.Add(new Vec2(p.X, p.Y));
             return Finish(result);
         }
@@ -111,7 +111,7 @@ internal static class PathReader
     {
         var cleaned = new List<Vec2>();
         foreach (Vec2 p in result.Points)
-            if (cleaned.Count == 0 || cleaned[^1].Distance(p) > 1e-7)
+            if (cleaned.Count == 0 || cleaned[cleaned.Count - 1].Distance(p) > 1e-7)
                 cleaned.Add(p);
         result.Points = cleaned;
 

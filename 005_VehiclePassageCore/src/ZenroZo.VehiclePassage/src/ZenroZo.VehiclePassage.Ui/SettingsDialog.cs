@@ -187,8 +187,8 @@ internal sealed class SettingsDialog : Form
 
     private void ApplySettings(PassageSettings settings)
     {
-        _leadFront.Checked = settings.LeadPoint != LeadPoint.Rear;
-        _leadRear.Checked = settings.LeadPoint == LeadPoint.Rear;
+        _leadFront.Checked = settings.LeadPoint != 1;
+        _leadRear.Checked = settings.LeadPoint == 1;
         _angleStep.Text = ToText(settings.AngleStepDeg);
         _minStep.Text = ToText(settings.MinStep);
         _maxStep.Text = ToText(settings.MaxStep);
@@ -222,7 +222,7 @@ internal sealed class SettingsDialog : Form
     {
         return new PassageSettings
         {
-            LeadPoint = _leadRear.Checked ? LeadPoint.Rear : LeadPoint.Front,
+            LeadPoint = _leadRear.Checked ? 1 : 0,
             AngleStepDeg = ParseDouble(_angleStep.Text, 2.0),
             MinStep = ParseDouble(_minStep.Text, 0.1),
             MaxStep = ParseDouble(_maxStep.Text, 2.0),

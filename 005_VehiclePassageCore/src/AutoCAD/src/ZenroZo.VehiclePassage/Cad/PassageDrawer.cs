@@ -366,7 +366,7 @@ internal static class PassageDrawer
             new TypedValue(1000, modelId));
     }
 
-    private static string TagOf(Entity entity)
+    internal static string TagOf(Entity entity)
     {
         ResultBuffer buffer = entity.GetXDataForApplication(AppName);
         if (buffer == null)
