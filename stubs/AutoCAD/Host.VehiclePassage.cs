@@ -13,7 +13,7 @@ namespace StandIn
         private static void DrawAlignment()
         {
             var ed = Document.Editor;
-            var name = ed.GetString("\nИмя трассы: ");
+            var name = ed.GetString(new PromptStringOptions("\nИмя трассы: ") { AllowSpaces = true });
             if (name.Status != PromptStatus.OK) return;
             var start = ed.GetDouble(new PromptDoubleOptions("\nНачальный пикет: ") { AllowNone = true });
             if (start.Status != PromptStatus.OK && start.Status != PromptStatus.None) return;

@@ -55,13 +55,24 @@ internal static class PathReader
         double length = curve.GetDistanceAtParameter(curve.EndParam)
                       - curve.GetDistanceAtParameter(curve.StartParam);
 
-        List<Vec2> pts = CurveDensifier.Sample(d =>
-        {
-            Point3d p = curve.GetPointAtDist(d);
-            return new Vec2(p.X, p.Y);
-        }, length, sag);
+        // Вершины полилинии - границы кусков: иначе сгущение проходит мимо излома
+        var marks = new List<double> { 0.0 };
+        if (curve is Polyline)
+            for (int i = 1; i < curve.EndParam; i++)
+                marks.Add(curve.GetDistanceAtParameter(i) - curve.GetDistanceAtParameter(curve.StartParam));
+        marks.Add(length);
 
-        result.Points.AddRange(pts);
+        for (int k = 0; k + 1 < marks.Count; k++)
+        {
+            double from = marks[k];
+            List<Vec2> pts = CurveDensifier.Sample(d =>
+            {
+                Point3d p = curve.GetPointAtDist(from + d);
+                return new Vec2(p.X, p.Y);
+            }, marks[k + 1] - from, sag);
+
+            result.Points.AddRange(pts);
+        }
 
         return Finish(result);
     }
