@@ -112,6 +112,12 @@ namespace ZenroZo.LispManager.Ui
             if (span > min) _split.SplitterDistance = span / 2;
         }
 
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            Rebuild();
+        }
+
         private void OnScanCompleted(object sender, EventArgs e)
         {
             if (IsDisposed || !IsHandleCreated) return;
