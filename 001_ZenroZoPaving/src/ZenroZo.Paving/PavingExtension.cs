@@ -98,7 +98,7 @@ namespace ZenroZo.Paving
                     default:
                         var path = BoundarySelector.SelectBoundary(ed, tr);
                         if (path is null) return;
-                        model.Input.Settings.Path = path;
+                        model.Input.Settings.Border = path;
                         model.Input.Origin = path.Points[0];
                         var surveyDlg = new SettingsDialog(model.Input.Settings, mode.Value);
                         try
@@ -106,8 +106,8 @@ namespace ZenroZo.Paving
                             surveyDlg.PatternSource = () => PickPathFromDialog(ed, tr, surveyDlg);
                             if (AdskApp.ShowModalDialog(surveyDlg) != System.Windows.Forms.DialogResult.OK)
                                 return;
-                            model.Input.Settings = surveyDlg.Options();
-                            model.Input.Origin = surveyDlg.Options().Path.Points[0];
+                            model.Input.Settings = surveyDlg.Options;
+                            model.Input.Origin = surveyDlg.Options.Border.Points[0];
                         }
                         finally { surveyDlg.Dispose(); }
                         break;
@@ -165,7 +165,7 @@ namespace ZenroZo.Paving
             using var dialog = new ModeSelectForm();
             return AdskApp.ShowModalDialog(dialog) != System.Windows.Forms.DialogResult.OK
                 ? (PanelMode?)null
-                : dialog.SelectedMode();
+                : dialog.SelectedMode;
         }
 
         [CommandMethod("PAVINGUPDATE")]
@@ -182,7 +182,7 @@ namespace ZenroZo.Paving
                     var refreshed = input.Copy();
                     try
                     {
-                        refreshed.Settings.Path = BoundarySelector.ResolveBoundary(db, tr, input.Settings.Path);
+                        refreshed.Settings.Border = BoundarySelector.ResolveBoundary(db, tr, input.Settings.Border);
                     }
                     catch (InvalidOperationException ex)
                     {
@@ -204,7 +204,7 @@ namespace ZenroZo.Paving
                         if (picked is null)
                             return;
 
-                        refreshed.Settings.Path = picked;
+                        refreshed.Settings.Border = picked;
                     }
 
                     if (!RegionPicker.ConfirmReplace(input, refreshed))
@@ -234,8 +234,8 @@ namespace ZenroZo.Paving
                 using (var dialog = new LayoutPickerForm(model.Input))
                 {
                     if (AdskApp.ShowModalDialog(dialog) != System.Windows.Forms.DialogResult.OK
-                        || dialog.SelectedLayoutName() is null) return;
-                    layoutName = dialog.SelectedLayoutName();
+                        || dialog.SelectedLayoutName is null) return;
+                    layoutName = dialog.SelectedLayoutName;
                 }
 
                 using (doc.LockDocument())

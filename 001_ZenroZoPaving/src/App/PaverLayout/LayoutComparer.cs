@@ -8,9 +8,6 @@ namespace App.PaverLayout {
 
 		/// <summary>True اگر دو ورودی برای یک محاسبه یکسان باشند.</summary>
 		public static bool LayoutsEqual(LayoutInput first, LayoutInput second) {
-			if (first.Mode == PanelMode.None && second.Mode == PanelMode.None) {
-				return true;
-			}
 			if (first.Mode != second.Mode
 			 || first.Scheme != second.Scheme
 			 || first.Rotation != second.Rotation
@@ -23,6 +20,9 @@ namespace App.PaverLayout {
 			}
 			if (first.Scheme == LayoutScheme.Custom && !PatternsEqual(first.Pattern, second.Pattern)) {
 				return false;
+			}
+			if (first.Mode == PanelMode.None) {
+				return true;
 			}
 			TileSettings left = first.Settings;
 			TileSettings right = second.Settings;

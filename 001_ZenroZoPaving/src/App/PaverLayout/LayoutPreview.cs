@@ -76,7 +76,7 @@ internal static class LayoutPreview {
         if (input.Settings.IsFixed)
             bulge = -bulge;
 
-        double lengthToEnd = (p1 - p0).Length();
+        double lengthToEnd = (p1 - p0).Length;
         double maxDistance = Math.Max(input.PaddedWidth(), input.PaddedHeight())*8;
         double fraction;
 

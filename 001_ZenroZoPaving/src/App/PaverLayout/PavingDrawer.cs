@@ -41,8 +41,8 @@ internal static class PavingDrawer {
         foreach (KeyValuePair<int, List<Vector2[]>> group in groups) {
             Hatch hatch = new Hatch();
 
-            hatch.LayerId = layerId;
             hatch.SetDatabaseDefaults();
+            hatch.LayerId = layerId;
             hatch.SetHatchPattern(HatchPatternType.PreDefined, StringTable.Text377());
             hatch.Color = Color.FromRgb((byte)((group.Key >> 16) & 0xff), (byte)((group.Key >> 8) & 0xff), (byte)(group.Key & 0xff));
             space.AppendEntity(hatch);
@@ -60,8 +60,8 @@ internal static class PavingDrawer {
         LayoutResult scene) {
         Hatch hatch = new Hatch();
 
-        hatch.LayerId = layerId;
         hatch.SetDatabaseDefaults();
+        hatch.LayerId = layerId;
         hatch.SetHatchPattern(HatchPatternType.PreDefined, StringTable.Text377());
         hatch.HatchStyle = HatchStyle.Normal;
         space.AppendEntity(hatch);

@@ -248,7 +248,7 @@ internal sealed class PaverLayoutDialog : Form
         }
         using var dlg = new PatternGridForm(spec.Colors.Select(delegate(PaverColor c) { Material n = new(); n.Name = c.Name; n.Color = c.Argb; return n; }).ToList(), sequences);
         if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        sequences = dlg.Rows() ?? new List<string[]>();
+        sequences = dlg.Rows ?? new List<string[]>();
         if (sequences.Count > 0) sequenceRadio.Checked = true; else orderRadio.Checked = true;
         UpdateSummary();
     }
@@ -555,7 +555,7 @@ internal sealed class PaverLayoutDialog : Form
         try
         {
             d.PatternSource = delegate { return patternFormFactory != null ? patternFormFactory(d) : null; };
-            if (d.ShowDialog(this) == DialogResult.OK) GetInput().Settings = d.Options();
+            if (d.ShowDialog(this) == DialogResult.OK) GetInput().Settings = d.Options;
         }
         finally { d.Dispose(); }
     }

@@ -34,12 +34,12 @@ public static class LayoutEngine
         LayoutPlan plan = CreatePlan(input);
         if (input.Mode == PanelMode.Second)
         {
-            if (input.Settings.RingCount > 500000)
+            if (input.Settings.Divisions > 500000)
             {
-                return input.Settings.RingCount;
+                return input.Settings.Divisions;
             }
             double count = 0.0;
-            for (int ring = 0; ring < input.Settings.RingCount; ring++)
+            for (int ring = 0; ring < input.Settings.Divisions; ring++)
             {
                 double inner = plan.StartCoord + ring * (plan.PieceDepth + input.JointWidth);
                 double outer = inner + plan.PieceDepth;
@@ -95,7 +95,7 @@ public static class LayoutEngine
             layoutInput.Areas = outlines;
             layoutInput.Origin = input.Origin - plan.Translation;
             Vector2 tangent = plan.Segments[0].TangentAt(false);
-            layoutInput.Origin = layoutInput.Origin + tangent * input.Settings.Offset;
+            layoutInput.Origin = layoutInput.Origin + tangent * input.Settings.Scale;
             Action<TilePiece> labeler = CreateLabeler(layoutInput);
             LayoutResult patternResult = LayoutGenerator.BuildLayout(layoutInput, calculator);
             for (int j = 0; j < patternResult.Pieces.Count; j++)
@@ -118,7 +118,7 @@ public static class LayoutEngine
         result.Outlines = outlines.Select((Vector2[] path) => path.Select((Vector2 point) => point + plan.Translation).ToArray()).ToList();
         ValidateCoverage(plan);
         double overlap = 0.0;
-        for (int ring = 0; ring < input.Settings.RingCount; ring++)
+        for (int ring = 0; ring < input.Settings.Divisions; ring++)
         {
             double inner = plan.StartCoord + ring * (plan.PieceDepth + input.JointWidth);
             double outer = inner + plan.PieceDepth;
@@ -178,11 +178,11 @@ public static class LayoutEngine
         {
             throw Fail("Vault spacing is invalid.");
         }
-        if (!IsFinite(input.Rotation) || !IsFinite(input.Origin.X) || !IsFinite(input.Origin.Y) || !IsFinite(input.Settings.Offset))
+        if (!IsFinite(input.Rotation) || !IsFinite(input.Origin.X) || !IsFinite(input.Origin.Y) || !IsFinite(input.Settings.Scale))
         {
             throw Fail("Layout origin, angle or offset is invalid.");
         }
-        if (!Enum.IsDefined(typeof(ViewLayer), input.Settings.Alignment))
+        if (!Enum.IsDefined(typeof(ViewLayer), input.Settings.Finish))
         {
             throw Fail("Mold pattern is invalid.");
         }
@@ -200,11 +200,11 @@ public static class LayoutEngine
         double width;
         if (input.Mode == PanelMode.Second)
         {
-            if (input.Settings.RingCount < 1)
+            if (input.Settings.Divisions < 1)
             {
                 throw Fail("Vault count per ring must be greater than zero.");
             }
-            if (input.Scheme != LayoutScheme.Louetten && input.Scheme != LayoutScheme.RunningHalf && input.Scheme != LayoutScheme.RunningThird)
+            if (input.Scheme != LayoutScheme.Grid && input.Scheme != LayoutScheme.RunningHalf && input.Scheme != LayoutScheme.RunningThird)
             {
                 throw Fail("Solo Louetten mode does not accept patterned schemes.");
             }
@@ -219,17 +219,17 @@ public static class LayoutEngine
                 plan.PieceWidth = input.TileHeight;
                 plan.PieceDepth = input.TileWidth;
             }
-            width = plan.PieceDepth * input.Settings.RingCount + input.JointWidth * (input.Settings.RingCount - 1);
+            width = plan.PieceDepth * input.Settings.Divisions + input.JointWidth * (input.Settings.Divisions - 1);
         }
         else
         {
-            width = input.Settings.Width;
+            width = input.Settings.Gap;
         }
         if (!IsFinite(width) || width < 0.0001)
         {
             throw Fail("Mold width is invalid.");
         }
-        plan.StartCoord = ((input.Settings.Alignment == ViewLayer.First) ? 0.0 : ((input.Settings.Alignment == ViewLayer.Second) ? (0.0 - width) : ((0.0 - width) / 2.0)));
+        plan.StartCoord = ((input.Settings.Finish == ViewLayer.First) ? 0.0 : ((input.Settings.Finish == ViewLayer.Second) ? (0.0 - width) : ((0.0 - width) / 2.0)));
         plan.EndCoord = plan.StartCoord + width;
         foreach (Segment segment in segments)
         {
@@ -249,7 +249,7 @@ public static class LayoutEngine
 
     private static List<Segment> BuildSegments(LayoutInput input, out Vector2 origin, out bool isClosed)
     {
-        Polyline2 road = input?.Settings?.Road;
+        Polyline2 road = input?.Settings?.Border;
         if (road?.Points == null || road.Lengths == null || road.Points.Count < 2)
         {
             throw Fail("Mold road must contain at least two vertices.");
@@ -282,18 +282,18 @@ public static class LayoutEngine
         double distance = 0.0;
         for (int i = 0; i < segmentCount; i++)
         {
-            int index = (input.Settings.Reversed ? (segmentCount - i - 1) : i);
+            int index = (input.Settings.IsFixed ? (segmentCount - i - 1) : i);
             Vector2 start = road.Points[index] - origin;
             Vector2 end = road.Points[(index + 1) % pointCount] - origin;
             double bulgeValue = ((road.Lengths.Count == 0) ? 0.0 : road.Lengths[index]);
-            if (input.Settings.Reversed)
+            if (input.Settings.IsFixed)
             {
                 Vector2 swap = start;
                 start = end;
                 end = swap;
                 bulgeValue = 0.0 - bulgeValue;
             }
-            double chord = (end - start).Length();
+            double chord = (end - start).Length;
             if (!IsFinite(chord) || chord < 0.0001)
             {
                 throw Fail("Mold road segment is invalid.");
@@ -434,7 +434,7 @@ public static class LayoutEngine
         }
         Vector2 endPoint = previous.PointAt(true, offset);
         Vector2 startPoint = next.PointAt(false, offset);
-        if ((endPoint - startPoint).Length() < 1E-07)
+        if ((endPoint - startPoint).Length < 1E-07)
         {
             return (endPoint + startPoint) * 0.5;
         }
@@ -462,9 +462,9 @@ public static class LayoutEngine
             throw Fail("Mold road segment could not be offset.");
         }
         Vector2 best = (from point in candidates
-                        orderby (point - corner).Length()
+                        orderby (point - corner).Length
                         select point).First();
-        if ((best - corner).Length() > Math.Abs(offset) * 20.0 + 1E-07)
+        if ((best - corner).Length > Math.Abs(offset) * 20.0 + 1E-07)
         {
             throw Fail("Mold road segment produced an unstable offset intersection.");
         }
@@ -488,11 +488,11 @@ public static class LayoutEngine
         }
         Vector2 innerPoint = JointPoint(plan, index, atEnd, inner);
         Vector2 across = JointPoint(plan, index, atEnd, outer) - innerPoint;
-        if (across.Length() < 1E-07)
+        if (across.Length < 1E-07)
         {
             throw Fail("Mold road segment has no width for flange.");
         }
-        across *= 1.0 / across.Length();
+        across *= 1.0 / across.Length;
         Segment segment = plan.Segments[index];
         Vector2 inward = segment.TangentAt(atEnd) * (atEnd ? (-1.0) : 1.0);
         Vector2 normal = Perpendicular(across);
@@ -520,7 +520,7 @@ public static class LayoutEngine
             throw Fail("Mold road flange could not be offset.");
         }
         return (from point in candidates
-                orderby (point - anchor).Length()
+                orderby (point - anchor).Length
                 select point).First();
     }
 
@@ -588,10 +588,10 @@ public static class LayoutEngine
         double rotation = input.Rotation + ((input.Scheme == LayoutScheme.Herringbone45) ? 0.7853981633974483 : 0.0);
         Vector2 local = Geometry2.ToLocal(new Vector2(0.0, 0.0), input.Origin, rotation);
         bool isHerringbone = input.Scheme == LayoutScheme.Herringbone90 || input.Scheme == LayoutScheme.Herringbone45;
-        bool isCustomPattern = input.Scheme == LayoutScheme.Custom && input.Pattern != null && input.Pattern.ColumnCount > 0 && input.Pattern.RowCount > 0;
+        bool isCustomPattern = input.Scheme == LayoutScheme.Custom && input.Pattern != null && input.Pattern.Width > 0 && input.Pattern.Height > 0;
         int runCount = ((input.Scheme == LayoutScheme.RunningHalf) ? 2 : ((input.Scheme == LayoutScheme.RunningThird) ? 3 : 1));
-        double cellWidth = (isHerringbone ? (4.0 * input.PaddedHeight()) : (isCustomPattern ? (input.Pattern.ColumnCount * input.PaddedHeight()) : input.PaddedWidth()));
-        double cellHeight = (isHerringbone ? (4.0 * input.PaddedHeight()) : (isCustomPattern ? (input.Pattern.RowCount * input.PaddedHeight()) : (runCount * input.PaddedHeight())));
+        double cellWidth = (isHerringbone ? (4.0 * input.PaddedHeight()) : (isCustomPattern ? (input.Pattern.Width * input.PaddedHeight()) : input.PaddedWidth()));
+        double cellHeight = (isHerringbone ? (4.0 * input.PaddedHeight()) : (isCustomPattern ? (input.Pattern.Height * input.PaddedHeight()) : (runCount * input.PaddedHeight())));
         double columns = Math.Floor(local.X / cellWidth);
         double rows = Math.Floor(local.Y / cellHeight);
         if (!IsFinite(columns) || !IsFinite(rows) || Math.Abs(columns) > 5.764607523034235E+17 || Math.Abs(rows) > 5.764607523034235E+17)
@@ -615,8 +615,8 @@ public static class LayoutEngine
             }
             else if (isCustomPattern)
             {
-                row = piece.Row + rowIndex * input.Pattern.RowCount;
-                column = piece.Column + columnIndex * input.Pattern.ColumnCount;
+                row = piece.Row + rowIndex * input.Pattern.Height;
+                column = piece.Column + columnIndex * input.Pattern.Width;
                 piece.Id = StringTable.Text293() + (long.Parse(parts[1], CultureInfo.InvariantCulture) + rowIndex).ToString(CultureInfo.InvariantCulture) + ":" + (long.Parse(parts[2], CultureInfo.InvariantCulture) + columnIndex).ToString(CultureInfo.InvariantCulture) + ":" + parts[3];
             }
             else
@@ -778,7 +778,7 @@ public static class LayoutEngine
             {
                 Vector2 start = paths[i][j];
                 Vector2 end = paths[i][(j + 1) % paths[i].Length];
-                if (!((end - start).Length() < 1E-07))
+                if (!((end - start).Length < 1E-07))
                 {
                     edges.Add((start, end, i, j, paths[i].Length));
                 }
@@ -822,7 +822,7 @@ public static class LayoutEngine
     private static void IntersectCircles(Vector2 firstCenter, double firstRadius, Vector2 secondCenter, double secondRadius, List<Vector2> results)
     {
         Vector2 between = secondCenter - firstCenter;
-        double distance = between.Length();
+        double distance = between.Length;
         if (!(distance < 1E-07) && !(distance > firstRadius + secondRadius + 1E-07) && !(distance < Math.Abs(firstRadius - secondRadius) - 1E-07))
         {
             double along = (firstRadius * firstRadius - secondRadius * secondRadius + distance * distance) / (2.0 * distance);
@@ -840,7 +840,7 @@ public static class LayoutEngine
     private static double RingPhase(LayoutInput input, int ring, double pitch)
     {
         int runs = ((input.Scheme == LayoutScheme.RunningHalf) ? 2 : ((input.Scheme == LayoutScheme.RunningThird) ? 3 : 1));
-        return PositiveModulo(input.Settings.Offset, pitch) + pitch * (ring % runs) / runs;
+        return PositiveModulo(input.Settings.Scale, pitch) + pitch * (ring % runs) / runs;
     }
 
     private static string PieceId(int index, int ring, long position)
