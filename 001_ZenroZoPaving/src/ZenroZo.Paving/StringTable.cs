@@ -106,7 +106,7 @@ namespace Strings
         public static string Text140() => "Угол, град:";
         public static string Text141() => "Угол, град (кратно 90):";
         public static string Text142() => "Указать";
-        public static string Text143() => "По объекту";
+        public static string Text143() => "По линии";
         public static string Text144() => "0 / 90 / 180 / 270";
         public static string Text145() => "Шов, мм:";
         public static string Text146() => "Детальная отрисовка на больших площадях";
@@ -114,7 +114,7 @@ namespace Strings
         public static string Text148() => "Узор";
         public static string Text149() => "По рядам";
         public static string Text150() => "Матрица (конструктор узоров)";
-        public static string Text151() => "Конструктор узоров...";
+        public static string Text151() => "Конструктор...";
         public static string Text152() => "F3";
         public static string Text153() => "Сначала выберите изделие.";
         public static string Text154() => "Сначала выберите изделие с цветами.";
@@ -163,8 +163,8 @@ namespace Strings
         public static string Text197() => "Segoe UI Semibold";
         public static string Text198() => "По площади";
         public static string Text199() => "внутри замкнутой полилинии или штриховки";
-        public static string Text200() => "полоса заданной ширины вдоль линии, дуги или полилинии";
-        public static string Text201() => "заданное число рядов плитки вдоль линии, дуги или полилинии";
+        public static string Text200() => "полоса заданной ширины вдоль линии";
+        public static string Text201() => "заданное число рядов вдоль линии";
         public static string Text202() => "Мощение - предпросмотр";
         public static string Text203() => "Построить";
         public static string Text204() => "Вернуться";
