@@ -78,7 +78,7 @@ namespace Strings
         public static string Text112() => "3";
         public static string Text113() => "Мощение - цвет для перекраски";
         public static string Text114() => "Мощение - цвета изделия";
-        public static string Text115() => "Название:";
+        public static string Text115() => "Имя:";
         public static string Text116() => "Цвет:";
         public static string Text117() => "Выбрать...";
         public static string Text118() => "Вверх";
@@ -104,7 +104,7 @@ namespace Strings
         public static string Text138() => "Своя (конструктор)";
         public static string Text139() => "...";
         public static string Text140() => "Угол, град:";
-        public static string Text141() => "Угол, град (кратно 90):";
+        public static string Text141() => "Угол (×90°):";
         public static string Text142() => "Указать";
         public static string Text143() => "По линии";
         public static string Text144() => "0 / 90 / 180 / 270";
@@ -137,7 +137,7 @@ namespace Strings
         public static string Text171() => ").\nДетальная отрисовка такого объёма может надолго зависнуть.\nПродолжить с детальной отрисовкой?";
         public static string Text172() => "Ряды вдоль линии";
         public static string Text173() => "Полоса вдоль линии";
-        public static string Text174() => "Положение относительно линии:";
+        public static string Text174() => "Положение:";
         public static string Text175() => "По оси линии";
         public static string Text176() => "Слева от линии";
         public static string Text177() => "Справа от линии";
