@@ -75,7 +75,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe()
         {
             var file = (ImageDefId.IsNull || ImageDefId.IsErased) ? "(нет определения)" : ((RasterImageDef)ImageDefId.Target).SourceFileName;
-            return $"{file} угол {Orientation.Origin} x {Orientation.Xaxis} y {Orientation.Yaxis}";
+            return FormattableString.Invariant($"{file} угол {Orientation.Origin} ширина {Orientation.Xaxis.Length} высота {Orientation.Yaxis.Length}");
         }
     }
 

@@ -1,7 +1,7 @@
 // Stand-in of a web map's XYZ tile server, on 127.0.0.1. GET /{mode}/{z}/{x}/{y}.png answers a 256 x 256 PNG drawn
 // from the request (a colour of its own per tile, its border and its z/x/y); a tile outside the zoom's grid is 404.
 // Modes: "tiles" always answers; "flaky" answers 503 to the first request of each tile (the retry path);
-// "holes" answers 404 where x + y is odd (missing tiles); "down" answers 500 to everything.
+// "holes" answers 404 where x + y is odd (missing tiles); "empty" answers 404 and "down" 500 to everything.
 // Start: `mono bin/TileServer.exe [port]` (default 8480); tests create StandIn.Servers.TileServer with a free port.
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -89,7 +89,7 @@ namespace StandIn.Servers
             }
             string mode = parts[0];
             if (mode == "down") { response.StatusCode = 500; return; }
-            if (mode == "holes" && (x + y) % 2 == 1) { response.StatusCode = 404; return; }
+            if (mode == "empty" || (mode == "holes" && (x + y) % 2 == 1)) { response.StatusCode = 404; return; }
             if (mode == "flaky")
             {
                 lock (_seen)
@@ -122,7 +122,7 @@ namespace StandIn.Servers
             using (var server = new TileServer(port))
             {
                 server.Start();
-                Console.WriteLine("Тайловый сервер: " + server.BaseUrl + "/tiles/{z}/{x}/{y}.png (также flaky, holes, down). Enter - выход.");
+                Console.WriteLine("Тайловый сервер: " + server.BaseUrl + "/tiles/{z}/{x}/{y}.png (также flaky, holes, empty, down). Enter - выход.");
                 Console.ReadLine();
             }
         }
