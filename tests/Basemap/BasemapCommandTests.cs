@@ -132,7 +132,7 @@ public class BasemapCommandTests
         var saved = new BasemapSettingsStore(BasemapSettingsStore.DefaultPath).Load();
         Assert.Equal(64, saved.GridNodes);
         Assert.Equal(5000, saved.TimeoutMs);
-        Assert.Equal(BasemapEnvironment.CacheRoot, saved.CacheRoot);
+        Assert.Equal((BasemapEnvironment.CacheRoot, BasemapEnvironment.Qms.BaseUrl), (saved.CacheRoot, saved.QmsUrl));
     }
 
     [Fact]

@@ -92,6 +92,7 @@ internal sealed class SettingsDialog : Form
             TimeoutMs = (int)_timeout.Value,
             CacheRoot = _cacheRoot.Text,
             QmsNoticeAccepted = _noticeAccepted,
+            QmsUrl = settings.QmsUrl,
         };
 
         Controls.AddRange(new Control[] { tabs, ok, cancel });
