@@ -107,6 +107,29 @@ public class BasemapCommandTests
     }
 
     [Fact]
+    public void Basemap_without_a_system_assigns_the_one_picked_from_the_library()
+    {
+        var previous = Host.ModalDialogHandler;
+        Host.ModalDialogHandler = _ => DialogResult.Cancel;
+        try
+        {
+            var output = BasemapEnvironment.TypeWithForms(form =>
+            {
+                BasemapEnvironment.All<TextBox>(form).Single().Text = "UTM84-37";
+                BasemapEnvironment.All<ListBox>(form).Single().SelectedIndex = 0;
+                BasemapEnvironment.All<Button>(form).Single(b => b.Text == "Назначить").PerformClick();
+            }, "BASEMAP");
+            Assert.Contains("Назначена система координат UTM84-37N.", output);
+            Assert.Contains("Построение отменено", output);
+        }
+        finally
+        {
+            Host.ModalDialogHandler = previous;
+        }
+        Assert.Contains("ActiveCode: \"UTM84-37N\"", TestHost.Type("BASEMAPCSDIAG"));
+    }
+
+    [Fact]
     public void CsDiag_reads_the_map_system_before_the_geolocation()
     {
         var output = TestHost.Type("GEOGRAPHICLOCATION", "PULKOVO42.GK-7", "0,0", "39.7,47.2");
