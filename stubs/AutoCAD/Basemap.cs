@@ -27,19 +27,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private const string DictionaryName = "ACAD_IMAGE_DICT";
 
         public string SourceFileName { get; set; }
-        public bool IsLoaded { get; private set; }
         public Vector2d Size { get; private set; }
-        public Vector2d ResolutionMMPerPixel { get; set; } = new Vector2d(1, 1);
 
         /// <summary>Reads the image's size in pixels from the file.</summary>
         public void Load()
         {
             if (!File.Exists(SourceFileName)) throw new AcException(ErrorStatus.InvalidInput, "Файл не найден: " + SourceFileName);
             using (var image = Image.FromFile(SourceFileName)) Size = new Vector2d(image.Width, image.Height);
-            IsLoaded = true;
         }
-
-        public void Unload(bool modifyDatabase) => IsLoaded = false;
 
         public static ObjectId GetImageDictionary(Database db)
         {
@@ -60,7 +55,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ImageDefId { get; set; }
         public CoordinateSystem3d Orientation { get; set; }
         public bool ShowImage { get; set; }
-        public bool ImageTransparency { get; set; }
 
         public static void EnableReactors(bool enable) { }
 
@@ -74,12 +68,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override string Describe()
         {
-            var file = (ImageDefId.IsNull || ImageDefId.IsErased) ? "(нет определения)" : ((RasterImageDef)ImageDefId.Target).SourceFileName;
+            var file = (ImageDefId.IsNull || ImageDefId.IsErased) ? "(нет определения)"
+                : ImageDefId.Target is RasterImageDef d ? FormattableString.Invariant($"{d.SourceFileName} ({d.Size.X}x{d.Size.Y} пикс.)") : "";
             return FormattableString.Invariant($"{file} угол {Orientation.Origin} ширина {Orientation.Xaxis.Length} высота {Orientation.Yaxis.Length}");
         }
     }
-
-    public enum TypeOfCoordinates { CoordinateTypeLocal = 0, CoordinateTypeGrid = 1, CoordinateTypeGeographic = 2 }
 
     /// <summary>The drawing's geographic location (GEOGRAPHICLOCATION): kept in the named-object dictionary.</summary>
     public partial class GeoLocationData : DBObject
@@ -88,11 +81,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public ObjectId BlockTableRecordId { get; set; }
         public string CoordinateSystem { get; set; } = "";
-        public TypeOfCoordinates TypeOfCoordinates { get; set; } = TypeOfCoordinates.CoordinateTypeGrid;
         public Point3d DesignPoint { get; set; }
         public Point3d ReferencePoint { get; set; }
-        public UnitsValue HorizontalUnits { get; set; } = UnitsValue.Meters;
-        public double HorizontalUnitScale { get; set; } = 1;
 
         /// <summary>Adds the data to the drawing (replacing any earlier) and returns its id.</summary>
         public ObjectId PostToDb()
