@@ -143,15 +143,25 @@ public class BasemapCommandTests
     }
 
     [Fact]
-    public void Settings_dialog_saves_what_the_user_set()
+    public void Settings_dialog_clears_the_cache_and_saves_what_the_user_set()
     {
+        var tile = Path.Combine(BasemapEnvironment.CacheRoot, "local", "1", "0", "0.tile");
+        Directory.CreateDirectory(Path.GetDirectoryName(tile)!);
+        File.WriteAllBytes(tile, new byte[2_000_000]);
+        string? before = null, after = null;
         BasemapEnvironment.TypeWithForms(form =>
         {
+            var size = BasemapEnvironment.All<Label>(form).Single(l => l.Text.StartsWith("В кэше"));
+            before = size.Text;
+            BasemapEnvironment.All<Button>(form).Single(b => b.Text == "Очистить кэш").PerformClick();
+            after = size.Text;
             var numbers = BasemapEnvironment.All<NumericUpDown>(form).ToList();
             numbers[0].Value = 64;
             numbers[1].Value = 5000;
             BasemapEnvironment.All<Button>(form).Single(b => b.Text == "ОК").PerformClick();
         }, "BASEMAPSETTINGS");
+        Assert.Equal(("В кэше: 1.9 МБ", "В кэше: 0.0 МБ"), (before, after));
+        Assert.False(File.Exists(tile));
         var saved = new BasemapSettingsStore(BasemapSettingsStore.DefaultPath).Load();
         Assert.Equal(64, saved.GridNodes);
         Assert.Equal(5000, saved.TimeoutMs);
