@@ -50,10 +50,12 @@ internal static class BasemapEnvironment
     public static string TypeWithForms(Action<Form> answer, params string[] lines)
     {
         var answering = new HashSet<Form>();
+        int ticks = 0;
         using var timer = new System.Windows.Forms.Timer { Interval = 200 };
         timer.Tick += (_, _) =>
         {
             var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible);
+            if (top != null && ++ticks > 100) top.DialogResult = DialogResult.Abort; // a form the answer can't close
             if (top == null || !answering.Add(top)) return;
             top.BeginInvoke(new Action(() =>
             {
