@@ -9,13 +9,13 @@ namespace Cartogram2
     {
         private const double 密封 = 1e-6;
 
-        public static List<GridCell> MergeOverlapping(
-            IList<GridCell> 字段项目,
+        public static List<global::Cartogram.GridCell> MergeOverlapping(
+            IList<global::Cartogram.GridCell> 字段项目,
             double 总面积,
             double 目标比例
         )
         {
-            var 处理项目 = new List<GridCell>(字段项目);
+            var 处理项目 = new List<global::Cartogram.GridCell>(字段项目);
             if (目标比例 <= 0)
             {
                 return 处理项目;
@@ -28,7 +28,7 @@ namespace Cartogram2
                 已经合并 = false;
                 for (int 起点 = 0; 起点 < 处理项目.Count; 起点++)
                 {
-                    if (处理项目[起点].A.NetArea() >= 目标面积)
+                    if (处理项目[起点].Shape.NetArea >= 目标面积)
                     {
                         continue;
                     }
@@ -42,14 +42,14 @@ namespace Cartogram2
                         continue;
                     }
 
-                    var 合并候选 = PolygonConverter.ToPoints(PolygonConverter.B(PolygonConverter.SplitToPolygons(处理项目[起点].A), PolygonConverter.SplitToPolygons(处理项目[接受终点].A)));
+                    var 合并候选 = PolygonConverter.SplitToPolygons(PolygonConverter.Union(PolygonConverter.ToRegion(处理项目[起点].Shape), PolygonConverter.ToRegion(处理项目[接受终点].Shape)));
                     if (合并候选.Count != 1)
                     {
                         continue;
                     }
 
                     var 接受项目 = 处理项目[接受终点];
-                    var 合并项目 = new GridCell(合并候选[0], 接受项目.xk, 接受项目.a);
+                    var 合并项目 = new global::Cartogram.GridCell(合并候选[0], 接受项目.Row, 接受项目.Column);
                     int 较小编号 = Math.Min(起点, 接受终点);
                     int 较大编号 = Math.Max(起点, 接受终点);
                     处理项目.RemoveAt(较大编号);
@@ -64,7 +64,7 @@ namespace Cartogram2
         }
 
         private static int g查找最近相邻区域(
-            List<GridCell> 处理项目,
+            List<global::Cartogram.GridCell> 处理项目,
             int 起点,
             double 总面积,
             bool 优先接受小区域
@@ -79,11 +79,11 @@ namespace Cartogram2
                 {
                     continue;
                 }
-                if ((处理项目[候选].A.NetArea() < 准入面积) != 优先接受小区域)
+                if ((处理项目[候选].Shape.NetArea < 准入面积) != 优先接受小区域)
                 {
                     continue;
                 }
-                double 公共边 = OverlapArea(处理项目[起点].A.Outer, 处理项目[候选].A.Outer);
+                double 公共边 = OverlapArea(处理项目[起点].Shape.Outer, 处理项目[候选].Shape.Outer);
                 if (公共边 > 最近公共边 + 密封)
                 {
                     最近公共边 = 公共边;

@@ -15,7 +15,7 @@ namespace Codes
             if (url == null) url = StringTable.GetString28();
             if (heading == null) heading = title;
             Text = StringTable.GetString29() + title;
-            ClientSize = new Size(440, 360);
+            ClientSize = new System.Drawing.Size(440, 360);
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false;
@@ -50,7 +50,7 @@ namespace Codes
             var stripe = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Color.FromArgb(220, 220, 220) };
 
             var content = new Panel { Dock = DockStyle.Fill, Padding = new Padding(14, 10, 14, 6) };
-            var title = new Label
+            var titleLabel = new Label
             {
                 Text = heading + StringTable.GetString33() + VersionText(),
                 Font = new Font(StringTable.GetString30(), 10F, FontStyle.Bold),
@@ -70,7 +70,7 @@ namespace Codes
                 Text = body
             };
             content.Controls.Add(rich);
-            content.Controls.Add(title);
+            content.Controls.Add(titleLabel);
 
             Controls.Add(content);
             Controls.Add(stripe);

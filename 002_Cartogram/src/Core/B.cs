@@ -378,7 +378,7 @@ namespace Cartogram2
     {
         public const double SnapRatio = 0.05;
 
-        public static Cartogram.Point2D TransformPoint(Cartogram.Point2D 虚拟点, double X, double Y, Point2D 速度, double 匹配比例, double 倾角)
+        public static Cartogram.Point2D TransformPoint(Cartogram.Point2D 虚拟点, double X, double Y, Offset2D 速度, double 匹配比例, double 倾角)
         {
             var X向量 = X + (速度 == null ? 0 : 速度.X);
             var Y向量 = Y + (速度 == null ? 0 : 速度.Y);
@@ -393,11 +393,11 @@ namespace Cartogram2
         /// <summary>
         /// 将目标点与当前点的差值反算为偏移向量；差值过小时保持原偏移。
         /// </summary>
-        public static Point2D SolveHandleOffset(
+        public static Offset2D SolveHandleOffset(
             Cartogram.Point2D 虚拟点,
             double X,
             double Y,
-            Point2D 速度,
+            Offset2D 速度,
             double 匹配比例,
             double 倾角,
             Cartogram.Point2D 目标点,
@@ -419,7 +419,7 @@ namespace Cartogram2
             var 正弦 = Math.Sin(-倾角);
             var X向量 = (差值X * 余弦 - 差值Y * 正弦) / 匹配比例;
             var Y向量 = (差值X * 正弦 + 差值Y * 余弦) / 匹配比例;
-            return new Point2D(
+            return new Offset2D(
                 (速度 == null ? 0 : 速度.X) + X向量,
                 (速度 == null ? 0 : 速度.Y) + Y向量
             );

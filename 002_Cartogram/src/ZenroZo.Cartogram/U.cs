@@ -83,8 +83,8 @@ namespace Cartogram
             var modelSpace = tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite) as BlockTableRecord;
             for (int index = 0; index < blocks.Count; index++)
             {
-                var dx = layout != null ? layout.Labels()[index].GetOffset().X : spread[index].X - centers[index].X;
-                var dy = layout != null ? layout.Labels()[index].GetOffset().Y : spread[index].Y - centers[index].Y;
+                var dx = layout != null ? layout.Labels()[index].Anchor().X : spread[index].X - centers[index].X;
+                var dy = layout != null ? layout.Labels()[index].Anchor().Y : spread[index].Y - centers[index].Y;
                 if (Math.Abs(dx) > 1e-9 || Math.Abs(dy) > 1e-9)
                 {
                     BlockTextHelpers.MoveBlockWithAttributes(tr, blocks[index], new Vector3d(dx, dy, 0));
@@ -99,9 +99,9 @@ namespace Cartogram
                 {
                     AppendLabelForBlock(modelSpace, tr, region, blocks[index], anchors[index], kinds[index], keys[index], GetLabelHeight(region, kinds[index], annotationScale));
                 }
-                else if (layout.Labels()[index].GetLeaderPoint().HasValue)
+                else if (layout.Labels()[index].Leader().HasValue)
                 {
-                    LeaderLineWriter.AddLeaderLine(modelSpace, tr, anchors[index], layout.Labels()[index].GetLeaderPoint().Value, blocks[index].LayerId, region.Identifier, XDataHelper.ConcatKeys(keys[index], kinds[index]));
+                    LeaderLineWriter.AddLeaderLine(modelSpace, tr, anchors[index], layout.Labels()[index].Leader().Value, blocks[index].LayerId, region.Identifier, XDataHelper.ConcatKeys(keys[index], kinds[index]));
                 }
             }
             return conflicts;
@@ -265,7 +265,7 @@ namespace Cartogram
             if (cell.Size == 0 && cell.Ratio == 0)
             {
                 if (cell.Feature == null) return null;
-                var centroid = PolygonMath.Centroid(cell.Feature.Vertices);
+                var centroid = PolygonMath.Centroid(cell.Feature.Outer);
                 return new Point2D(centroid.X, centroid.Y);
             }
             return new Point2D(cell.Size, cell.Ratio);
@@ -444,6 +444,7 @@ namespace Cartogram
             double minZ = double.MaxValue, maxZ = double.MinValue;
             foreach (TinSurfaceTriangle triangle in surface.Triangles)
             {
+                if (!triangle.IsVisible) continue;
                 indices.Add(AddVertex(vertices, lookup, triangle.Vertex1.Location, ref minZ, ref maxZ));
                 indices.Add(AddVertex(vertices, lookup, triangle.Vertex2.Location, ref minZ, ref maxZ));
                 indices.Add(AddVertex(vertices, lookup, triangle.Vertex3.Location, ref minZ, ref maxZ));

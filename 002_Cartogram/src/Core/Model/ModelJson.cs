@@ -467,14 +467,14 @@ namespace ZenroZo.Cartogram.Core.Model
             return m;
         }
 
-        private static OffsetDto ToDto(Point2D offset)
+        private static OffsetDto ToDto(Offset2D offset)
         {
-            return offset == null ? null : new OffsetDto { Dx = offset.X(), Dy = offset.Y() };
+            return offset == null ? null : new OffsetDto { Dx = offset.X, Dy = offset.Y };
         }
 
-        private static Point2D FromDto(OffsetDto dto)
+        private static Offset2D FromDto(OffsetDto dto)
         {
-            return dto == null ? null : new Point2D(dto.Dx, dto.Dy);
+            return dto == null ? null : new Offset2D(dto.Dx, dto.Dy);
         }
 
         private static FingerprintDto ToDto(Fingerprint f)

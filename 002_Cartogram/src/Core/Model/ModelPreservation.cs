@@ -104,7 +104,7 @@ namespace Cartogram2
             return ((long)x << 32) ^ (uint)y;
         }
 
-        private static Point2D CloneOffset(Point2D offset)
+        private static Offset2D CloneOffset(Offset2D offset)
         {
             return offset?.Clone();
         }

@@ -138,7 +138,7 @@ namespace Cartogram
  
         internal static void AddPolygonToResult(CellMetrics result, PolygonWithHoles polygon, double value)
         {
-            double area = polygon.NetArea();
+            double area = polygon.NetArea;
             if (area < 0.000000000001)
                 return;
  

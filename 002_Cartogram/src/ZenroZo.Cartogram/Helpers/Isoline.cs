@@ -54,7 +54,7 @@ namespace Cartogram
                     continue;
  
                 // prunik trojuhelniku rastru s kartogramem
-                MGeometry.Region precisePoly = PolygonConverter.Union(BuildPolygon(p1, p2, p3), localPoly);
+                MGeometry.Region precisePoly = PolygonConverter.Intersection(BuildPolygon(p1, p2, p3), localPoly);
  
                 if (precisePoly.Count == 0)
                     continue;
@@ -92,7 +92,7 @@ namespace Cartogram
                     if (!designFn.IsValid)
                         continue;
  
-                    List<PolygonWithHoles> pieces = PolygonConverter.SplitToPolygons(PolygonConverter.Union(precisePoly, BuildPolygon(p4, p5, p6)));
+                    List<PolygonWithHoles> pieces = PolygonConverter.SplitToPolygons(PolygonConverter.Intersection(precisePoly, BuildPolygon(p4, p5, p6)));
  
                     if (pieces.Count == 0)
                         continue;
@@ -121,7 +121,7 @@ namespace Cartogram
             BarycentricCoords heightFn,
             int decimalPlaces)
         {
-            if (cartBr.NetArea() < 1e-12)
+            if (cartBr.NetArea < 1e-12)
                 return;
  
             // body kartogramu promitnu do izoliniiiiii
@@ -256,7 +256,7 @@ namespace Cartogram
                 momentY -= holeArea * holeCentroid.Y;
             }
  
-            double value = heightFn.Evaluate(new Point2D(momentX / polygon.NetArea(), momentY / polygon.NetArea()));
+            double value = heightFn.Evaluate(new Point2D(momentX / polygon.NetArea, momentY / polygon.NetArea));
             if (Math.Abs(value) < 0.000000001)
                 return 0.0;
             return value;

@@ -34,7 +34,7 @@ namespace Cartogram
                 {
                     continue;
                 }
-                Point2D centroid = PolygonMath.Centroid(cell.Feature.Vertices);
+                Point2D centroid = PolygonMath.Centroid(cell.Feature.Outer);
                 Point2D anchor = new Point2D(centroid.X, centroid.Y);
                 cell.Size = anchor.X;
                 cell.Ratio = anchor.Y;
@@ -76,13 +76,13 @@ namespace Cartogram
             {
                 [StringTable.GetString410()] = FormatNumber(node.Right, style.ElevationDigits),
                 [StringTable.GetString411()] = FormatNumber(node.Left, style.ElevationDigits),
-                [StringTable.GetString412()] = FormatWork(node.Span(), style)
+                [StringTable.GetString412()] = FormatWork(node.Span, style)
             };
         }
         private static IDictionary<string, short> BuildColorOverrides(MapBounds node, StyleSettings style)
         {
             Dictionary<string, short> colors = new Dictionary<string, short>(1);
-            if (node.Span() < 0d)
+            if (node.Span < 0d)
             {
                 colors[StringTable.GetString412()] = style.WorkCutColorIndex;
             }

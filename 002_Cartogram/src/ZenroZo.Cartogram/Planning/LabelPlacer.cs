@@ -55,8 +55,8 @@ namespace Cartogram2
             localMoveEdges = new Point2D[source.Count][][];
             obstacles = new Bounds[source.Count];
             safeTargets = new Bounds[source.Count];
-            tipShortlist = [.. LabelSolver.BuildMicroMoveCandidates(new Point2D(0.0, 0.0), halfSpacing, false)];
-            outerTipShortlist = [.. LabelSolver.BuildMicroMoveCandidates(new Point2D(0.0, 0.0), halfSpacing, true)];
+            tipShortlist = [.. LabelSolver.Candidates(new Point2D(0.0, 0.0), halfSpacing, false)];
+            outerTipShortlist = [.. LabelSolver.Candidates(new Point2D(0.0, 0.0), halfSpacing, true)];
 
             for (int index = 0; index < source.Count; index++)
             {
@@ -109,7 +109,7 @@ namespace Cartogram2
 
         private bool IsOverlapping(int index)
         {
-            Bounds searchBox = Bounds.FromLabel(labels[index], placements[index].Position());
+            Bounds searchBox = Bounds.FromLabel(labels[index], placements[index].Position);
 
             foreach (int otherIndex in obstacleIndex.Query(searchBox))
             {
@@ -130,13 +130,13 @@ namespace Cartogram2
             stamp++;
             reevaluated[index] = stamp;
 
-            obstacles[index] = Bounds.FromLabel(labels[index], placements[index].Position());
+            obstacles[index] = Bounds.FromLabel(labels[index], placements[index].Position);
             obstacleIndex.Insert(index, obstacles[index]);
 
             safeTargetIndex.Remove(index);
-            if (placements[index].Target().HasValue)
+            if (placements[index].Target.HasValue)
             {
-                safeTargets[index] = Bounds.FromSegment(labels[index].Anchor, placements[index].Target().Value, labelClearance);
+                safeTargets[index] = Bounds.FromSegment(labels[index].Anchor, placements[index].Target.Value, labelClearance);
                 safeTargetIndex.Insert(index, safeTargets[index]);
             }
         }
@@ -243,7 +243,7 @@ namespace Cartogram2
                         if (other != index && Overlaps(box, safeTargets[other]))
                         {
                             Point2D otherAnchor = labels[other].Anchor;
-                            Point2D? otherTarget = placements[other].Target();
+                            Point2D? otherTarget = placements[other].Target;
                             if (Geometry2.SegmentNearBox(otherAnchor, otherTarget.Value, box, labelClearance) &&
                                 !TryClaimBlocker(other, depth, ref blocker))
                             {
@@ -313,7 +313,7 @@ namespace Cartogram2
                             {
                                 if (other != index && Overlaps(leaderBox, safeTargets[other]))
                                 {
-                                    Point2D? otherTarget = placements[other].Target();
+                                    Point2D? otherTarget = placements[other].Target;
                                     if (Geometry2.SegmentsWithin(labels[index].Anchor, end, labels[other].Anchor, otherTarget.Value, labelClearance) &&
                                         !TryClaimBlocker(other, depth, ref endBlocker))
                                     {

@@ -22,7 +22,7 @@ namespace Cartogram2
 
         public double Ratio;
 
-        public Point2D Position;
+        public Offset2D Position;
 
         public bool IsEdge;
 

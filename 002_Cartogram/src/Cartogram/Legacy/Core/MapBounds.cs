@@ -16,13 +16,13 @@ namespace Cartogram2
 
         public bool IsHole;
 
-        public Point2D NorthWest;
+        public Offset2D NorthWest;
 
-        public Point2D NorthEast;
+        public Offset2D NorthEast;
 
-        public Point2D SouthWest;
+        public Offset2D SouthWest;
 
-        public Point2D SouthEast;
+        public Offset2D SouthEast;
 
         public bool IsValid;
 

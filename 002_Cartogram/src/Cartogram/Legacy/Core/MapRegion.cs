@@ -21,7 +21,7 @@ namespace Cartogram2
 
         public global::Cartogram.Channel Layer;
 
-        public Point2D Origin;
+        public Offset2D Origin;
 
         public int DigitCount = 7;
 

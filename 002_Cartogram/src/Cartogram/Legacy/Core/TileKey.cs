@@ -26,10 +26,10 @@ namespace Cartogram2
             {
                 global::Cartogram.GridCell item = Features[first];
                 global::Cartogram.GridCell item2 = Features[second];
-                if (item.Level != item2.Level)
-                    return item.Level.CompareTo(item2.Level);
-                global::Cartogram.Point2D centroid = global::Cartogram.PolygonMath.Centroid(item.Polygon.Outer);
-                global::Cartogram.Point2D centroid2 = global::Cartogram.PolygonMath.Centroid(item2.Polygon.Outer);
+                if (item.Column != item2.Column)
+                    return item.Column.CompareTo(item2.Column);
+                global::Cartogram.Point2D centroid = global::Cartogram.PolygonMath.Centroid(item.Shape.Outer);
+                global::Cartogram.Point2D centroid2 = global::Cartogram.PolygonMath.Centroid(item2.Shape.Outer);
                 return centroid2.Y.CompareTo(centroid.Y);
             }
         }

@@ -40,7 +40,7 @@ namespace Cartogram
             {
                 return false;
             }
-            point = new Point2D(region.Children[index].X, region.Children[index].Y);
+            point = new Point2D(region.Children[index].Spread, region.Children[index].Top);
             return true;
         }
 
@@ -67,7 +67,7 @@ namespace Cartogram
             {
                 return;
             }
-            region.Children[index].Position = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Margin, style.ElevationHeightMm);
+            region.Children[index].SouthEast = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Margin, style.ElevationHeightMm);
         }
 
         public static void EraseTaggedLines(Database database, Transaction transaction, string identifier, string tag)
@@ -92,7 +92,7 @@ namespace Cartogram
             }
         }
 
-        private static Cartogram2.Point2D ComputeOffset(Point2D point, double offsetX, double offsetY, Point2D basePoint, double scale, double angle, double height)
+        private static Cartogram2.Offset2D ComputeOffset(Point2D point, double offsetX, double offsetY, Point2D basePoint, double scale, double angle, double height)
         {
             return Cartogram2.Transform.SolveHandleOffset(point, offsetX, offsetY, null, scale, angle, basePoint, height);
         }

@@ -41,7 +41,7 @@ namespace Cartogram
             }
             foreach (PolygonWithHoles polygon in PolygonConverter.SplitToPolygons(PolygonConverter.Simplify(PolygonConverter.ToRegion(shapes))))
             {
-                if (polygon.NetArea() < 1e-06)
+                if (polygon.NetArea < 1e-06)
                 {
                     continue;
                 }

@@ -106,12 +106,12 @@ internal sealed class LabelLayout
 			}
 		}
 		Align align = (needsLegibility ? Align.Right : Align.Left);
-		List<Handle> handles = LabelSolver.Solve(labels, scale, tolerance, align, LabelSolver.SearchMode.Full);
+		List<Handle> handles = LabelSolver.Solve(labels, scale, tolerance, align, LabelSolver.SearchMode.Auto);
 		SpatialIndex index = new SpatialIndex(Geometry2.ComputeCellSize(labels, tolerance));
 		Bounds[] bounds = new Bounds[labels.Count];
 		for (int i = 0; i < labels.Count; i++)
 		{
-			bounds[i] = Bounds.FromLabel(labels[i], handles[i].Position());
+			bounds[i] = Bounds.FromLabel(labels[i], handles[i].Position);
 			index.Insert(i, bounds[i]);
 		}
 		List<Placement> placements = new List<Placement>(labels.Count);
@@ -132,8 +132,8 @@ internal sealed class LabelLayout
 			{
 				conflicts++;
 			}
-			Point2D position = handles[j].Position();
-			placements.Add(new Placement(position, new Point2D(position.X - requests[j].End.X, position.Y - requests[j].End.Y), handles[j].Target(), overlaps));
+			Point2D position = handles[j].Position;
+			placements.Add(new Placement(position, new Point2D(position.X - requests[j].End.X, position.Y - requests[j].End.Y), handles[j].Target, overlaps));
 		}
 		return new LabelLayout(placements, conflicts);
 	}

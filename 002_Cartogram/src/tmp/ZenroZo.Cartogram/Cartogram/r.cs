@@ -67,7 +67,7 @@ internal sealed class PlacementStats
 		List<Point2D> anchors = new List<Point2D>(handles.Count);
 		foreach (Handle handle in handles)
 		{
-			anchors.Add(handle.Position());
+			anchors.Add(handle.Position);
 		}
 		return Solve(labels, anchors, handles, tolerance);
 	}
@@ -100,13 +100,13 @@ internal sealed class PlacementStats
 			hasLeader[i] = Geometry2.ComputeLeaderEnd(labels[i], anchors[i], out leaderEnds[i]);
 			if (handles != null)
 			{
-				if (hasLeader[i] != handles[i].Target().HasValue)
+				if (hasLeader[i] != handles[i].Target.HasValue)
 				{
 					throw new ArgumentException(StringTable.GetString389(), StringTable.GetString386());
 				}
 				if (hasLeader[i])
 				{
-					leaderEnds[i] = handles[i].Target().Value;
+					leaderEnds[i] = handles[i].Target.Value;
 					Geometry2.ValidatePoint(leaderEnds[i]);
 				}
 			}

@@ -12,7 +12,7 @@ namespace Cartogram
             List<Point2D> list = new List<Point2D>();
             foreach (Handle handle in Solve(labels, searchRadius, clearance, align, SearchMode.Auto))
             {
-                list.Add(handle.Position());
+                list.Add(handle.Position);
             }
             return list;
         }
@@ -123,10 +123,10 @@ namespace Cartogram
             for (int i = 0; i < labels.Count; i++)
             {
                 Label2 label = labels[i];
-                positions.Add(label.Footprint.A);
+                positions.Add(label.Footprint.Grade);
                 unmoved[i] = true;
-                pending.Insert(i, Bounds.FromLabel(label, label.Footprint.A));
-                if (Geometry2.ComputeLeaderEnd(label, label.Footprint.A, out Point2D leaderEnd))
+                pending.Insert(i, Bounds.FromLabel(label, label.Footprint.Grade));
+                if (Geometry2.ComputeLeaderEnd(label, label.Footprint.Grade, out Point2D leaderEnd))
                 {
                     if (!label.Locked)
                     {
@@ -136,7 +136,7 @@ namespace Cartogram
                     leaderEnds[i] = leaderEnd;
                     if (align != Align.None)
                     {
-                        leaderShapes[i] = Polygon.FromPointAndRect(label.Anchor, Bounds.FromLabel(label, label.Footprint.A));
+                        leaderShapes[i] = Polygon.FromPointAndRect(label.Anchor, Bounds.FromLabel(label, label.Footprint.Grade));
                     }
                     leaders.Insert(i, Bounds.FromSegment(label.Anchor, leaderEnd, clearance));
                 }
@@ -149,16 +149,16 @@ namespace Cartogram
                 comparer.Overlap = new double[labels.Count];
                 foreach (int index in order)
                 {
-                    Bounds box = Bounds.FromLabel(labels[index], labels[index].Footprint.A);
+                    Bounds box = Bounds.FromLabel(labels[index], labels[index].Footprint.Grade);
                     foreach (int other in pending.Query(box))
                     {
                         if (other != index)
                         {
-                            Bounds otherBox = Bounds.FromLabel(labels[other], labels[other].Footprint.A);
+                            Bounds otherBox = Bounds.FromLabel(labels[other], labels[other].Footprint.Grade);
                             comparer.Overlap[index] += Math.Max(0.0, Math.Min(box.Right, otherBox.Right) - Math.Max(box.Left, otherBox.Left)) * Math.Max(0.0, Math.Min(box.Bottom, otherBox.Bottom) - Math.Max(box.Top, otherBox.Top));
                         }
                     }
-                    foreach (Point2D candidate in Candidates(labels[index].Footprint.A, searchRadius, false))
+                    foreach (Point2D candidate in Candidates(labels[index].Footprint.Grade, searchRadius, false))
                     {
                         if (TryPlace(labels, positions, leaderEnds, leaderShapes, unmoved, pending, placed, leaders, index, candidate, clearance, align, out Point2D _, null, true))
                         {
@@ -177,7 +177,7 @@ namespace Cartogram
                 bool progress = false;
                 foreach (int index in order)
                 {
-                    if (!labels[index].Locked && unmoved[index] && !TryPlace(labels, positions, leaderEnds, leaderShapes, unmoved, pending, placed, leaders, index, labels[index].Footprint.A, clearance, align, out Point2D end, null, mode != SearchMode.SinglePass))
+                    if (!labels[index].Locked && unmoved[index] && !TryPlace(labels, positions, leaderEnds, leaderShapes, unmoved, pending, placed, leaders, index, labels[index].Footprint.Grade, clearance, align, out Point2D end, null, mode != SearchMode.SinglePass))
                     {
                         CandidateFilter filter = null;
                         int counter = 0;
@@ -187,7 +187,7 @@ namespace Cartogram
                             offsets = new List<Point2D>(Candidates(new Point2D(0.0, 0.0), searchRadius, true));
                         }
                         int[] cache = ((!reuse) ? null : (blockers[index] ?? (blockers[index] = new int[offsets.Count])));
-                        foreach (Point2D candidate in reuse ? Offsets(labels[index].Footprint.A, offsets) : Candidates(labels[index].Footprint.A, searchRadius, false))
+                        foreach (Point2D candidate in reuse ? Offsets(labels[index].Footprint.Grade, offsets) : Candidates(labels[index].Footprint.Grade, searchRadius, false))
                         {
                             int slot = counter++;
                             if (cache != null && (cache[slot] < 0 || (cache[slot] > 0 && unmoved[cache[slot] - 1])))
@@ -289,10 +289,10 @@ namespace Cartogram
                     continue;
                 }
                 bool flag = false;
-                Bounds box = Bounds.FromLabel(labels[i], labels[i].Footprint.A);
+                Bounds box = Bounds.FromLabel(labels[i], labels[i].Footprint.Grade);
                 foreach (int item in index.Query(box))
                 {
-                    if (item != i && labels[item].Locked && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.A)))
+                    if (item != i && labels[item].Locked && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.Grade)))
                     {
                         flag = true;
                         break;
@@ -327,7 +327,7 @@ namespace Cartogram
             {
                 foreach (int item in pending.Query(box))
                 {
-                    if (item != index && unmoved[item] && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.A)))
+                    if (item != index && unmoved[item] && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.Grade)))
                     {
                         return false;
                     }
@@ -381,7 +381,7 @@ namespace Cartogram
             Bounds box = Bounds.FromSegment(labels[index].Anchor, end, clearance);
             foreach (int item in pending.Query(box))
             {
-                if (item != index && unmoved[item] && Overlaps(box, Bounds.FromLabel(labels[item], labels[item].Footprint.A)) && MayConflict(shape, end, Bounds.FromLabel(labels[item], labels[item].Footprint.A), clearance) && Geometry2.SegmentNearBox(labels[index].Anchor, end, Bounds.FromLabel(labels[item], labels[item].Footprint.A), clearance))
+                if (item != index && unmoved[item] && Overlaps(box, Bounds.FromLabel(labels[item], labels[item].Footprint.Grade)) && MayConflict(shape, end, Bounds.FromLabel(labels[item], labels[item].Footprint.Grade), clearance) && Geometry2.SegmentNearBox(labels[index].Anchor, end, Bounds.FromLabel(labels[item], labels[item].Footprint.Grade), clearance))
                 {
                     return false;
                 }
@@ -444,10 +444,10 @@ namespace Cartogram
             int i;
             for (i = 0; i < labels.Count; i++)
             {
-                boxes.Insert(i, Bounds.FromLabel(labels[i], list[i].Position()));
-                if (list[i].Target().HasValue)
+                boxes.Insert(i, Bounds.FromLabel(labels[i], list[i].Position));
+                if (list[i].Target.HasValue)
                 {
-                    leaders.Insert(i, Bounds.FromSegment(labels[i].Anchor, list[i].Target().Value, clearance));
+                    leaders.Insert(i, Bounds.FromSegment(labels[i].Anchor, list[i].Target.Value, clearance));
                 }
             }
             for (int j = 0; j < labels.Count; j++)
@@ -456,14 +456,14 @@ namespace Cartogram
                 {
                     continue;
                 }
-                if (list[j].Target().HasValue)
+                if (list[j].Target.HasValue)
                 {
-                    Point2D value = list[j].Target().Value;
+                    Point2D value = list[j].Target.Value;
                     double num = Geometry2.Distance(labels[j].Anchor, value);
                     Point2D anchor = labels[j].Anchor;
                     Label2 label = labels[j];
                     Handle handle = list[j];
-                    foreach (Point2D end in Polygon.SplitSegmentByRect(anchor, Bounds.FromLabel(label, handle.Position()), value, shortLeader))
+                    foreach (Point2D end in Polygon.SplitSegmentByRect(anchor, Bounds.FromLabel(label, handle.Position), value, shortLeader))
                     {
                         double num2 = Geometry2.Distance(labels[j].Anchor, end);
                         if (num2 >= num)
@@ -474,7 +474,7 @@ namespace Cartogram
                         bool flag = true;
                         foreach (int item in boxes.Query(box))
                         {
-                            if (item != j && Geometry2.SegmentNearBox(labels[j].Anchor, end, Bounds.FromLabel(labels[item], list[item].Position()), clearance))
+                            if (item != j && Geometry2.SegmentNearBox(labels[j].Anchor, end, Bounds.FromLabel(labels[item], list[item].Position), clearance))
                             {
                                 flag = false;
                                 break;
@@ -486,7 +486,7 @@ namespace Cartogram
                         }
                         foreach (int item2 in leaders.Query(box))
                         {
-                            if (item2 != j && Geometry2.SegmentsWithin(labels[j].Anchor, end, labels[item2].Anchor, list[item2].Target().Value, clearance))
+                            if (item2 != j && Geometry2.SegmentsWithin(labels[j].Anchor, end, labels[item2].Anchor, list[item2].Target.Value, clearance))
                             {
                                 flag = false;
                                 break;
@@ -498,7 +498,7 @@ namespace Cartogram
                             num = num2;
                         }
                     }
-                    list[j] = new Handle(list[j].Position(), new Point2D?(value));
+                    list[j] = new Handle(list[j].Position, new Point2D?(value));
                     leaders.Insert(j, Bounds.FromSegment(labels[j].Anchor, value, clearance));
                 }
             }
@@ -520,9 +520,9 @@ namespace Cartogram
             public CandidateFilter(IList<Label2> labels, IList<Point2D> positions, Point2D[] leaderEnds, bool[] unmoved, int index, double searchRadius, double clearance, SpatialIndex pending, SpatialIndex placed, SpatialIndex leaders)
             {
                 Label2 label = labels[index];
-                Point2D origin = label.Footprint.A;
-                double reachX = searchRadius + Math.Max(label.Footprint.sq / 2.0, Math.Abs(label.Offset.X) + label.Margin);
-                double reachY = searchRadius + Math.Max(label.Footprint.a / 2.0, Math.Abs(label.Offset.Y) + label.Margin);
+                Point2D origin = label.Footprint.Grade;
+                double reachX = searchRadius + Math.Max(label.Footprint.Area / 2.0, Math.Abs(label.Offset.X) + label.Margin);
+                double reachY = searchRadius + Math.Max(label.Footprint.Width / 2.0, Math.Abs(label.Offset.Y) + label.Margin);
                 Bounds area = new Bounds
                 {
                     Left = Math.Min(origin.X - reachX, label.Anchor.X) - clearance - 1E-09,
@@ -536,7 +536,7 @@ namespace Cartogram
                 {
                     if (item != index && unmoved[item])
                     {
-                        boxList.Add(Bounds.FromLabel(labels[item], labels[item].Footprint.A));
+                        boxList.Add(Bounds.FromLabel(labels[item], labels[item].Footprint.Grade));
                         ownerList.Add(item + 1);
                     }
                 }

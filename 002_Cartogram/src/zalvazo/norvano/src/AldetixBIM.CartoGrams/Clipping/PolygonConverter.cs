@@ -133,7 +133,7 @@ namespace Cartogram
 
         public static Region Simplify(Region region)
         {
-            return RegionOperations.Intersect(region, new Region(), Phase.Start, Decimals);
+            return RegionOperations.Union(region, new Region(), Phase.Start, Decimals);
         }
     }
 }

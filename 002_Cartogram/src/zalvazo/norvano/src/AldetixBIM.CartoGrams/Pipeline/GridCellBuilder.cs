@@ -102,7 +102,7 @@ namespace Cartogram
                     ring.Add(new Vertex(x + grid.CellWidth, y + grid.CellHeight));
                     ring.Add(new Vertex(x, y + grid.CellHeight));
                     square.Add(ring);
-                    foreach (PolygonWithHoles piece in PolygonConverter.SplitToPolygons(PolygonConverter.Union(square, area)))
+                    foreach (PolygonWithHoles piece in PolygonConverter.SplitToPolygons(PolygonConverter.Intersection(square, area)))
                     {
                         if (piece.NetArea < 1e-09)
                         {
@@ -116,7 +116,7 @@ namespace Cartogram
                                 continue;
                             }
 
-                            cells.Add(new GridCell(grid.ToLocal(part), column, row));
+                            cells.Add(new GridCell(grid.ToLocal(part), row, column));
                         }
                     }
                 }

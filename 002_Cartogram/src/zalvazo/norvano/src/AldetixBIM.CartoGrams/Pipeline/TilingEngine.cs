@@ -32,9 +32,9 @@ namespace Cartogram
                 throw new InvalidOperationException(StringTable.GetString406());
             }
 
-            Region combined = PolygonConverter.Union(PolygonConverter.ToRegion(first), PolygonConverter.ToRegion(second));
+            Region combined = PolygonConverter.Intersection(PolygonConverter.ToRegion(first), PolygonConverter.ToRegion(second));
             List<PolygonWithHoles> area = PolygonConverter.SplitToPolygons(hasReference
-                ? PolygonConverter.Union(combined, PolygonConverter.ToRegion(request.ReferenceRegions))
+                ? PolygonConverter.Intersection(combined, PolygonConverter.ToRegion(request.ReferenceRegions))
                 : combined);
             if (area.Count == 0)
             {
