@@ -545,6 +545,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Position = Position.TransformBy(m);
             AlignmentPoint = AlignmentPoint.TransformBy(m);
             Rotation += Math.Atan2(dir.Y, dir.X);
+            Height *= dir.Length;
         }
 
         internal override string Describe() => FormattableString.Invariant($"\"{TextString}\" at {(IsDefaultAlignment ? Position : AlignmentPoint)} h={Height}");

@@ -57,23 +57,96 @@ public class CartogramComputationTests
     }
 }
 
-public class CartogramScratch
+public class CartogramCellTests
 {
-    [Fact]
-    public void Draw()
+    /// <summary>Ground z=0 over 0..60 x 0..40; design z=1 over 0..40 x 0..40 and a hidden part over 40..60.</summary>
+    private static void MakeSurfaces()
     {
-        CartogramComputationTests.MakeSurfaces();
-        var region = CartogramComputationTests.Run(Channel.Secondary);
-        region.Style.AutoLayout = true;
+        TestHost.Load(typeof(MapRegion).Assembly);
+        TestHost.NewDrawing();
+        TestHost.Type("TINSURFACE", "Факт", "0,0,0 60,0,0 60,40,0", "0,0,0 60,40,0 0,40,0", "");
+        TestHost.Type("TINSURFACE", "Проект", "0,0,1 40,0,1 40,40,1", "0,0,1 40,40,1 0,40,1",
+            "40,0,1 60,0,1 60,40,1 H", "40,0,1 60,40,1 40,40,1 H", "");
+    }
+
+    private static MapRegion Run(int step, bool autoLayout = false)
+    {
         var db = Host.Document.Database;
-        int conflicts;
+        using var tr = db.TransactionManager.StartTransaction();
+        var fact = TinSurfaceHelper.ExtractSurfaceTriangles(tr, TinSurfaceHelper.FindSurfaceId(db, tr, "Факт"), out _);
+        var project = TinSurfaceHelper.ExtractSurfaceTriangles(tr, TinSurfaceHelper.FindSurfaceId(db, tr, "Проект"), out var print);
+        Assert.Equal(2, print.TriangleCount);
+        var region = TilingEngine.RunTiling(new TilingRequest
+        {
+            FirstShape = new TriangleGrid(fact),
+            SecondShape = new TriangleGrid(project),
+            Grid = new GridFrame(new Point2D(0, 0), step, step, 0),
+            Mode = Channel.Secondary
+        });
+        region.Style.AutoLayout = autoLayout;
+        tr.Commit();
+        return region;
+    }
+
+    [Fact]
+    public void CellsAreTheSquaresOfTheCommonAreaNumberedByColumnsFromTheTop()
+    {
+        MakeSurfaces();
+        var region = Run(20);
+        var cells = region.Cells.OrderBy(c => c.Column).ToList();
+        Assert.Equal(new[] { 1, 2, 3, 4 }, cells.Select(c => c.Column));
+        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0) }, cells.Select(c => (c.Row, c.Band)));
+        Assert.All(cells, c => Assert.Equal(400, c.Feature.NetArea, 6));
+        Assert.All(cells, c => Assert.Equal(400, c.Population, 6));
+        Assert.Equal(2, GridBuilder.BuildGrid(region, 0).Segments.Length);
+    }
+
+    [Fact]
+    public void TheModelComesBackFromTheDrawingAsItWasSaved()
+    {
+        MakeSurfaces();
+        var region = Run(20);
+        region.Cells[0].Position = new Offset2D(1.5, -2);
+        region.Children[0].SouthEast = new Offset2D(3, 4);
+        region.Origin = new Offset2D(-1, 0.25);
+        var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction())
         {
-            conflicts = CartogramDrawer.DrawCartogram(db, tr, region);
             ModelRecordStore.SaveModel(db, tr, region);
             tr.Commit();
         }
-        System.Console.WriteLine("conflicts " + conflicts);
-        System.Console.WriteLine(TestHost.Type("LIST"));
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var loaded = ModelRecordStore.LoadModel(db, tr, region.Identifier);
+            Assert.Equal(ModelJson.Serialize(region), ModelJson.Serialize(loaded));
+            Assert.Equal(-2, loaded.Cells[0].Position.Y);
+            Assert.Equal(3, loaded.Children[0].SouthEast.X);
+        }
+    }
+
+    [Fact]
+    public void AutoLayoutSeparatesLabelsThatOverlap()
+    {
+        int Overlaps(bool autoLayout)
+        {
+            MakeSurfaces();
+            var region = Run(9, autoLayout);
+            var db = Host.Document.Database;
+            using var tr = db.TransactionManager.StartTransaction();
+            CartogramDrawer.DrawCartogram(db, tr, region);
+            var boxes = XDataHelper.FindEntitiesWithXDataValue(db, tr, region.Identifier)
+                .Select(id => tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead))
+                .OfType<Autodesk.AutoCAD.DatabaseServices.BlockReference>().Where(b => !(b is Autodesk.AutoCAD.DatabaseServices.Table))
+                .Select(b => BlockTextHelpers.TryGetAttributeExtents(tr, b, out var e) ? e : default).ToList();
+            int count = 0;
+            for (int i = 0; i < boxes.Count; i++)
+                for (int j = i + 1; j < boxes.Count; j++)
+                    if (boxes[i].MinPoint.X < boxes[j].MaxPoint.X && boxes[j].MinPoint.X < boxes[i].MaxPoint.X
+                        && boxes[i].MinPoint.Y < boxes[j].MaxPoint.Y && boxes[j].MinPoint.Y < boxes[i].MaxPoint.Y) count++;
+            return count;
+        }
+
+        int before = Overlaps(false), after = Overlaps(true);
+        Assert.True(after < before * 0.6, before + " -> " + after);
     }
 }
