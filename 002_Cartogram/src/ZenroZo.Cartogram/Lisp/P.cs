@@ -54,7 +54,7 @@ namespace Cartogram
                 }
             }
         }
-        private static void ApplyGripEdit(BlockReference reference)
+        internal static void ApplyGripEdit(BlockReference reference)
         {
             Database database = reference.Database;
             if (database == null)
