@@ -36,7 +36,7 @@ namespace Resources
         public static string GetString163() => "Грунт";
         public static string GetString164() => "Насыпь, м3";
         public static string GetString165() => "Выемка, м3";
-        public static string GetString166() => "Сантиметры";
+        public static string GetString166() => "По графам сетки (форма 6)";
         public static string GetString167() => "№";
         public static string GetString168() => "Колонка";
         public static string GetString169() => "Строка";
@@ -118,9 +118,9 @@ namespace Resources
         public static string GetString298() => ".json";
         public static string GetString299() => "Файл не является набором оформления картограммы.";
         public static string GetString300() => "Что нового";
-        public static string GetString301() => "Единицы объёмов";
-        public static string GetString302() => "Метры";
-        public static string GetString303() => "Разделитель пикета";
+        public static string GetString301() => "Строки листа";
+        public static string GetString302() => "По фигурам (ведомость объёмов)";
+        public static string GetString303() => "Разделитель в имени файла";
         public static string GetString304() => "Подчёркивание «_»";
         public static string GetString305() => "Плюс «+»";
         public static string GetString306() => "ALDETIX";

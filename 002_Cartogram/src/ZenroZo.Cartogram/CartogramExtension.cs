@@ -247,7 +247,7 @@ namespace Cartogram
             Document doc = AcApp.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            var kind = new PromptKeywordOptions("\nВедомость [Форма7/Фигуры]: ");
+            var kind = new PromptKeywordOptions("\nВедомость");
             kind.Keywords.Add("Форма7");
             kind.Keywords.Add("Фигуры");
             kind.Keywords.Default = "Форма7";
