@@ -117,15 +117,10 @@ namespace Cartogram
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
                     MapRegion result = Compute(db, tr, ed, region);
-                    if (result == null)
+                    if (result != null)
                     {
-                        return;
+                        DrawAndSave(db, tr, ed, result);
                     }
-
-                    int conflicts = CartogramDrawer.DrawCartogram(db, tr, result);
-                    ModelRecordStore.SaveModel(db, tr, result);
-                    tr.Commit();
-                    Report(ed, result, conflicts);
                 }
             }
         }
@@ -160,10 +155,7 @@ namespace Cartogram
                 region.Origin = old.Origin;
                 ModelMatcher.TransferAttributes(old, region);
                 XDataHelper.EraseEntitiesWithXDataValue(db, tr, old.Identifier);
-                int conflicts = CartogramDrawer.DrawCartogram(db, tr, region);
-                ModelRecordStore.SaveModel(db, tr, region);
-                tr.Commit();
-                Report(ed, region, conflicts);
+                DrawAndSave(db, tr, ed, region);
             }
         }
 
@@ -434,8 +426,12 @@ namespace Cartogram
             return region;
         }
 
-        private static void Report(Editor ed, MapRegion region, int conflicts)
+        /// <summary>Draws the cartogram, stores its model, commits and reports the volumes.</summary>
+        private static void DrawAndSave(Database db, Transaction tr, Editor ed, MapRegion region)
         {
+            int conflicts = CartogramDrawer.DrawCartogram(db, tr, region);
+            ModelRecordStore.SaveModel(db, tr, region);
+            tr.Commit();
             ed.WriteMessage("\nКартограмма «" + region.Name + "»: фигур " + region.Cells.Count
                 + ", насыпь " + region.MaxX.ToString("F1", CultureInfo.InvariantCulture)
                 + " м3, выемка " + region.MinXBound.ToString("F1", CultureInfo.InvariantCulture) + " м3. "
