@@ -59,14 +59,14 @@ public class CartogramComputationTests
 
 public class CartogramCellTests
 {
-    /// <summary>Ground z=0 over 0..60 x 0..40; design z=1 over 0..40 x 0..40 and a hidden part over 40..60.</summary>
-    private static void MakeSurfaces()
+    /// <summary>Ground z=0 over 0..w+20 x 0..40; design z=1 over 0..w x 0..40 and a hidden part over w..w+20.</summary>
+    private static void MakeSurfaces(int w)
     {
         TestHost.Load(typeof(MapRegion).Assembly);
         TestHost.NewDrawing();
-        TestHost.Type("TINSURFACE", "Факт", "0,0,0 60,0,0 60,40,0", "0,0,0 60,40,0 0,40,0", "");
-        TestHost.Type("TINSURFACE", "Проект", "0,0,1 40,0,1 40,40,1", "0,0,1 40,40,1 0,40,1",
-            "40,0,1 60,0,1 60,40,1 H", "40,0,1 60,40,1 40,40,1 H", "");
+        TestHost.Type("TINSURFACE", "Факт", $"0,0,0 {w + 20},0,0 {w + 20},40,0", $"0,0,0 {w + 20},40,0 0,40,0", "");
+        TestHost.Type("TINSURFACE", "Проект", $"0,0,1 {w},0,1 {w},40,1", $"0,0,1 {w},40,1 0,40,1",
+            $"{w},0,1 {w + 20},0,1 {w + 20},40,1 H", $"{w},0,1 {w + 20},40,1 {w},40,1 H", "");
     }
 
     private static MapRegion Run(int step, bool autoLayout = false)
@@ -91,20 +91,20 @@ public class CartogramCellTests
     [Fact]
     public void CellsAreTheSquaresOfTheCommonAreaNumberedByColumnsFromTheTop()
     {
-        MakeSurfaces();
+        MakeSurfaces(60);
         var region = Run(20);
         var cells = region.Cells.OrderBy(c => c.Column).ToList();
-        Assert.Equal(new[] { 1, 2, 3, 4 }, cells.Select(c => c.Column));
-        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0) }, cells.Select(c => (c.Row, c.Band)));
+        Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, cells.Select(c => c.Column));
+        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0), (2, 1), (2, 0) }, cells.Select(c => (c.Row, c.Band)));
         Assert.All(cells, c => Assert.Equal(400, c.Feature.NetArea, 6));
         Assert.All(cells, c => Assert.Equal(400, c.Population, 6));
-        Assert.Equal(2, GridBuilder.BuildGrid(region, 0).Segments.Length);
+        Assert.Equal(3, GridBuilder.BuildGrid(region, 0).Segments.Length);
     }
 
     [Fact]
     public void TheModelComesBackFromTheDrawingAsItWasSaved()
     {
-        MakeSurfaces();
+        MakeSurfaces(40);
         var region = Run(20);
         region.Cells[0].Position = new Offset2D(1.5, -2);
         region.Children[0].SouthEast = new Offset2D(3, 4);
@@ -129,7 +129,7 @@ public class CartogramCellTests
     {
         int Overlaps(bool autoLayout)
         {
-            MakeSurfaces();
+            MakeSurfaces(40);
             var region = Run(9, autoLayout);
             var db = Host.Document.Database;
             using var tr = db.TransactionManager.StartTransaction();
