@@ -148,6 +148,8 @@ public class BasemapCommandTests
         var tile = Path.Combine(BasemapEnvironment.CacheRoot, "local", "1", "0", "0.tile");
         Directory.CreateDirectory(Path.GetDirectoryName(tile)!);
         File.WriteAllBytes(tile, new byte[2_000_000]);
+        var image = Path.Combine(BasemapEnvironment.CacheRoot, "Drawing1_local_z16.png"); // an unsaved drawing's basemap
+        File.WriteAllBytes(image, new byte[500_000]);
         string? before = null, after = null;
         BasemapEnvironment.TypeWithForms(form =>
         {
@@ -162,6 +164,7 @@ public class BasemapCommandTests
         }, "BASEMAPSETTINGS");
         Assert.Equal(("В кэше: 1.9 МБ", "В кэше: 0.0 МБ"), (before, after));
         Assert.False(File.Exists(tile));
+        Assert.True(File.Exists(image));
         var saved = new BasemapSettingsStore(BasemapSettingsStore.DefaultPath).Load();
         Assert.Equal(64, saved.GridNodes);
         Assert.Equal(5000, saved.TimeoutMs);

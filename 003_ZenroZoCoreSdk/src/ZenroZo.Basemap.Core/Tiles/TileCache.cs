@@ -27,16 +27,14 @@ internal sealed class TileCache
     {
         if (_root.Length == 0 || !Directory.Exists(_root))
             return;
-        foreach (var dir in Directory.GetDirectories(_root))
-            Directory.Delete(dir, true);
-        foreach (var file in Directory.GetFiles(_root))
+        foreach (var file in Directory.GetFiles(_root, "*.tile", SearchOption.AllDirectories))
             File.Delete(file);
     }
 
     public long TotalBytes() =>
         _root.Length == 0 || !Directory.Exists(_root)
             ? 0
-            : new DirectoryInfo(_root).GetFiles("*", SearchOption.AllDirectories).Sum(f => f.Length);
+            : new DirectoryInfo(_root).GetFiles("*.tile", SearchOption.AllDirectories).Sum(f => f.Length);
 }
 
 /// <summary>Source of retry jitter (replaceable for a fixed sequence).</summary>
