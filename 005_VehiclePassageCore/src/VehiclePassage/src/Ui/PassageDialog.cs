@@ -294,6 +294,8 @@ namespace ZenroZo.VehiclePassage.Ui
             _leadRear.Checked = defaults.LeadPoint == 1;
             _leadFront.SetBounds(12, 12, 300, 20);
             _leadRear.SetBounds(12, 36, 300, 20);
+            page.Controls.Add(_leadFront);
+            page.Controls.Add(_leadRear);
 
             _angleStep.Text = ToText(defaults.AngleStepDeg);
             _minStep.Text = ToText(defaults.MinStep);
