@@ -126,6 +126,19 @@ public sealed class PassageJobTests : IDisposable
     }
 
     [Fact]
+    public void PassageUpdate_RebuildsFromTheStoredPoints_WhenThePathIsGone()
+    {
+        string path = BuildOnCorner();
+        TestHost.Type("ERASE", path, "");
+        _report = null;
+
+        TestHost.Type("PASSAGEUPDATE", Stamp().Handle.ToString());
+
+        Assert.Matches("Длина пути: 77,5\\d м", _report); // the stored, already rounded points
+        Assert.Equal(1, StoredModels());
+    }
+
+    [Fact]
     public void PassageErase_RemovesTheDrawingAndTheModel_KeepsThePath()
     {
         string path = BuildOnCorner();
