@@ -184,7 +184,7 @@ namespace App.PaverLayout
             columnsInput.SetBounds(70, 21, 55, 24);
             columnsInput.Minimum = 1;
             columnsInput.Maximum = 24;
-            columnsInput.Value = Math.Max(4, pieceLength * 2);
+            columnsInput.Value = Math.Min(24, Math.Max(4, pieceLength * 2));
             columnsInput.ValueChanged += OnColumnsChanged;
             Label rowsLabel = new Label
             {
@@ -195,7 +195,7 @@ namespace App.PaverLayout
             rowsInput.SetBounds(203, 21, 55, 24);
             rowsInput.Minimum = 1;
             rowsInput.Maximum = 24;
-            rowsInput.Value = Math.Max(4, pieceLength * 2);
+            rowsInput.Value = Math.Min(24, Math.Max(4, pieceLength * 2));
             rowsInput.ValueChanged += OnRowsChanged;
             horizontalRadio.Text = Strings.StringTable.Text216() + pieceLength.ToString() + Strings.StringTable.Text217();
             horizontalRadio.SetBounds(10, 54, 180, 22);
