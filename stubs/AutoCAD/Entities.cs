@@ -500,7 +500,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal override string Describe() =>
-            PatternName + " " + string.Join(" | ", _loops.Select(l => l.IsPolyline
+            PatternName + " " + PatternType + " " + string.Join(" | ", _loops.Select(l => l.IsPolyline
                 ? string.Join("; ", l.Polyline.Select(v => FormattableString.Invariant($"{v.Vertex.X:0.###},{v.Vertex.Y:0.###}") + (v.Bulge != 0 ? FormattableString.Invariant($" b={v.Bulge:0.###}") : "")))
                 : l.Curves.Count + " curves"));
     }

@@ -12,7 +12,7 @@ namespace StandIn
         private static void MapCsAssign()
         {
             var code = Document.Editor.GetString("\nКод системы координат: ");
-            if (code.Status != PromptStatus.OK || code.StringResult.Length == 0) return;
+            if (code.Status != PromptStatus.OK || code.StringResult.Length == 0 || !InLibrary(code.StringResult)) return;
             var db = Document.Database;
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -30,7 +30,7 @@ namespace StandIn
         {
             var ed = Document.Editor;
             var code = ed.GetString("\nКод системы координат: ");
-            if (code.Status != PromptStatus.OK || code.StringResult.Length == 0) return;
+            if (code.Status != PromptStatus.OK || code.StringResult.Length == 0 || !InLibrary(code.StringResult)) return;
             var design = ed.GetPoint("\nТочка чертежа: ");
             if (design.Status != PromptStatus.OK) return;
             var reference = ed.GetPoint("\nДолгота,широта этой точки: ");
@@ -50,6 +50,15 @@ namespace StandIn
                 tr.Commit();
             }
             Write("\nГеопривязка задана: " + code.StringResult);
+        }
+
+        /// <summary>Whether the Map component's library (bin/Map/cs-library.txt) holds the code; the only systems it offers.</summary>
+        private static bool InLibrary(string code)
+        {
+            string library = Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "Map", "cs-library.txt");
+            if (File.ReadLines(library).Any(line => !line.StartsWith("#") && string.Equals(line.Split('|')[0], code, StringComparison.OrdinalIgnoreCase))) return true;
+            Write("\nСистема координат " + code + " отсутствует в библиотеке.");
+            return false;
         }
     }
 }

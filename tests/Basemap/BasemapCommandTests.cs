@@ -140,6 +140,8 @@ public class BasemapCommandTests
         output = TestHost.Type("BASEMAPCSDIAG");
         Assert.Contains("(легаси Map Classic): \"UTM84-37N\"", output);
         Assert.Contains("ActiveCode: \"UTM84-37N\"", output);
+        Assert.Contains("Система координат UTM84-37 отсутствует в библиотеке.", TestHost.Type("MAPCSASSIGN", "UTM84-37"));
+        Assert.Contains("ActiveCode: \"UTM84-37N\"", TestHost.Type("BASEMAPCSDIAG"));
     }
 
     [Fact]

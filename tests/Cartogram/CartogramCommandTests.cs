@@ -70,7 +70,7 @@ public class CartogramCommandTests
         Assert.Single(region.OuterRings);
         Assert.Equal("Факт", region.Group);
         Assert.Equal("Проект", region.Key);
-        Assert.NotEmpty(Entities<Hatch>());
+        Assert.Contains(" : SOLID PreDefined ", TestHost.Type("LIST"));
         Assert.Single(Entities<BlockReference>(b => XDataHelper.GetSecondXDataString(b) == "cell-block"));
         Assert.Single(Entities<Table>());
     }
@@ -88,6 +88,7 @@ public class CartogramCommandTests
         }
         var region = Model();
         region.Cells.Single(c => c.Column == 2).IsEdge = true;
+        region.Style.HatchFill = true;
         Save(region);
 
         string output = TestHost.Type("CARTOGRAMEDIT", Label("c1").Handle.ToString());
@@ -99,6 +100,7 @@ public class CartogramCommandTests
         Assert.Equal(-5, Label("n0").Position.Y, 6);
         Assert.Empty(Entities<BlockReference>(b => XDataHelper.GetThirdXDataString(b) == "c2"));
         Assert.True(Model().Cells.Single(c => c.Column == 2).IsEdge);
+        Assert.Contains(" : _USER UserDefined ", TestHost.Type("LIST"));
     }
 
     [Fact]
@@ -163,6 +165,10 @@ public class CartogramCommandTests
         var register = Entities<Table>(t => t.Position.X == 100 && t.Position.Y == 50).Single();
         Assert.Equal("V насыпь", register.Cells[0, 5].TextString);
         Assert.Equal(3, register.NumRows);
+        string surface = Entities<Autodesk.Civil.DatabaseServices.TinSurface>().First().Handle.ToString();
+        string notPart = TestHost.Type("CARTOGRAMSHEET", "Фигуры", surface);
+        Assert.Contains("Объект не принадлежит картограмме.", notPart);
+        Assert.DoesNotContain("В чертеже нет картограмм.", notPart);
     }
 
     [Fact]

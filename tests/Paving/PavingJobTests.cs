@@ -44,7 +44,7 @@ public class PavingJobTests
 
         Assert.InRange(full - holed, 150, 250);
         string list = Listing();
-        Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=160,160,160 : SOLID .* xdata=\(1001,ALDETIX_PAVING\) \(1000,\w{32}\) \(1000,tiles\)", list);
+        Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=160,160,160 : SOLID PreDefined .* xdata=\(1001,ALDETIX_PAVING\) \(1000,\w{32}\) \(1000,tiles\)", list);
         Assert.Contains("block ALDETIX_PAVING_BASE at (0,0,0)", list);
         Assert.Matches(@"ALDETIX_PAVING: DBDictionary \w+\s+\w{32}: Xrecord", list);
     }
@@ -86,7 +86,7 @@ public class PavingJobTests
             "PAVINGPAINT", "0.1,0.05", "50,50", "");
 
         Assert.Contains("В этой точке плитки нет", output);
-        Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=178,34,34 : SOLID 0\.2,0\.1; 0,0\.1; 0,0; 0\.2,0; 0\.2,0\.1 xdata", Listing());
+        Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=178,34,34 : SOLID PreDefined 0\.2,0\.1; 0,0\.1; 0,0; 0\.2,0; 0\.2,0\.1 xdata", Listing());
         Assert.Contains("\"overrides\":{\"0:0\":", Listing().Replace("\\u041A\\u0440\\u0430\\u0441\\u043D\\u044B\\u0439", "К"));
     }
 
@@ -113,7 +113,7 @@ public class PavingJobTests
         TestHost.Type("PAVINGBURST");
 
         string list = Listing();
-        Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=160,160,160 : SOLID [^\n]*\d\r?\n", list);
+        Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=160,160,160 : SOLID PreDefined [^\n]*\d\r?\n", list);
         Assert.DoesNotContain("xdata", list);
         Assert.DoesNotContain("Xrecord", list);
         Assert.Contains("В чертеже нет раскладок", TestHost.Type("PAVINGEDIT"));

@@ -134,7 +134,8 @@ public sealed class PassageJobTests : IDisposable
 
         TestHost.Type("PASSAGEUPDATE", Stamp().Handle.ToString());
 
-        Assert.Matches("Длина пути: 77,5\\d м", _report); // the stored, already rounded points
+        Assert.Contains("Длина пути: 77,59 м", _report);
+        Assert.Contains("Нарушений нет.", _report);
         Assert.Equal(1, StoredModels());
     }
 

@@ -258,7 +258,10 @@ namespace Cartogram
                 MapRegion region = cells ? PickModel(ed, db, tr, "\nУкажите объект картограммы: ") : null;
                 if (cells ? region == null : regions.Count == 0)
                 {
-                    ed.WriteMessage("\nВ чертеже нет картограмм.");
+                    if (regions.Count == 0)
+                    {
+                        ed.WriteMessage("\nВ чертеже нет картограмм.");
+                    }
                     return;
                 }
 

@@ -66,7 +66,7 @@ internal static class PassageService
 
         CheckSummary summary = PassageChecks.Run(path, states, chain);
 
-        model.PathPoints = points;
+        model.PathPoints = pathPoints;
 
         PassageDrawer.Draw(db, tr, model, path, states, chain, sweep, summary);
         PassageStore.Save(db, tr, model);

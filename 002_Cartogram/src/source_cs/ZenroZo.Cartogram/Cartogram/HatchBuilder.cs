@@ -65,7 +65,7 @@ namespace Cartogram
             }
             modelSpace.AppendEntity(hatch);
             transaction.AddNewlyCreatedDBObject(hatch, true);
-            hatch.SetHatchPattern(HatchPatternType.PreDefined, Resources.StringTable.GetString431());
+            hatch.SetHatchPattern(HatchPatternType.UserDefined, Resources.StringTable.GetString431());
             hatch.PatternAngle = angleDeg * Math.PI / 180;
             hatch.PatternSpace = scale * annotationSize;
             hatch.Associative = false;
@@ -89,7 +89,7 @@ namespace Cartogram
             hatch.Transparency = transparency;
             modelSpace.AppendEntity(hatch);
             transaction.AddNewlyCreatedDBObject(hatch, true);
-            hatch.SetHatchPattern(HatchPatternType.UserDefined, Resources.StringTable.GetString274());
+            hatch.SetHatchPattern(HatchPatternType.PreDefined, Resources.StringTable.GetString274());
             AppendLoop(hatch, polygon.Outer, HatchLoopTypes.Outermost);
             for (int i = 0; i < polygon.Holes.Length; i++)
             {
