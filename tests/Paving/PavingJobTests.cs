@@ -42,7 +42,8 @@ public class PavingJobTests
 
         int holed = Tiles(Area(hatch));
 
-        Assert.InRange(full - holed, 150, 250);
+        Assert.Equal(59 * 50, full); // 59 rows of 0.103 m in 6 m, 50 pieces of 0.203 m in each (the odd rows start with a half)
+        Assert.Equal(59 * 50 - 18 * 9, holed); // 18 rows of 9 tiles lie wholly in the 2 x 2 m hole
         string list = Listing();
         Assert.Matches(@"Hatch \w+ слой=ALDETIX_Мощение цвет=160,160,160 : SOLID PreDefined .* xdata=\(1001,ALDETIX_PAVING\) \(1000,\w{32}\) \(1000,tiles\)", list);
         Assert.Contains("block ALDETIX_PAVING_BASE at (0,0,0)", list);
@@ -60,8 +61,8 @@ public class PavingJobTests
 
         int edited = Tiles(Run(new[] { Layout(scheme: 0) }, "PAVINGEDIT"));
 
-        Assert.Equal(200, edited);
-        Assert.NotEqual(small, edited);
+        Assert.Equal(10 * 10 + 10 * 11, small); // running bond: of the 20 rows of 2 m, the 10 odd ones hold 11 pieces
+        Assert.Equal(20 * 10, edited); // grid: 20 rows of 10 pieces
     }
 
     [Fact]
@@ -73,8 +74,8 @@ public class PavingJobTests
 
         int after = Tiles(TestHost.Type("PAVINGUPDATE"));
 
-        Assert.InRange(before, 400, 550);
-        Assert.InRange(after, 2 * before - 20, 2 * before + 20);
+        Assert.Equal(10 * 50, before); // the 1 m band: 10 rows of 0.103 m, 50 pieces of 0.203 m along 10 m
+        Assert.Equal(10 * 99, after); // 99 pieces along 20 m
     }
 
     [Fact]
@@ -171,7 +172,8 @@ public class PavingJobTests
 
         string output = TestHost.Type("GRIPMOVE", marker, "1", "0,0.5");
 
-        Assert.NotEqual(before, Tiles(output));
+        Assert.Equal(20 * 20 + 19 * 21, before); // 39 rows of 0.103 m in 4 m, the odd ones start with a half: 21 pieces
+        Assert.Equal(20 * 21 + 19 * 20, Tiles(output)); // turned 90° about 0,0 the rows run at y 0 to -4: rows -1, -3 .. -39 are odd
         Assert.Matches(@"block ALDETIX_PAVING_BASE at \(0,0,0\) rot=1\.570796", Listing());
     }
 

@@ -93,7 +93,10 @@ public class PavingRuleTests
         Assert.Equal(3.0, straight.Pieces.Sum(p => p.Area), 3);
 
         var arc = Build(Linear(PanelMode.Second, LayoutScheme.Grid, ViewLayer.First, bulge: 0.4));
-        Assert.NotEmpty(arc.Pieces);
+        var arcYs = arc.Pieces.SelectMany(p => p.Polygon).Select(v => v.Y).ToList();
+        Assert.Equal(-2.0, arcYs.Min(), 6); // the arc's sagitta: bulge 0.4 x chord 10 / 2; radius 7.25, centre 5,5.25
+        Assert.Equal(0.3 * 5.25 / 7.25, arcYs.Max(), 4); // the band's inner end, 0.3 from 0,0 towards the centre
+        Assert.Equal(4 * Math.Atan(0.4) / 2 * (7.25 * 7.25 - 6.95 * 6.95), arc.Pieces.Sum(p => p.Area), 0.01); // the ring's sector, less its chords
 
         Assert.Throws<ArgumentException>(() => Build(Linear(PanelMode.Second, LayoutScheme.Herringbone90, ViewLayer.First)));
     }
