@@ -16,7 +16,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         internal SystemVariableChangedEventArgs(string name) { Name = name; }
         public string Name { get; }
-        public bool Changed => true;
     }
 
     public sealed partial class DocumentLock : IDisposable
@@ -24,27 +23,18 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public void Dispose() { }
     }
 
-    public enum DocumentLockMode { NotLocked = 0, Read = 1, ProtectedAutoWrite = 2, AutoWrite = 4, Write = 8, ExclusiveWrite = 16 }
-
     public sealed partial class Document
     {
-        internal Document(string name)
+        internal Document()
         {
-            Name = name;
             Database = new Database();
             Editor = new Editor(this);
         }
 
-        public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
-        public Hashtable UserData { get; } = new Hashtable();
-        public bool IsActive => true;
-        public bool IsReadOnly => false;
-        public string CommandInProgress => Host.RunningCommand ?? "";
 
         public DocumentLock LockDocument() => new DocumentLock();
-        public DocumentLock LockDocument(DocumentLockMode mode, string globalCommandName, string localCommandName, bool promptIfFails) => new DocumentLock();
 
         /// <summary>Queues the text for the command line; it runs when the current command has ended.</summary>
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => Host.Send(command);
@@ -55,20 +45,13 @@ namespace Autodesk.AutoCAD.ApplicationServices
         private readonly List<Document> _documents = new List<Document>();
         public Document MdiActiveDocument { get; internal set; }
         public int Count => _documents.Count;
-        public bool IsApplicationContext => false;
 
-        internal Document Open(string name)
+        internal Document Open()
         {
-            var doc = new Document(name);
+            var doc = new Document();
             _documents.Add(doc);
             MdiActiveDocument = doc;
             return doc;
-        }
-
-        internal void CloseAll()
-        {
-            _documents.Clear();
-            MdiActiveDocument = null;
         }
 
         public IEnumerator<Document> GetEnumerator() => _documents.GetEnumerator();
@@ -79,21 +62,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
     {
         public static DocumentCollection DocumentManager => Core.Application.DocumentManager;
 
-        public static event SystemVariableChangedEventHandler SystemVariableChanged
-        {
-            add => Core.Application.SystemVariableChanged += value;
-            remove => Core.Application.SystemVariableChanged -= value;
-        }
-
-        public static object GetSystemVariable(string name) => Core.Application.GetSystemVariable(name);
-        public static void SetSystemVariable(string name, object value) => Core.Application.SetSystemVariable(name, value);
-
         /// <summary>Shows the form through the host's handler (a real modal window, or a test's answer).</summary>
         public static DialogResult ShowModalDialog(Form form) => Host.ShowModal(form);
-        public static DialogResult ShowModalDialog(IWin32Window owner, Form form) => Host.ShowModal(form);
-        public static DialogResult ShowModalDialog(IWin32Window owner, Form form, bool persist) => Host.ShowModal(form);
-        public static void ShowModelessDialog(Form form) => form.Show();
-        public static void ShowAlertDialog(string message) => Host.Write("\n" + message + "\n");
     }
 }
 
@@ -125,7 +95,5 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             Variables[name] = value;
             SystemVariableChanged?.Invoke(null, new SystemVariableChangedEventArgs(name.ToUpperInvariant()));
         }
-
-        public static DialogResult ShowModalDialog(Form form) => Host.ShowModal(form);
     }
 }

@@ -23,7 +23,6 @@ namespace Autodesk.AutoCAD.EditorInput
 
     public partial class JigPromptPointOptions : PromptPointOptions
     {
-        public JigPromptPointOptions() : base("") { }
         public JigPromptPointOptions(string message) : base(message) { }
         public UserInputControls UserInputControls { get; set; }
     }

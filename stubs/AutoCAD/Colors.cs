@@ -17,7 +17,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Blue { get; }
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer || (ColorMethod == ColorMethod.ByAci && ColorIndex == 256);
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock || (ColorMethod == ColorMethod.ByAci && ColorIndex == 0);
-        public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);
 
         public static Color FromColorIndex(ColorMethod method, short index)
         {
@@ -74,7 +73,6 @@ namespace Autodesk.AutoCAD.Colors
         public byte Alpha { get; }
         public TransparencyMethod Method { get; }
         public bool IsByAlpha => Method == TransparencyMethod.ByAlpha;
-        public bool IsByLayer => Method == TransparencyMethod.ByLayer;
         public override string ToString() => IsByAlpha ? Alpha.ToString() : Method.ToString();
     }
 

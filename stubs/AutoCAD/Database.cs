@@ -17,8 +17,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Equals(Handle other) => Value == other.Value;
         public override bool Equals(object obj) => obj is Handle h && Equals(h);
         public override int GetHashCode() => Value.GetHashCode();
-        public static bool operator ==(Handle a, Handle b) => a.Value == b.Value;
-        public static bool operator !=(Handle a, Handle b) => a.Value != b.Value;
         public override string ToString() => Value.ToString("X");
     }
 
@@ -30,9 +28,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Database Database { get; }
         public Handle Handle => new Handle(_handle);
         public bool IsNull => Database == null;
-        public bool IsValid => !IsNull && Database.Find(_handle) != null;
         public bool IsErased => !IsNull && (Database.Find(_handle)?.IsErased ?? true);
-        public RXClass ObjectClass => RXObject.GetClass(Database?.Find(_handle)?.GetType() ?? typeof(DBObject));
         internal DBObject Target => Database?.Find(_handle);
         public bool Equals(ObjectId other) => Database == other.Database && _handle == other._handle;
         public override bool Equals(object obj) => obj is ObjectId id && Equals(id);
@@ -40,13 +36,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public static bool operator ==(ObjectId a, ObjectId b) => a.Equals(b);
         public static bool operator !=(ObjectId a, ObjectId b) => !a.Equals(b);
         public override string ToString() => IsNull ? "(0)" : "(" + Handle + ")";
-        public DBObject GetObject(OpenMode mode) => Database.TransactionManager.TopTransaction.GetObject(this, mode);
     }
 
     public partial class ObjectIdCollection : List<ObjectId>
     {
         public ObjectIdCollection() { }
-        public ObjectIdCollection(ObjectId[] ids) : base(ids) { }
     }
 
     public partial class Database : IDisposable
@@ -91,10 +85,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Clayer { get; set; }
         public ObjectId Textstyle { get; set; }
         public ObjectId Tablestyle { get; set; }
-        public ObjectId ByLayerLinetype => ((LinetypeTable)LinetypeTableId.Target)["ByLayer"];
-        public ObjectId ContinuousLinetype => ((LinetypeTable)LinetypeTableId.Target)["Continuous"];
         public UnitsValue Insunits { get; set; } = UnitsValue.Meters;
-        public string Filename { get; set; } = "";
 
         /// <summary>Every live object in handle order (listing of the host).</summary>
         internal IEnumerable<DBObject> Objects => _objects.Values.OrderBy(o => o.Handle.Value).ToList();
@@ -140,17 +131,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly List<Transaction> _stack = new List<Transaction>();
         internal TransactionManager(Database db) { _db = db; }
         public Transaction TopTransaction => _stack.Count == 0 ? null : _stack[_stack.Count - 1];
-        public int NumberOfActiveTransactions => _stack.Count;
         public Transaction StartTransaction()
         {
             var tr = new Transaction(_db, this);
             _stack.Add(tr);
             return tr;
         }
-        public Transaction StartOpenCloseTransaction() => StartTransaction();
-        public DBObject GetObject(ObjectId id, OpenMode mode) => (TopTransaction ?? throw new AcException(ErrorStatus.NotApplicable)).GetObject(id, mode);
-        public void AddNewlyCreatedDBObject(DBObject obj, bool add) => TopTransaction?.AddNewlyCreatedDBObject(obj, add);
-        public void QueueForGraphicsFlush() { }
         internal void End(Transaction tr) => _stack.Remove(tr);
         internal Transaction Outer(Transaction tr)
         {
@@ -173,8 +159,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal Transaction(Database db, TransactionManager manager) { _db = db; _manager = manager; }
 
-        public TransactionManager TransactionManager => _manager;
-
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
@@ -186,8 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             obj.IsWriteEnabled = mode == OpenMode.ForWrite;
             return obj;
         }
-
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => GetObject(id, mode, openErased);
 
         public void AddNewlyCreatedDBObject(DBObject obj, bool add)
         {
@@ -289,16 +271,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Database Database => _database;
         public ObjectId ObjectId => _id;
-        public override ObjectId Id => _id;
+        public ObjectId Id => _id;
         public ObjectId OwnerId { get => _ownerId; internal set => _ownerId = value; }
         public Handle Handle => _id.Handle;
         public bool IsErased => _erased;
         public bool IsWriteEnabled { get; internal set; } = true;
-        public bool IsReadEnabled => true;
-        public bool IsNewObject => _id.IsNull;
 
         public void UpgradeOpen() => IsWriteEnabled = true;
-        public void DowngradeOpen() => IsWriteEnabled = false;
 
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing)
@@ -355,20 +334,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
             return result.Count == 0 ? null : new ResultBuffer(result.ToArray());
         }
-
-        public ObjectId ExtensionDictionary { get; private set; }
-
-        public void CreateExtensionDictionary()
-        {
-            if (!ExtensionDictionary.IsNull) return;
-            var dict = new DBDictionary { OwnerId = ObjectId };
-            ExtensionDictionary = _database.AddDBObject(dict);
-        }
-    }
-
-    public partial class DBObjectCollection : List<DBObject>, IDisposable
-    {
-        public void Dispose() { }
     }
 
     public enum DxfCode : short
@@ -401,7 +366,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial struct TypedValue
     {
         public TypedValue(int typeCode, object value) { TypeCode = (short)typeCode; Value = value; }
-        public TypedValue(int typeCode) : this(typeCode, null) { }
         public short TypeCode { get; }
         public object Value { get; }
         public override string ToString() => "(" + TypeCode + "," + Convert.ToString(Value, System.Globalization.CultureInfo.InvariantCulture) + ")";
@@ -453,7 +417,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private SortedDictionary<string, ObjectId> _entries = new SortedDictionary<string, ObjectId>(StringComparer.OrdinalIgnoreCase);
 
-        public int Count => Live.Count();
         private IEnumerable<KeyValuePair<string, ObjectId>> Live => _entries.Where(e => !e.Value.IsErased);
 
         public bool Contains(string key) => _entries.TryGetValue(key, out var id) && !id.IsErased;
@@ -484,8 +447,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             foreach (var e in _entries.Where(e => e.Value == id).ToList()) Remove(e.Key);
         }
-
-        public string NameAt(ObjectId id) => Live.FirstOrDefault(e => e.Value == id).Key;
 
         public IEnumerator<DBDictionaryEntry> GetEnumerator() =>
             Live.Select(e => new DBDictionaryEntry(e.Key, e.Value)).ToList().GetEnumerator();
@@ -548,19 +509,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class LinetypeTable : SymbolTable { }
     public partial class RegAppTableRecord : SymbolTableRecord { }
 
-    public partial class LinetypeTableRecord : SymbolTableRecord
-    {
-        public string AsciiDescription { get; set; } = "";
-        public string Comments { get; set; } = "";
-    }
+    public partial class LinetypeTableRecord : SymbolTableRecord { }
 
     public partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; } = "";
-        public string BigFontFileName { get; set; } = "";
         public double TextSize { get; set; }
         public double XScale { get; set; } = 1;
-        public double ObliquingAngle { get; set; }
     }
 
     public partial class LayerTableRecord : SymbolTableRecord
@@ -568,12 +523,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Colors.Color Color { get; set; } = Colors.Color.FromColorIndex(Colors.ColorMethod.ByAci, 7);
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public ObjectId LinetypeObjectId { get; set; }
-        public Colors.Transparency Transparency { get; set; }
-        public bool IsOff { get; set; }
-        public bool IsFrozen { get; set; }
-        public bool IsLocked { get; set; }
-        public bool IsPlottable { get; set; } = true;
-        public string Description { get; set; } = "";
     }
 
     public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -583,12 +532,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<ObjectId> _entities = new List<ObjectId>();
 
         public Geometry.Point3d Origin { get; set; }
-        public string Comments { get; set; } = "";
-        public bool IsLayout => Name != null && Name.StartsWith("*") && (Name.Equals(ModelSpace, StringComparison.OrdinalIgnoreCase) || Name.StartsWith(PaperSpace, StringComparison.OrdinalIgnoreCase));
-        public bool IsAnonymous => Name != null && Name.StartsWith("*") && !IsLayout;
-        public bool HasAttributeDefinitions => this.Any(id => id.Target is AttributeDefinition);
-        public UnitsValue Units { get; set; }
-        public bool Explodable { get; set; } = true;
 
         public ObjectId AppendEntity(Entity entity)
         {

@@ -19,7 +19,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public string GlobalName { get; }
         public string LocalName { get; }
         public string DisplayName { get; set; }
-        public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
     }
 
@@ -30,9 +29,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public int Count => _items.Count;
         public void Add(string globalName) => Add(globalName, globalName);
         public void Add(string globalName, string localName) => _items.Add(new Keyword(globalName, localName));
-        public void Add(string globalName, string localName, string displayName) => _items.Add(new Keyword(globalName, localName) { DisplayName = displayName });
-        public void Add(string globalName, string localName, string displayName, bool visible, bool enabled) => _items.Add(new Keyword(globalName, localName) { DisplayName = displayName, Visible = visible, Enabled = enabled });
-        public void Clear() => _items.Clear();
         public string GetDisplayString(bool showNoDefault) => "[" + string.Join("/", _items.Select(k => k.DisplayName ?? k.LocalName)) + "]";
         internal string Match(string text) =>
             _items.FirstOrDefault(k => k.Enabled && (string.Equals(k.LocalName, text, StringComparison.OrdinalIgnoreCase)
@@ -44,29 +40,18 @@ namespace Autodesk.AutoCAD.EditorInput
     public abstract partial class PromptOptions
     {
         protected PromptOptions(string message) { Message = message; }
-        protected PromptOptions(string messageAndKeywords, string globalKeywords) { Message = messageAndKeywords; }
         public string Message { get; set; }
         public KeywordCollection Keywords { get; } = new KeywordCollection();
         public bool AppendKeywordsToMessage { get; set; } = true;
-        public bool IsReadOnly => false;
-        public void SetMessageAndKeywords(string messageAndKeywords, string globalKeywords)
-        {
-            Message = messageAndKeywords;
-            foreach (var k in globalKeywords.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)) Keywords.Add(k);
-        }
         internal string Text => Message + (AppendKeywordsToMessage && Keywords.Count > 0 ? " " + Keywords.GetDisplayString(true) + ": " : "");
     }
 
     public partial class PromptPointOptions : PromptOptions
     {
         public PromptPointOptions(string message) : base(message) { }
-        public PromptPointOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
         public bool UseBasePoint { get; set; }
         public Point3d BasePoint { get; set; }
         public bool AllowNone { get; set; }
-        public bool UseDashedLine { get; set; }
-        public bool AllowArbitraryInput { get; set; }
-        public bool LimitsChecked { get; set; }
     }
 
     public partial class PromptCornerOptions : PromptPointOptions
@@ -79,12 +64,8 @@ namespace Autodesk.AutoCAD.EditorInput
         private readonly List<(Type type, bool exact)> _allowed = new List<(Type, bool)>();
         private string _reject = "\nНедопустимый объект.";
         public PromptEntityOptions(string message) : base(message) { }
-        public PromptEntityOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { }
-        public bool AllowNone { get; set; }
-        public bool AllowObjectOnLockedLayer { get; set; }
         public void SetRejectMessage(string message) => _reject = message;
         public void AddAllowedClass(Type type, bool exactMatch) => _allowed.Add((type, exactMatch));
-        public void RemoveAllowedClass(Type type) => _allowed.RemoveAll(a => a.type == type);
         internal string RejectMessage => _reject;
         internal bool Allows(DBObject obj) =>
             _allowed.Count == 0 || _allowed.Any(a => a.exact ? obj.GetType() == a.type : a.type.IsInstanceOfType(obj));
@@ -93,7 +74,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptKeywordOptions : PromptOptions
     {
         public PromptKeywordOptions(string message) : base(message) { }
-        public PromptKeywordOptions(string messageAndKeywords, string globalKeywords) : base(messageAndKeywords, globalKeywords) { SetMessageAndKeywords(messageAndKeywords, globalKeywords); }
         public bool AllowNone { get; set; }
         public bool AllowArbitraryInput { get; set; }
     }
@@ -119,7 +99,6 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptIntegerOptions : PromptOptions
     {
         public PromptIntegerOptions(string message) : base(message) { }
-        public bool AllowNone { get; set; }
         public bool AllowNegative { get; set; } = true;
         public bool AllowZero { get; set; } = true;
         public int DefaultValue { get; set; }
@@ -131,11 +110,7 @@ namespace Autodesk.AutoCAD.EditorInput
     public partial class PromptSelectionOptions
     {
         public string MessageForAdding { get; set; } = "Выберите объекты: ";
-        public string MessageForRemoval { get; set; }
         public bool SingleOnly { get; set; }
-        public bool AllowDuplicates { get; set; }
-        public bool RejectObjectsOnLockedLayers { get; set; }
-        public KeywordCollection Keywords { get; } = new KeywordCollection();
     }
 
     public partial class PromptResult
@@ -187,17 +162,13 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         private readonly List<SelectedObject> _items;
         internal SelectionSet(IEnumerable<ObjectId> ids) { _items = ids.Select(id => new SelectedObject(id)).ToList(); }
-        public int Count => _items.Count;
-        public SelectedObject this[int index] => _items[index];
         public ObjectId[] GetObjectIds() => _items.Select(s => s.ObjectId).ToArray();
-        public static SelectionSet FromObjectIds(ObjectId[] ids) => new SelectionSet(ids);
         public IEnumerator<SelectedObject> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public sealed partial class EditorUserInteraction : IDisposable
     {
-        public void End() { }
         public void Dispose() { }
     }
 
@@ -207,14 +178,10 @@ namespace Autodesk.AutoCAD.EditorInput
         private List<ObjectId> _implied = new List<ObjectId>();
         internal Editor(ApplicationServices.Document document) { _document = document; }
 
-        public ApplicationServices.Document Document => _document;
         public Matrix3d CurrentUserCoordinateSystem { get; set; } = Matrix3d.Identity;
-        public bool IsQuiescent => true;
 
         public void WriteMessage(string message) => Host.Write(message);
-        public void WriteMessage(string format, params object[] args) => Host.Write(string.Format(format, args));
         public void Regen() { }
-        public void UpdateScreen() { }
         public EditorUserInteraction StartUserInteraction(IntPtr hwnd) => new EditorUserInteraction();
         public EditorUserInteraction StartUserInteraction(System.Windows.Forms.Control control) => new EditorUserInteraction();
 
@@ -269,7 +236,6 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         public PromptPointResult GetCorner(string message, Point3d basePoint) => GetPoint(new PromptCornerOptions(message, basePoint));
-        public PromptPointResult GetCorner(PromptCornerOptions options) => GetPoint(options);
 
         public PromptEntityResult GetEntity(string message) => GetEntity(new PromptEntityOptions(message));
 
@@ -365,8 +331,6 @@ namespace Autodesk.AutoCAD.EditorInput
                 Host.Write("\nТребуется число.\n");
             }
         }
-
-        public PromptIntegerResult GetInteger(string message) => GetInteger(new PromptIntegerOptions(message));
 
         public PromptIntegerResult GetInteger(PromptIntegerOptions options)
         {

@@ -11,7 +11,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public partial struct Extents3d
     {
-        public Extents3d(Point3d min, Point3d max) { MinPoint = min; MaxPoint = max; _set = true; }
         private bool _set;
         public Point3d MinPoint { get; private set; }
         public Point3d MaxPoint { get; private set; }
@@ -69,12 +68,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set => Color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value);
         }
         public Transparency Transparency { get; set; }
-        public LineWeight LineWeight { get; set; } = LineWeight.ByLayer;
-        public string Linetype { get; set; } = "ByLayer";
-        public ObjectId LinetypeId { get; set; }
-        public double LinetypeScale { get; set; } = 1;
-        public bool Visible { get; set; } = true;
-        public ObjectId BlockId => OwnerId;
 
         public void SetDatabaseDefaults() => SetDatabaseDefaults(ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database);
         public void SetDatabaseDefaults(Database db)
@@ -168,20 +161,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double StartParam => Spans()[0].P0;
         public double EndParam => Spans()[Spans().Count - 1].P1;
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public virtual double Area
-        {
-            get
-            {
-                var pts = Spans().SelectMany(s => s.Samples()).ToList();
-                double a = 0;
-                for (int i = 0; i < pts.Count; i++)
-                {
-                    var p = pts[i]; var q = pts[(i + 1) % pts.Count];
-                    a += p.X * q.Y - q.X * p.Y;
-                }
-                return Math.Abs(a / 2);
-            }
-        }
 
         private (Span span, double t) Locate(double param)
         {
@@ -223,7 +202,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public Point3d GetPointAtDist(double dist) => GetPointAtParameter(GetParameterAtDistance(dist));
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
 
         public double GetParameterAtPoint(Point3d p)
         {
@@ -254,13 +232,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Line : Curve
     {
-        public Line() { }
         public Line(Point3d start, Point3d end) { _start = start; _end = end; }
         private Point3d _start, _end;
         public override Point3d StartPoint { get => _start; set => _start = value; }
         public override Point3d EndPoint { get => _end; set => _end = value; }
         public double Length => _start.DistanceTo(_end);
-        public double Angle => new Vector2d(_end.X - _start.X, _end.Y - _start.Y).Angle;
         internal override List<Span> Spans() => new List<Span> { new Span { A = _start, B = _end, P0 = 0, P1 = Math.Max(Length, 1e-12) } };
         public override void TransformBy(Matrix3d m) { _start = _start.TransformBy(m); _end = _end.TransformBy(m); }
         internal override string Describe() => $"{_start} -> {_end}";
@@ -268,14 +244,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Arc : Curve
     {
-        public Arc() { }
         public Arc(Point3d center, double radius, double startAngle, double endAngle)
         {
             Center = center; Radius = radius; StartAngle = startAngle; EndAngle = endAngle;
-        }
-        public Arc(Point3d center, Vector3d normal, double radius, double startAngle, double endAngle) : this(center, radius, startAngle, endAngle)
-        {
-            Normal = normal;
         }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
@@ -289,7 +260,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 return a <= 0 ? a + 2 * Math.PI : a;
             }
         }
-        public double Length => Radius * TotalAngle;
 
         private Point3d OnCircle(double angle)
         {
@@ -318,13 +288,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public partial class Circle : Curve
     {
-        public Circle() { }
         public Circle(Point3d center, Vector3d normal, double radius) { Center = center; Normal = normal; Radius = radius; }
         public Point3d Center { get; set; }
         public double Radius { get; set; }
-        public double Diameter { get => 2 * Radius; set => Radius = value / 2; }
         public override bool Closed { get => true; set { } }
-        public override double Area => Math.PI * Radius * Radius;
+        public double Area => Math.PI * Radius * Radius;
         internal override List<Span> Spans()
         {
             var a = Center + new Vector3d(Radius, 0, 0);
@@ -358,7 +326,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int NumberOfVertices => _points.Count;
         public override bool Closed { get => _closed; set => _closed = value; }
         public double Elevation { get; set; }
-        public double ConstantWidth { get; set; }
         public double Length => GetLength();
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
@@ -369,15 +336,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _endWidths.Insert(index, endWidth);
         }
 
-        public void RemoveVertexAt(int index)
-        {
-            _points.RemoveAt(index); _bulges.RemoveAt(index); _startWidths.RemoveAt(index); _endWidths.RemoveAt(index);
-        }
-
         public Point2d GetPoint2dAt(int index) => _points[index];
         public Point3d GetPoint3dAt(int index) => new Point3d(_points[index].X, _points[index].Y, Elevation);
         public double GetBulgeAt(int index) => _bulges[index];
-        public void SetBulgeAt(int index, double bulge) => _bulges[index] = bulge;
         public void SetPointAt(int index, Point2d pt) => _points[index] = pt;
 
         internal override List<Span> Spans()
@@ -451,15 +412,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HatchPatternType PatternType { get; private set; }
         public string PatternName { get; private set; } = "SOLID";
         public double PatternAngle { get; set; }
-        public double PatternScale { get; set; } = 1;
         public double PatternSpace { get; set; } = 1;
-        public bool PatternDouble { get; set; }
         public bool Associative { get; set; }
         public HatchStyle HatchStyle { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get; set; }
         public int NumberOfLoops => _loops.Count;
-        public bool IsSolidFill => string.Equals(PatternName, "SOLID", StringComparison.OrdinalIgnoreCase);
 
         public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
 
@@ -471,20 +428,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _loops.Add(loop);
         }
 
-        public void AppendLoop(HatchLoop loop) => _loops.Add(loop);
-
         public HatchLoop GetLoopAt(int index) => _loops[index];
-        public void RemoveLoopAt(int index) => _loops.RemoveAt(index);
         public void EvaluateHatch(bool underEstimateNumLines) { }
-
-        /// <summary>Area of the polyline loops (outer minus inner, by the signed area of each loop).</summary>
-        public double Area => Math.Abs(_loops.Where(l => l.IsPolyline).Sum(l =>
-        {
-            var pts = l.Polyline.Select(v => v.Vertex).ToList();
-            double a = 0;
-            for (int i = 0; i < pts.Count; i++) a += pts[i].X * pts[(i + 1) % pts.Count].Y - pts[(i + 1) % pts.Count].X * pts[i].Y;
-            return a / 2;
-        }));
 
         internal override IEnumerable<Point3d> ExtentPoints() =>
             _loops.Where(l => l.IsPolyline).SelectMany(l => l.Polyline).Select(v => new Point3d(v.Vertex.X, v.Vertex.Y, Elevation));
@@ -520,7 +465,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyleId { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool IsDefaultAlignment => HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase;
         public void AdjustAlignment(Database db) { if (!IsDefaultAlignment) Position = AlignmentPoint; }
 
@@ -558,8 +502,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool Constant { get; set; }
         public bool Invisible { get; set; }
         public bool LockPositionInBlock { get; set; }
-        public bool Preset { get; set; }
-        public bool Verifiable { get; set; }
         internal override string Describe() => "tag " + Tag + " " + base.Describe();
     }
 
@@ -568,7 +510,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Tag { get; set; } = "";
         public bool Invisible { get; set; }
         public bool LockPositionInBlock { get; set; }
-        public bool IsConstant { get; set; }
 
         public void SetAttributeFromBlock(AttributeDefinition def, Matrix3d transform)
         {
@@ -589,7 +530,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TransformBy(transform);
         }
 
-        public void SetAttributeFromBlock(Matrix3d transform) => TransformBy(transform);
         internal override string Describe() => "tag " + Tag + " " + base.Describe();
     }
 
@@ -597,8 +537,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private readonly BlockReference _owner;
         internal AttributeCollection(BlockReference owner) { _owner = owner; }
-        public int Count => _owner.AttributeIds.Count(id => !id.IsErased);
-        public ObjectId this[int index] => _owner.AttributeIds.Where(id => !id.IsErased).ElementAt(index);
 
         public ObjectId AppendAttribute(AttributeReference attribute)
         {
@@ -624,7 +562,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1, 1, 1);
-        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId BlockTableRecord { get; set; }
         public string Name => (BlockTableRecord.Target as BlockTableRecord)?.Name ?? "";
         public AttributeCollection AttributeCollection => new AttributeCollection(this);

@@ -8,11 +8,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.GraphicsInterface
 {
-    public abstract partial class Drawable : RXObject
-    {
-        public virtual ObjectId Id => ObjectId.Null;
-        public virtual bool IsPersistent => !Id.IsNull;
-    }
+    public abstract partial class Drawable : RXObject { }
 
     public abstract partial class WorldGeometry
     {
@@ -24,7 +20,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     public abstract partial class WorldDraw
     {
         public abstract WorldGeometry Geometry { get; }
-        public virtual bool RegenAbort => false;
     }
 
     public enum TransientDrawingMode { DirectShortTerm = 0, DirectTopmost = 1, Main = 2, Sprite = 3, Highlight = 4, Contrast = 5 }
@@ -34,7 +29,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         private static readonly TransientManager Current = new TransientManager();
         private readonly List<Drawable> _shown = new List<Drawable>();
         public static TransientManager CurrentTransientManager => Current;
-        internal IReadOnlyList<Drawable> Shown => _shown;
 
         public bool AddTransient(Drawable drawable, TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers)
         {
@@ -43,8 +37,6 @@ namespace Autodesk.AutoCAD.GraphicsInterface
         }
 
         public bool EraseTransient(Drawable drawable, IntegerCollection viewportNumbers) => _shown.Remove(drawable);
-        public void EraseTransients(TransientDrawingMode mode, int subDrawingMode, IntegerCollection viewportNumbers) => _shown.Clear();
-        public void UpdateTransient(Drawable drawable, IntegerCollection viewportNumbers) { }
     }
 }
 

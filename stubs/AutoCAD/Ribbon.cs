@@ -8,10 +8,7 @@ namespace Autodesk.Windows
 {
     public enum RibbonItemSize { Standard = 0, Large = 1 }
 
-    public partial class RibbonItemEventArgs : EventArgs
-    {
-        public RibbonItem Item { get; set; }
-    }
+    public partial class RibbonItemEventArgs : EventArgs { }
 
     public static partial class ComponentManager
     {
@@ -23,14 +20,9 @@ namespace Autodesk.Windows
     {
         private int _orientation;
         private object _image, _largeImage;
-        public string Id { get; set; }
         public string Text { get; set; }
-        public string Name { get; set; }
-        public object ToolTip { get; set; }
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }
-        public bool IsEnabled { get; set; } = true;
-        public bool IsVisible { get; set; } = true;
         public RibbonItemSize Size { get; set; }
         public System.Windows.Controls.Orientation Orientation { get => (System.Windows.Controls.Orientation)_orientation; set => _orientation = (int)value; }
         public System.Windows.Media.ImageSource Image { get => (System.Windows.Media.ImageSource)_image; set => _image = value; }
@@ -47,14 +39,11 @@ namespace Autodesk.Windows
     public partial class RibbonMenuItem : RibbonButton { }
     public partial class RibbonRowBreak : RibbonItem { }
     public partial class RibbonPanelBreak : RibbonItem { }
-    public partial class RibbonSeparator : RibbonItem { }
 
     public partial class RibbonMenuButton : RibbonButton
     {
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
     }
-
-    public partial class RibbonSplitButton : RibbonMenuButton { }
 
     public partial class RibbonRowPanel : RibbonItem
     {
@@ -65,22 +54,18 @@ namespace Autodesk.Windows
     {
         public string Id { get; set; }
         public string Title { get; set; }
-        public string Name { get; set; }
         public List<RibbonItem> Items { get; } = new List<RibbonItem>();
     }
 
     public partial class RibbonPanel
     {
         public RibbonPanelSource Source { get; set; }
-        public bool IsVisible { get; set; } = true;
     }
 
     public partial class RibbonTab
     {
         public string Id { get; set; }
         public string Title { get; set; }
-        public string Name { get; set; }
-        public bool IsActive { get; set; }
         public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
     }
 

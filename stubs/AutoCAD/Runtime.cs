@@ -22,23 +22,15 @@ namespace Autodesk.AutoCAD.Runtime
 
     public partial class Exception : System.Exception
     {
-        public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
-        public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
-        public ErrorStatus ErrorStatus { get; }
+        public Exception(ErrorStatus status) : base(status.ToString()) { }
+        public Exception(ErrorStatus status, string message) : base(message) { }
     }
-
-    [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Redraw = 4, NoHistory = 8, Session = 0x200000 }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
     public sealed partial class CommandMethodAttribute : Attribute
     {
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) : this(globalName) { Flags = flags; }
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) : this(globalName, flags) { GroupName = groupName; }
         public string GlobalName { get; }
-        public string GroupName { get; }
-        public CommandFlags Flags { get; }
     }
 
     public interface IExtensionApplication
@@ -52,8 +44,6 @@ namespace Autodesk.AutoCAD.Runtime
         private static readonly Dictionary<Type, RXClass> Classes = new Dictionary<Type, RXClass>();
         private RXClass(Type type) { Type = type; }
         internal Type Type { get; }
-        public string Name => Type.Name;
-        public bool IsDerivedFrom(RXClass other) => other.Type.IsAssignableFrom(Type);
 
         internal static RXClass Of(Type type)
         {
@@ -72,9 +62,5 @@ namespace Autodesk.AutoCAD.Runtime
         public void Dispose() { Dispose(true); IsDisposed = true; }
         protected virtual void Dispose(bool disposing) { }
         public virtual object Clone() => MemberwiseClone();
-    }
-
-    public partial class DisposableWrapper : RXObject
-    {
     }
 }

@@ -10,14 +10,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum CellAlignment { TopLeft = 1, TopCenter = 2, TopRight = 3, MiddleLeft = 4, MiddleCenter = 5, MiddleRight = 6, BottomLeft = 7, BottomCenter = 8, BottomRight = 9 }
     public enum RowType { Unknown = 0, DataRow = 1, TitleRow = 2, HeaderRow = 4 }
     public enum RotationAngle { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
-    public enum FlowDirection { TopToBottom = 0, BottomToTop = 1 }
 
     public partial class TableStyle : DBObject
     {
-        public string Name { get; set; } = "Standard";
         public void SetGridLineWeight(LineWeight weight, int gridLineTypes, int rowTypes) { }
         public void SetTextStyle(ObjectId textStyle, int rowTypes) { }
-        public void SetTextHeight(double height, int rowTypes) { }
         public void SetAlignment(CellAlignment alignment, int rowTypes) { }
     }
 
@@ -57,12 +54,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { foreach (var d in Data()) d.TextHeight = value ?? 0; }
         }
 
-        public ObjectId? TextStyleId
-        {
-            get => Data().FirstOrDefault()?.TextStyleId;
-            set { foreach (var d in Data()) d.TextStyleId = value ?? ObjectId.Null; }
-        }
-
         public string Style { get; set; }
     }
 
@@ -70,14 +61,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         internal Cell(Table table, int row, int column) : base(table, row, column, row, column) { }
         public string TextString { get => Table.DataAt(TopRow, LeftColumn).Text; set => Table.DataAt(TopRow, LeftColumn).Text = value ?? ""; }
-        public object Value { get => TextString; set => TextString = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture); }
-        public bool IsMerged => Table.MergeOf(TopRow, LeftColumn) != null;
     }
 
     public partial class Row : CellRange
     {
         internal Row(Table table, int row) : base(table, row, 0, row, Math.Max(0, table.NumColumns - 1)) { }
-        public double Height { get => Table.RowHeights[TopRow]; set => Table.RowHeights[TopRow] = value; }
     }
 
     public partial class Column : CellRange
@@ -97,7 +85,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Table _table;
         internal RowsCollection(Table table) { _table = table; }
         public Row this[int index] => new Row(_table, index);
-        public int Count => _table.NumRows;
     }
 
     public partial class ColumnsCollection
@@ -105,7 +92,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private readonly Table _table;
         internal ColumnsCollection(Table table) { _table = table; }
         public Column this[int index] => new Column(_table, index);
-        public int Count => _table.NumColumns;
     }
 
     public partial class Table : BlockReference
@@ -115,7 +101,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             public string Text = "";
             public CellAlignment Alignment = CellAlignment.TopLeft;
             public double TextHeight;
-            public ObjectId TextStyleId;
             public RotationAngle Rotation;
             public object CloneState() => MemberwiseClone();
         }
@@ -129,14 +114,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public double HorizontalCellMargin { get; set; } = 0.06;
         public double VerticalCellMargin { get; set; } = 0.06;
-        public FlowDirection FlowDirection { get; set; }
         public int NumRows => RowHeights.Count;
         public int NumColumns => ColumnWidths.Count;
         public CellsCollection Cells => new CellsCollection(this);
         public RowsCollection Rows => new RowsCollection(this);
         public ColumnsCollection Columns => new ColumnsCollection(this);
         public double Height => RowHeights.Sum();
-        public double Width => ColumnWidths.Sum();
 
         public void SetSize(int rows, int columns)
         {
@@ -168,13 +151,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _merges.FirstOrDefault(m => row >= m[0] && row <= m[2] && column >= m[1] && column <= m[3]);
 
         public void SetRowHeight(double height) { for (int i = 0; i < NumRows; i++) RowHeights[i] = height; }
-        public void SetRowHeight(int row, double height) => RowHeights[row] = height;
-        public void SetColumnWidth(double width) { for (int i = 0; i < NumColumns; i++) ColumnWidths[i] = width; }
-        public void SetColumnWidth(int column, double width) => ColumnWidths[column] = width;
         public void SetTextHeight(double height, int rowTypes) { foreach (var row in _cells) foreach (var c in row) c.TextHeight = height; }
         public void SetTextHeight(int row, int column, double height) => DataAt(row, column).TextHeight = height;
         public void SetTextRotation(int row, int column, RotationAngle angle) => DataAt(row, column).Rotation = angle;
-        public void SetAlignment(CellAlignment alignment, int rowTypes) { foreach (var row in _cells) foreach (var c in row) c.Alignment = alignment; }
 
         public void MergeCells(CellRange range)
         {
@@ -191,15 +170,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             RowHeights.RemoveRange(row, count);
             _merges = _merges.Where(m => m[2] < row || m[0] >= row + count)
                 .Select(m => m[0] >= row + count ? new[] { m[0] - count, m[1], m[2] - count, m[3] } : m).ToList();
-        }
-
-        public void InsertRows(int row, double height, int count)
-        {
-            for (int i = 0; i < count; i++)
-            {
-                _cells.Insert(row, Enumerable.Range(0, NumColumns).Select(_ => new CellData()).ToList());
-                RowHeights.Insert(row, height);
-            }
         }
 
         /// <summary>Rows grow to hold their text (height plus the margins).</summary>

@@ -70,7 +70,7 @@ public sealed class PassageJobTests : IDisposable
         using (Transaction tr = db.TransactionManager.StartTransaction())
         {
             var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
-            return nod.Contains("ALDETIX_PASSAGE") ? ((DBDictionary)tr.GetObject(nod.GetAt("ALDETIX_PASSAGE"), OpenMode.ForRead)).Count : 0;
+            return nod.Contains("ALDETIX_PASSAGE") ? ((DBDictionary)tr.GetObject(nod.GetAt("ALDETIX_PASSAGE"), OpenMode.ForRead)).Count() : 0;
         }
     }
 
