@@ -225,7 +225,7 @@ public static class Geo
         var mid = new Pt2((a.X + b.X) / 2, (a.Y + b.Y) / 2);
         var perp = new Pt2(-(b.Y - a.Y) / chord, (b.X - a.X) / chord);
         double h = r * Math.Cos(theta / 2);
-        var center = new Pt2(mid.X - perp.X * h * Math.Sign(bulge), mid.Y - perp.Y * h * Math.Sign(bulge));
+        var center = new Pt2(mid.X + perp.X * h * Math.Sign(bulge), mid.Y + perp.Y * h * Math.Sign(bulge));
         double ang0 = Math.Atan2(a.Y - center.Y, a.X - center.X);
         for (int i = 1; i < segs; i++)
         {
