@@ -9,6 +9,7 @@ internal static class PointInput
     {
         PromptPointResult res = ed.GetPoint(prompt);
         if (res.Status != PromptStatus.OK) return null;
-        return new Pt2(res.Value.X, res.Value.Y);
+        var wcs = res.Value.TransformBy(ed.CurrentUserCoordinateSystem);
+        return new Pt2(wcs.X, wcs.Y);
     }
 }

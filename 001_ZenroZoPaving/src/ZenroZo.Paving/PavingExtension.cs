@@ -339,7 +339,7 @@ namespace ZenroZo.Paving
                         return;
 
                     RunTransacted((db, tr, ed) =>
-                        TableBuilder.InsertTable(db, tr, points.Value, rows, dialog.GetPercent()));
+                        TableBuilder.InsertTable(db, tr, points.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem), rows, dialog.GetPercent()));
                     return;
                 }
 

@@ -274,11 +274,11 @@ namespace Cartogram
                 var space = (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite);
                 if (cells)
                 {
-                    SummaryTableBuilder.AppendDetailTable(space, tr, point.Value, region);
+                    SummaryTableBuilder.AppendDetailTable(space, tr, point.Value.TransformBy(ed.CurrentUserCoordinateSystem), region);
                 }
                 else
                 {
-                    SummaryTableBuilder.AppendSummaryTable(space, tr, point.Value, regions);
+                    SummaryTableBuilder.AppendSummaryTable(space, tr, point.Value.TransformBy(ed.CurrentUserCoordinateSystem), regions);
                 }
                 tr.Commit();
             }
@@ -470,7 +470,8 @@ namespace Cartogram
         private static RangeValues PickBasePoint(Editor ed)
         {
             PromptPointResult point = ed.GetPoint("\nБазовая точка сетки: ");
-            return point.Status == PromptStatus.OK ? new RangeValues { Minimum = point.Value.X, Maximum = point.Value.Y } : null;
+            Point3d world = point.Value.TransformBy(ed.CurrentUserCoordinateSystem);
+            return point.Status == PromptStatus.OK ? new RangeValues { Minimum = world.X, Maximum = world.Y } : null;
         }
 
         private static double? PickAngle(Editor ed)
@@ -486,7 +487,8 @@ namespace Cartogram
             {
                 return null;
             }
-            return Math.Atan2(to.Value.Y - from.Value.Y, to.Value.X - from.Value.X) * 180.0 / Math.PI;
+            Vector3d axis = to.Value.TransformBy(ed.CurrentUserCoordinateSystem) - from.Value.TransformBy(ed.CurrentUserCoordinateSystem);
+            return Math.Atan2(axis.Y, axis.X) * 180.0 / Math.PI;
         }
 
         /// <summary>Adds the vertices of each selected polyline (closed ones only when <paramref name="closed"/>).</summary>

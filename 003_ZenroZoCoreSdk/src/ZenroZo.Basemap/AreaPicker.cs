@@ -29,7 +29,7 @@ namespace ZenroZo.Geo
             {
                 return new PickedArea { Error = "Область не указана." };
             }
-            return Make(first.Value, second.Value, 0.0);
+            return Make(first.Value.TransformBy(ed.CurrentUserCoordinateSystem), second.Value.TransformBy(ed.CurrentUserCoordinateSystem), 0.0);
         }
 
         public static PickedArea BySelection(Editor ed, Transaction tr, double margin)
