@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using ZenroZo.Paving.Core.Geom;
 using ZenroZo.Paving.Core.Layout;
 
@@ -77,13 +78,36 @@ namespace ZenroZo.Paving.Cad
 
                 if (loop.Polyline != null)
                 {
-                    foreach (BulgeVertex vertex in loop.Polyline)
+                    var vertices = loop.Polyline;
+                    for (int k = 0; k < vertices.Count; k++)
+                    {
+                        var vertex = vertices[k];
+                        var next = vertices[(k + 1) % vertices.Count];
                         points.Add(new Pt2(vertex.Vertex.X, vertex.Vertex.Y));
+                        if (System.Math.Abs(vertex.Bulge) > 1e-12)
+                            AddArc(points, new Pt2(vertex.Vertex.X, vertex.Vertex.Y),
+                                new Pt2(next.Vertex.X, next.Vertex.Y), vertex.Bulge);
+                    }
                 }
                 else
                 {
                     foreach (var curve in hatch.GetLoopAt(i).Curves)
+                    {
                         points.Add(new Pt2(curve.StartPoint.X, curve.StartPoint.Y));
+                        var circular = curve as CircularArc2d;
+                        if (circular != null)
+                        {
+                            double bulge = System.Math.Tan((circular.EndAngle - circular.StartAngle) / 8.0);
+                            if (circular.IsClockWise)
+                                bulge = -bulge;
+                            var interval = circular.GetInterval();
+                            var mid = circular.EvaluatePoint((interval.LowerBound + interval.UpperBound) / 2.0);
+                            var midPt = new Pt2(mid.X, mid.Y);
+                            AddArc(points, new Pt2(circular.StartPoint.X, circular.StartPoint.Y), midPt, bulge);
+                            points.Add(midPt);
+                            AddArc(points, midPt, new Pt2(circular.EndPoint.X, circular.EndPoint.Y), bulge);
+                        }
+                    }
                 }
 
                 if (points.Count >= 3)
@@ -106,6 +130,13 @@ namespace ZenroZo.Paving.Cad
                 if (i != exterior)
                     ordered.Add(loops[i]);
             return ordered;
+        }
+
+        private static void AddArc(System.Collections.Generic.List<Pt2> points, Pt2 from, Pt2 to, double bulge)
+        {
+            var arc = Geo.TessellateBulge(from, to, bulge, 0.005);
+            for (int j = 1; j < arc.Count - 1; j++)
+                points.Add(arc[j]);
         }
     }
 }
