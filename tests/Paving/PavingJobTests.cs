@@ -134,7 +134,7 @@ public class PavingJobTests
     }
 
     [Fact]
-    public void PavingCatalog_saves_a_new_product_to_the_user_catalogue()
+    public void PavingCatalog_saves_an_added_and_a_removed_product_to_the_user_catalogue()
     {
         string dir = Path.Combine(Path.GetTempPath(), "paving-catalog-" + Guid.NewGuid().ToString("N"));
         string saved = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -146,6 +146,16 @@ public class PavingJobTests
             Assert.StartsWith(dir, PavingCatalog.UserPath);
             Assert.Contains(PavingCatalog.Load(), s => s.Name == "Новое изделие" && s.LengthMm == 200 && s.Colors.Count == 1);
             Assert.Contains(PavingCatalog.Load(), s => s.Name == "Плита 300x300x60");
+
+            Run(new[] { (Func<Form, DialogResult>)(f =>
+            {
+                var grid = Find<DataGridView>(f);
+                grid.ClearSelection();
+                grid.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells[0].Value == "Новое изделие").Cells[1].Selected = true;
+                Press(f, "Удалить");
+                return Press(f, "Сохранить");
+            }) }, "PAVINGCATALOG");
+            Assert.DoesNotContain(PavingCatalog.Load(), s => s.Name == "Новое изделие");
         }
         finally
         {

@@ -114,7 +114,7 @@ namespace App.PaverLayout
 
         private void OnRemoveRow()
         {
-            foreach (DataGridViewRow row in grid.SelectedRows.Cast<DataGridViewRow>().ToList())
+            foreach (DataGridViewRow row in grid.SelectedCells.Cast<DataGridViewCell>().Select(c => c.OwningRow).Distinct().ToList())
                 grid.Rows.Remove(row);
         }
 
