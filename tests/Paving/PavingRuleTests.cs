@@ -133,7 +133,7 @@ public class PavingRuleTests
     }
 
     [Fact]
-    public void Summary_counts_whole_and_cut_tiles_per_colour_and_writes_the_csv()
+    public void Summary_counts_whole_and_cut_tiles_per_size_and_colour_and_writes_the_csv()
     {
         var input = Input(LayoutScheme.RunningHalf);
         var rows = SummaryBuilder.Build([new LayoutEntry { Input = input, Cells = Build(input) }]);
@@ -145,6 +145,8 @@ public class PavingRuleTests
         Assert.Equal(10, rows.Sum(r => r.specialCount));
         Assert.Equal(25, rows[0].plainCount + rows[0].specialCount);
         Assert.Equal(27, rows[0].ComputeWithMargin(5));
+        var longer = Input(LayoutScheme.RunningHalf, length: 0.3);
+        Assert.Equal(4, SummaryBuilder.Build([new LayoutEntry { Input = input, Cells = Build(input) }, new LayoutEntry { Input = longer, Cells = Build(longer) }]).Count);
 
         string path = Path.GetTempFileName();
         try

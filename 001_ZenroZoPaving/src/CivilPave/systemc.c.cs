@@ -34,7 +34,7 @@ namespace App.PaverLayout
                 string size = string.Format(Strings.StringTable.Text230(), layoutInput.TileWidth * 1000.0, layoutInput.TileHeight * 1000.0, layoutInput.Margin * 1000.0);
                 foreach (TilePiece piece in entry.Cells.Pieces)
                 {
-                    string key = layoutInput.Name + Strings.StringTable.Text231() + piece.MaterialName;
+                    string key = layoutInput.Name + Strings.StringTable.Text231() + size + Strings.StringTable.Text231() + piece.MaterialName;
                     if (!rowsByKey.TryGetValue(key, out var row))
                     {
                         row = (rowsByKey[key] = new SummaryRow

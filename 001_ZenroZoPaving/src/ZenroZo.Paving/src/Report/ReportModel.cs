@@ -45,7 +45,7 @@ namespace ZenroZo.Paving.Core.Report
                     input.TileLenM * 1000.0, input.TileWidM * 1000.0, input.TileThickM * 1000.0);
                 foreach (var tile in r.Result.Tiles)
                 {
-                    string key = input.SpecName + "|" + tile.ColorName;
+                    string key = input.SpecName + "|" + size + "|" + tile.ColorName;
                     ReportRow row;
                     if (!map.TryGetValue(key, out row))
                         map[key] = row = new ReportRow { Spec = input.SpecName, Size = size, Color = tile.ColorName };
