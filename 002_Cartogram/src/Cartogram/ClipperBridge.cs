@@ -103,7 +103,7 @@ namespace ZenroZo.Cartogram.Core.Geom
 
         public static PathsD Union(PathsD subject)
         {
-            return Clipper.Union(subject, FillRule.NonZero);
+            return Clipper.Union(subject, null, FillRule.NonZero, Precision);
         }
     }
 }
