@@ -65,6 +65,14 @@ internal static class LayoutApplier
 
         if (labels.Count < 2)
         {
+            if (labels.Count == 1)
+            {
+                var singleTable = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+                var singleSpace = (BlockTableRecord)tr.GetObject(singleTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+                DrawLeader(singleSpace, tr, model, labels[0], anchors[0], roles[0], keys[0],
+                    model.Style.ElevationHeightMm * Annotation.ModelPerPaperMm(db, model.Style.PlotScale));
+            }
+
             return 0;
         }
 
