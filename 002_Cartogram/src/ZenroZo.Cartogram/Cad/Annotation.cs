@@ -21,7 +21,7 @@ namespace ZenroZo.Cartogram.Cad
 
         public static void Apply(Database db, Entity entity)
         {
-            entity.Annotative = AnnotativeStates.NotApplicable;
+            entity.Annotative = AnnotativeStates.True;
             ObjectContextCollection collection = db.ObjectContextManager.GetContextCollection(ScaleCollection);
             if (collection == null) return;
             ObjectContext context = collection.CurrentContext;
