@@ -233,6 +233,7 @@ namespace ZenroZo.Cartogram.Core.Calc
                 int j = (i + 1) % ring.Length;
                 double wa = work[i], wb = work[j];
                 if (wa == 0 && wb == 0) continue;
+                if (wb == 0) continue;
                 if (wa > 0 && wb > 0) continue;
                 if (wa < 0 && wb < 0) continue;
                 double t = Math.Abs(wa) / (Math.Abs(wa) + Math.Abs(wb));
