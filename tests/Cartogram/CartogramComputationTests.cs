@@ -55,6 +55,20 @@ public class CartogramComputationTests
         Assert.Equal(cut, region.MinXBound, 2);
         Assert.Equal(2, region.Cells.Count);
     }
+
+    /// <summary>One square whose work is -2, -2, 2, 0 at its corners from 0,0 on: the squares method splits it from the
+    /// zero corner 0,20 to 20,10, fill 100 m2 * 2/3 m and cut 300 m2 * 1 m.</summary>
+    [Fact]
+    public void SquaresSplitACellWhoseZeroLineStartsAtACorner()
+    {
+        TestHost.Load(typeof(MapRegion).Assembly);
+        TestHost.NewDrawing();
+        TestHost.Type("TINSURFACE", "Факт", "0,0,0 20,0,0 20,20,0", "0,0,0 20,20,0 0,20,0", "");
+        TestHost.Type("TINSURFACE", "Проект", "0,0,-2 20,0,-2 20,20,2", "0,0,-2 20,20,2 0,20,0", "");
+        var region = Run(Channel.None);
+        Assert.Equal(66.667, region.MaxX, 2);
+        Assert.Equal(300, region.MinXBound, 2);
+    }
 }
 
 public class CartogramCellTests

@@ -100,7 +100,7 @@ namespace Cartogram
                 double h1 = ringHeights[i];
                 double h2 = ringHeights[j];
  
-                if (h1 == 0 && h2 == 0)
+                if (h2 == 0)
                     continue;
                 if (h1 > 0.0 && h2 > 0.0)
                     continue;
