@@ -37,7 +37,7 @@ namespace Cartogram
         /// </summary>
         public static void MakeAnnotative(Database db, Entity entity)
         {
-            entity.Annotative = AnnotativeStates.False;
+            entity.Annotative = AnnotativeStates.True;
  
             ObjectContextCollection c = db.ObjectContextManager.GetContextCollection(Resources.StringTable.GetString409());
             if (c == null)
