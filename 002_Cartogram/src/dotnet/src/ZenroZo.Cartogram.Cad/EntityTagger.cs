@@ -98,6 +98,8 @@ internal static class EntityTagger
         var role = StringAt(entity, 0);     // [0] cartogram id
         var key = RoleOf(entity);            // [1] role
         var k = KeyOf(entity);               // [2] optional key
+        if (k != null && k.StartsWith(AutoShiftPrefix, StringComparison.Ordinal) && ParseAutoShift(k, out _, out _))
+            k = null;
         var rb = new ResultBuffer(
             new TypedValue((int)DxfCode.ExtendedDataRegAppName, AppName),
             new TypedValue((int)DxfCode.ExtendedDataAsciiString, role),
