@@ -318,6 +318,7 @@ namespace Cartogram2
 
         private void RunHidden(Action aa)
         {
+            bool modal = base.Modal;
             base.Hide();
             try
             {
@@ -326,6 +327,10 @@ namespace Cartogram2
             finally
             {
                 base.Show();
+                if (modal)
+                {
+                    base.DialogResult = DialogResult.None;
+                }
             }
         }
 
