@@ -277,7 +277,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsErased => _erased;
         public bool IsWriteEnabled { get; internal set; } = true;
 
-        public void UpgradeOpen() => IsWriteEnabled = true;
+        public void UpgradeOpen() => IsWriteEnabled = IsWriteEnabled ? throw new AcException(ErrorStatus.WasOpenForWrite) : true;
 
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing)

@@ -11,6 +11,7 @@ namespace Autodesk.AutoCAD.Runtime
         KeyNotFound = 52,
         DuplicateKey = 53,
         WasErased = 57,
+        WasOpenForWrite = 79,
         NullObjectId = 82,
         InvalidKey = 84,
         UnknownHandle = 123,

@@ -83,7 +83,7 @@ public class CartogramCommandTests
         var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction())
         {
-            BlockTextHelpers.MoveBlockToPoint(tr, (BlockReference)tr.GetObject(moved.ObjectId, OpenMode.ForWrite), new Point3d(-7, -5, 0));
+            BlockTextHelpers.MoveBlockToPoint(tr, (BlockReference)tr.GetObject(moved.ObjectId, OpenMode.ForRead), new Point3d(-7, -5, 0));
             tr.Commit();
         }
         var region = Model();

@@ -27,7 +27,7 @@ internal static class PassageStore
         }
 
         var xrec = new Xrecord { Data = new ResultBuffer(values.ToArray()) };
-        dict.UpgradeOpen();
+        if (!dict.IsWriteEnabled) dict.UpgradeOpen();
         dict.SetAt(model.Id, xrec);
         tr.AddNewlyCreatedDBObject(xrec, true);
     }

@@ -24,7 +24,10 @@ namespace Cartogram
             }
             Xrecord record = new Xrecord();
             record.Data = new ResultBuffer(values.ToArray());
-            dictionary.UpgradeOpen();
+            if (!dictionary.IsWriteEnabled)
+            {
+                dictionary.UpgradeOpen();
+            }
             dictionary.SetAt(model.Identifier, record);
             transaction.AddNewlyCreatedDBObject(record, true);
         }
