@@ -130,6 +130,8 @@ internal sealed class CartogramDialog : Form
         _plotScale.Items.Add("1:5000");
         _plotScale.SelectedItem = "1:" + ((int)defaults.PlotScale).ToString(System.Globalization.CultureInfo.InvariantCulture);
         if (_plotScale.SelectedIndex < 0) _plotScale.SelectedIndex = 1;
+        _preset.SelectedIndexChanged += delegate { ApplyPreset(); };
+        ApplyPreset();
 
         TabControl tabs = new TabControl();
         tabs.SetBounds(8, 8, 504, 440);
@@ -419,6 +421,28 @@ internal sealed class CartogramDialog : Form
         b.Click += delegate { action(); };
         _hints.SetToolTip(b, hint);
         return b;
+    }
+
+    // Заполняет поля оформления из выбранного набора.
+    private void ApplyPreset()
+    {
+        StyleSettings p = _presets.Load(_preset.Text);
+        if (p == null)
+        {
+            return;
+        }
+
+        _elevationHeightMm.Text = p.ElevationHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        _volumeHeightMm.Text = p.VolumeHeightMm.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        _elevationDigits.Text = p.ElevationDigits.ToString();
+        _volumeDigits.Text = p.VolumeDigits.ToString();
+        _hatchCut.Checked = p.HatchCut;
+        _hatchFill.Checked = p.HatchFill;
+        _hatchOverlay.Checked = p.HatchOverlayEnabled;
+        _showCellNumber.Checked = p.ShowCellNumber;
+        _showVolumes.Checked = p.ShowVolumes;
+        _showAreas.Checked = p.ShowAreas;
+        _autoLayout.Checked = p.AutoLayout;
     }
 
     private static string Format(double value)
