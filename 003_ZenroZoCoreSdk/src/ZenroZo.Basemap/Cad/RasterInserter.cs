@@ -48,12 +48,12 @@ namespace ZenroZo.Basemap.Cad
             foreach (ObjectId id in model)
             {
                 RasterImage image = tr.GetObject(id, OpenMode.ForRead) as RasterImage;
-                if (image == null || image.ImageDefId.IsNull || image.ImageDefId.IsErased)
+                if (image == null || image.ImageDefId.IsNull)
                 {
                     continue;
                 }
 
-                RasterImageDef definition = (RasterImageDef)tr.GetObject(image.ImageDefId, OpenMode.ForWrite);
+                RasterImageDef definition = (RasterImageDef)tr.GetObject(image.ImageDefId, OpenMode.ForRead, true);
                 if (!string.Equals(definition.SourceFileName, job.FileName, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
@@ -61,6 +61,12 @@ namespace ZenroZo.Basemap.Cad
 
                 image.UpgradeOpen();
                 image.Erase();
+                if (definition.IsErased)
+                {
+                    continue;
+                }
+
+                definition.UpgradeOpen();
                 DBDictionary images = (DBDictionary)tr.GetObject(definition.OwnerId, OpenMode.ForWrite);
                 images.Remove(definition.ObjectId);
                 definition.Erase();
