@@ -36,28 +36,38 @@ namespace ZenroZo.Geo
     {
         public static string ReadCode(Database db)
         {
-            GeoLocationData data = Open(db);
-            return data == null ? string.Empty : data.CoordinateSystem ?? string.Empty;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                GeoLocationData data = Open(db);
+                string code = data == null ? string.Empty : data.CoordinateSystem ?? string.Empty;
+                tr.Commit();
+                return code;
+            }
         }
 
         public static string Describe(Database db)
         {
-            GeoLocationData data;
-            try
+            using (Transaction tr = db.TransactionManager.StartTransaction())
             {
-                data = Open(db);
+                GeoLocationData data;
+                try
+                {
+                    data = Open(db);
+                }
+                catch (Exception ex)
+                {
+                    return "GEOLOCATION: не читается - " + Describe(ex);
+                }
+                if (data == null)
+                {
+                    return "GEOLOCATION: геопривязки в чертеже нет.";
+                }
+                string text = string.Format(CultureInfo.InvariantCulture,
+                    "GEOLOCATION: система \"{0}\", точка чертежа ({1:F3}, {2:F3}) = ({3:F6}, {4:F6})",
+                    data.CoordinateSystem, data.DesignPoint.X, data.DesignPoint.Y, data.ReferencePoint.X, data.ReferencePoint.Y);
+                tr.Commit();
+                return text;
             }
-            catch (Exception ex)
-            {
-                return "GEOLOCATION: не читается - " + Describe(ex);
-            }
-            if (data == null)
-            {
-                return "GEOLOCATION: геопривязки в чертеже нет.";
-            }
-            return string.Format(CultureInfo.InvariantCulture,
-                "GEOLOCATION: система \"{0}\", точка чертежа ({1:F3}, {2:F3}) = ({3:F6}, {4:F6})",
-                data.CoordinateSystem, data.DesignPoint.X, data.DesignPoint.Y, data.ReferencePoint.X, data.ReferencePoint.Y);
         }
 
         // Текст ошибки без обёртки рефлексии.
