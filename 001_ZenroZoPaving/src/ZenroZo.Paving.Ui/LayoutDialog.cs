@@ -228,7 +228,7 @@ namespace ZenroZo.Paving.Ui
         private void OnPickBasePoint(object sender, EventArgs e)
         {
             if (PickBasePoint == null) return;
-            Hide();
+            Opacity = 0;
             try
             {
                 var pt = PickBasePoint();
@@ -242,7 +242,7 @@ namespace ZenroZo.Paving.Ui
             {
                 MessageBox.Show(this, "Не удалось указать точку: " + ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            finally { Show(); }
+            finally { Opacity = 1; }
         }
 
         private static bool TryCoord(string s, out double value)

@@ -249,7 +249,7 @@ namespace ZenroZo.VehiclePassage.Ui
         {
             // Диалог скрывается на время выбора в чертеже, результат
             // переносится в поля пути.
-            Hide();
+            Opacity = 0;
             PathPick pick;
             try
             {
@@ -257,7 +257,7 @@ namespace ZenroZo.VehiclePassage.Ui
             }
             finally
             {
-                Show();
+                Opacity = 1;
             }
             if (pick == null) return;
             _pick = pick;
