@@ -69,7 +69,7 @@ namespace Cartogram
             return result;
         }
 
-        public PolygonWithHoles ToLocal(PolygonWithHoles shape)
+        public PolygonWithHoles ToWorld(PolygonWithHoles shape)
         {
             Point2D[][] holes = new Point2D[shape.Holes.Length][];
             for (int i = 0; i < shape.Holes.Length; i++)
@@ -80,7 +80,7 @@ namespace Cartogram
             return new PolygonWithHoles(ToWorld(shape.Outer), holes);
         }
 
-        public PolygonWithHoles ToWorld(PolygonWithHoles shape)
+        public PolygonWithHoles ToLocal(PolygonWithHoles shape)
         {
             Point2D[][] holes = new Point2D[shape.Holes.Length][];
             for (int i = 0; i < shape.Holes.Length; i++)

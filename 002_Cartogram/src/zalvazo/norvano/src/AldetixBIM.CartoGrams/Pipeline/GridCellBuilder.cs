@@ -22,7 +22,7 @@ namespace Cartogram
             List<PolygonWithHoles> localRegions = new List<PolygonWithHoles>(regions.Count);
             foreach (PolygonWithHoles region in regions)
             {
-                localRegions.Add(grid.ToWorld(region));
+                localRegions.Add(grid.ToLocal(region));
             }
 
             Region area = PolygonConverter.ToRegion(localRegions);
@@ -31,7 +31,7 @@ namespace Cartogram
                 List<PolygonWithHoles> localSubtract = new List<PolygonWithHoles>(subtract.Count);
                 foreach (PolygonWithHoles region in subtract)
                 {
-                    localSubtract.Add(grid.ToWorld(region));
+                    localSubtract.Add(grid.ToLocal(region));
                 }
 
                 area = PolygonConverter.Difference(area, PolygonConverter.ToRegion(localSubtract));
@@ -116,7 +116,7 @@ namespace Cartogram
                                 continue;
                             }
 
-                            cells.Add(new GridCell(grid.ToLocal(part), row, column));
+                            cells.Add(new GridCell(grid.ToWorld(part), row, column));
                         }
                     }
                 }

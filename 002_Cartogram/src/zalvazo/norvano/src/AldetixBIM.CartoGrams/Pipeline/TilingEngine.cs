@@ -156,7 +156,7 @@ namespace Cartogram
             foreach (PolygonWithHoles shape in area)
             {
                 double shapeMinX, shapeMinY, shapeMaxX, shapeMaxY;
-                PolygonMath.GetBounds(request.Grid.ToWorld(shape).Outer, out shapeMinX, out shapeMinY, out shapeMaxX, out shapeMaxY);
+                PolygonMath.GetBounds(request.Grid.ToLocal(shape).Outer, out shapeMinX, out shapeMinY, out shapeMaxX, out shapeMaxY);
                 if (shapeMinX < minX)
                 {
                     minX = shapeMinX;
