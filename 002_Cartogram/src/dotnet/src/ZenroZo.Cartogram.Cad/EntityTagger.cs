@@ -95,17 +95,17 @@ internal static class EntityTagger
     /// </summary>
     public static void SetAutoShift(Entity entity, double dx, double dy)
     {
-        var role = StringAt(entity, 0);     // [0] cartogram id
-        var key = RoleOf(entity);            // [1] role
-        var k = KeyOf(entity);               // [2] optional key
-        if (k != null && k.StartsWith(AutoShiftPrefix, StringComparison.Ordinal) && ParseAutoShift(k, out _, out _))
-            k = null;
+        var id = StringAt(entity, 0);       // [0] cartogram id
+        var role = RoleOf(entity);           // [1] role
+        var key = KeyOf(entity);             // [2] optional key
+        if (key != null && key.StartsWith(AutoShiftPrefix, StringComparison.Ordinal) && ParseAutoShift(key, out _, out _))
+            key = null;
         var rb = new ResultBuffer(
             new TypedValue((int)DxfCode.ExtendedDataRegAppName, AppName),
-            new TypedValue((int)DxfCode.ExtendedDataAsciiString, role),
-            new TypedValue((int)DxfCode.ExtendedDataAsciiString, key));
-        if (!string.IsNullOrEmpty(k))
-            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, k));
+            new TypedValue((int)DxfCode.ExtendedDataAsciiString, id),
+            new TypedValue((int)DxfCode.ExtendedDataAsciiString, role));
+        if (!string.IsNullOrEmpty(key))
+            rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, key));
         rb.Add(new TypedValue((int)DxfCode.ExtendedDataAsciiString, FormatAutoShift(dx, dy)));
         entity.XData = rb;
     }
