@@ -12,13 +12,13 @@ namespace Dialogs
     {
         private const int FixedPointScale = 4;
 
-        public List<List<Vector2>> CalculateLayout(IList<Vector2> outer, List<Vector2[]> holes)
+        public List<List<Vector2>> CalculateLayout(IList<Vector2> points, List<Vector2[]> contours)
         {
-            PolygonsD subject = new PolygonsD { ToPolygon(outer) };
+            PolygonsD subject = new PolygonsD { ToPolygon(points) };
             PolygonsD clipper = new PolygonsD();
 
-            foreach (Vector2[] hole in holes)
-                clipper.Add(ToPolygon(hole));
+            foreach (Vector2[] contour in contours)
+                clipper.Add(ToPolygon(contour));
 
             PolygonsD solution = PolygonClipping.Intersection(
                 subject,
