@@ -316,13 +316,13 @@ namespace Cartogram2
             base.CancelButton = button2;
         }
 
-        private void RunHidden(Action aa)
+        private void RunHidden(Action action)
         {
             bool modal = base.Modal;
             base.Hide();
             try
             {
-                aa();
+                action();
             }
             finally
             {
@@ -334,7 +334,7 @@ namespace Cartogram2
             }
         }
 
-        private void PickNewItem(ComboBox aa)
+        private void PickNewItem(ComboBox combo)
         {
             if (this.newItemProvider == null)
             {
@@ -347,11 +347,11 @@ namespace Cartogram2
                 {
                     return;
                 }
-                if (!aa.Items.Contains(text))
+                if (!combo.Items.Contains(text))
                 {
-                    aa.Items.Add(text);
+                    combo.Items.Add(text);
                 }
-                aa.SelectedItem = text;
+                combo.SelectedItem = text;
             });
         }
 
@@ -373,123 +373,123 @@ namespace Cartogram2
             this.RunHidden(new Action(this.ApplyPickedNullable));
         }
 
-        private void RefreshCount(Func<int> aa, Label ab)
+        private void RefreshCount(Func<int> pick, Label info)
         {
-            if (aa == null)
+            if (pick == null)
             {
                 return;
             }
             this.RunHidden(delegate ()
             {
-                int num = aa();
-                ab.Text = ((num > 0) ? (Resources.StringTable.GetString454() + num.ToString()) : Resources.StringTable.GetString195());
+                int num = pick();
+                info.Text = ((num > 0) ? (Resources.StringTable.GetString454() + num.ToString()) : Resources.StringTable.GetString195());
             });
         }
 
-        private Button CreateBoxButton(string aa, Action ab)
+        private Button CreateBoxButton(string tip, Action action)
         {
             Button button = new Button();
             button.Image = IconFactory.BoxIcon();
             button.FlatStyle = FlatStyle.Standard;
             button.Click += delegate (object _, EventArgs __)
             {
-                ab();
+                action();
             };
-            this.toolTip.SetToolTip(button, aa);
+            this.toolTip.SetToolTip(button, tip);
             return button;
         }
 
-        private Button CreateCrossButton(string aa, Action ab)
+        private Button CreateCrossButton(string tip, Action action)
         {
             Button button = new Button();
             button.Image = IconFactory.CrossIcon();
             button.FlatStyle = FlatStyle.Standard;
             button.Click += delegate (object _, EventArgs __)
             {
-                ab();
+                action();
             };
-            this.toolTip.SetToolTip(button, aa);
+            this.toolTip.SetToolTip(button, tip);
             return button;
         }
 
-        private static string FormatNumber(double aa)
+        private static string FormatNumber(double value)
         {
-            return aa.ToString(Resources.StringTable.GetString246(), CultureInfo.InvariantCulture);
+            return value.ToString(Resources.StringTable.GetString246(), CultureInfo.InvariantCulture);
         }
 
-        private static double ParseScale(string aa, double ab)
+        private static double ParseScale(string text, double fallback)
         {
-            if (string.IsNullOrEmpty(aa))
+            if (string.IsNullOrEmpty(text))
             {
-                return ab;
+                return fallback;
             }
-            int num = aa.IndexOf(':');
-            return CartogramSettingsForm.ParseNumber(((num >= 0) ? aa.Substring(num + 1) : aa).Trim(), ab);
+            int num = text.IndexOf(':');
+            return CartogramSettingsForm.ParseNumber(((num >= 0) ? text.Substring(num + 1) : text).Trim(), fallback);
         }
 
-        private static Control[] CreateRow(string aa, Control ab)
+        private static Control[] CreateRow(string caption, Control field)
         {
             Label label = new Label();
-            label.Text = aa;
+            label.Text = caption;
             label.Size = new Size(180, 20);
-            ab.Size = new Size(280, 22);
+            field.Size = new Size(280, 22);
             return new Control[]
             {
                 label,
-                ab
+                field
             };
         }
 
-        private Control[] CreateRowWithTip(string aa, Control ab, string ac)
+        private Control[] CreateRowWithTip(string caption, Control field, string tip)
         {
-            Control[] array = CartogramSettingsForm.CreateRow(aa, ab);
-            this.toolTip.SetToolTip(array[0], ac);
-            this.toolTip.SetToolTip(array[1], ac);
+            Control[] array = CartogramSettingsForm.CreateRow(caption, field);
+            this.toolTip.SetToolTip(array[0], tip);
+            this.toolTip.SetToolTip(array[1], tip);
             return array;
         }
 
-        private static Control[] CreateRow(string aa, Control ab, Button ac)
+        private static Control[] CreateRow(string caption, Control field, Button pickButton)
         {
-            Control[] array = CartogramSettingsForm.CreateRow(aa, ab);
-            ab.Size = new Size(250, 22);
-            ac.Size = new Size(26, 24);
+            Control[] array = CartogramSettingsForm.CreateRow(caption, field);
+            field.Size = new Size(250, 22);
+            pickButton.Size = new Size(26, 24);
             return new Control[]
             {
                 array[0],
                 array[1],
-                ac
+                pickButton
             };
         }
 
-        private static Control[] CreateRow(string aa, Label ab, Button ac, Button ad)
+        private static Control[] CreateRow(string caption, Label info, Button pickButton, Button clearButton)
         {
-            Control[] array = CartogramSettingsForm.CreateRow(aa, (Control)ab, ac);
-            ab.AutoSize = false;
-            ab.AutoEllipsis = true;
-            ab.TextAlign = ContentAlignment.MiddleLeft;
-            ab.Size = new Size(218, 22);
-            ad.Size = new Size(26, 24);
+            Control[] array = CartogramSettingsForm.CreateRow(caption, (Control)info, pickButton);
+            info.AutoSize = false;
+            info.AutoEllipsis = true;
+            info.TextAlign = ContentAlignment.MiddleLeft;
+            info.Size = new Size(218, 22);
+            clearButton.Size = new Size(26, 24);
             return new Control[]
             {
                 array[0],
                 array[1],
-                ac,
-                ad
+                pickButton,
+                clearButton
             };
         }
 
-        private static Control[] CreateFullRow(Control aa)
+        private static Control[] CreateFullRow(Control field)
         {
-            aa.Size = new Size(464, (aa is Button) ? 26 : 22);
+            field.Size = new Size(464, (field is Button) ? 26 : 22);
             return new Control[]
             {
-                aa
+                field
             };
         }
 
-        private static TabPage CreatePage(string aa, params Control[][] rows)
+        private static TabPage CreatePage(string title, params Control[][] rows)
         {
-            TabPage tabPage = new TabPage(aa);
+            TabPage tabPage = new TabPage(title);
             tabPage.AutoScroll = true;
             int num = 14;
             foreach (Control[] array in rows)
@@ -520,15 +520,15 @@ namespace Cartogram2
             return tabPage;
         }
 
-        private static double ParseNumber(string aa, double ab)
+        private static double ParseNumber(string text, double fallback)
         {
-            aa = (aa ?? Resources.StringTable.GetString7()).Replace(',', '.');
+            text = (text ?? Resources.StringTable.GetString7()).Replace(',', '.');
             double result;
-            if (double.TryParse(aa, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
             {
                 return result;
             }
-            return ab;
+            return fallback;
         }
 
         private void OnPickFirstSource()
