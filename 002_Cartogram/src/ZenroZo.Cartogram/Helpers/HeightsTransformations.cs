@@ -84,7 +84,7 @@ namespace Cartogram
         {
             if (values.Length == 0)
                 return 0.0;
-            double sum = (double) 0;
+            double sum = 0.0;
             for (int i = 0; i < values.Length; i++)
                 sum += values[i];
             return sum / values.Length;
@@ -122,7 +122,7 @@ namespace Cartogram
  
             double dX = zeroPoints[1].X - zeroPoints[0].X;
             double dY = zeroPoints[1].Y - zeroPoints[0].Y;
-            double tLength = (double)Math.Sqrt(dX * dX + dY * dY);
+            double tLength = Math.Sqrt(dX * dX + dY * dY);
             if (tLength < 0.000000000001)
                 return null;
  

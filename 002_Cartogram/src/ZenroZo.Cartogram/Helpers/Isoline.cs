@@ -222,7 +222,7 @@ namespace Cartogram
                 double dX = zeroPoint2.X - zeroPoint1.Value.X;
                 double dY = zeroPoint2.Y - zeroPoint1.Value.Y;
  
-                double t = (double)Math.Sqrt(dX * dX + dY * dY);
+                double t = Math.Sqrt(dX * dX + dY * dY);
                 if (t < 0.000000000001)
                     continue;
  

@@ -22,13 +22,13 @@ namespace Cartogram
             switch (db.Insunits)
             {
                 case UnitsValue.Millimeters: // drawing in mm
-                    return (double)sizeExtant;
+                    return sizeExtant;
                 case UnitsValue.Centimeters: // drawing in cm
-                    return (double)sizeExtant / 10.0;
+                    return sizeExtant / 10.0;
                 case UnitsValue.Meters: // drawing in meters
-                    return (double)sizeExtant / 1000.0;
+                    return sizeExtant / 1000.0;
                 default: // unknown to fallback onto assume meters
-                    return (double)sizeExtant / 1000.0;
+                    return sizeExtant / 1000.0;
             }
         }
  
@@ -121,9 +121,9 @@ namespace Cartogram
         {
             int digits = (style.ElevationDigits < 0) ? 0 : style.ElevationDigits;
             int totalDigits = 4 + digits;
-            double textHeightMm = (double)style.ElevationHeightMm;
-            double formulaWidthMm = (double)totalDigits * SymbolWidth + FormulaChars;
-            return textHeightMm * (double)formulaWidthMm;
+            double textHeightMm = style.ElevationHeightMm;
+            double formulaWidthMm = totalDigits * SymbolWidth + FormulaChars;
+            return textHeightMm * formulaWidthMm;
         }
  
         public static ObjectId CreateVolumeBlock(Database db, Transaction tr, StyleSettings style, ObjectId noIconBlockId, ObjectId atributIconBlockId, string incrementMultiplier)
