@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using App.PaverLayout;
+using Clipper2Lib;
 using Enumerations;
 
 namespace Dialogs
@@ -14,21 +15,21 @@ namespace Dialogs
 
         public List<List<Vector2>> CalculateLayout(IList<Vector2> points, List<Vector2[]> contours)
         {
-            PolygonsD subject = new PolygonsD { ToPolygon(points) };
-            PolygonsD clipper = new PolygonsD();
+            PathsD subject = new PathsD { ToPolygon(points) };
+            PathsD clipper = new PathsD();
 
             foreach (Vector2[] contour in contours)
                 clipper.Add(ToPolygon(contour));
 
-            PolygonsD solution = PolygonClipping.Intersection(
+            PathsD solution = Clipper.Intersect(
                 subject,
                 clipper,
-                FillMode.None,
+                FillRule.EvenOdd,
                 FixedPointScale);
 
             var regions = new List<List<Vector2>>();
 
-            foreach (PolygonD polygon in solution)
+            foreach (PathD polygon in solution)
             {
                 if (polygon.Count < 3)
                     continue;
@@ -36,7 +37,7 @@ namespace Dialogs
                 var region = new List<Vector2>(polygon.Count);
 
                 foreach (PointD vertex in polygon)
-                    region.Add(new Vector2(vertex.X, vertex.Y));
+                    region.Add(new Vector2(vertex.x, vertex.y));
 
                 regions.Add(region);
             }
@@ -44,9 +45,9 @@ namespace Dialogs
             return regions;
         }
 
-        private static PolygonD ToPolygon(IList<Vector2> points)
+        private static PathD ToPolygon(IList<Vector2> points)
         {
-            PolygonD polygon = new PolygonD(points.Count);
+            PathD polygon = new PathD(points.Count);
 
             for (int index = 0; index < points.Count; index++)
             {

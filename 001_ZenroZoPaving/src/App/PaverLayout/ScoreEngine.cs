@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ZenroZo.Paving.Core.Layout;
+using Clipper2Lib;
 using Enumerations;
 using Strings;
 
@@ -526,7 +527,7 @@ public static class LayoutEngine
 
     private static void ValidateCoverage(LayoutPlan plan)
     {
-        ClusterList clusters = new ClusterList();
+        PathsD clusters = new PathsD();
         double total = 0.0;
         for (int i = 0; i < plan.Segments.Count; i++)
         {
@@ -540,7 +541,7 @@ public static class LayoutEngine
             total += area;
             clusters.Add(ToCluster(strip));
         }
-        double union = Math.Abs(Clusterer.Area(Clusterer.Union(clusters, null, FillMode.First, 6)));
+        double union = Math.Abs(Clipper.Area(Clipper.Union(clusters, null, FillRule.NonZero, 6)));
         if (total - union > Math.Max(1E-05, total * 1E-06))
         {
             throw Fail("Mold road serialization overlaps itself or contains local double coverage.");
@@ -848,14 +849,14 @@ public static class LayoutEngine
         return ":" + index.ToString(CultureInfo.InvariantCulture) + ":" + ring.ToString(CultureInfo.InvariantCulture) + ":" + position.ToString(CultureInfo.InvariantCulture);
     }
 
-    private static PointCluster ToCluster(IEnumerable<Vector2> points)
+    private static PathD ToCluster(IEnumerable<Vector2> points)
     {
-        PointCluster cluster = new PointCluster();
+        PathD cluster = new PathD();
         foreach (Vector2 point in points)
         {
-            cluster.Add(new ClusterPoint(point.X, point.Y));
+            cluster.Add(new PointD(point.X, point.Y));
         }
-        if (Clusterer.Area(cluster) < 0.0)
+        if (Clipper.Area(cluster) < 0.0)
         {
             cluster.Reverse();
         }

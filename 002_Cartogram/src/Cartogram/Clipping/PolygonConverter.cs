@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Codes;
+using Clipper2Lib;
 
 namespace Cartogram
 {
@@ -8,20 +8,20 @@ namespace Cartogram
     {
         private const int Decimals = 8;
 
-        public static Ring ToRing(Point2D[] points)
+        public static PathD ToRing(Point2D[] points)
         {
-            Ring ring = new Ring(points.Length);
+            PathD ring = new PathD(points.Length);
             for (int i = 0; i < points.Length; i++)
             {
-                ring.Add(new Vertex(points[i].X, points[i].Y));
+                ring.Add(new PointD(points[i].X, points[i].Y));
             }
 
             return ring;
         }
 
-        private static Ring ToOrientedRing(Point2D[] points, bool counterClockwise)
+        private static PathD ToOrientedRing(Point2D[] points, bool counterClockwise)
         {
-            Ring ring = ToRing(points);
+            PathD ring = ToRing(points);
             if ((PolygonMath.SignedArea(points) >= 0d) != counterClockwise)
             {
                 ring.Reverse();
@@ -30,20 +30,20 @@ namespace Cartogram
             return ring;
         }
 
-        public static Point2D[] ToPoints(Ring ring)
+        public static Point2D[] ToPoints(PathD ring)
         {
             Point2D[] points = new Point2D[ring.Count];
             for (int i = 0; i < ring.Count; i++)
             {
-                points[i] = new Point2D(ring[i].X, ring[i].Y);
+                points[i] = new Point2D(ring[i].x, ring[i].y);
             }
 
             return points;
         }
 
-        public static Region ToRegion(PolygonWithHoles shape)
+        public static PathsD ToRegion(PolygonWithHoles shape)
         {
-            Region region = new Region();
+            PathsD region = new PathsD();
             region.Add(ToOrientedRing(shape.Outer, true));
             for (int i = 0; i < shape.Holes.Length; i++)
             {
@@ -53,9 +53,9 @@ namespace Cartogram
             return region;
         }
 
-        public static Region ToRegion(IEnumerable<PolygonWithHoles> shapes)
+        public static PathsD ToRegion(IEnumerable<PolygonWithHoles> shapes)
         {
-            Region region = new Region();
+            PathsD region = new PathsD();
             foreach (PolygonWithHoles shape in shapes)
             {
                 region.Add(ToOrientedRing(shape.Outer, true));
@@ -69,11 +69,11 @@ namespace Cartogram
         }
 
         /// <summary>Groups the rings of a region into outer rings with the holes they contain.</summary>
-        public static List<PolygonWithHoles> SplitToPolygons(Region region)
+        public static List<PolygonWithHoles> SplitToPolygons(PathsD region)
         {
             List<Point2D[]> outers = new List<Point2D[]>();
             List<Point2D[]> holes = new List<Point2D[]>();
-            foreach (Ring ring in region)
+            foreach (PathD ring in region)
             {
                 Point2D[] points = ToPoints(ring);
                 if (points.Length >= 3)
@@ -116,24 +116,24 @@ namespace Cartogram
             return result;
         }
 
-        public static Region Union(Region subject, Region clip)
+        public static PathsD Union(PathsD subject, PathsD clip)
         {
-            return RegionOperations.Union(subject, clip, Phase.Start, Decimals);
+            return Clipper.Union(subject, clip, FillRule.NonZero, Decimals);
         }
 
-        public static Region Difference(Region subject, Region clip)
+        public static PathsD Difference(PathsD subject, PathsD clip)
         {
-            return RegionOperations.Difference(subject, clip, Phase.Start, Decimals);
+            return Clipper.Difference(subject, clip, FillRule.NonZero, Decimals);
         }
 
-        public static Region Intersection(Region subject, Region clip)
+        public static PathsD Intersection(PathsD subject, PathsD clip)
         {
-            return RegionOperations.Intersect(subject, clip, Phase.Start, Decimals);
+            return Clipper.Intersect(subject, clip, FillRule.NonZero, Decimals);
         }
 
-        public static Region Simplify(Region region)
+        public static PathsD Simplify(PathsD region)
         {
-            return RegionOperations.Union(region, new Region(), Phase.Start, Decimals);
+            return Clipper.Union(region, new PathsD(), FillRule.NonZero, Decimals);
         }
     }
 }

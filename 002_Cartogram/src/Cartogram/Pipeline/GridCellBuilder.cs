@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Codes;
+using Clipper2Lib;
 
 namespace Cartogram
 {
@@ -25,7 +25,7 @@ namespace Cartogram
                 localRegions.Add(grid.ToLocal(region));
             }
 
-            Region area = PolygonConverter.ToRegion(localRegions);
+            PathsD area = PolygonConverter.ToRegion(localRegions);
             if (subtract != null && subtract.Count > 0)
             {
                 List<PolygonWithHoles> localSubtract = new List<PolygonWithHoles>(subtract.Count);
@@ -95,12 +95,12 @@ namespace Cartogram
                 {
                     double x = column * grid.CellWidth;
                     double y = row * grid.CellHeight;
-                    Region square = new Region();
-                    Ring ring = new Ring(4);
-                    ring.Add(new Vertex(x, y));
-                    ring.Add(new Vertex(x + grid.CellWidth, y));
-                    ring.Add(new Vertex(x + grid.CellWidth, y + grid.CellHeight));
-                    ring.Add(new Vertex(x, y + grid.CellHeight));
+                    PathsD square = new PathsD();
+                    PathD ring = new PathD(4);
+                    ring.Add(new PointD(x, y));
+                    ring.Add(new PointD(x + grid.CellWidth, y));
+                    ring.Add(new PointD(x + grid.CellWidth, y + grid.CellHeight));
+                    ring.Add(new PointD(x, y + grid.CellHeight));
                     square.Add(ring);
                     foreach (PolygonWithHoles piece in PolygonConverter.SplitToPolygons(PolygonConverter.Intersection(square, area)))
                     {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Cartogram2;
-using Codes;
+using Clipper2Lib;
 
 namespace Cartogram
 {
@@ -27,7 +27,7 @@ namespace Cartogram
             return PolygonConverter.SplitToPolygons(PolygonConverter.Simplify(PolygonConverter.ToRegion(shapes)));
         }
 
-        private static double TotalArea(Region region)
+        private static double TotalArea(PathsD region)
         {
             double total = 0d;
             foreach (PolygonWithHoles shape in PolygonConverter.SplitToPolygons(region))

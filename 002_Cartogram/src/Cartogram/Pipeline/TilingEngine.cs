@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Cartogram.Sampling;
 using Cartogram2;
-using Codes;
+using Clipper2Lib;
 using Resources;
 
 namespace Cartogram
@@ -32,7 +32,7 @@ namespace Cartogram
                 throw new InvalidOperationException(StringTable.GetString406());
             }
 
-            Region combined = PolygonConverter.Intersection(PolygonConverter.ToRegion(first), PolygonConverter.ToRegion(second));
+            PathsD combined = PolygonConverter.Intersection(PolygonConverter.ToRegion(first), PolygonConverter.ToRegion(second));
             List<PolygonWithHoles> area = PolygonConverter.SplitToPolygons(hasReference
                 ? PolygonConverter.Intersection(combined, PolygonConverter.ToRegion(request.ReferenceRegions))
                 : combined);

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Cartogram2;
-using MGeometry = Codes;
+using MGeometry = Clipper2Lib;
  
 namespace Cartogram
 {
@@ -33,7 +33,7 @@ namespace Cartogram
             double maxY;
             PolygonMath.GetBounds(cartBr.Outer, out minX, out minY, out maxX, out maxY);
  
-            MGeometry.Region localPoly = PolygonConverter.ToRegion(Sum(cartBr, -minX, -minY));
+            MGeometry.PathsD localPoly = PolygonConverter.ToRegion(Sum(cartBr, -minX, -minY));
             List<int> faceIndices = elevationRaster.QueryTrianglesInRect(minX, minY, maxX, maxY);
             List<int> designFaceIndices = designRaster.QueryTrianglesInRect(minX, minY, maxX, maxY);
  
@@ -54,7 +54,7 @@ namespace Cartogram
                     continue;
  
                 // prunik trojuhelniku rastru s kartogramem
-                MGeometry.Region precisePoly = PolygonConverter.Intersection(BuildPolygon(p1, p2, p3), localPoly);
+                MGeometry.PathsD precisePoly = PolygonConverter.Intersection(BuildPolygon(p1, p2, p3), localPoly);
  
                 if (precisePoly.Count == 0)
                     continue;
@@ -285,13 +285,13 @@ namespace Cartogram
             t = Math.Max(v.Y, Math.Max(w.Y, x.Y));
         }
  
-        private static MGeometry.Region BuildPolygon(Point3D v, Point3D w, Point3D x)
+        private static MGeometry.PathsD BuildPolygon(Point3D v, Point3D w, Point3D x)
         {
-            MGeometry.Region polygon = new MGeometry.Region();
-            MGeometry.Ring mPoint2dCollection = new MGeometry.Ring(3);
-            mPoint2dCollection.Add(new MGeometry.Vertex(v.X, v.Y));
-            mPoint2dCollection.Add(new MGeometry.Vertex(w.X, w.Y));
-            mPoint2dCollection.Add(new MGeometry.Vertex(x.X, x.Y));
+            MGeometry.PathsD polygon = new MGeometry.PathsD();
+            MGeometry.PathD mPoint2dCollection = new MGeometry.PathD(3);
+            mPoint2dCollection.Add(new MGeometry.PointD(v.X, v.Y));
+            mPoint2dCollection.Add(new MGeometry.PointD(w.X, w.Y));
+            mPoint2dCollection.Add(new MGeometry.PointD(x.X, x.Y));
             polygon.Add(mPoint2dCollection);
  
             return polygon;
