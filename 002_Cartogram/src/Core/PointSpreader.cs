@@ -411,7 +411,7 @@ namespace Cartogram2
             var 当前点 = TransformPoint(虚拟点, X, Y, 速度, 匹配比例, 倾角);
             var 差值X = 目标点.X - 当前点.X;
             var 差值Y = 目标点.Y - 当前点.Y;
-            if (Math.Sqrt(差值X * 差值X + 差值Y * 差值Y) < 最小速度线 * 0.05 * 匹配比例)
+            if (Math.Sqrt(差值X * 差值X + 差值Y * 差值Y) < 最小速度线 * SnapRatio * 匹配比例)
             {
                 return 速度;
             }

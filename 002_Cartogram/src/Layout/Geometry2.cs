@@ -163,7 +163,7 @@ internal static class Geometry2
 	/// <param name="tolerance">The comparison tolerance.</param>
 	public static bool SegmentsWithin(Point2D start1, Point2D end1, Point2D start2, Point2D end2, double tolerance)
 	{
-		return SegmentDistance(start1, end1, start2, end2) <= 2.0 * tolerance + 1E-09;
+		return SegmentDistance(start1, end1, start2, end2) <= 2.0 * tolerance + Epsilon;
 	}
 
 	/// <summary>
@@ -183,6 +183,6 @@ internal static class Geometry2
 		Point2D corner2 = new Point2D(box.Right, box.Top);
 		Point2D corner3 = new Point2D(box.Right, box.Bottom);
 		Point2D corner4 = new Point2D(box.Left, box.Bottom);
-		return Math.Min(Math.Min(SegmentDistance(start, end, corner1, corner2), SegmentDistance(start, end, corner2, corner3)), Math.Min(SegmentDistance(start, end, corner3, corner4), SegmentDistance(start, end, corner4, corner1))) <= tolerance + 1E-09;
+		return Math.Min(Math.Min(SegmentDistance(start, end, corner1, corner2), SegmentDistance(start, end, corner2, corner3)), Math.Min(SegmentDistance(start, end, corner3, corner4), SegmentDistance(start, end, corner4, corner1))) <= tolerance + Epsilon;
 	}
 }

@@ -169,7 +169,7 @@ namespace App.PaverLayout {
 			if (Math.Abs(bulge) < 1e-12) { return result; }
 			double sweep = 4 * Math.Atan(bulge);
 			double chord = Math.Sqrt((end.X - start.X) * (end.X - start.X) + (end.Y - start.Y) * (end.Y - start.Y));
-			if (chord < 1e-9) { return result; }
+			if (chord < Epsilon) { return result; }
 			double radius = chord / (2 * Math.Sin(Math.Abs(sweep) / 2));
 			double step = 2 * Math.Acos(Math.Max(0, 1 - tolerance / radius));
 			int segments = Math.Max(2, (int) Math.Ceiling(Math.Abs(sweep) / Math.Max(step, 1e-3)));

@@ -17,7 +17,7 @@ internal static class PavingDrawer {
         ObjectId layerId = LayerHelper.EnsureLayer(database, tr, StringTable.Text376());
         BlockTableRecord space = (BlockTableRecord)tr.GetObject(database.CurrentSpaceId, OpenMode.ForWrite);
 
-        if (model.Input.IsDetailed || scene.Pieces.Count <= 100000)
+        if (model.Input.IsDetailed || scene.Pieces.Count <= LayoutGenerator.MaxItemCount)
             DrawTiles(tr, space, layerId, model, scene);
         else
             DrawOutline(tr, space, layerId, model, scene);

@@ -84,7 +84,7 @@ public static class LayoutEngine
     {
         LayoutPlan plan = CreatePlan(input);
         long estimate = EstimatePieceCount(input);
-        if (estimate > 500000L)
+        if (estimate > LayoutGenerator.MaxSegmentCount)
         {
             throw new LayoutLimitException(estimate);
         }
@@ -362,7 +362,7 @@ public static class LayoutEngine
                 points.RemoveAt(0);
             }
             profile.AddRange(points);
-            if (profile.Count > 50000)
+            if (profile.Count > MaxProfilePoints)
             {
                 throw Fail("Mold road profile is too dense.");
             }
@@ -394,9 +394,9 @@ public static class LayoutEngine
         {
             throw Fail("Mold road segment points traverse in an inconsistent direction.");
         }
-        double angleStep = 2.0 * Math.Acos(Math.Max(-1.0, Math.Min(1.0, 1.0 - 5E-05 / radius)));
+        double angleStep = 2.0 * Math.Acos(Math.Max(-1.0, Math.Min(1.0, 1.0 - ChordTolerance / radius)));
         double stepCount = Math.Ceiling(Math.Abs(sweep) / Math.Max(angleStep, 1E-12));
-        if (stepCount > 50000.0)
+        if (stepCount > MaxProfilePoints)
         {
             throw Fail("Mold road arc is too fine for manufacturing output.");
         }
@@ -565,7 +565,7 @@ public static class LayoutEngine
         phase = PositiveModulo(phase, pitch);
         long first = (long)Math.Floor((min - phase - plan.PieceWidth) / pitch);
         long last = (long)Math.Ceiling((max - phase) / pitch);
-        if (last - first > 500000)
+        if (last - first > LayoutGenerator.MaxSegmentCount)
         {
             throw new LayoutLimitException(last - first);
         }
@@ -685,7 +685,7 @@ public static class LayoutEngine
         ArcRange(plan, index, inner, outer, out var startAngle, out var endAngle);
         long first = (long)Math.Floor((startAngle - phase) / angleStep) - 1;
         long last = (long)Math.Ceiling((endAngle - phase) / angleStep) + 1;
-        if (last - first > 500000)
+        if (last - first > LayoutGenerator.MaxSegmentCount)
         {
             throw new LayoutLimitException(last - first);
         }
@@ -746,7 +746,7 @@ public static class LayoutEngine
                     IsSliver = (clipped && (area < fullArea / 3.0 - 1E-09 || Geometry2.MinInteriorAngle(polygon.ToArray()) < 44.999999999))
                 });
                 part++;
-                if (result.Pieces.Count > 500000)
+                if (result.Pieces.Count > LayoutGenerator.MaxSegmentCount)
                 {
                     throw new LayoutLimitException(result.Pieces.Count);
                 }

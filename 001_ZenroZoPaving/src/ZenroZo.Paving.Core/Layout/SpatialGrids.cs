@@ -98,9 +98,9 @@ namespace App.PaverLayout
             {
                 LayoutResult engineResult = LayoutEngine.GeneratePaving(input, calculator);
                 AssignMaterials(input, engineResult);
-                if(engineResult.Pieces.Count > 100000)
+                if(engineResult.Pieces.Count > MaxItemCount)
                 {
-                    engineResult.Warnings.Add(Strings.StringTable.Text277() + engineResult.Pieces.Count + Strings.StringTable.Text170() + 100000 + Strings.StringTable.Text278() + (input.IsDetailed ? Strings.StringTable.Text280() : Strings.StringTable.Text279()));
+                    engineResult.Warnings.Add(Strings.StringTable.Text277() + engineResult.Pieces.Count + Strings.StringTable.Text170() + MaxItemCount + Strings.StringTable.Text278() + (input.IsDetailed ? Strings.StringTable.Text280() : Strings.StringTable.Text279()));
                 }
                 return engineResult;
             }
@@ -117,7 +117,7 @@ namespace App.PaverLayout
                 result.Warnings.Add(Strings.StringTable.Text281());
                 return result;
             }
-            if(EstimateTileCount(input) > 500000)
+            if(EstimateTileCount(input) > MaxSegmentCount)
             {
                 throw new LayoutLimitException(EstimateTileCount(input));
             }
@@ -178,9 +178,9 @@ namespace App.PaverLayout
                 LayoutRunning(input, angle, localAreas, context, calculator, minX, minY, maxX, maxY, result);
             }
             AssignMaterials(input, result);
-            if(result.Pieces.Count > 100000)
+            if(result.Pieces.Count > MaxItemCount)
             {
-                result.Warnings.Add(input.IsDetailed ? Strings.StringTable.Text277() + result.Pieces.Count + Strings.StringTable.Text170() + 100000 + Strings.StringTable.Text289() : Strings.StringTable.Text277() + result.Pieces.Count + Strings.StringTable.Text170() + 100000 + Strings.StringTable.Text288());
+                result.Warnings.Add(input.IsDetailed ? Strings.StringTable.Text277() + result.Pieces.Count + Strings.StringTable.Text170() + MaxItemCount + Strings.StringTable.Text289() : Strings.StringTable.Text277() + result.Pieces.Count + Strings.StringTable.Text170() + MaxItemCount + Strings.StringTable.Text288());
             }
             return result;
         }
@@ -276,7 +276,7 @@ namespace App.PaverLayout
                     Column = column,
                     Area = input.TileWidth * input.TileHeight
                 });
-                if(result.Pieces.Count > 500000)
+                if(result.Pieces.Count > MaxSegmentCount)
                 {
                     throw new LayoutLimitException(result.Pieces.Count);
                 }
@@ -328,7 +328,7 @@ namespace App.PaverLayout
                     Area = area,
                     IsSliver = isSliver
                 });
-                if(result.Pieces.Count > 500000)
+                if(result.Pieces.Count > MaxSegmentCount)
                 {
                     throw new LayoutLimitException(result.Pieces.Count);
                 }

@@ -533,9 +533,9 @@ internal sealed class PaverLayoutDialog : Form
         GetInput().MaterialSequences = sequenceRadio.Checked ? sequences.Select(delegate(string[] a) { return (string[])a.Clone(); }).ToList() : new List<string[]>();
         GetInput().IsDetailed = detailedCheck.Checked;
 
-        if (GetInput().IsDetailed && LayoutGenerator.EstimateTileCount(GetInput()) > 100000)
+        if (GetInput().IsDetailed && LayoutGenerator.EstimateTileCount(GetInput()) > LayoutGenerator.MaxItemCount)
         {
-            if (MessageBox.Show(this, StringTable.Text169() + LayoutGenerator.EstimateTileCount(GetInput()).ToString() + StringTable.Text170() + (100000).ToString() + StringTable.Text171(),
+            if (MessageBox.Show(this, StringTable.Text169() + LayoutGenerator.EstimateTileCount(GetInput()).ToString() + StringTable.Text170() + LayoutGenerator.MaxItemCount.ToString() + StringTable.Text171(),
                 StringTable.Text048(), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
         }
 

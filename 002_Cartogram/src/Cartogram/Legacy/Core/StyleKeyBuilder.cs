@@ -40,7 +40,7 @@ namespace Cartogram2
         public static string BuildNodeSignature(StyleSettings settings)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Append(5).Append(';');
+            stringBuilder.Append(SignatureVersion).Append(';');
             stringBuilder.Append(FormatMm(settings.ElevationHeightMm));
             stringBuilder.Append(settings.ElevationDigits).Append(';');
             stringBuilder.Append(settings.ProjectElevation.LayerName).Append('|');
@@ -53,7 +53,7 @@ namespace Cartogram2
         public static string BuildFaceSignature(StyleSettings settings)
         {
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Append(5).Append(';');
+            stringBuilder.Append(SignatureVersion).Append(';');
             stringBuilder.Append(FormatMm(settings.VolumeHeightMm));
             stringBuilder.Append(settings.ShowCellNumber ? StringTable.GetString361() : StringTable.GetString191());
             stringBuilder.Append(settings.ShowAreas ? StringTable.GetString361() : StringTable.GetString191());
