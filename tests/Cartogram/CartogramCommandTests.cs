@@ -68,8 +68,8 @@ public class CartogramCommandTests
         Assert.Contains("фигур 1, насыпь 533.3 м3, выемка 0.0 м3", output);
         var region = Model();
         Assert.Single(region.OuterRings);
-        Assert.Equal("Факт", region.Group);
-        Assert.Equal("Проект", region.Key);
+        Assert.Equal("Факт", region.FactSurfaceName);
+        Assert.Equal("Проект", region.ProjectSurfaceName);
         Assert.Contains(" : SOLID PreDefined ", TestHost.Type("LIST"));
         Assert.Single(Entities<BlockReference>(b => XDataHelper.GetSecondXDataString(b) == "cell-block"));
         Assert.Single(Entities<Table>());
@@ -148,7 +148,7 @@ public class CartogramCommandTests
         Assert.Contains("n0|node-block", leaders);
         Assert.Contains("c2|cell-block", leaders);
         var region = Model();
-        Assert.NotNull(region.Children[0].SouthEast);
+        Assert.NotNull(region.Nodes[0].SouthEast);
         Assert.NotNull(region.Cells.Single(c => c.Column == 2).Position);
     }
 

@@ -51,8 +51,8 @@ public class CartogramComputationTests
     {
         MakeSurfaces();
         var region = Run((Channel)method);
-        Assert.Equal(fill, region.MaxX, 2);
-        Assert.Equal(cut, region.MinXBound, 2);
+        Assert.Equal(fill, region.TotalFillVolume, 2);
+        Assert.Equal(cut, region.TotalCutVolume, 2);
         Assert.Equal(2, region.Cells.Count);
     }
 
@@ -66,8 +66,8 @@ public class CartogramComputationTests
         TestHost.Type("TINSURFACE", "Факт", "0,0,0 20,0,0 20,20,0", "0,0,0 20,20,0 0,20,0", "");
         TestHost.Type("TINSURFACE", "Проект", "0,0,-2 20,0,-2 20,20,2", "0,0,-2 20,20,2 0,20,0", "");
         var region = Run(Channel.None);
-        Assert.Equal(66.667, region.MaxX, 2);
-        Assert.Equal(300, region.MinXBound, 2);
+        Assert.Equal(66.667, region.TotalFillVolume, 2);
+        Assert.Equal(300, region.TotalCutVolume, 2);
     }
 }
 
@@ -121,8 +121,8 @@ public class CartogramCellTests
         MakeSurfaces(40);
         var region = Run(20);
         region.Cells[0].Position = new Offset2D(1.5, -2);
-        region.Children[0].SouthEast = new Offset2D(3, 4);
-        region.Origin = new Offset2D(-1, 0.25);
+        region.Nodes[0].SouthEast = new Offset2D(3, 4);
+        region.TableOffset = new Offset2D(-1, 0.25);
         var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction())
         {
@@ -134,7 +134,7 @@ public class CartogramCellTests
             var loaded = ModelRecordStore.LoadModel(db, tr, region.Identifier);
             Assert.Equal(ModelJson.Serialize(region), ModelJson.Serialize(loaded));
             Assert.Equal(-2, loaded.Cells[0].Position.Y);
-            Assert.Equal(3, loaded.Children[0].SouthEast.X);
+            Assert.Equal(3, loaded.Nodes[0].SouthEast.X);
         }
     }
 

@@ -38,14 +38,14 @@ namespace Cartogram
             tr.AddNewlyCreatedDBObject(table, true);
             FillTable(table, report);
             table.Position = new Point3d(insertPoint.X, insertPoint.Y, 0);
-            table.Direction = new Vector3d(Math.Cos(region.Margin), Math.Sin(region.Margin), 0);
+            table.Direction = new Vector3d(Math.Cos(region.Rotation), Math.Sin(region.Rotation), 0);
             table.GenerateLayout();
 
             AlignToRegion(table, region, report, insertPoint);
 
-            if (region.Origin != null)
+            if (region.TableOffset != null)
             {
-                Point2D moved = Transform.TransformPoint(new Point2D(((BlockReference)table).Position.X, ((BlockReference)table).Position.Y), 0, 0, region.Origin, scale, region.Margin);
+                Point2D moved = Transform.TransformPoint(new Point2D(((BlockReference)table).Position.X, ((BlockReference)table).Position.Y), 0, 0, region.TableOffset, scale, region.Rotation);
                 ((BlockReference)table).Position = new Point3d(moved.X, moved.Y, 0);
             }
 
@@ -64,11 +64,11 @@ namespace Cartogram
             int column = FindAlignColumn(report);
             if (column < 0) return;
 
-            double cos = Math.Cos(region.Margin);
-            double sin = Math.Sin(region.Margin);
+            double cos = Math.Cos(region.Rotation);
+            double sin = Math.Sin(region.Rotation);
             if (!TryGetNearestEdge(table, column, cos, sin, out double edge)) return;
 
-            GridFrame frame = new GridFrame(new Point2D(region.MinX, region.MinY), region.CellWidth, region.CellHeight, region.Margin);
+            GridFrame frame = new GridFrame(new Point2D(region.OriginX, region.OriginY), region.CellWidth, region.CellHeight, region.Rotation);
             Point2D target = frame.ToWorld(report.CreatePoint(report.Items[column].CumulativeVolume, 0));
             double shift = target.X * cos + target.Y * sin - edge;
             if (Math.Abs(shift) < 1E-09) return;
@@ -126,7 +126,7 @@ namespace Cartogram
             if (input.Segments.Length == 0) return false;
 
             report = EarthworkCalculator.BuildReport(input, region.Style.VolumeHeightMm * scale);
-            GridFrame frame = new GridFrame(new Point2D(region.MinX, region.MinY), region.CellWidth, region.CellHeight, region.Margin);
+            GridFrame frame = new GridFrame(new Point2D(region.OriginX, region.OriginY), region.CellWidth, region.CellHeight, region.Rotation);
             insertPoint = frame.ToWorld(report.CreatePoint(0, 0));
             return true;
         }
@@ -185,15 +185,15 @@ namespace Cartogram
         /// </summary>
         private static void AddCaption(BlockTableRecord modelSpace, Transaction tr, MapRegion region, Table table, ObjectId layerId, ObjectId textStyleId, EarthworkReport report, double scale)
         {
-            double cos = Math.Cos(region.Margin);
-            double sin = Math.Sin(region.Margin);
+            double cos = Math.Cos(region.Rotation);
+            double sin = Math.Sin(region.Rotation);
             double offset = table.Height + TableGapMm * scale;
             Point3d position = new Point3d(((BlockReference)table).Position.X + offset * sin, ((BlockReference)table).Position.Y - offset * cos, 0);
             DBText caption = new DBText();
             caption.TextString = SummaryFormatter.Summarize(region);
             caption.Height = report.Scale;
             caption.TextStyleId = textStyleId;
-            caption.Rotation = region.Margin;
+            caption.Rotation = region.Rotation;
             caption.Position = position;
             if (!layerId.IsNull) ((Entity)caption).LayerId = layerId;
             modelSpace.AppendEntity(caption);

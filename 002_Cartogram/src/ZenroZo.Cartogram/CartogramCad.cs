@@ -60,7 +60,7 @@ namespace Cartogram
                     Label = kinds[index],
                     Control2 = new Point2D(blocks[index].Position.X - centers[index].X, blocks[index].Position.Y - centers[index].Y),
                     StartAngle = GetLeaderOffset(region, kinds[index], blocks[index]),
-                    EndAngle = region.Margin,
+                    EndAngle = region.Rotation,
                     Scale = GetLabelHeight(region, kinds[index], annotationScale)
                 });
             }
@@ -110,7 +110,7 @@ namespace Cartogram
             BlockTableRecord space, Transaction tr, MapRegion region,
             BlockReference block, Point2D anchor, string kind, string key, double labelHeight)
         {
-            LeaderLineWriter.TryAddLeaderLine(space, tr, anchor, block.Position, region.Margin, GetLeaderOffset(region, kind, block), labelHeight,
+            LeaderLineWriter.TryAddLeaderLine(space, tr, anchor, block.Position, region.Rotation, GetLeaderOffset(region, kind, block), labelHeight,
                 block.LayerId, region.Identifier, XDataHelper.ConcatKeys(key, kind));
         }
         private static double GetLabelHeight(MapRegion region, string kind, double scale) =>
@@ -133,7 +133,7 @@ namespace Cartogram
                 return false;
             }
             int node = XDataHelper.ParseIndexSuffix(key, 'n');
-            return node >= 0 && node < region.Children.Count && region.Children[node].SouthEast != null;
+            return node >= 0 && node < region.Nodes.Count && region.Nodes[node].SouthEast != null;
         }
         private static void EraseLeaderLines(
             Database db, Transaction tr, MapRegion region)
@@ -226,18 +226,18 @@ namespace Cartogram
             MapRegion region, StyleSettings style, Point2D position, double scale)
         {
             if (!CartogramTableBuilder.TryBuildLayout(region, scale, out var origin, out var report)) return 0;
-            var solved = Cartogram2.Transform.SolveHandleOffset(origin, 0, 0, region.Origin, scale, region.Margin, position, style.VolumeHeightMm);
-            if (ReferenceEquals(solved, region.Origin)) return 0;
-            region.Origin = solved;
+            var solved = Cartogram2.Transform.SolveHandleOffset(origin, 0, 0, region.TableOffset, scale, region.Rotation, position, style.VolumeHeightMm);
+            if (ReferenceEquals(solved, region.TableOffset)) return 0;
+            region.TableOffset = solved;
             return 1;
         }
         private static int ApplyNodeOffset(
             MapRegion region, StyleSettings style, string key, Point2D position, double scale)
         {
             int index = XDataHelper.ParseIndexSuffix(key, 'n');
-            if (index < 0 || index >= region.Children.Count) return 0;
-            var node = region.Children[index];
-            var solved = Cartogram2.Transform.SolveHandleOffset(new Point2D(node.Spread, node.Top), 0, 0, node.SouthEast, scale, region.Margin, position, style.ElevationHeightMm);
+            if (index < 0 || index >= region.Nodes.Count) return 0;
+            var node = region.Nodes[index];
+            var solved = Cartogram2.Transform.SolveHandleOffset(new Point2D(node.Spread, node.Top), 0, 0, node.SouthEast, scale, region.Rotation, position, style.ElevationHeightMm);
             if (ReferenceEquals(node.SouthEast, solved)) return 0;
             node.SouthEast = solved;
             return 1;
@@ -255,7 +255,7 @@ namespace Cartogram
             if (cell == null) return 0;
             var anchor = GetLabelAnchor(cell);
             if (anchor == null) return 0;
-            var solved = Cartogram2.Transform.SolveHandleOffset(anchor.Value, 0, 0, cell.Position, scale, region.Margin, position, style.VolumeHeightMm);
+            var solved = Cartogram2.Transform.SolveHandleOffset(anchor.Value, 0, 0, cell.Position, scale, region.Rotation, position, style.VolumeHeightMm);
             if (ReferenceEquals(cell.Position, solved)) return 0;
             cell.Position = solved;
             return 1;

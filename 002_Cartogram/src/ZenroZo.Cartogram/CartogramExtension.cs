@@ -96,23 +96,23 @@ namespace Cartogram
 
                 var region = new MapRegion
                 {
-                    Group = form.FirstSourceName(),
-                    Key = form.SecondSourceName(),
-                    MinX = form.ThirdNumericValue(),
-                    MinY = form.FourthNumericValue(),
+                    FactSurfaceName = form.FirstSourceName(),
+                    ProjectSurfaceName = form.SecondSourceName(),
+                    OriginX = form.ThirdNumericValue(),
+                    OriginY = form.FourthNumericValue(),
                     CellWidth = form.FirstNumericValue(),
                     CellHeight = form.SecondNumericValue(),
-                    Margin = form.FifthNumericValue() * Math.PI / 180.0,
-                    Layer = form.SelectedMode(),
-                    Level = form.CheckedFlagIndex(),
-                    Ratio = form.PercentValue(),
+                    Rotation = form.FifthNumericValue() * Math.PI / 180.0,
+                    Method = form.SelectedMode(),
+                    RoundDigits = form.CheckedFlagIndex(),
+                    MergeThreshold = form.PercentValue(),
                     Name = form.FirstRangeText(),
-                    Code = form.SecondRangeText(),
+                    SoilName = form.SecondRangeText(),
                     Style = form.BuildStyleSettings()
                 };
                 region.OuterRings.AddRange(outer.Select(p => p.Outer));
                 region.InnerRings.AddRange(inner.Select(p => p.Outer));
-                region.Holes.AddRange(lines);
+                region.FeatureLines.AddRange(lines);
                 using (doc.LockDocument())
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
@@ -152,7 +152,7 @@ namespace Cartogram
                 }
 
                 region.Identifier = old.Identifier;
-                region.Origin = old.Origin;
+                region.TableOffset = old.TableOffset;
                 ModelMatcher.TransferAttributes(old, region);
                 XDataHelper.EraseEntitiesWithXDataValue(db, tr, old.Identifier);
                 DrawAndSave(db, tr, ed, region);
@@ -214,7 +214,7 @@ namespace Cartogram
                 }
 
                 double width = kind == Resources.StringTable.GetString149() ? CellLabelWriter.CalculateLabelWidth(region.Style) * block.ScaleFactors.X : 0;
-                var jig = new BlockMoveJig(tr, block, new Point3d(anchor.X, anchor.Y, 0), region.Margin, width);
+                var jig = new BlockMoveJig(tr, block, new Point3d(anchor.X, anchor.Y, 0), region.Rotation, width);
                 PromptResult dragged = ed.Drag(jig);
                 jig.ClearEntities();
                 if (dragged.Status != PromptStatus.OK)
@@ -378,23 +378,23 @@ namespace Cartogram
         /// </summary>
         private static MapRegion Compute(Database db, Transaction tr, Editor ed, MapRegion settings)
         {
-            ObjectId firstId = TinSurfaceHelper.FindSurfaceId(db, tr, settings.Group);
-            ObjectId secondId = TinSurfaceHelper.FindSurfaceId(db, tr, settings.Key);
+            ObjectId firstId = TinSurfaceHelper.FindSurfaceId(db, tr, settings.FactSurfaceName);
+            ObjectId secondId = TinSurfaceHelper.FindSurfaceId(db, tr, settings.ProjectSurfaceName);
             if (firstId.IsNull || secondId.IsNull)
             {
-                ed.WriteMessage("\nНет поверхности «" + (firstId.IsNull ? settings.Group : settings.Key) + "».");
+                ed.WriteMessage("\nНет поверхности «" + (firstId.IsNull ? settings.FactSurfaceName : settings.ProjectSurfaceName) + "».");
                 return null;
             }
 
             TriangleMesh first = TinSurfaceHelper.ExtractSurfaceTriangles(tr, firstId, out Fingerprint firstPrint);
             TriangleMesh second = TinSurfaceHelper.ExtractSurfaceTriangles(tr, secondId, out Fingerprint secondPrint);
-            if (settings.PrimaryBoundary != null && !settings.PrimaryBoundary.Matches(firstPrint))
+            if (settings.FactFingerprint != null && !settings.FactFingerprint.Matches(firstPrint))
             {
-                ed.WriteMessage("\nПоверхность «" + settings.Group + "» изменилась.");
+                ed.WriteMessage("\nПоверхность «" + settings.FactSurfaceName + "» изменилась.");
             }
-            if (settings.SecondaryBoundary != null && !settings.SecondaryBoundary.Matches(secondPrint))
+            if (settings.ProjectFingerprint != null && !settings.ProjectFingerprint.Matches(secondPrint))
             {
-                ed.WriteMessage("\nПоверхность «" + settings.Key + "» изменилась.");
+                ed.WriteMessage("\nПоверхность «" + settings.ProjectSurfaceName + "» изменилась.");
             }
 
             MapRegion region;
@@ -404,15 +404,15 @@ namespace Cartogram
                 {
                     FirstShape = new TriangleGrid(first),
                     SecondShape = new TriangleGrid(second),
-                    Grid = new GridFrame(new Point2D(settings.MinX, settings.MinY), settings.CellWidth, settings.CellHeight, settings.Margin),
+                    Grid = new GridFrame(new Point2D(settings.OriginX, settings.OriginY), settings.CellWidth, settings.CellHeight, settings.Rotation),
                     ReferenceRegions = settings.OuterRings.Select(r => new PolygonWithHoles(r)).ToList(),
                     SubtractRegions = settings.InnerRings.Select(r => new PolygonWithHoles(r)).ToList(),
-                    CutLines = settings.Holes,
-                    Mode = settings.Layer,
-                    Precision = settings.Level,
-                    MinFillRatio = settings.Ratio,
+                    CutLines = settings.FeatureLines,
+                    Mode = settings.Method,
+                    Precision = settings.RoundDigits,
+                    MinFillRatio = settings.MergeThreshold,
                     Title = settings.Name,
-                    Notes = settings.Code
+                    Notes = settings.SoilName
                 });
             }
             catch (System.Exception ex) when (ex is InvalidOperationException || ex is ArgumentException)
@@ -422,10 +422,10 @@ namespace Cartogram
             }
 
             region.Style = settings.Style;
-            region.Group = settings.Group;
-            region.Key = settings.Key;
-            region.PrimaryBoundary = firstPrint;
-            region.SecondaryBoundary = secondPrint;
+            region.FactSurfaceName = settings.FactSurfaceName;
+            region.ProjectSurfaceName = settings.ProjectSurfaceName;
+            region.FactFingerprint = firstPrint;
+            region.ProjectFingerprint = secondPrint;
             return region;
         }
 
@@ -436,8 +436,8 @@ namespace Cartogram
             ModelRecordStore.SaveModel(db, tr, region);
             tr.Commit();
             ed.WriteMessage("\nКартограмма «" + region.Name + "»: фигур " + region.Cells.Count
-                + ", насыпь " + region.MaxX.ToString("F1", CultureInfo.InvariantCulture)
-                + " м3, выемка " + region.MinXBound.ToString("F1", CultureInfo.InvariantCulture) + " м3. "
+                + ", насыпь " + region.TotalFillVolume.ToString("F1", CultureInfo.InvariantCulture)
+                + " м3, выемка " + region.TotalCutVolume.ToString("F1", CultureInfo.InvariantCulture) + " м3. "
                 + SummaryFormatter.Summarize(region));
             if (conflicts > 0)
             {

@@ -64,22 +64,22 @@ namespace Cartogram
 
             MapRegion result = new MapRegion();
             result.Name = request.Title;
-            result.Code = request.Notes;
-            result.MinX = request.Grid.Origin.X;
-            result.MinY = request.Grid.Origin.Y;
+            result.SoilName = request.Notes;
+            result.OriginX = request.Grid.Origin.X;
+            result.OriginY = request.Grid.Origin.Y;
             result.CellWidth = request.Grid.CellWidth;
             result.CellHeight = request.Grid.CellHeight;
-            result.Margin = request.Grid.Angle;
-            result.Layer = request.Mode;
-            result.Level = request.Precision;
-            result.Ratio = request.MinFillRatio;
-            result.OffsetX = hasReference ? Math.Max(0d, referenceArea - coveredArea) : 0d;
-            result.Rank = Math.Max(0, builtCount - cells.Count);
+            result.Rotation = request.Grid.Angle;
+            result.Method = request.Mode;
+            result.RoundDigits = request.Precision;
+            result.MergeThreshold = request.MinFillRatio;
+            result.UncoveredArea = hasReference ? Math.Max(0d, referenceArea - coveredArea) : 0d;
+            result.DiscardedCells = Math.Max(0, builtCount - cells.Count);
 
             double unionArea, intersectionArea;
             OverlapMetrics.MeasureOverlap(request.FirstShape, request.SecondShape, out unionArea, out intersectionArea);
-            result.OffsetY = unionArea;
-            result.Scale = intersectionArea;
+            result.UnionArea = unionArea;
+            result.IntersectionArea = intersectionArea;
 
             if (hasReference)
             {
@@ -101,7 +101,7 @@ namespace Cartogram
             {
                 foreach (Point2D[] line in request.CutLines)
                 {
-                    result.Holes.Add(line);
+                    result.FeatureLines.Add(line);
                 }
             }
 
@@ -136,10 +136,10 @@ namespace Cartogram
                 mapCell.Edges = metrics.Outside;
                 mapCell.Rings = metrics.Rings;
                 result.Cells.Add(mapCell);
-                result.MaxX += metrics.Area;
-                result.MinXBound += metrics.Overlap;
-                result.Height += metrics.Length;
-                result.Depth += metrics.Cost;
+                result.TotalFillVolume += metrics.Area;
+                result.TotalCutVolume += metrics.Overlap;
+                result.TotalFillArea += metrics.Length;
+                result.TotalCutArea += metrics.Cost;
             }
 
             AddSamplePoints(result, request, area);
@@ -237,7 +237,7 @@ namespace Cartogram
                     sample.IsClosed = true;
                 }
 
-                result.Children.Add(sample);
+                result.Nodes.Add(sample);
             }
         }
 

@@ -340,37 +340,37 @@ namespace ZenroZo.Cartogram.Core.Model
         {
             var dto = new ModelDto
             {
-                SchemaVersion = m.DigitCount,
+                SchemaVersion = m.SchemaVersion,
                 Id = m.Identifier,
                 Name = m.Name,
-                SoilName = m.Code,
-                FactSurfaceName = m.Group,
-                ProjectSurfaceName = m.Key,
-                FactFingerprint = ToDto(m.PrimaryBoundary),
-                ProjectFingerprint = ToDto(m.SecondaryBoundary),
-                OriginX = m.MinX,
-                OriginY = m.MinY,
+                SoilName = m.SoilName,
+                FactSurfaceName = m.FactSurfaceName,
+                ProjectSurfaceName = m.ProjectSurfaceName,
+                FactFingerprint = ToDto(m.FactFingerprint),
+                ProjectFingerprint = ToDto(m.ProjectFingerprint),
+                OriginX = m.OriginX,
+                OriginY = m.OriginY,
                 StepX = m.CellWidth,
                 StepY = m.CellHeight,
-                Rotation = m.Margin,
-                Method = (int)m.Layer,
-                RoundDigits = m.Level,
-                MergeThreshold = m.Ratio,
-                TotalFillVolume = m.MaxX,
-                TotalCutVolume = m.MinXBound,
-                TotalFillArea = m.Height,
-                TotalCutArea = m.Depth,
-                UncoveredArea = m.OffsetX,
-                DiscardedCells = m.Rank,
+                Rotation = m.Rotation,
+                Method = (int)m.Method,
+                RoundDigits = m.RoundDigits,
+                MergeThreshold = m.MergeThreshold,
+                TotalFillVolume = m.TotalFillVolume,
+                TotalCutVolume = m.TotalCutVolume,
+                TotalFillArea = m.TotalFillArea,
+                TotalCutArea = m.TotalCutArea,
+                UncoveredArea = m.UncoveredArea,
+                DiscardedCells = m.DiscardedCells,
                 Style = ToDto(m.Style),
-                TableOffset = ToDto(m.Origin),
+                TableOffset = ToDto(m.TableOffset),
                 OuterRings = ToDto(m.OuterRings),
                 InnerRings = ToDto(m.InnerRings),
-                FeatureLines = ToDto(m.Holes),
-                Nodes = new List<NodeDto>(m.Children.Count),
+                FeatureLines = ToDto(m.FeatureLines),
+                Nodes = new List<NodeDto>(m.Nodes.Count),
                 Cells = new List<CellDto>(m.Cells.Count),
             };
-            foreach (var n in m.Children)
+            foreach (var n in m.Nodes)
             {
                 dto.Nodes.Add(new NodeDto
                 {
@@ -403,39 +403,39 @@ namespace ZenroZo.Cartogram.Core.Model
         {
             var m = new MapRegion
             {
-                DigitCount = dto.SchemaVersion,
+                SchemaVersion = dto.SchemaVersion,
                 Identifier = dto.Id,
                 Name = dto.Name,
-                Code = dto.SoilName,
-                Group = dto.FactSurfaceName,
-                Key = dto.ProjectSurfaceName,
-                PrimaryBoundary = FromDto(dto.FactFingerprint),
-                SecondaryBoundary = FromDto(dto.ProjectFingerprint),
-                MinX = dto.OriginX,
-                MinY = dto.OriginY,
+                SoilName = dto.SoilName,
+                FactSurfaceName = dto.FactSurfaceName,
+                ProjectSurfaceName = dto.ProjectSurfaceName,
+                FactFingerprint = FromDto(dto.FactFingerprint),
+                ProjectFingerprint = FromDto(dto.ProjectFingerprint),
+                OriginX = dto.OriginX,
+                OriginY = dto.OriginY,
                 CellWidth = dto.StepX,
                 CellHeight = dto.StepY,
-                Margin = dto.Rotation,
-                Layer = (Channel)dto.Method,
-                Level = dto.RoundDigits,
-                Ratio = dto.MergeThreshold,
-                MaxX = dto.TotalFillVolume,
-                MinXBound = dto.TotalCutVolume,
-                Height = dto.TotalFillArea,
-                Depth = dto.TotalCutArea,
-                OffsetX = dto.UncoveredArea,
-                Rank = dto.DiscardedCells,
+                Rotation = dto.Rotation,
+                Method = (Channel)dto.Method,
+                RoundDigits = dto.RoundDigits,
+                MergeThreshold = dto.MergeThreshold,
+                TotalFillVolume = dto.TotalFillVolume,
+                TotalCutVolume = dto.TotalCutVolume,
+                TotalFillArea = dto.TotalFillArea,
+                TotalCutArea = dto.TotalCutArea,
+                UncoveredArea = dto.UncoveredArea,
+                DiscardedCells = dto.DiscardedCells,
                 Style = FromDto(dto.Style, dto.SchemaVersion),
-                Origin = FromDto(dto.TableOffset),
+                TableOffset = FromDto(dto.TableOffset),
                 OuterRings = FromDto(dto.OuterRings),
                 InnerRings = FromDto(dto.InnerRings),
-                Holes = FromDto(dto.FeatureLines),
+                FeatureLines = FromDto(dto.FeatureLines),
             };
             if (dto.Nodes != null)
             {
                 foreach (var n in dto.Nodes)
                 {
-                    m.Children.Add(new MapBounds
+                    m.Nodes.Add(new MapBounds
                     {
                         Spread = n.X, Top = n.Y, Left = n.Elevation, Right = n.Weight,
                         IsClosed = n.IsLocked, IsHole = n.IsBoundary,
@@ -463,7 +463,7 @@ namespace ZenroZo.Cartogram.Core.Model
                     });
                 }
             }
-            m.DigitCount = 7;
+            m.SchemaVersion = 7;
             return m;
         }
 

@@ -29,9 +29,9 @@ namespace Cartogram2
             double tolerance = step * 0.01;
             double bucketSize = tolerance > 0 ? tolerance : 1e-06;
             var buckets = new Dictionary<long, List<int>>();
-            for (int i = 0; i < target.Children.Count; i++)
+            for (int i = 0; i < target.Nodes.Count; i++)
             {
-                long key = BucketKey(target.Children[i].Spread, target.Children[i].Top, bucketSize);
+                long key = BucketKey(target.Nodes[i].Spread, target.Nodes[i].Top, bucketSize);
                 List<int> bucket;
                 if (!buckets.TryGetValue(key, out bucket))
                 {
@@ -40,14 +40,14 @@ namespace Cartogram2
                 }
                 bucket.Add(i);
             }
-            var used = new bool[target.Children.Count];
-            foreach (var node in source.Children)
+            var used = new bool[target.Nodes.Count];
+            foreach (var node in source.Nodes)
             {
                 if (!HasAttributes(node)) continue;
                 int index = FindNearestNode(target, buckets, used, node.Spread, node.Top, bucketSize, tolerance);
                 if (index < 0) continue;
                 used[index] = true;
-                var match = target.Children[index];
+                var match = target.Nodes[index];
                 match.NorthWest = CloneOffset(node.NorthWest);
                 match.NorthEast = CloneOffset(node.NorthEast);
                 match.SouthWest = CloneOffset(node.SouthWest);
@@ -78,7 +78,7 @@ namespace Cartogram2
                     {
                         int index = bucket[i];
                         if (used[index]) continue;
-                        var candidate = region.Children[index];
+                        var candidate = region.Nodes[index];
                         double ddx = candidate.Spread - x;
                         double ddy = candidate.Top - y;
                         double distance = ddx * ddx + ddy * ddy;

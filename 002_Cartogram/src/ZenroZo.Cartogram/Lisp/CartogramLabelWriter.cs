@@ -38,32 +38,32 @@ namespace Cartogram
                 Point2D anchor = new Point2D(centroid.X, centroid.Y);
                 cell.Size = anchor.X;
                 cell.Ratio = anchor.Y;
-                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, cell.Position, scale, region.Margin);
-                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, new Point3d(labelPoint.X, labelPoint.Y, 0d), scale, region.Margin, layerId);
+                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, cell.Position, scale, region.Rotation);
+                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, new Point3d(labelPoint.X, labelPoint.Y, 0d), scale, region.Rotation, layerId);
                 string key = XDataHelper.MakeNumberedTag(cell.Column);
                 XDataHelper.SetXDataWithTag(reference, region.Identifier, StringTable.GetString432(), key);
                 CellLabelWriter.FillAttributes(database, transaction, reference, blockId, BuildRegionTextValues(cell, style), null);
-                LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, new Point3d(labelPoint.X, labelPoint.Y, 0d), region.Margin, 0d, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString432()));
+                LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, new Point3d(labelPoint.X, labelPoint.Y, 0d), region.Rotation, 0d, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString432()));
             }
         }
         private static void DrawNodeLabels(Database database, BlockTableRecord modelSpace, Transaction transaction, MapRegion region, ObjectId blockId, ObjectId layerId, double scale, double textHeight, double markerRadius)
         {
             StyleSettings style = region.Style;
-            for (int index = 0; index < region.Children.Count; index++)
+            for (int index = 0; index < region.Nodes.Count; index++)
             {
-                MapBounds node = region.Children[index];
+                MapBounds node = region.Nodes[index];
                 if (!node.IsClosed || node.IsValid)
                 {
                     continue;
                 }
                 Point2D anchor = new Point2D(node.Spread, node.Top);
                 string key = XDataHelper.MakeIndexedKey(index);
-                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, node.SouthEast, scale, region.Margin);
+                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, node.SouthEast, scale, region.Rotation);
                 Point3d insertPoint = new Point3d(labelPoint.X, labelPoint.Y, 0d);
-                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, insertPoint, scale, region.Margin, layerId);
+                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, insertPoint, scale, region.Rotation, layerId);
                 XDataHelper.SetXDataWithTag(reference, region.Identifier, StringTable.GetString149(), key);
                 CellLabelWriter.FillAttributes(database, transaction, reference, blockId, BuildContourTextValues(node, style), BuildColorOverrides(node, style));
-                if (!LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, insertPoint, region.Margin, CellLabelWriter.CalculateLabelWidth(style) * scale, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString149())))
+                if (!LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, insertPoint, region.Rotation, CellLabelWriter.CalculateLabelWidth(style) * scale, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString149())))
                 {
                     continue;
                 }

@@ -12,9 +12,9 @@ internal static class ExportRowMapper
             list.Add(new ExportRow
             {
                 Label = item.Name,
-                Category = item.Code,
-                UpperBound = item.MaxX,
-                LowerBound = item.MinXBound
+                Category = item.SoilName,
+                UpperBound = item.TotalFillVolume,
+                LowerBound = item.TotalCutVolume
             });
         }
         return list;

@@ -8,8 +8,8 @@ internal static class SummaryFormatter
 {
     public static string Summarize(MapRegion region)
     {
-        double num = region.Height;
-        double num2 = region.Depth;
+        double num = region.TotalFillArea;
+        double num2 = region.TotalCutArea;
         StringBuilder stringBuilder = new StringBuilder();
         stringBuilder.Append(StringTable.GetString323() + Format(num + num2) + StringTable.GetString324() + Format(num) + StringTable.GetString325() + Format(num2) + StringTable.GetString326());
         return stringBuilder.ToString();

@@ -9,59 +9,59 @@ namespace Cartogram2
     {
         public const int DefaultPrecision = 7;
 
-        public Fingerprint PrimaryBoundary;
+        public Fingerprint FactFingerprint;
 
-        public Fingerprint SecondaryBoundary;
+        public Fingerprint ProjectFingerprint;
 
-        public double MinX;
+        public double OriginX;
 
-        public double MinY;
+        public double OriginY;
 
-        public double Margin;
+        public double Rotation;
 
-        public global::Cartogram.Channel Layer;
+        public global::Cartogram.Channel Method;
 
-        public Offset2D Origin;
+        public Offset2D TableOffset;
 
-        public int DigitCount = 7;
+        public int SchemaVersion = 7;
 
         public string Identifier = Guid.NewGuid().ToString(StringTable.GetString356());
 
         public string Name = StringTable.GetString48();
 
-        public string Code = StringTable.GetString7();
+        public string SoilName = StringTable.GetString7();
 
-        public string Group = StringTable.GetString7();
+        public string FactSurfaceName = StringTable.GetString7();
 
-        public string Key = StringTable.GetString7();
+        public string ProjectSurfaceName = StringTable.GetString7();
 
         public double CellWidth = 20.0;
 
         public double CellHeight = 20.0;
 
-        public int Level = -1;
+        public int RoundDigits = -1;
 
-        public double Ratio = 0.25;
+        public double MergeThreshold = 0.25;
 
-        public double MaxX;
+        public double TotalFillVolume;
 
-        public double MinXBound;
+        public double TotalCutVolume;
 
-        public double Height;
+        public double TotalFillArea;
 
-        public double Depth;
+        public double TotalCutArea;
 
-        public double OffsetX;
+        public double UncoveredArea;
 
-        public double OffsetY;
+        public double UnionArea;
 
-        public double Scale;
+        public double IntersectionArea;
 
-        public int Rank;
+        public int DiscardedCells;
 
-        public double Width
+        public double NetVolume
         {
-            get { return MaxX - MinXBound; }
+            get { return TotalFillVolume - TotalCutVolume; }
         }
 
         public StyleSettings Style = DefaultStyles.CreateDefault();
@@ -70,9 +70,9 @@ namespace Cartogram2
 
         public List<global::Cartogram.Point2D[]> InnerRings = new List<global::Cartogram.Point2D[]>();
 
-        public List<global::Cartogram.Point2D[]> Holes = new List<global::Cartogram.Point2D[]>();
+        public List<global::Cartogram.Point2D[]> FeatureLines = new List<global::Cartogram.Point2D[]>();
 
-        public List<MapBounds> Children = new List<MapBounds>();
+        public List<MapBounds> Nodes = new List<MapBounds>();
 
         public List<GridCell> Cells = new List<GridCell>();
 

@@ -36,11 +36,11 @@ namespace Cartogram
             }
             int index;
             index = XDataHelper.ParseIndexSuffix(key, 'n');
-            if (index < 0 || index >= region.Children.Count)
+            if (index < 0 || index >= region.Nodes.Count)
             {
                 return false;
             }
-            point = new Point2D(region.Children[index].Spread, region.Children[index].Top);
+            point = new Point2D(region.Nodes[index].Spread, region.Nodes[index].Top);
             return true;
         }
 
@@ -54,7 +54,7 @@ namespace Cartogram
                 {
                     return;
                 }
-                cell.Position = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Margin, style.VolumeHeightMm);
+                cell.Position = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Rotation, style.VolumeHeightMm);
                 return;
             }
             if (kind != Resources.StringTable.GetString149())
@@ -63,11 +63,11 @@ namespace Cartogram
             }
             int index;
             index = XDataHelper.ParseIndexSuffix(key, 'n');
-            if (index < 0 || index >= region.Children.Count)
+            if (index < 0 || index >= region.Nodes.Count)
             {
                 return;
             }
-            region.Children[index].SouthEast = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Margin, style.ElevationHeightMm);
+            region.Nodes[index].SouthEast = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Rotation, style.ElevationHeightMm);
         }
 
         public static void EraseTaggedLines(Database database, Transaction transaction, string identifier, string tag)

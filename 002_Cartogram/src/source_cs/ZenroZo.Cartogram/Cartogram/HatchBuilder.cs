@@ -20,7 +20,7 @@ namespace Cartogram
             BlockTable blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
             BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
             double annotationSize = AnnotationScale2.ToAnnotationSize(database, style.PlotScale);
-            double rotationDeg = region.Margin * 180 / Math.PI;
+            double rotationDeg = region.Rotation * 180 / Math.PI;
             Transparency overlayTransparency = ToTransparency(style.OverlayTransparencyPercent);
             List<PolygonWithHoles> cutShapes = new List<PolygonWithHoles>();
             List<PolygonWithHoles> fillShapes = new List<PolygonWithHoles>();
