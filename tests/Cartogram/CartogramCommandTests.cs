@@ -87,7 +87,7 @@ public class CartogramCommandTests
             tr.Commit();
         }
         var region = Model();
-        region.Cells.Single(c => c.Column == 2).IsEdge = true;
+        region.Cells.Single(c => c.CellNumber == 2).IsLabelHidden = true;
         region.Style.HatchFill = true;
         Save(region);
 
@@ -99,7 +99,7 @@ public class CartogramCommandTests
         Assert.Equal(-7, Label("n0").Position.X, 6);
         Assert.Equal(-5, Label("n0").Position.Y, 6);
         Assert.Empty(Entities<BlockReference>(b => XDataHelper.GetThirdXDataString(b) == "c2"));
-        Assert.True(Model().Cells.Single(c => c.Column == 2).IsEdge);
+        Assert.True(Model().Cells.Single(c => c.CellNumber == 2).IsLabelHidden);
         Assert.Contains(" : _USER UserDefined ", TestHost.Type("LIST"));
     }
 
@@ -149,7 +149,7 @@ public class CartogramCommandTests
         Assert.Contains("c2|cell-block", leaders);
         var region = Model();
         Assert.NotNull(region.Nodes[0].SouthEast);
-        Assert.NotNull(region.Cells.Single(c => c.Column == 2).Position);
+        Assert.NotNull(region.Cells.Single(c => c.CellNumber == 2).LabelOffset);
     }
 
     [Fact]

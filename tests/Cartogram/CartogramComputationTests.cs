@@ -107,11 +107,11 @@ public class CartogramCellTests
     {
         MakeSurfaces(60);
         var region = Run(20);
-        var cells = region.Cells.OrderBy(c => c.Column).ToList();
-        Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, cells.Select(c => c.Column));
-        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0), (2, 1), (2, 0) }, cells.Select(c => (c.Row, c.Band)));
-        Assert.All(cells, c => Assert.Equal(400, c.Feature.NetArea, 6));
-        Assert.All(cells, c => Assert.Equal(400, c.Population, 6));
+        var cells = region.Cells.OrderBy(c => c.CellNumber).ToList();
+        Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, cells.Select(c => c.CellNumber));
+        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0), (2, 1), (2, 0) }, cells.Select(c => (c.ColumnIndex, c.RowIndex)));
+        Assert.All(cells, c => Assert.Equal(400, c.Shape.NetArea, 6));
+        Assert.All(cells, c => Assert.Equal(400, c.FillVolume, 6));
         Assert.Equal(3, GridBuilder.BuildGrid(region, 0).Segments.Length);
     }
 
@@ -120,7 +120,7 @@ public class CartogramCellTests
     {
         MakeSurfaces(40);
         var region = Run(20);
-        region.Cells[0].Position = new Offset2D(1.5, -2);
+        region.Cells[0].LabelOffset = new Offset2D(1.5, -2);
         region.Nodes[0].SouthEast = new Offset2D(3, 4);
         region.TableOffset = new Offset2D(-1, 0.25);
         var db = Host.Document.Database;
@@ -133,7 +133,7 @@ public class CartogramCellTests
         {
             var loaded = ModelRecordStore.LoadModel(db, tr, region.Identifier);
             Assert.Equal(ModelJson.Serialize(region), ModelJson.Serialize(loaded));
-            Assert.Equal(-2, loaded.Cells[0].Position.Y);
+            Assert.Equal(-2, loaded.Cells[0].LabelOffset.Y);
             Assert.Equal(3, loaded.Nodes[0].SouthEast.X);
         }
     }

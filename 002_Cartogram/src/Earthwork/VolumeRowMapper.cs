@@ -12,13 +12,13 @@ namespace Cartogram2
             foreach (GridCell cell in region.Cells)
             {
                 var row = new VolumeRow();
-                row.Number = cell.Column;
-                row.Group = cell.Row;
-                row.Kind = cell.Band;
-                row.X = cell.Value;
-                row.Y = cell.Offset;
-                row.Z = cell.Population;
-                row.Weight = cell.Area;
+                row.Number = cell.CellNumber;
+                row.Group = cell.ColumnIndex;
+                row.Kind = cell.RowIndex;
+                row.X = cell.FillArea;
+                row.Y = cell.CutArea;
+                row.Z = cell.FillVolume;
+                row.Weight = cell.CutVolume;
                 rows.Add(row);
             }
 

@@ -128,7 +128,7 @@ namespace Cartogram
                 if (column < 0) return false;
                 foreach (Cartogram2.GridCell cell in region.Cells)
                 {
-                    if (cell.Column == column) return cell.Position != null;
+                    if (cell.CellNumber == column) return cell.LabelOffset != null;
                 }
                 return false;
             }
@@ -250,25 +250,25 @@ namespace Cartogram
             Cartogram2.GridCell cell = null;
             foreach (Cartogram2.GridCell candidate in region.Cells)
             {
-                if (candidate.Column == column) { cell = candidate; break; }
+                if (candidate.CellNumber == column) { cell = candidate; break; }
             }
             if (cell == null) return 0;
             var anchor = GetLabelAnchor(cell);
             if (anchor == null) return 0;
-            var solved = Cartogram2.Transform.SolveHandleOffset(anchor.Value, 0, 0, cell.Position, scale, region.Rotation, position, style.VolumeHeightMm);
-            if (ReferenceEquals(cell.Position, solved)) return 0;
-            cell.Position = solved;
+            var solved = Cartogram2.Transform.SolveHandleOffset(anchor.Value, 0, 0, cell.LabelOffset, scale, region.Rotation, position, style.VolumeHeightMm);
+            if (ReferenceEquals(cell.LabelOffset, solved)) return 0;
+            cell.LabelOffset = solved;
             return 1;
         }
         public static Point2D? GetLabelAnchor(Cartogram2.GridCell cell)
         {
-            if (cell.Size == 0 && cell.Ratio == 0)
+            if (cell.CentroidX == 0 && cell.CentroidY == 0)
             {
-                if (cell.Feature == null) return null;
-                var centroid = PolygonMath.Centroid(cell.Feature.Outer);
+                if (cell.Shape == null) return null;
+                var centroid = PolygonMath.Centroid(cell.Shape.Outer);
                 return new Point2D(centroid.X, centroid.Y);
             }
-            return new Point2D(cell.Size, cell.Ratio);
+            return new Point2D(cell.CentroidX, cell.CentroidY);
         }
         private static bool TryGetPosition(Entity entity, out Point2D position)
         {

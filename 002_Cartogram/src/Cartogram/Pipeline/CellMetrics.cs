@@ -5,18 +5,18 @@ namespace Cartogram
     /// <summary>Measured values and geometry of one grid cell.</summary>
     internal sealed class CellMetrics
     {
-        public double Area;
-        public double Overlap;
-        public double Length;
-        public double Cost;
+        public double FillVolume;
+        public double CutVolume;
+        public double FillArea;
+        public double CutArea;
 
-        public double NetArea
+        public double NetVolume
         {
-            get { return Area - Overlap; }
+            get { return FillVolume - CutVolume; }
         }
 
-        public readonly List<Point2D[]> Rings = new List<Point2D[]>();
-        public readonly List<PolygonWithHoles> Inside = new List<PolygonWithHoles>();
-        public readonly List<PolygonWithHoles> Outside = new List<PolygonWithHoles>();
+        public readonly List<Point2D[]> ZeroLines = new List<Point2D[]>();
+        public readonly List<PolygonWithHoles> FillParts = new List<PolygonWithHoles>();
+        public readonly List<PolygonWithHoles> CutParts = new List<PolygonWithHoles>();
     }
 }

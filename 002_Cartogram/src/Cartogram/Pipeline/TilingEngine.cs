@@ -124,22 +124,22 @@ namespace Cartogram
                 }
 
                 Cartogram2.GridCell mapCell = new Cartogram2.GridCell();
-                mapCell.Column = ranks[i];
-                mapCell.Row = cell.Column;
-                mapCell.Band = cell.Row;
-                mapCell.Feature = cell.Shape;
-                mapCell.Population = metrics.Area;
-                mapCell.Area = metrics.Overlap;
-                mapCell.Value = metrics.Length;
-                mapCell.Offset = metrics.Cost;
-                mapCell.Neighbors = metrics.Inside;
-                mapCell.Edges = metrics.Outside;
-                mapCell.Rings = metrics.Rings;
+                mapCell.CellNumber = ranks[i];
+                mapCell.ColumnIndex = cell.Column;
+                mapCell.RowIndex = cell.Row;
+                mapCell.Shape = cell.Shape;
+                mapCell.FillVolume = metrics.FillVolume;
+                mapCell.CutVolume = metrics.CutVolume;
+                mapCell.FillArea = metrics.FillArea;
+                mapCell.CutArea = metrics.CutArea;
+                mapCell.FillParts = metrics.FillParts;
+                mapCell.CutParts = metrics.CutParts;
+                mapCell.ZeroLines = metrics.ZeroLines;
                 result.Cells.Add(mapCell);
-                result.TotalFillVolume += metrics.Area;
-                result.TotalCutVolume += metrics.Overlap;
-                result.TotalFillArea += metrics.Length;
-                result.TotalCutArea += metrics.Cost;
+                result.TotalFillVolume += metrics.FillVolume;
+                result.TotalCutVolume += metrics.CutVolume;
+                result.TotalFillArea += metrics.FillArea;
+                result.TotalCutArea += metrics.CutArea;
             }
 
             AddSamplePoints(result, request, area);
@@ -209,10 +209,10 @@ namespace Cartogram
 
             foreach (Cartogram2.GridCell cell in result.Cells)
             {
-                AddCorners(samples, cell.Feature.Outer, step);
-                for (int i = 0; i < cell.Feature.Holes.Length; i++)
+                AddCorners(samples, cell.Shape.Outer, step);
+                for (int i = 0; i < cell.Shape.Holes.Length; i++)
                 {
-                    AddCorners(samples, cell.Feature.Holes[i], step);
+                    AddCorners(samples, cell.Shape.Holes[i], step);
                 }
             }
 

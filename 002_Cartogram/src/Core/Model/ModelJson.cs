@@ -387,13 +387,13 @@ namespace ZenroZo.Cartogram.Core.Model
             {
                 dto.Cells.Add(new CellDto
                 {
-                    CellNumber = c.Column, Col = c.Row, Row = c.Band,
-                    FillVolume = c.Population, CutVolume = c.Area,
-                    FillArea = c.Value, CutArea = c.Offset,
-                    CentroidX = c.Size,
-                    CentroidY = c.Ratio,
-                    LabelOffset = ToDto(c.Position),
-                    IsHatched = c.IsEdge,
+                    CellNumber = c.CellNumber, Col = c.ColumnIndex, Row = c.RowIndex,
+                    FillVolume = c.FillVolume, CutVolume = c.CutVolume,
+                    FillArea = c.FillArea, CutArea = c.CutArea,
+                    CentroidX = c.CentroidX,
+                    CentroidY = c.CentroidY,
+                    LabelOffset = ToDto(c.LabelOffset),
+                    IsHatched = c.IsLabelHidden,
                 });
             }
             return dto;
@@ -453,13 +453,13 @@ namespace ZenroZo.Cartogram.Core.Model
                 {
                     m.Cells.Add(new GridCell
                     {
-                        Column = c.CellNumber, Row = c.Col, Band = c.Row,
-                        Population = c.FillVolume, Area = c.CutVolume,
-                        Value = c.FillArea, Offset = c.CutArea,
-                        Size = c.CentroidX,
-                        Ratio = c.CentroidY,
-                        Position = FromDto(c.LabelOffset),
-                        IsEdge = c.IsHatched,
+                        CellNumber = c.CellNumber, ColumnIndex = c.Col, RowIndex = c.Row,
+                        FillVolume = c.FillVolume, CutVolume = c.CutVolume,
+                        FillArea = c.FillArea, CutArea = c.CutArea,
+                        CentroidX = c.CentroidX,
+                        CentroidY = c.CentroidY,
+                        LabelOffset = FromDto(c.LabelOffset),
+                        IsLabelHidden = c.IsHatched,
                     });
                 }
             }

@@ -10,14 +10,14 @@ namespace Cartogram2
             if (source == null || target == null) return;
             TransferNodeAttributes(source, target);
             var sourceCells = new Dictionary<int, GridCell>();
-            foreach (var cell in source.Cells) sourceCells[cell.Column] = cell;
+            foreach (var cell in source.Cells) sourceCells[cell.CellNumber] = cell;
             foreach (var cell in target.Cells)
             {
                 GridCell match;
-                if (sourceCells.TryGetValue(cell.Column, out match))
+                if (sourceCells.TryGetValue(cell.CellNumber, out match))
                 {
-                    cell.Position = CloneOffset(match.Position);
-                    cell.IsEdge = match.IsEdge;
+                    cell.LabelOffset = CloneOffset(match.LabelOffset);
+                    cell.IsLabelHidden = match.IsLabelHidden;
                 }
             }
         }

@@ -62,7 +62,7 @@ namespace Cartogram
                 AddPolygonToResult(result, cartBr, Average(innerRingHeights));
                 return result;
             }
-            result.Rings.Add(innerRingIsoln);
+            result.ZeroLines.Add(innerRingIsoln);
  
             foreach (PolygonWithHoles singleIsoline in PolygonClipper.SplitShape(cartBr, innerRingIsoln))
             {
@@ -144,15 +144,15 @@ namespace Cartogram
  
             if (value >= 0.0)
             {
-                result.Area += area * value;
-                result.Length += area;
-                result.Inside.Add(polygon);
+                result.FillVolume += area * value;
+                result.FillArea += area;
+                result.FillParts.Add(polygon);
                 return;
             }
  
-            result.Overlap += area * -value;
-            result.Cost += area;
-            result.Outside.Add(polygon);
+            result.CutVolume += area * -value;
+            result.CutArea += area;
+            result.CutParts.Add(polygon);
         }
     }
 }

@@ -105,12 +105,12 @@ namespace Cartogram
             }
  
             // transformace do globalnich souradnic
-            for (int i = 0; i < result.Inside.Count; i++)
-                result.Inside[i] = Sum(result.Inside[i], minX, minY);
-            for (int i = 0; i < result.Outside.Count; i++)
-                result.Outside[i] = Sum(result.Outside[i], minX, minY);
-            for (int i = 0; i < result.Rings.Count; i++)
-                result.Rings[i] = Sum(result.Rings[i], minX, minY);
+            for (int i = 0; i < result.FillParts.Count; i++)
+                result.FillParts[i] = Sum(result.FillParts[i], minX, minY);
+            for (int i = 0; i < result.CutParts.Count; i++)
+                result.CutParts[i] = Sum(result.CutParts[i], minX, minY);
+            for (int i = 0; i < result.ZeroLines.Count; i++)
+                result.ZeroLines[i] = Sum(result.ZeroLines[i], minX, minY);
  
             return result;
         }
@@ -167,7 +167,7 @@ namespace Cartogram
                         ComputeValue(cartBr, heightFn, innerRingHeights, decimalPlaces));
                 return;
             }
-            result.Rings.Add(innerRingIsoln);
+            result.ZeroLines.Add(innerRingIsoln);
  
             foreach (PolygonWithHoles singleIsoline in PolygonClipper.SplitShape(cartBr, innerRingIsoln))
             {

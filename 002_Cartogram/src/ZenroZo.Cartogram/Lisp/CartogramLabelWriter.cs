@@ -30,17 +30,17 @@ namespace Cartogram
             StyleSettings style = region.Style;
             foreach (Cartogram2.GridCell cell in region.Cells)
             {
-                if (cell.Feature == null || cell.IsEdge)
+                if (cell.Shape == null || cell.IsLabelHidden)
                 {
                     continue;
                 }
-                Point2D centroid = PolygonMath.Centroid(cell.Feature.Outer);
+                Point2D centroid = PolygonMath.Centroid(cell.Shape.Outer);
                 Point2D anchor = new Point2D(centroid.X, centroid.Y);
-                cell.Size = anchor.X;
-                cell.Ratio = anchor.Y;
-                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, cell.Position, scale, region.Rotation);
+                cell.CentroidX = anchor.X;
+                cell.CentroidY = anchor.Y;
+                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, cell.LabelOffset, scale, region.Rotation);
                 BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, new Point3d(labelPoint.X, labelPoint.Y, 0d), scale, region.Rotation, layerId);
-                string key = XDataHelper.MakeNumberedTag(cell.Column);
+                string key = XDataHelper.MakeNumberedTag(cell.CellNumber);
                 XDataHelper.SetXDataWithTag(reference, region.Identifier, StringTable.GetString432(), key);
                 CellLabelWriter.FillAttributes(database, transaction, reference, blockId, BuildRegionTextValues(cell, style), null);
                 LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, new Point3d(labelPoint.X, labelPoint.Y, 0d), region.Rotation, 0d, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString432()));
@@ -92,11 +92,11 @@ namespace Cartogram
         {
             Dictionary<string, string> values = new Dictionary<string, string>(4)
             {
-                [StringTable.GetString413()] = cell.Column.ToString(CultureInfo.InvariantCulture)
+                [StringTable.GetString413()] = cell.CellNumber.ToString(CultureInfo.InvariantCulture)
             };
-            values[StringTable.GetString415()] = StringTable.GetString322() + cell.Population.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
-            values[StringTable.GetString416()] = StringTable.GetString321() + cell.Area.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
-            values[StringTable.GetString417()] = cell.Value.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture) + StringTable.GetString435() + cell.Offset.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
+            values[StringTable.GetString415()] = StringTable.GetString322() + cell.FillVolume.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
+            values[StringTable.GetString416()] = StringTable.GetString321() + cell.CutVolume.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
+            values[StringTable.GetString417()] = cell.FillArea.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture) + StringTable.GetString435() + cell.CutArea.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
             return values;
         }
         private static string FormatNumber(double value, int digits)

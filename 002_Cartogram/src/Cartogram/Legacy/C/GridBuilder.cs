@@ -21,12 +21,12 @@ internal static class GridBuilder
         int minBand = int.MaxValue;
         foreach (GridCell cell in region.Cells)
         {
-            if (cell.Row < minRow)
-                minRow = cell.Row;
-            if (cell.Row > maxRow)
-                maxRow = cell.Row;
-            if (cell.Band < minBand)
-                minBand = cell.Band;
+            if (cell.ColumnIndex < minRow)
+                minRow = cell.ColumnIndex;
+            if (cell.ColumnIndex > maxRow)
+                maxRow = cell.ColumnIndex;
+            if (cell.RowIndex < minBand)
+                minBand = cell.RowIndex;
         }
 
         int count = maxRow - minRow + 1;
@@ -38,11 +38,11 @@ internal static class GridBuilder
 
         foreach (GridCell cell in region.Cells)
         {
-            int index = cell.Row - minRow;
-            result.LeftDepths[index] += cell.Population;
-            result.RightDepths[index] += cell.Area;
-            result.FinalLeftDepth += cell.Population;
-            result.FinalRightDepth += cell.Area;
+            int index = cell.ColumnIndex - minRow;
+            result.LeftDepths[index] += cell.FillVolume;
+            result.RightDepths[index] += cell.CutVolume;
+            result.FinalLeftDepth += cell.FillVolume;
+            result.FinalRightDepth += cell.CutVolume;
         }
 
         result.RoadWidth = region.CellWidth;

@@ -4,34 +4,34 @@ namespace Cartogram2
 {
     internal sealed class GridCell
     {
-        public int Column;
+        public int CellNumber;
 
-        public int Row;
+        public int ColumnIndex;
 
-        public int Band;
+        public int RowIndex;
 
-        public double Population;
+        public double FillVolume;
 
-        public double Area;
+        public double CutVolume;
 
-        public double Value;
+        public double FillArea;
 
-        public double Offset;
+        public double CutArea;
 
-        public double Size;
+        public double CentroidX;
 
-        public double Ratio;
+        public double CentroidY;
 
-        public Offset2D Position;
+        public Offset2D LabelOffset;
 
-        public bool IsEdge;
+        public bool IsLabelHidden;
 
-        public global::Cartogram.PolygonWithHoles Feature;
+        public global::Cartogram.PolygonWithHoles Shape;
 
-        public List<global::Cartogram.PolygonWithHoles> Neighbors = new List<global::Cartogram.PolygonWithHoles>();
+        public List<global::Cartogram.PolygonWithHoles> FillParts = new List<global::Cartogram.PolygonWithHoles>();
 
-        public List<global::Cartogram.PolygonWithHoles> Edges = new List<global::Cartogram.PolygonWithHoles>();
+        public List<global::Cartogram.PolygonWithHoles> CutParts = new List<global::Cartogram.PolygonWithHoles>();
 
-        public List<global::Cartogram.Point2D[]> Rings = new List<global::Cartogram.Point2D[]>();
+        public List<global::Cartogram.Point2D[]> ZeroLines = new List<global::Cartogram.Point2D[]>();
     }
 }

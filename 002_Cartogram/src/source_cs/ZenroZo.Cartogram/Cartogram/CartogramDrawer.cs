@@ -43,14 +43,14 @@ namespace Cartogram
             BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
             foreach (Cartogram2.GridCell cell in region.Cells)
             {
-                if (cell.Feature != null)
+                if (cell.Shape != null)
                 {
-                    PolylineBuilder.AddClosedPolyline(modelSpace, transaction, cell.Feature.Outer, gridLayer, region.Identifier, Resources.StringTable.GetString420());
-                    foreach (Point2D[] hole in cell.Feature.Holes)
+                    PolylineBuilder.AddClosedPolyline(modelSpace, transaction, cell.Shape.Outer, gridLayer, region.Identifier, Resources.StringTable.GetString420());
+                    foreach (Point2D[] hole in cell.Shape.Holes)
                     {
                         PolylineBuilder.AddClosedPolyline(modelSpace, transaction, hole, gridLayer, region.Identifier, Resources.StringTable.GetString420());
                     }
-                    foreach (Point2D[] ring in cell.Rings)
+                    foreach (Point2D[] ring in cell.ZeroLines)
                     {
                         PolylineBuilder.AddOpenPolyline(modelSpace, transaction, ring, zeroLineLayer, region.Identifier, Resources.StringTable.GetString421());
                     }

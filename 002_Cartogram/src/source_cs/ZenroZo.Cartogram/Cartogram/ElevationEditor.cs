@@ -54,7 +54,7 @@ namespace Cartogram
                 {
                     return;
                 }
-                cell.Position = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Rotation, style.VolumeHeightMm);
+                cell.LabelOffset = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Rotation, style.VolumeHeightMm);
                 return;
             }
             if (kind != Resources.StringTable.GetString149())
@@ -106,7 +106,7 @@ namespace Cartogram
             }
             foreach (Cartogram2.GridCell cell in region.Cells)
             {
-                if (cell.Column == column)
+                if (cell.CellNumber == column)
                 {
                     return cell;
                 }

@@ -26,8 +26,8 @@ namespace Cartogram
             List<PolygonWithHoles> fillShapes = new List<PolygonWithHoles>();
             foreach (Cartogram2.GridCell cell in region.Cells)
             {
-                cutShapes.AddRange(cell.Edges);
-                fillShapes.AddRange(cell.Neighbors);
+                cutShapes.AddRange(cell.CutParts);
+                fillShapes.AddRange(cell.FillParts);
             }
             AddHatchGroup(database, modelSpace, transaction, region, cutShapes, cutHatchLayer, cutOverlayLayer, style.HatchCut, style.CutHatchScaleMm, rotationDeg + style.CutHatchAngleDeg, annotationSize, style.HatchOverlayEnabled, style.CutOverlay.ColorIndex, overlayTransparency, Resources.StringTable.GetString427(), Resources.StringTable.GetString428());
             AddHatchGroup(database, modelSpace, transaction, region, fillShapes, fillHatchLayer, fillOverlayLayer, style.HatchFill, style.FillHatchScaleMm, rotationDeg + style.FillHatchAngleDeg, annotationSize, style.HatchOverlayEnabled, style.FillOverlay.ColorIndex, overlayTransparency, Resources.StringTable.GetString429(), Resources.StringTable.GetString430());
