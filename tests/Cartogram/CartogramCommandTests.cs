@@ -148,7 +148,7 @@ public class CartogramCommandTests
         Assert.Contains("n0|node-block", leaders);
         Assert.Contains("c2|cell-block", leaders);
         var region = Model();
-        Assert.NotNull(region.Nodes[0].SouthEast);
+        Assert.NotNull(region.Nodes[0].LabelOffset);
         Assert.NotNull(region.Cells.Single(c => c.CellNumber == 2).LabelOffset);
     }
 

@@ -121,7 +121,7 @@ public class CartogramCellTests
         MakeSurfaces(40);
         var region = Run(20);
         region.Cells[0].LabelOffset = new Offset2D(1.5, -2);
-        region.Nodes[0].SouthEast = new Offset2D(3, 4);
+        region.Nodes[0].LabelOffset = new Offset2D(3, 4);
         region.TableOffset = new Offset2D(-1, 0.25);
         var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction())
@@ -134,7 +134,7 @@ public class CartogramCellTests
             var loaded = ModelRecordStore.LoadModel(db, tr, region.Identifier);
             Assert.Equal(ModelJson.Serialize(region), ModelJson.Serialize(loaded));
             Assert.Equal(-2, loaded.Cells[0].LabelOffset.Y);
-            Assert.Equal(3, loaded.Nodes[0].SouthEast.X);
+            Assert.Equal(3, loaded.Nodes[0].LabelOffset.X);
         }
     }
 

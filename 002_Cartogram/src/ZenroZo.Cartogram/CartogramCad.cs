@@ -133,7 +133,7 @@ namespace Cartogram
                 return false;
             }
             int node = XDataHelper.ParseIndexSuffix(key, 'n');
-            return node >= 0 && node < region.Nodes.Count && region.Nodes[node].SouthEast != null;
+            return node >= 0 && node < region.Nodes.Count && region.Nodes[node].LabelOffset != null;
         }
         private static void EraseLeaderLines(
             Database db, Transaction tr, MapRegion region)
@@ -237,9 +237,9 @@ namespace Cartogram
             int index = XDataHelper.ParseIndexSuffix(key, 'n');
             if (index < 0 || index >= region.Nodes.Count) return 0;
             var node = region.Nodes[index];
-            var solved = Cartogram2.Transform.SolveHandleOffset(new Point2D(node.Spread, node.Top), 0, 0, node.SouthEast, scale, region.Rotation, position, style.ElevationHeightMm);
-            if (ReferenceEquals(node.SouthEast, solved)) return 0;
-            node.SouthEast = solved;
+            var solved = Cartogram2.Transform.SolveHandleOffset(new Point2D(node.X, node.Y), 0, 0, node.LabelOffset, scale, region.Rotation, position, style.ElevationHeightMm);
+            if (ReferenceEquals(node.LabelOffset, solved)) return 0;
+            node.LabelOffset = solved;
             return 1;
         }
         private static int ApplyCellOffset(

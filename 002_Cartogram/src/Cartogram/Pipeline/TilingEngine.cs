@@ -220,8 +220,8 @@ namespace Cartogram
             foreach (Point2D point in samples.Points)
             {
                 MapBounds sample = new MapBounds();
-                sample.Spread = point.X;
-                sample.Top = point.Y;
+                sample.X = point.X;
+                sample.Y = point.Y;
                 double firstHeight, secondHeight;
                 if (request.FirstShape.TryFindNearestHeight(point.X, point.Y, searchRadius, out firstHeight)
                     && request.SecondShape.TryFindNearestHeight(point.X, point.Y, searchRadius, out secondHeight))
@@ -232,9 +232,9 @@ namespace Cartogram
                         secondHeight = Math.Round(secondHeight, request.Precision);
                     }
 
-                    sample.Left = firstHeight;
-                    sample.Right = secondHeight;
-                    sample.IsClosed = true;
+                    sample.FactElevation = firstHeight;
+                    sample.ProjectElevation = secondHeight;
+                    sample.HasElevations = true;
                 }
 
                 result.Nodes.Add(sample);

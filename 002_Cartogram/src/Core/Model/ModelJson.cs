@@ -374,13 +374,13 @@ namespace ZenroZo.Cartogram.Core.Model
             {
                 dto.Nodes.Add(new NodeDto
                 {
-                    X = n.Spread, Y = n.Top, Elevation = n.Left, Weight = n.Right,
-                    IsLocked = n.IsClosed, IsBoundary = n.IsHole,
+                    X = n.X, Y = n.Y, Elevation = n.FactElevation, Weight = n.ProjectElevation,
+                    IsLocked = n.HasElevations, IsBoundary = n.IsHole,
                     ProjectOffset = ToDto(n.NorthWest),
                     FactOffset = ToDto(n.NorthEast),
                     WorkOffset = ToDto(n.SouthWest),
-                    NominalOffset = ToDto(n.SouthEast),
-                    IsSelected = n.IsValid,
+                    NominalOffset = ToDto(n.LabelOffset),
+                    IsSelected = n.IsLabelHidden,
                 });
             }
             foreach (var c in m.Cells)
@@ -437,13 +437,13 @@ namespace ZenroZo.Cartogram.Core.Model
                 {
                     m.Nodes.Add(new MapBounds
                     {
-                        Spread = n.X, Top = n.Y, Left = n.Elevation, Right = n.Weight,
-                        IsClosed = n.IsLocked, IsHole = n.IsBoundary,
+                        X = n.X, Y = n.Y, FactElevation = n.Elevation, ProjectElevation = n.Weight,
+                        HasElevations = n.IsLocked, IsHole = n.IsBoundary,
                         NorthWest = FromDto(n.ProjectOffset),
                         NorthEast = FromDto(n.FactOffset),
                         SouthWest = FromDto(n.WorkOffset),
-                        SouthEast = FromDto(n.NominalOffset),
-                        IsValid = n.IsSelected,
+                        LabelOffset = FromDto(n.NominalOffset),
+                        IsLabelHidden = n.IsSelected,
                     });
                 }
             }

@@ -31,7 +31,7 @@ namespace Cartogram2
             var buckets = new Dictionary<long, List<int>>();
             for (int i = 0; i < target.Nodes.Count; i++)
             {
-                long key = BucketKey(target.Nodes[i].Spread, target.Nodes[i].Top, bucketSize);
+                long key = BucketKey(target.Nodes[i].X, target.Nodes[i].Y, bucketSize);
                 List<int> bucket;
                 if (!buckets.TryGetValue(key, out bucket))
                 {
@@ -44,21 +44,21 @@ namespace Cartogram2
             foreach (var node in source.Nodes)
             {
                 if (!HasAttributes(node)) continue;
-                int index = FindNearestNode(target, buckets, used, node.Spread, node.Top, bucketSize, tolerance);
+                int index = FindNearestNode(target, buckets, used, node.X, node.Y, bucketSize, tolerance);
                 if (index < 0) continue;
                 used[index] = true;
                 var match = target.Nodes[index];
                 match.NorthWest = CloneOffset(node.NorthWest);
                 match.NorthEast = CloneOffset(node.NorthEast);
                 match.SouthWest = CloneOffset(node.SouthWest);
-                match.SouthEast = CloneOffset(node.SouthEast);
-                match.IsValid = node.IsValid;
+                match.LabelOffset = CloneOffset(node.LabelOffset);
+                match.IsLabelHidden = node.IsLabelHidden;
             }
         }
 
         private static bool HasAttributes(MapBounds node)
         {
-            return node.NorthWest != null || node.NorthEast != null || node.SouthWest != null || node.SouthEast != null || node.IsValid;
+            return node.NorthWest != null || node.NorthEast != null || node.SouthWest != null || node.LabelOffset != null || node.IsLabelHidden;
         }
 
         private static int FindNearestNode(MapRegion region, Dictionary<long, List<int>> buckets, bool[] used, double x, double y, double bucketSize, double tolerance)
@@ -79,8 +79,8 @@ namespace Cartogram2
                         int index = bucket[i];
                         if (used[index]) continue;
                         var candidate = region.Nodes[index];
-                        double ddx = candidate.Spread - x;
-                        double ddy = candidate.Top - y;
+                        double ddx = candidate.X - x;
+                        double ddy = candidate.Y - y;
                         double distance = ddx * ddx + ddy * ddy;
                         if (distance > maxDistance) continue;
                         if (best < 0 || distance < bestDistance || (distance == bestDistance && index < best))

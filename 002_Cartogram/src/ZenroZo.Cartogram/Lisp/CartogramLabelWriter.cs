@@ -52,13 +52,13 @@ namespace Cartogram
             for (int index = 0; index < region.Nodes.Count; index++)
             {
                 MapBounds node = region.Nodes[index];
-                if (!node.IsClosed || node.IsValid)
+                if (!node.HasElevations || node.IsLabelHidden)
                 {
                     continue;
                 }
-                Point2D anchor = new Point2D(node.Spread, node.Top);
+                Point2D anchor = new Point2D(node.X, node.Y);
                 string key = XDataHelper.MakeIndexedKey(index);
-                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, node.SouthEast, scale, region.Rotation);
+                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, node.LabelOffset, scale, region.Rotation);
                 Point3d insertPoint = new Point3d(labelPoint.X, labelPoint.Y, 0d);
                 BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, insertPoint, scale, region.Rotation, layerId);
                 XDataHelper.SetXDataWithTag(reference, region.Identifier, StringTable.GetString149(), key);
@@ -74,15 +74,15 @@ namespace Cartogram
         {
             return new Dictionary<string, string>(3)
             {
-                [StringTable.GetString410()] = FormatNumber(node.Right, style.ElevationDigits),
-                [StringTable.GetString411()] = FormatNumber(node.Left, style.ElevationDigits),
-                [StringTable.GetString412()] = FormatWork(node.Span, style)
+                [StringTable.GetString410()] = FormatNumber(node.ProjectElevation, style.ElevationDigits),
+                [StringTable.GetString411()] = FormatNumber(node.FactElevation, style.ElevationDigits),
+                [StringTable.GetString412()] = FormatWork(node.WorkElevation, style)
             };
         }
         private static IDictionary<string, short> BuildColorOverrides(MapBounds node, StyleSettings style)
         {
             Dictionary<string, short> colors = new Dictionary<string, short>(1);
-            if (node.Span < 0d)
+            if (node.WorkElevation < 0d)
             {
                 colors[StringTable.GetString412()] = style.WorkCutColorIndex;
             }

@@ -4,15 +4,15 @@ namespace Cartogram2
 {
     internal sealed class MapBounds
     {
-        public double Spread;
+        public double X;
 
-        public double Top;
+        public double Y;
 
-        public double Left;
+        public double FactElevation;
 
-        public double Right;
+        public double ProjectElevation;
 
-        public bool IsClosed;
+        public bool HasElevations;
 
         public bool IsHole;
 
@@ -22,13 +22,13 @@ namespace Cartogram2
 
         public Offset2D SouthWest;
 
-        public Offset2D SouthEast;
+        public Offset2D LabelOffset;
 
-        public bool IsValid;
+        public bool IsLabelHidden;
 
-        public double Span
+        public double WorkElevation
         {
-            get { return Right - Left; }
+            get { return ProjectElevation - FactElevation; }
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Cartogram
             {
                 return false;
             }
-            point = new Point2D(region.Nodes[index].Spread, region.Nodes[index].Top);
+            point = new Point2D(region.Nodes[index].X, region.Nodes[index].Y);
             return true;
         }
 
@@ -67,7 +67,7 @@ namespace Cartogram
             {
                 return;
             }
-            region.Nodes[index].SouthEast = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Rotation, style.ElevationHeightMm);
+            region.Nodes[index].LabelOffset = ComputeOffset(newPoint, 0, 0, basePoint, scale, region.Rotation, style.ElevationHeightMm);
         }
 
         public static void EraseTaggedLines(Database database, Transaction transaction, string identifier, string tag)
