@@ -140,7 +140,7 @@ public class PavingRuleTests
 
         Assert.Equal(["A", "B"], rows.Select(r => r.kind));
         Assert.Equal("200x100x60", rows[0].dimensions);
-        Assert.Equal(1.0, rows.Sum(r => r.totalLength), 6);
+        Assert.Equal(1.0, rows.Sum(r => r.totalArea), 6);
         Assert.Equal(45, rows.Sum(r => r.plainCount));
         Assert.Equal(10, rows.Sum(r => r.specialCount));
         Assert.Equal(25, rows[0].plainCount + rows[0].specialCount);
@@ -156,7 +156,7 @@ public class PavingRuleTests
             Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, bytes.Take(3));
             var lines = File.ReadAllLines(path);
             Assert.Equal("Изделие;Размер, мм;Цвет;Целых, шт;Доборных, шт;Площадь, м2;Итого с запасом, шт", lines[0]);
-            Assert.Equal($"S;200x100x60;A;{rows[0].plainCount};{rows[0].specialCount};{rows[0].totalLength:F2};27".Replace(',', '.').Replace("Размер. мм", "Размер, мм"), lines[1]);
+            Assert.Equal($"S;200x100x60;A;{rows[0].plainCount};{rows[0].specialCount};{rows[0].totalArea:F2};27".Replace(',', '.').Replace("Размер. мм", "Размер, мм"), lines[1]);
         }
         finally { File.Delete(path); }
     }

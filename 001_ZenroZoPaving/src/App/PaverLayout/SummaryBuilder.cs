@@ -19,7 +19,7 @@ namespace App.PaverLayout
         public int plainCount;
         public int specialCount;
         public int flaggedCount;
-        public double totalLength;
+        public double totalArea;
         public int ComputeWithMargin(double percent) => (int)Math.Ceiling(Math.Round((plainCount + specialCount) * (1d + percent / 100d), 9));
     }
 
@@ -56,7 +56,7 @@ namespace App.PaverLayout
                     {
                         row.plainCount++;
                     }
-                    row.totalLength += piece.Area;
+                    row.totalArea += piece.Area;
                 }
             }
             return rowsByKey.Values.OrderBy((SummaryRow x) => x.category, StringComparer.OrdinalIgnoreCase).ThenBy((SummaryRow x) => x.kind, StringComparer.OrdinalIgnoreCase).ToList();
@@ -83,7 +83,7 @@ namespace App.PaverLayout
             row.kind,
             row.plainCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
             row.specialCount.ToString(System.Globalization.CultureInfo.InvariantCulture),
-            row.totalLength.ToString(Strings.StringTable.Text232(), System.Globalization.CultureInfo.InvariantCulture),
+            row.totalArea.ToString(Strings.StringTable.Text232(), System.Globalization.CultureInfo.InvariantCulture),
             row.ComputeWithMargin(percent).ToString(System.Globalization.CultureInfo.InvariantCulture)
         };
 
