@@ -61,7 +61,7 @@ public class CartogramCommandTests
         string contour = Entities<Polyline>().Last().Handle.ToString();
         string output = Run(form =>
         {
-            ((CartogramSettingsForm)form).firstCountProvider();
+            ((CartogramSettingsForm)form).outerContourPicker();
             return DialogResult.OK;
         }, "CARTOGRAM", contour, "");
 

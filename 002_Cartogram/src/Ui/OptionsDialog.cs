@@ -71,75 +71,75 @@ namespace Cartogram2
 
         private readonly ToolTip toolTip = new ToolTip();
 
-        public Func<string> newItemProvider;
+        public Func<string> surfacePicker;
 
-        public Func<RangeValues> valuesProvider;
+        public Func<RangeValues> basePointPicker;
 
-        public Func<double?> nullableValueProvider;
+        public Func<double?> anglePicker;
 
-        public Func<int> firstCountProvider;
+        public Func<int> outerContourPicker;
 
-        public Func<int> secondCountProvider;
+        public Func<int> exclusionPicker;
 
-        public Func<int> thirdCountProvider;
+        public Func<int> featureLinePicker;
 
-        public Func<int> firstSumProvider;
+        public Func<int> outerContourClearer;
 
-        public Func<int> secondSumProvider;
+        public Func<int> exclusionClearer;
 
-        public Func<int> thirdSumProvider;
+        public Func<int> featureLineClearer;
 
-        public string FirstSourceName()
+        public string FactSurfaceName()
         {
             return this.firstSourceCombo.Text;
         }
 
-        public string SecondSourceName()
+        public string ProjectSurfaceName()
         {
             return this.secondSourceCombo.Text;
         }
 
-        public string FirstRangeText()
+        public string CartogramName()
         {
             return this.firstRangeBox.Text;
         }
 
-        public string SecondRangeText()
+        public string SoilName()
         {
             return this.secondRangeBox.Text;
         }
 
-        public double FirstNumericValue()
+        public double StepX()
         {
             return ParseNumber(this.firstNumberBox.Text, 20.0);
         }
 
-        public double SecondNumericValue()
+        public double StepY()
         {
             return ParseNumber(this.secondNumberBox.Text, 20.0);
         }
 
-        public double ThirdNumericValue()
+        public double OriginX()
         {
             return ParseNumber(this.thirdNumberBox.Text, 0.0);
         }
 
-        public double FourthNumericValue()
+        public double OriginY()
         {
             return ParseNumber(this.fourthNumberBox.Text, 0.0);
         }
 
-        public double FifthNumericValue()
+        public double RotationDegrees()
         {
             return ParseNumber(this.fifthNumberBox.Text, 0.0);
         }
 
-        public Channel SelectedMode()
+        public Channel SelectedMethod()
         {
             return (Channel)this.modeCombo.SelectedIndex;
         }
 
-        public int CheckedFlagIndex()
+        public int RoundDigits()
         {
             if (!this.flagCheck.Checked)
             {
@@ -148,7 +148,7 @@ namespace Cartogram2
             return 2;
         }
 
-        public double PercentValue()
+        public double MergeThreshold()
         {
             return ParseNumber(this.percentBox.Text, 25.0) / 100.0;
         }
@@ -336,13 +336,13 @@ namespace Cartogram2
 
         private void PickNewItem(ComboBox combo)
         {
-            if (this.newItemProvider == null)
+            if (this.surfacePicker == null)
             {
                 return;
             }
             this.RunHidden(delegate ()
             {
-                string text = this.newItemProvider();
+                string text = this.surfacePicker();
                 if (string.IsNullOrEmpty(text))
                 {
                     return;
@@ -357,7 +357,7 @@ namespace Cartogram2
 
         private void PickValues()
         {
-            if (this.valuesProvider == null)
+            if (this.basePointPicker == null)
             {
                 return;
             }
@@ -366,7 +366,7 @@ namespace Cartogram2
 
         private void PickNullableValue()
         {
-            if (this.nullableValueProvider == null)
+            if (this.anglePicker == null)
             {
                 return;
             }
@@ -553,37 +553,37 @@ namespace Cartogram2
 
         private void OnFirstCount()
         {
-            this.RefreshCount(this.firstCountProvider, this.firstCountLabel);
+            this.RefreshCount(this.outerContourPicker, this.firstCountLabel);
         }
 
         private void OnFirstSum()
         {
-            this.RefreshCount(this.firstSumProvider, this.firstCountLabel);
+            this.RefreshCount(this.outerContourClearer, this.firstCountLabel);
         }
 
         private void OnSecondCount()
         {
-            this.RefreshCount(this.secondCountProvider, this.secondCountLabel);
+            this.RefreshCount(this.exclusionPicker, this.secondCountLabel);
         }
 
         private void OnSecondSum()
         {
-            this.RefreshCount(this.secondSumProvider, this.secondCountLabel);
+            this.RefreshCount(this.exclusionClearer, this.secondCountLabel);
         }
 
         private void OnThirdCount()
         {
-            this.RefreshCount(this.thirdCountProvider, this.thirdCountLabel);
+            this.RefreshCount(this.featureLinePicker, this.thirdCountLabel);
         }
 
         private void OnThirdSum()
         {
-            this.RefreshCount(this.thirdSumProvider, this.thirdCountLabel);
+            this.RefreshCount(this.featureLineClearer, this.thirdCountLabel);
         }
 
         private void ApplyPickedValues()
         {
-            RangeValues values = this.valuesProvider();
+            RangeValues values = this.basePointPicker();
             if (values == null)
             {
                 return;
@@ -594,7 +594,7 @@ namespace Cartogram2
 
         private void ApplyPickedNullable()
         {
-            double? num = this.nullableValueProvider();
+            double? num = this.anglePicker();
             if (num == null)
             {
                 return;

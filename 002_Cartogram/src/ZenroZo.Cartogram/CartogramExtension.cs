@@ -79,15 +79,15 @@ namespace Cartogram
             var lines = new List<Point2D[]>();
             using (var form = new CartogramSettingsForm(names, new StyleSettingsRepository()))
             {
-                form.newItemProvider = () => TinSurfaceHelper.PickSurfaceName(ed, db);
-                form.valuesProvider = () => PickBasePoint(ed);
-                form.nullableValueProvider = () => PickAngle(ed);
-                form.firstCountProvider = () => { PickCurves(ed, db, true, c => outer.Add(new PolygonWithHoles(c))); return outer.Count; };
-                form.secondCountProvider = () => { PickCurves(ed, db, true, c => inner.Add(new PolygonWithHoles(c))); return inner.Count; };
-                form.thirdCountProvider = () => { PickCurves(ed, db, false, lines.Add); return lines.Count; };
-                form.firstSumProvider = () => { outer.Clear(); return 0; };
-                form.secondSumProvider = () => { inner.Clear(); return 0; };
-                form.thirdSumProvider = () => { lines.Clear(); return 0; };
+                form.surfacePicker = () => TinSurfaceHelper.PickSurfaceName(ed, db);
+                form.basePointPicker = () => PickBasePoint(ed);
+                form.anglePicker = () => PickAngle(ed);
+                form.outerContourPicker = () => { PickCurves(ed, db, true, c => outer.Add(new PolygonWithHoles(c))); return outer.Count; };
+                form.exclusionPicker = () => { PickCurves(ed, db, true, c => inner.Add(new PolygonWithHoles(c))); return inner.Count; };
+                form.featureLinePicker = () => { PickCurves(ed, db, false, lines.Add); return lines.Count; };
+                form.outerContourClearer = () => { outer.Clear(); return 0; };
+                form.exclusionClearer = () => { inner.Clear(); return 0; };
+                form.featureLineClearer = () => { lines.Clear(); return 0; };
                 if (AcApp.ShowModalDialog(form) != DialogResult.OK)
                 {
                     ed.WriteMessage("\nПостроение отменено.");
@@ -96,18 +96,18 @@ namespace Cartogram
 
                 var region = new MapRegion
                 {
-                    FactSurfaceName = form.FirstSourceName(),
-                    ProjectSurfaceName = form.SecondSourceName(),
-                    OriginX = form.ThirdNumericValue(),
-                    OriginY = form.FourthNumericValue(),
-                    CellWidth = form.FirstNumericValue(),
-                    CellHeight = form.SecondNumericValue(),
-                    Rotation = form.FifthNumericValue() * Math.PI / 180.0,
-                    Method = form.SelectedMode(),
-                    RoundDigits = form.CheckedFlagIndex(),
-                    MergeThreshold = form.PercentValue(),
-                    Name = form.FirstRangeText(),
-                    SoilName = form.SecondRangeText(),
+                    FactSurfaceName = form.FactSurfaceName(),
+                    ProjectSurfaceName = form.ProjectSurfaceName(),
+                    OriginX = form.OriginX(),
+                    OriginY = form.OriginY(),
+                    CellWidth = form.StepX(),
+                    CellHeight = form.StepY(),
+                    Rotation = form.RotationDegrees() * Math.PI / 180.0,
+                    Method = form.SelectedMethod(),
+                    RoundDigits = form.RoundDigits(),
+                    MergeThreshold = form.MergeThreshold(),
+                    Name = form.CartogramName(),
+                    SoilName = form.SoilName(),
                     Style = form.BuildStyleSettings()
                 };
                 region.OuterRings.AddRange(outer.Select(p => p.Outer));
