@@ -29,8 +29,8 @@ namespace Cartogram2
 
     internal struct Dimensions
     {
-        public global::Cartogram.Point2D Grade;
-        public double Area, Width;
+        public global::Cartogram.Point2D Center;
+        public double Width, Height;
     }
 
     internal enum Layout

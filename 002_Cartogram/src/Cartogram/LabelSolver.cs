@@ -123,10 +123,10 @@ namespace Cartogram
             for (int i = 0; i < labels.Count; i++)
             {
                 Label2 label = labels[i];
-                positions.Add(label.Footprint.Grade);
+                positions.Add(label.Footprint.Center);
                 unmoved[i] = true;
-                pending.Insert(i, Bounds.FromLabel(label, label.Footprint.Grade));
-                if (Geometry2.ComputeLeaderEnd(label, label.Footprint.Grade, out Point2D leaderEnd))
+                pending.Insert(i, Bounds.FromLabel(label, label.Footprint.Center));
+                if (Geometry2.ComputeLeaderEnd(label, label.Footprint.Center, out Point2D leaderEnd))
                 {
                     if (!label.Locked)
                     {
@@ -136,7 +136,7 @@ namespace Cartogram
                     leaderEnds[i] = leaderEnd;
                     if (align != Align.None)
                     {
-                        leaderShapes[i] = Polygon.FromPointAndRect(label.Anchor, Bounds.FromLabel(label, label.Footprint.Grade));
+                        leaderShapes[i] = Polygon.FromPointAndRect(label.Anchor, Bounds.FromLabel(label, label.Footprint.Center));
                     }
                     leaders.Insert(i, Bounds.FromSegment(label.Anchor, leaderEnd, clearance));
                 }
@@ -149,16 +149,16 @@ namespace Cartogram
                 comparer.Overlap = new double[labels.Count];
                 foreach (int index in order)
                 {
-                    Bounds box = Bounds.FromLabel(labels[index], labels[index].Footprint.Grade);
+                    Bounds box = Bounds.FromLabel(labels[index], labels[index].Footprint.Center);
                     foreach (int other in pending.Query(box))
                     {
                         if (other != index)
                         {
-                            Bounds otherBox = Bounds.FromLabel(labels[other], labels[other].Footprint.Grade);
+                            Bounds otherBox = Bounds.FromLabel(labels[other], labels[other].Footprint.Center);
                             comparer.Overlap[index] += Math.Max(0.0, Math.Min(box.Right, otherBox.Right) - Math.Max(box.Left, otherBox.Left)) * Math.Max(0.0, Math.Min(box.Bottom, otherBox.Bottom) - Math.Max(box.Top, otherBox.Top));
                         }
                     }
-                    foreach (Point2D candidate in Candidates(labels[index].Footprint.Grade, searchRadius, false))
+                    foreach (Point2D candidate in Candidates(labels[index].Footprint.Center, searchRadius, false))
                     {
                         if (TryPlace(labels, positions, leaderEnds, leaderShapes, unmoved, pending, placed, leaders, index, candidate, clearance, align, out Point2D _, null, true))
                         {
@@ -177,7 +177,7 @@ namespace Cartogram
                 bool progress = false;
                 foreach (int index in order)
                 {
-                    if (!labels[index].Locked && unmoved[index] && !TryPlace(labels, positions, leaderEnds, leaderShapes, unmoved, pending, placed, leaders, index, labels[index].Footprint.Grade, clearance, align, out Point2D end, null, mode != SearchMode.SinglePass))
+                    if (!labels[index].Locked && unmoved[index] && !TryPlace(labels, positions, leaderEnds, leaderShapes, unmoved, pending, placed, leaders, index, labels[index].Footprint.Center, clearance, align, out Point2D end, null, mode != SearchMode.SinglePass))
                     {
                         CandidateFilter filter = null;
                         int counter = 0;
@@ -187,7 +187,7 @@ namespace Cartogram
                             offsets = new List<Point2D>(Candidates(new Point2D(0.0, 0.0), searchRadius, true));
                         }
                         int[] cache = ((!reuse) ? null : (blockers[index] ?? (blockers[index] = new int[offsets.Count])));
-                        foreach (Point2D candidate in reuse ? Offsets(labels[index].Footprint.Grade, offsets) : Candidates(labels[index].Footprint.Grade, searchRadius, false))
+                        foreach (Point2D candidate in reuse ? Offsets(labels[index].Footprint.Center, offsets) : Candidates(labels[index].Footprint.Center, searchRadius, false))
                         {
                             int slot = counter++;
                             if (cache != null && (cache[slot] < 0 || (cache[slot] > 0 && unmoved[cache[slot] - 1])))
@@ -289,10 +289,10 @@ namespace Cartogram
                     continue;
                 }
                 bool flag = false;
-                Bounds box = Bounds.FromLabel(labels[i], labels[i].Footprint.Grade);
+                Bounds box = Bounds.FromLabel(labels[i], labels[i].Footprint.Center);
                 foreach (int item in index.Query(box))
                 {
-                    if (item != i && labels[item].Locked && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.Grade)))
+                    if (item != i && labels[item].Locked && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.Center)))
                     {
                         flag = true;
                         break;
@@ -327,7 +327,7 @@ namespace Cartogram
             {
                 foreach (int item in pending.Query(box))
                 {
-                    if (item != index && unmoved[item] && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.Grade)))
+                    if (item != index && unmoved[item] && box.Intersects(Bounds.FromLabel(labels[item], labels[item].Footprint.Center)))
                     {
                         return false;
                     }
@@ -381,7 +381,7 @@ namespace Cartogram
             Bounds box = Bounds.FromSegment(labels[index].Anchor, end, clearance);
             foreach (int item in pending.Query(box))
             {
-                if (item != index && unmoved[item] && Overlaps(box, Bounds.FromLabel(labels[item], labels[item].Footprint.Grade)) && MayConflict(shape, end, Bounds.FromLabel(labels[item], labels[item].Footprint.Grade), clearance) && Geometry2.SegmentNearBox(labels[index].Anchor, end, Bounds.FromLabel(labels[item], labels[item].Footprint.Grade), clearance))
+                if (item != index && unmoved[item] && Overlaps(box, Bounds.FromLabel(labels[item], labels[item].Footprint.Center)) && MayConflict(shape, end, Bounds.FromLabel(labels[item], labels[item].Footprint.Center), clearance) && Geometry2.SegmentNearBox(labels[index].Anchor, end, Bounds.FromLabel(labels[item], labels[item].Footprint.Center), clearance))
                 {
                     return false;
                 }
@@ -520,9 +520,9 @@ namespace Cartogram
             public CandidateFilter(IList<Label2> labels, IList<Point2D> positions, Point2D[] leaderEnds, bool[] unmoved, int index, double searchRadius, double clearance, SpatialIndex pending, SpatialIndex placed, SpatialIndex leaders)
             {
                 Label2 label = labels[index];
-                Point2D origin = label.Footprint.Grade;
-                double reachX = searchRadius + Math.Max(label.Footprint.Area / 2.0, Math.Abs(label.Offset.X) + label.Margin);
-                double reachY = searchRadius + Math.Max(label.Footprint.Width / 2.0, Math.Abs(label.Offset.Y) + label.Margin);
+                Point2D origin = label.Footprint.Center;
+                double reachX = searchRadius + Math.Max(label.Footprint.Width / 2.0, Math.Abs(label.Offset.X) + label.Margin);
+                double reachY = searchRadius + Math.Max(label.Footprint.Height / 2.0, Math.Abs(label.Offset.Y) + label.Margin);
                 Bounds area = new Bounds
                 {
                     Left = Math.Min(origin.X - reachX, label.Anchor.X) - clearance - 1E-09,
@@ -536,7 +536,7 @@ namespace Cartogram
                 {
                     if (item != index && unmoved[item])
                     {
-                        boxList.Add(Bounds.FromLabel(labels[item], labels[item].Footprint.Grade));
+                        boxList.Add(Bounds.FromLabel(labels[item], labels[item].Footprint.Center));
                         ownerList.Add(item + 1);
                     }
                 }

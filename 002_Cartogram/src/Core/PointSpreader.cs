@@ -452,7 +452,7 @@ namespace Cartogram2
             var 处理点列表 = new List<Cartogram.Point2D>(点列表.Count);
             for (int 起点 = 0; 起点 < 点列表.Count; 起点++)
             {
-                处理点列表.Add(点列表[起点].Grade);
+                处理点列表.Add(点列表[起点].Center);
             }
             var 调整点列表 = 处理点列表;
             本次调整点数 = 0;
@@ -504,11 +504,11 @@ namespace Cartogram2
                 {
                     if (g已屏蔽(屏蔽标线, 起点))
                     {
-                        处理点列表[起点] = 点列表[起点].Grade;
+                        处理点列表[起点] = 点列表[起点].Center;
                     }
                     else
                     {
-                        处理点列表[起点] = g限制距离(点列表[起点].Grade, 处理点列表[起点], 间距);
+                        处理点列表[起点] = g限制距离(点列表[起点].Center, 处理点列表[起点], 间距);
                     }
                 }
                 if (!已经调整)
@@ -538,17 +538,17 @@ namespace Cartogram2
                 bool 调整过此点 = false;
                 for (int 终点 = 0; 终点 < 点列表.Count; 终点++)
                 {
-                    if (g已屏蔽(屏蔽标线, 终点) || g近似相同(调整点列表[终点], 点列表[终点].Grade))
+                    if (g已屏蔽(屏蔽标线, 终点) || g近似相同(调整点列表[终点], 点列表[终点].Center))
                     {
                         continue;
                     }
-                    bool 缺少原始交点 = !相交逐点修复.HasNearbyPoint(终点, 点列表[终点].Grade);
+                    bool 缺少原始交点 = !相交逐点修复.HasNearbyPoint(终点, 点列表[终点].Center);
                     bool 投影相交 = 相交逐点修复.HasNearbyPoint(终点, 调整点列表[终点]);
                     if (!缺少原始交点 && !投影相交)
                     {
                         continue;
                     }
-                    相交逐点修复.MovePoint(终点, 点列表[终点].Grade);
+                    相交逐点修复.MovePoint(终点, 点列表[终点].Center);
                     调整过此点 = true;
                 }
                 if (!调整过此点)
@@ -630,7 +630,7 @@ namespace Cartogram2
             out Cartogram.Point2D 修复后点
         )
         {
-            Cartogram.Point2D 原始点 = 点列表[起点].Grade;
+            Cartogram.Point2D 原始点 = 点列表[起点].Center;
             修复后点 = 原始点;
             const int 排斥弧分段数 = 16;
             for (int 序号 = 1; 序号 <= 6; 序号++)
@@ -727,9 +727,9 @@ namespace Cartogram2
             {
                 return true;
             }
-            var 覆盖间距 = Math.Max(点列表[甲].Width, 点列表[乙].Width) * 0.5;
-            return Math.Abs(点列表[甲].Area - 点列表[乙].Area) <= 覆盖间距
-                && Math.Abs(点列表[甲].Width - 点列表[乙].Width) <= 覆盖间距;
+            var 覆盖间距 = Math.Max(点列表[甲].Height, 点列表[乙].Height) * 0.5;
+            return Math.Abs(点列表[甲].Width - 点列表[乙].Width) <= 覆盖间距
+                && Math.Abs(点列表[甲].Height - 点列表[乙].Height) <= 覆盖间距;
         }
 
         public static bool SegmentsCross(Cartogram.Point2D 甲速端, Cartogram.Point2D 甲标线端, Cartogram.Point2D 乙速端, Cartogram.Point2D 乙标线端)
@@ -766,13 +766,13 @@ namespace Cartogram2
             double 最大半径 = 1e-6;
             for (int 起点 = 0; 起点 < 圆列表.Count; 起点++)
             {
-                if (圆列表[起点].Area > 最大半径)
-                {
-                    最大半径 = 圆列表[起点].Area;
-                }
                 if (圆列表[起点].Width > 最大半径)
                 {
                     最大半径 = 圆列表[起点].Width;
+                }
+                if (圆列表[起点].Height > 最大半径)
+                {
+                    最大半径 = 圆列表[起点].Height;
                 }
             }
             return 最大半径;
@@ -846,9 +846,9 @@ namespace Cartogram2
             横向推移 = 纵向推移 = 0;
             double 横向差 = 乙0.X - 甲0.X;
             double 纵向差 = 乙0.Y - 甲0.Y;
-            double 可用横向间隙 = (甲元素.Area + 乙元素.Area) * 0.5
+            double 可用横向间隙 = (甲元素.Width + 乙元素.Width) * 0.5
                 - Math.Abs(横向差);
-            double 可用纵向间隙 = (甲元素.Width + 乙元素.Width) * 0.5
+            double 可用纵向间隙 = (甲元素.Height + 乙元素.Height) * 0.5
                 - Math.Abs(纵向差);
             if (可用横向间隙 <= 1e-9 || 可用纵向间隙 <= 1e-9)
             {

@@ -39,10 +39,10 @@ internal struct Bounds
 	{
 		return new Bounds
 		{
-			Left = center.X - label.Footprint.Area / 2.0,
-			Right = center.X + label.Footprint.Area / 2.0,
-			Top = center.Y - label.Footprint.Width / 2.0,
-			Bottom = center.Y + label.Footprint.Width / 2.0
+			Left = center.X - label.Footprint.Width / 2.0,
+			Right = center.X + label.Footprint.Width / 2.0,
+			Top = center.Y - label.Footprint.Height / 2.0,
+			Bottom = center.Y + label.Footprint.Height / 2.0
 		};
 	}
 

@@ -64,13 +64,13 @@ internal static class Geometry2
 				throw new ArgumentException(StringTable.GetString394(), StringTable.GetString392());
 			}
 			ValidatePoint(item.Anchor);
-			ValidatePoint(item.Footprint.Grade);
+			ValidatePoint(item.Footprint.Center);
 			ValidatePoint(item.Offset);
-			if (!IsFinite(item.Footprint.Area) || !IsFinite(item.Footprint.Width) || item.Footprint.Area <= 0.0 || item.Footprint.Width <= 0.0 || !IsFinite(item.Margin) || item.Margin < 0.0 || !IsFinite(item.Padding) || !IsFinite(item.Scale) || item.Scale < 0.0)
+			if (!IsFinite(item.Footprint.Width) || !IsFinite(item.Footprint.Height) || item.Footprint.Width <= 0.0 || item.Footprint.Height <= 0.0 || !IsFinite(item.Margin) || item.Margin < 0.0 || !IsFinite(item.Padding) || !IsFinite(item.Scale) || item.Scale < 0.0)
 			{
 				throw new ArgumentException(StringTable.GetString395(), StringTable.GetString392());
 			}
-			size = Math.Max(size, Math.Max(item.Footprint.Area, item.Footprint.Width));
+			size = Math.Max(size, Math.Max(item.Footprint.Width, item.Footprint.Height));
 		}
 		return Math.Max(size, 2.0 * tolerance);
 	}

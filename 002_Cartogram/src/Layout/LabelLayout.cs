@@ -89,9 +89,9 @@ internal sealed class LabelLayout
 			};
 			Dimensions footprint;
 			footprint = default(Dimensions);
-			footprint.Grade = origin;
-			footprint.Area = item.Length;
-			footprint.Width = item.Radius;
+			footprint.Center = origin;
+			footprint.Width = item.Length;
+			footprint.Height = item.Radius;
 			label.Footprint = footprint;
 			label.Locked = locked;
 			label.Offset = item.Control2;

@@ -31,7 +31,7 @@ namespace Cartogram
                 var key = XDataHelper.GetThirdXDataString(block);
                 if (!ElevationEditor.TryGetElevation(region, kind, key, out var anchor)) continue;
                 blocks.Add(block);
-                sizes.Add(new Dimensions { Grade = new Point2D((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5), Area = width, Width = height });
+                sizes.Add(new Dimensions { Center = new Point2D((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5), Width = width, Height = height });
                 centers.Add(new Point2D((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5));
                 anchors.Add(anchor);
                 kinds.Add(kind);
@@ -53,8 +53,8 @@ namespace Cartogram
                 {
                     Start = anchors[index],
                     End = centers[index],
-                    Length = sizes[index].Area,
-                    Radius = sizes[index].Width,
+                    Length = sizes[index].Width,
+                    Radius = sizes[index].Height,
                     Control1 = new Point2D(offsetX, offsetY),
                     IsClosed = hasPosition[index],
                     Label = kinds[index],

@@ -171,9 +171,9 @@ namespace Cartogram2
                 Dictionary<int, int> blockerCounts = new Dictionary<int, int>();
 
                 Label2 label = labels[index];
-                Point2D center = label.Footprint.Grade;
-                double reachX = halfSpacing + Math.Max(label.Footprint.Area / 2.0, Math.Abs(label.Offset.X) + label.Margin);
-                double reachY = halfSpacing + Math.Max(label.Footprint.Width / 2.0, Math.Abs(label.Offset.Y) + label.Margin);
+                Point2D center = label.Footprint.Center;
+                double reachX = halfSpacing + Math.Max(label.Footprint.Width / 2.0, Math.Abs(label.Offset.X) + label.Margin);
+                double reachY = halfSpacing + Math.Max(label.Footprint.Height / 2.0, Math.Abs(label.Offset.Y) + label.Margin);
                 Bounds searchBox = new Bounds
                 {
                     Left = Math.Min(center.X - reachX, label.Anchor.X) - labelClearance - 1e-9,
@@ -459,7 +459,7 @@ namespace Cartogram2
             int depth,
             Conflict[] conflicts)
         {
-            Point2D center = labels[index].Footprint.Grade;
+            Point2D center = labels[index].Footprint.Center;
 
             for (int slot = 0; slot < tipShortlist.Length; slot++)
             {
@@ -482,8 +482,8 @@ namespace Cartogram2
 
             List<double> xs = new List<double> { center.X };
             List<double> ys = new List<double> { center.Y };
-            double halfWidth = labels[index].Footprint.Area / 2.0;
-            double halfHeight = labels[index].Footprint.Width / 2.0;
+            double halfWidth = labels[index].Footprint.Width / 2.0;
+            double halfHeight = labels[index].Footprint.Height / 2.0;
 
             foreach (int other in neighbors)
             {
