@@ -982,20 +982,20 @@ namespace Cartogram2
 
     internal sealed class PlacementInfo
     {
-        public Cartogram.Point2D Start;
-        public Cartogram.Point2D End;
-        public Cartogram.Point2D Control1;
+        public Cartogram.Point2D Anchor;
+        public Cartogram.Point2D Center;
+        public Cartogram.Point2D AutoShift;
 
-        public Cartogram.Point2D Control2;
-        public double Length;
-        public double Radius;
-        public double StartAngle;
-        public double EndAngle;
+        public Cartogram.Point2D InsertionOffset;
+        public double Width;
+        public double Height;
+        public double LeaderOffset;
+        public double Rotation;
 
-        public double Scale;
-        public bool IsClosed;
+        public double LabelHeight;
+        public bool HasPosition;
 
-        public string Label;
+        public string Kind;
     }
     #endregion
 }

@@ -68,36 +68,36 @@ internal sealed class LabelLayout
 			{
 				throw new ArgumentException(StringTable.GetString384(), StringTable.GetString383());
 			}
-			Geometry2.ValidatePoint(item.End);
-			Geometry2.ValidatePoint(item.Control1);
-			if (string.IsNullOrEmpty(item.Label))
+			Geometry2.ValidatePoint(item.Center);
+			Geometry2.ValidatePoint(item.AutoShift);
+			if (string.IsNullOrEmpty(item.Kind))
 			{
 				throw new ArgumentException(StringTable.GetString385(), StringTable.GetString383());
 			}
-			bool locked = item.IsClosed;
-			Point2D origin = ((!locked) ? new Point2D(item.End.X - item.Control1.X, item.End.Y - item.Control1.Y) : item.End);
+			bool locked = item.HasPosition;
+			Point2D origin = ((!locked) ? new Point2D(item.Center.X - item.AutoShift.X, item.Center.Y - item.AutoShift.Y) : item.Center);
 			if (!locked && ExceedsScale(item, origin))
 			{
 				locked = true;
-				origin = item.End;
+				origin = item.Center;
 			}
-			double quarterTurns = item.EndAngle / (Math.PI / 2.0);
+			double quarterTurns = item.Rotation / (Math.PI / 2.0);
 			bool rotated = Math.Abs(quarterTurns - Math.Round(quarterTurns)) > 1E-10;
 			Label2 label = new Label2
 			{
-				Anchor = item.Start
+				Anchor = item.Anchor
 			};
 			Dimensions footprint;
 			footprint = default(Dimensions);
 			footprint.Center = origin;
-			footprint.Width = item.Length;
-			footprint.Height = item.Radius;
+			footprint.Width = item.Width;
+			footprint.Height = item.Height;
 			label.Footprint = footprint;
 			label.Locked = locked;
-			label.Offset = item.Control2;
-			label.Margin = item.StartAngle;
-			label.Padding = item.EndAngle;
-			label.Scale = item.Scale;
+			label.Offset = item.InsertionOffset;
+			label.Margin = item.LeaderOffset;
+			label.Padding = item.Rotation;
+			label.Scale = item.LabelHeight;
 			label.Sticky = rotated;
 			labels.Add(label);
 			if (!locked && !rotated)
@@ -133,7 +133,7 @@ internal sealed class LabelLayout
 				conflicts++;
 			}
 			Point2D position = handles[j].Position;
-			placements.Add(new Placement(position, new Point2D(position.X - requests[j].End.X, position.Y - requests[j].End.Y), handles[j].Target, overlaps));
+			placements.Add(new Placement(position, new Point2D(position.X - requests[j].Center.X, position.Y - requests[j].Center.Y), handles[j].Target, overlaps));
 		}
 		return new LabelLayout(placements, conflicts);
 	}
@@ -145,8 +145,8 @@ internal sealed class LabelLayout
 	/// <param name="origin">The proposed origin.</param>
 	private static bool ExceedsScale(PlacementInfo info, Point2D origin)
 	{
-		double dx = origin.X + info.Control2.X - info.Start.X;
-		double dy = origin.Y + info.Control2.Y - info.Start.Y;
-		return Math.Sqrt(dx * dx + dy * dy) > (double)info.Scale;
+		double dx = origin.X + info.InsertionOffset.X - info.Anchor.X;
+		double dy = origin.Y + info.InsertionOffset.Y - info.Anchor.Y;
+		return Math.Sqrt(dx * dx + dy * dy) > (double)info.LabelHeight;
 	}
 }

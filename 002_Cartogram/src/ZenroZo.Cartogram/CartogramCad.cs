@@ -51,17 +51,17 @@ namespace Cartogram
                 }
                 placements.Add(new PlacementInfo
                 {
-                    Start = anchors[index],
-                    End = centers[index],
-                    Length = sizes[index].Width,
-                    Radius = sizes[index].Height,
-                    Control1 = new Point2D(offsetX, offsetY),
-                    IsClosed = hasPosition[index],
-                    Label = kinds[index],
-                    Control2 = new Point2D(blocks[index].Position.X - centers[index].X, blocks[index].Position.Y - centers[index].Y),
-                    StartAngle = GetLeaderOffset(region, kinds[index], blocks[index]),
-                    EndAngle = region.Rotation,
-                    Scale = GetLabelHeight(region, kinds[index], annotationScale)
+                    Anchor = anchors[index],
+                    Center = centers[index],
+                    Width = sizes[index].Width,
+                    Height = sizes[index].Height,
+                    AutoShift = new Point2D(offsetX, offsetY),
+                    HasPosition = hasPosition[index],
+                    Kind = kinds[index],
+                    InsertionOffset = new Point2D(blocks[index].Position.X - centers[index].X, blocks[index].Position.Y - centers[index].Y),
+                    LeaderOffset = GetLeaderOffset(region, kinds[index], blocks[index]),
+                    Rotation = region.Rotation,
+                    LabelHeight = GetLabelHeight(region, kinds[index], annotationScale)
                 });
             }
             List<Point2D> spread = null;
