@@ -13,7 +13,7 @@ public class PavingRuleTests
 
     private static LayoutInput Input(LayoutScheme scheme, double side = 1, double length = 0.2, double width = 0.1) => new()
     {
-        Name = "S", TileWidth = length, TileHeight = width, Margin = 0.06, Scheme = scheme,
+        Name = "S", TileWidth = length, TileHeight = width, TileThickness = 0.06, Scheme = scheme,
         Areas = { Square(side) },
         Materials = { new Material { Name = "A", Color = 1 }, new Material { Name = "B", Color = 2 } },
         FallbackMaterials = { "A", "B" },
@@ -26,9 +26,9 @@ public class PavingRuleTests
         var input = Input(scheme);
         input.Mode = mode;
         input.Areas.Clear();
-        input.Settings = new TileSettings { Gap = 1, Divisions = 3, Finish = side };
+        input.Settings = new TileSettings { BandWidth = 1, RowCount = 3, Side = side };
         input.Settings.Border.Points.AddRange([new Vector2(0, 0), new Vector2(10, 0)]);
-        input.Settings.Border.Lengths.AddRange([bulge, 0]);
+        input.Settings.Border.Bulges.AddRange([bulge, 0]);
         return input;
     }
 
@@ -105,9 +105,9 @@ public class PavingRuleTests
     public void Stored_json_round_trips_and_reads_the_older_schema()
     {
         var input = Linear(PanelMode.First, LayoutScheme.Custom, ViewLayer.Second, bulge: 0.25);
-        input.Settings.Border.Label = "1F";
-        input.Settings.Scale = 0.25;
-        input.Settings.IsFixed = true;
+        input.Settings.Border.Handle = "1F";
+        input.Settings.StartOffset = 0.25;
+        input.Settings.IsReversed = true;
         input.Pattern = new TilePattern { Width = 2, Height = 1, Cells = { new PatternCell { Rotated = true } } };
         input.MaterialSequences.Add(["A", "B"]);
         input.MaterialOverrides["C:0:0:0"] = "B";
@@ -118,7 +118,7 @@ public class PavingRuleTests
 
         Assert.Equal(json, PavingModelJson.Save(loaded));
         Assert.Equal(PanelMode.First, loaded.Input.Mode);
-        Assert.Equal("1F", loaded.Input.Settings.Border.Label);
+        Assert.Equal("1F", loaded.Input.Settings.Border.Handle);
         Assert.True(loaded.Input.Pattern.Cells[0].Rotated);
 
         var v1 = PavingModelJson.Load("{\"v\":1,\"id\":\"old\",\"sn\":\"S\",\"tl\":0.2,\"tw\":0.1,\"tt\":0.06,\"jm\":0.003,\"sch\":\"RunningThird\","

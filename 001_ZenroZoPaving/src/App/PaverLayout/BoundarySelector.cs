@@ -35,7 +35,7 @@ internal static class BoundarySelector {
     }
 
     public static Polyline2 ToBoundaryData(Entity entity) {
-        Polyline2 curve = new Polyline2 {Label = entity.Handle.ToString()};
+        Polyline2 curve = new Polyline2 {Handle = entity.Handle.ToString()};
 
         if (entity is Line line) {
             if (Math.Abs(line.StartPoint.Z - line.EndPoint.Z) > 1e-7)
@@ -43,15 +43,15 @@ internal static class BoundarySelector {
 
             curve.Points.Add(ToVector(line.StartPoint));
             curve.Points.Add(ToVector(line.EndPoint));
-            curve.Lengths.Add(0);
-            curve.Lengths.Add(0);
+            curve.Bulges.Add(0);
+            curve.Bulges.Add(0);
         }
         else if (entity is Arc arc) {
             ValidateNormal(arc.Normal);
             curve.Points.Add(ToVector(arc.StartPoint));
             curve.Points.Add(ToVector(arc.EndPoint));
-            curve.Lengths.Add(Math.Tan(arc.TotalAngle / 4) * Math.Sign(arc.Normal.Z));
-            curve.Lengths.Add(0);
+            curve.Bulges.Add(Math.Tan(arc.TotalAngle / 4) * Math.Sign(arc.Normal.Z));
+            curve.Bulges.Add(0);
         }
         else if (entity is Polyline pl) {
             ValidateNormal(pl.Normal);
@@ -59,7 +59,7 @@ internal static class BoundarySelector {
 
             for (int i = 0; i < pl.NumberOfVertices; i++) {
                 curve.Points.Add(ToVector(pl.GetPoint3dAt(i)));
-                curve.Lengths.Add(i == pl.NumberOfVertices - 1 && !curve.IsClosed ? 0 : pl.GetBulgeAt(i)*Math.Sign(pl.Normal.Z));
+                curve.Bulges.Add(i == pl.NumberOfVertices - 1 && !curve.IsClosed ? 0 : pl.GetBulgeAt(i)*Math.Sign(pl.Normal.Z));
             }
         }
         else {
@@ -73,10 +73,10 @@ internal static class BoundarySelector {
     }
 
     public static Polyline2 ResolveBoundary(Database database, Transaction tr, Polyline2 curve) {
-        if (curve is null || string.IsNullOrEmpty(curve.Label))
+        if (curve is null || string.IsNullOrEmpty(curve.Handle))
             throw new InvalidOperationException(StringTable.Text365());
 
-        if (!long.TryParse(curve.Label, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long seed))
+        if (!long.TryParse(curve.Handle, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out long seed))
             throw new InvalidOperationException(StringTable.Text366());
 
         try {

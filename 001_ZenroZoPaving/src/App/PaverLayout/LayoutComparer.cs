@@ -27,11 +27,11 @@ namespace App.PaverLayout {
 			TileSettings left = first.Settings;
 			TileSettings right = second.Settings;
 			if (left == null || right == null
-			 || left.Finish != right.Finish
-			 || left.Gap != right.Gap
-			 || left.Divisions != right.Divisions
-			 || left.Scale != right.Scale
-			 || left.IsFixed != right.IsFixed) {
+			 || left.Side != right.Side
+			 || left.BandWidth != right.BandWidth
+			 || left.RowCount != right.RowCount
+			 || left.StartOffset != right.StartOffset
+			 || left.IsReversed != right.IsReversed) {
 				return false;
 			}
 			if (left.Border == null || right.Border == null
@@ -50,7 +50,7 @@ namespace App.PaverLayout {
 		}
 
 		private static double BulgeAt(Polyline2 polyline, int index) {
-			return index < polyline.Lengths.Count ? polyline.Lengths[index] : 0;
+			return index < polyline.Bulges.Count ? polyline.Bulges[index] : 0;
 		}
 
 		private static bool PatternsEqual(TilePattern first, TilePattern second) {

@@ -42,9 +42,9 @@ internal static class LayoutPreview {
                         foreach (TilePiece tile in inactive.Pieces)
                             helper.AddPolyline(tile.Polygon, 8);
 
-                    Vector2 origin = input.Settings.Border.Points[input.Settings.IsFixed && !input.Settings.Border.IsClosed ? input.Settings.Border.Points.Count - 1 : 0];
+                    Vector2 origin = input.Settings.Border.Points[input.Settings.IsReversed && !input.Settings.Border.IsClosed ? input.Settings.Border.Points.Count - 1 : 0];
                     double angle = LayoutEngine.FirstPathAngle(input);
-                    double width = Math.Max(0.3, Math.Min(input.Mode == PanelMode.First ? input.Settings.Gap : input.PaddedHeight()*input.Settings.Divisions, 5));
+                    double width = Math.Max(0.3, Math.Min(input.Mode == PanelMode.First ? input.Settings.BandWidth : input.PaddedHeight()*input.Settings.RowCount, 5));
                     Vector2 end = new Vector2(origin.X + Math.Cos(angle)*width, origin.Y + Math.Sin(angle)*width);
 
                     helper.AddLine(origin, end, 2);
@@ -66,14 +66,14 @@ internal static class LayoutPreview {
         LayoutInput first = input.Copy();
         Polyline2 curve = input.Settings.Border;
         int segmentCount = curve.Points.Count;
-        int start = input.Settings.IsFixed && !curve.IsClosed ? segmentCount - 1 : 0;
-        int end = input.Settings.IsFixed ? (start + segmentCount - 1) % segmentCount : 1;
+        int start = input.Settings.IsReversed && !curve.IsClosed ? segmentCount - 1 : 0;
+        int end = input.Settings.IsReversed ? (start + segmentCount - 1) % segmentCount : 1;
         Vector2 p0 = curve.Points[start];
         Vector2 p1 = curve.Points[end];
-        int bulgeIndex = input.Settings.IsFixed ? end : start;
-        double bulge = bulgeIndex < curve.Lengths.Count ? curve.Lengths[bulgeIndex] : 0;
+        int bulgeIndex = input.Settings.IsReversed ? end : start;
+        double bulge = bulgeIndex < curve.Bulges.Count ? curve.Bulges[bulgeIndex] : 0;
 
-        if (input.Settings.IsFixed)
+        if (input.Settings.IsReversed)
             bulge = -bulge;
 
         double lengthToEnd = (p1 - p0).Length;
@@ -96,8 +96,8 @@ internal static class LayoutPreview {
             bulge = Math.Tan(theta*fraction/4);
         }
 
-        first.Settings.Border = new Polyline2 {Points = new List<Vector2>{p0, p1}, Lengths = new List<double>{bulge, 0}};
-        first.Settings.IsFixed = false;
+        first.Settings.Border = new Polyline2 {Points = new List<Vector2>{p0, p1}, Bulges = new List<double>{bulge, 0}};
+        first.Settings.IsReversed = false;
 
         return first;
     }

@@ -35,12 +35,12 @@ public static class LayoutEngine
         LayoutPlan plan = CreatePlan(input);
         if (input.Mode == PanelMode.Second)
         {
-            if (input.Settings.Divisions > 500000)
+            if (input.Settings.RowCount > 500000)
             {
-                return input.Settings.Divisions;
+                return input.Settings.RowCount;
             }
             double count = 0.0;
-            for (int ring = 0; ring < input.Settings.Divisions; ring++)
+            for (int ring = 0; ring < input.Settings.RowCount; ring++)
             {
                 double inner = plan.StartCoord + ring * (plan.PieceDepth + input.JointWidth);
                 double outer = inner + plan.PieceDepth;
@@ -96,7 +96,7 @@ public static class LayoutEngine
             layoutInput.Areas = outlines;
             layoutInput.Origin = input.Origin - plan.Translation;
             Vector2 tangent = plan.Segments[0].TangentAt(false);
-            layoutInput.Origin = layoutInput.Origin + tangent * input.Settings.Scale;
+            layoutInput.Origin = layoutInput.Origin + tangent * input.Settings.StartOffset;
             Action<TilePiece> labeler = CreateLabeler(layoutInput);
             LayoutResult patternResult = LayoutGenerator.BuildLayout(layoutInput, calculator);
             for (int j = 0; j < patternResult.Pieces.Count; j++)
@@ -119,7 +119,7 @@ public static class LayoutEngine
         result.Outlines = outlines.Select((Vector2[] path) => path.Select((Vector2 point) => point + plan.Translation).ToArray()).ToList();
         ValidateCoverage(plan);
         double overlap = 0.0;
-        for (int ring = 0; ring < input.Settings.Divisions; ring++)
+        for (int ring = 0; ring < input.Settings.RowCount; ring++)
         {
             double inner = plan.StartCoord + ring * (plan.PieceDepth + input.JointWidth);
             double outer = inner + plan.PieceDepth;
@@ -179,11 +179,11 @@ public static class LayoutEngine
         {
             throw Fail("Vault spacing is invalid.");
         }
-        if (!IsFinite(input.Rotation) || !IsFinite(input.Origin.X) || !IsFinite(input.Origin.Y) || !IsFinite(input.Settings.Scale))
+        if (!IsFinite(input.Rotation) || !IsFinite(input.Origin.X) || !IsFinite(input.Origin.Y) || !IsFinite(input.Settings.StartOffset))
         {
             throw Fail("Layout origin, angle or offset is invalid.");
         }
-        if (!Enum.IsDefined(typeof(ViewLayer), input.Settings.Finish))
+        if (!Enum.IsDefined(typeof(ViewLayer), input.Settings.Side))
         {
             throw Fail("Mold pattern is invalid.");
         }
@@ -201,7 +201,7 @@ public static class LayoutEngine
         double width;
         if (input.Mode == PanelMode.Second)
         {
-            if (input.Settings.Divisions < 1)
+            if (input.Settings.RowCount < 1)
             {
                 throw Fail("Vault count per ring must be greater than zero.");
             }
@@ -220,17 +220,17 @@ public static class LayoutEngine
                 plan.PieceWidth = input.TileHeight;
                 plan.PieceDepth = input.TileWidth;
             }
-            width = plan.PieceDepth * input.Settings.Divisions + input.JointWidth * (input.Settings.Divisions - 1);
+            width = plan.PieceDepth * input.Settings.RowCount + input.JointWidth * (input.Settings.RowCount - 1);
         }
         else
         {
-            width = input.Settings.Gap;
+            width = input.Settings.BandWidth;
         }
         if (!IsFinite(width) || width < 0.0001)
         {
             throw Fail("Mold width is invalid.");
         }
-        plan.StartCoord = ((input.Settings.Finish == ViewLayer.First) ? 0.0 : ((input.Settings.Finish == ViewLayer.Second) ? (0.0 - width) : ((0.0 - width) / 2.0)));
+        plan.StartCoord = ((input.Settings.Side == ViewLayer.First) ? 0.0 : ((input.Settings.Side == ViewLayer.Second) ? (0.0 - width) : ((0.0 - width) / 2.0)));
         plan.EndCoord = plan.StartCoord + width;
         foreach (Segment segment in segments)
         {
@@ -251,14 +251,14 @@ public static class LayoutEngine
     private static List<Segment> BuildSegments(LayoutInput input, out Vector2 origin, out bool isClosed)
     {
         Polyline2 road = input?.Settings?.Border;
-        if (road?.Points == null || road.Lengths == null || road.Points.Count < 2)
+        if (road?.Points == null || road.Bulges == null || road.Points.Count < 2)
         {
             throw Fail("Mold road must contain at least two vertices.");
         }
         isClosed = road.IsClosed;
         int pointCount = road.Points.Count;
         int segmentCount = (isClosed ? pointCount : (pointCount - 1));
-        if (road.Lengths.Count != 0 && road.Lengths.Count != segmentCount && (road.Lengths.Count != pointCount || isClosed || !(Math.Abs(road.Lengths[pointCount - 1]) <= 1E-07)))
+        if (road.Bulges.Count != 0 && road.Bulges.Count != segmentCount && (road.Bulges.Count != pointCount || isClosed || !(Math.Abs(road.Bulges[pointCount - 1]) <= 1E-07)))
         {
             throw Fail("Mold road arc array must contain exactly one value per segment.");
         }
@@ -270,7 +270,7 @@ public static class LayoutEngine
             }
         }
 
-        foreach (double bulge in road.Lengths)
+        foreach (double bulge in road.Bulges)
         {
             if (!IsFinite(bulge))
             {
@@ -283,11 +283,11 @@ public static class LayoutEngine
         double distance = 0.0;
         for (int i = 0; i < segmentCount; i++)
         {
-            int index = (input.Settings.IsFixed ? (segmentCount - i - 1) : i);
+            int index = (input.Settings.IsReversed ? (segmentCount - i - 1) : i);
             Vector2 start = road.Points[index] - origin;
             Vector2 end = road.Points[(index + 1) % pointCount] - origin;
-            double bulgeValue = ((road.Lengths.Count == 0) ? 0.0 : road.Lengths[index]);
-            if (input.Settings.IsFixed)
+            double bulgeValue = ((road.Bulges.Count == 0) ? 0.0 : road.Bulges[index]);
+            if (input.Settings.IsReversed)
             {
                 Vector2 swap = start;
                 start = end;
@@ -841,7 +841,7 @@ public static class LayoutEngine
     private static double RingPhase(LayoutInput input, int ring, double pitch)
     {
         int runs = ((input.Scheme == LayoutScheme.RunningHalf) ? 2 : ((input.Scheme == LayoutScheme.RunningThird) ? 3 : 1));
-        return PositiveModulo(input.Settings.Scale, pitch) + pitch * (ring % runs) / runs;
+        return PositiveModulo(input.Settings.StartOffset, pitch) + pitch * (ring % runs) / runs;
     }
 
     private static string PieceId(int index, int ring, long position)

@@ -39,7 +39,7 @@ internal sealed class SettingsDialog : Form
         finishCombo.SetBounds(170, 15, 230, 25);
         finishCombo.DropDownStyle = ComboBoxStyle.DropDownList;
         finishCombo.Items.AddRange([StringTable.Text175(), StringTable.Text176(), StringTable.Text177()]);
-        finishCombo.SelectedIndex = (int)Options.Finish;
+        finishCombo.SelectedIndex = (int)Options.Side;
         Controls.Add(finishCombo);
 
         // Mezera nebo pocet dilu podle rezimu
@@ -47,17 +47,17 @@ internal sealed class SettingsDialog : Form
         NumericUpDown valueSpinner = mode == PanelMode.First ? gapSpinner : divisionsSpinner;
         valueSpinner.SetBounds(170, 52, 120, 25);
         Controls.Add(valueSpinner);
-        gapSpinner.Value = Clamp((decimal)Options.Gap, gapSpinner);
-        divisionsSpinner.Value = Clamp(Options.Divisions, divisionsSpinner);
+        gapSpinner.Value = Clamp((decimal)Options.BandWidth, gapSpinner);
+        divisionsSpinner.Value = Clamp(Options.RowCount, divisionsSpinner);
 
         // Meritko a pevne umisteni
         AddLabel(StringTable.Text180(), 92);
         scaleSpinner.SetBounds(170, 89, 120, 25);
-        scaleSpinner.Value = Clamp((decimal)Options.Scale, scaleSpinner);
+        scaleSpinner.Value = Clamp((decimal)Options.StartOffset, scaleSpinner);
         Controls.Add(scaleSpinner);
         fixedCheck.Text = StringTable.Text181();
         fixedCheck.SetBounds(15, 126, 390, 25);
-        fixedCheck.Checked = Options.IsFixed;
+        fixedCheck.Checked = Options.IsReversed;
         Controls.Add(fixedCheck);
         borderLabel.SetBounds(15, 162, 250, 44);
         Controls.Add(borderLabel);
@@ -90,7 +90,7 @@ internal sealed class SettingsDialog : Form
     // Shrnuti obrysu - pocet bodu a popis
     private void UpdateBorderSummary()
     {
-        borderLabel.Text = StringTable.Text184() + Options.Border.Points.Count.ToString() + StringTable.Text185() + Options.Border.Label;
+        borderLabel.Text = StringTable.Text184() + Options.Border.Points.Count.ToString() + StringTable.Text185() + Options.Border.Handle;
     }
 
     // Popisek formulare
@@ -138,11 +138,11 @@ internal sealed class SettingsDialog : Form
     // Ulozi hodnoty ovladacich prvku do nastaveni
     private void OnOk(object sender, EventArgs e)
     {
-        Options.Finish = (ViewLayer)finishCombo.SelectedIndex;
-        Options.Gap = (double)gapSpinner.Value;
-        Options.Divisions = (int)divisionsSpinner.Value;
-        Options.Scale = (double)scaleSpinner.Value;
-        Options.IsFixed = fixedCheck.Checked;
+        Options.Side = (ViewLayer)finishCombo.SelectedIndex;
+        Options.BandWidth = (double)gapSpinner.Value;
+        Options.RowCount = (int)divisionsSpinner.Value;
+        Options.StartOffset = (double)scaleSpinner.Value;
+        Options.IsReversed = fixedCheck.Checked;
         DialogResult = DialogResult.OK;
     }
 }

@@ -31,7 +31,7 @@ namespace App.PaverLayout
             foreach (LayoutEntry entry in entries)
             {
                 LayoutInput layoutInput = entry.Input;
-                string size = string.Format(Strings.StringTable.Text230(), layoutInput.TileWidth * 1000.0, layoutInput.TileHeight * 1000.0, layoutInput.Margin * 1000.0);
+                string size = string.Format(Strings.StringTable.Text230(), layoutInput.TileWidth * 1000.0, layoutInput.TileHeight * 1000.0, layoutInput.TileThickness * 1000.0);
                 foreach (TilePiece piece in entry.Cells.Pieces)
                 {
                     string key = layoutInput.Name + Strings.StringTable.Text231() + size + Strings.StringTable.Text231() + piece.MaterialName;

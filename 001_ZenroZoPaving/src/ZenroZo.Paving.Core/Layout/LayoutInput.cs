@@ -8,7 +8,7 @@ namespace ZenroZo.Paving.Core.Layout
         public PanelMode Mode;
         public double TileWidth;
         public double TileHeight;
-        public double Margin;
+        public double TileThickness;
         public double JointWidth;
         public TilePattern Pattern;
         public double Rotation;
@@ -23,7 +23,7 @@ namespace ZenroZo.Paving.Core.Layout
                 Name = this.Name,
                 TileWidth = this.TileWidth,
                 TileHeight = this.TileHeight,
-                Margin = this.Margin,
+                TileThickness = this.TileThickness,
                 JointWidth = this.JointWidth,
                 Scheme = this.Scheme,
                 Rotation = this.Rotation,

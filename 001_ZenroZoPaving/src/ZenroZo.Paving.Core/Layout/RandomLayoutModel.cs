@@ -5,17 +5,17 @@ namespace App.PaverLayout
     public sealed class Polyline2
     {
         public List<Vector2> Points = [];
-        public List<double> Lengths = [];
+        public List<double> Bulges = [];
         public bool IsClosed;
-        public string Label = Strings.StringTable.Text007();
+        public string Handle = Strings.StringTable.Text007();
         public Polyline2 Clone()
         {
             return new Polyline2
             {
                 Points = new List<Vector2>(this.Points),
-                Lengths = new List<double>(this.Lengths),
+                Bulges = new List<double>(this.Bulges),
                 IsClosed = this.IsClosed,
-                Label = this.Label
+                Handle = this.Handle
             };
         }
     }

@@ -3,21 +3,21 @@ namespace App.PaverLayout
     public sealed class TileSettings
     {
         public Polyline2 Border = new();
-        public ViewLayer Finish;
-        public double Gap = 1;
-        public int Divisions = 3;
-        public double Scale;
-        public bool IsFixed;
+        public ViewLayer Side;
+        public double BandWidth = 1;
+        public int RowCount = 3;
+        public double StartOffset;
+        public bool IsReversed;
         public TileSettings Clone()
         {
             return new TileSettings
             {
                 Border = this.Border?.Clone(),
-                Finish = this.Finish,
-                Gap = this.Gap,
-                Divisions = this.Divisions,
-                Scale = this.Scale,
-                IsFixed = this.IsFixed
+                Side = this.Side,
+                BandWidth = this.BandWidth,
+                RowCount = this.RowCount,
+                StartOffset = this.StartOffset,
+                IsReversed = this.IsReversed
             };
         }
     }

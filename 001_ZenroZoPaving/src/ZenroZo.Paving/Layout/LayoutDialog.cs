@@ -522,7 +522,7 @@ internal sealed class PaverLayoutDialog : Form
         GetInput().Name = spec.Name;
         GetInput().TileWidth = l;
         GetInput().TileHeight = w;
-        GetInput().Margin = spec.ThicknessMm / 1000.0;
+        GetInput().TileThickness = spec.ThicknessMm / 1000.0;
         GetInput().JointWidth = j;
         GetInput().Materials = spec.Colors.Select(delegate(PaverColor c) { Material n = new(); n.Name = c.Name; n.Color = c.Argb; return n; }).ToList();
         GetInput().Scheme = scheme;

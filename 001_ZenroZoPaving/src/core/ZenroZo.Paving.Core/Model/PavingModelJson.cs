@@ -40,7 +40,7 @@ namespace ZenroZo.Paving.Core.Model {
 				Spacing = i.Name,
 				TileLength = i.TileWidth,
 				TileWidth = i.TileHeight,
-				TileThickness = i.Margin,
+				TileThickness = i.TileThickness,
 				JointWidth = i.JointWidth,
 				Scheme = i.Scheme.ToString(),
 				Angle = i.Rotation,
@@ -65,7 +65,7 @@ namespace ZenroZo.Paving.Core.Model {
 				Name = dto.Spacing,
 				TileWidth = dto.TileLength,
 				TileHeight = dto.TileWidth,
-				Margin = dto.TileThickness,
+				TileThickness = dto.TileThickness,
 				JointWidth = dto.JointWidth,
 				Scheme = ParseScheme(dto.Scheme),
 				Rotation = dto.Angle,
@@ -110,14 +110,14 @@ namespace ZenroZo.Paving.Core.Model {
 			LinearDto dto = new LinearDto {
 				XValues = new List<double>(),
 				YValues = new List<double>(),
-				bulges = new List<double>(linear.Border.Lengths),
+				bulges = new List<double>(linear.Border.Bulges),
 				closed = linear.Border.IsClosed,
-				handle = linear.Border.Label,
-				Side = (int) linear.Finish,
-				width = linear.Gap,
-				count = linear.Divisions,
-				start = linear.Scale,
-				reverse = linear.IsFixed
+				handle = linear.Border.Handle,
+				Side = (int) linear.Side,
+				width = linear.BandWidth,
+				count = linear.RowCount,
+				start = linear.StartOffset,
+				reverse = linear.IsReversed
 			};
 			foreach (Vector2 v in linear.Border.Points) {
 				dto.XValues.Add(v.X);
@@ -138,14 +138,14 @@ namespace ZenroZo.Paving.Core.Model {
 				throw new InvalidOperationException(Strings.StringTable.Text272());
 			}
 			TileSettings v = new TileSettings {
-				Finish = (ViewLayer) dto.Side,
-				Gap = dto.width,
-				Divisions = dto.count,
-				Scale = dto.start,
-				IsFixed = dto.reverse
+				Side = (ViewLayer) dto.Side,
+				BandWidth = dto.width,
+				RowCount = dto.count,
+				StartOffset = dto.start,
+				IsReversed = dto.reverse
 			};
 			v.Border.IsClosed = dto.closed;
-			v.Border.Label = dto.handle ?? Strings.StringTable.Text007();
+			v.Border.Handle = dto.handle ?? Strings.StringTable.Text007();
 			for (int i = 0; i < dto.XValues.Count; i++) {
 				double b = dto.bulges != null && i < dto.bulges.Count ? dto.bulges[i] : 0;
 				if (!dto.closed && i == dto.XValues.Count - 1 && b != 0) {
@@ -155,7 +155,7 @@ namespace ZenroZo.Paving.Core.Model {
 					throw new InvalidOperationException(Strings.StringTable.Text274());
 				}
 				v.Border.Points.Add(new Vector2(dto.XValues[i], dto.YValues[i]));
-				v.Border.Lengths.Add(b);
+				v.Border.Bulges.Add(b);
 			}
 			return v;
 		}
