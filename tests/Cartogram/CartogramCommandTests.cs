@@ -61,15 +61,15 @@ public class CartogramCommandTests
         string contour = Entities<Polyline>().Last().Handle.ToString();
         string output = Run(form =>
         {
-            ((CartogramSettingsForm)form).firstCountProvider();
+            ((CartogramSettingsForm)form).outerContourPicker();
             return DialogResult.OK;
         }, "CARTOGRAM", contour, "");
 
         Assert.Contains("фигур 1, насыпь 533.3 м3, выемка 0.0 м3", output);
         var region = Model();
         Assert.Single(region.OuterRings);
-        Assert.Equal("Факт", region.Group);
-        Assert.Equal("Проект", region.Key);
+        Assert.Equal("Факт", region.FactSurfaceName);
+        Assert.Equal("Проект", region.ProjectSurfaceName);
         Assert.Contains(" : SOLID PreDefined ", TestHost.Type("LIST"));
         Assert.Single(Entities<BlockReference>(b => XDataHelper.GetSecondXDataString(b) == "cell-block"));
         Assert.Single(Entities<Table>());
@@ -87,7 +87,7 @@ public class CartogramCommandTests
             tr.Commit();
         }
         var region = Model();
-        region.Cells.Single(c => c.Column == 2).IsEdge = true;
+        region.Cells.Single(c => c.CellNumber == 2).IsLabelHidden = true;
         region.Style.HatchFill = true;
         Save(region);
 
@@ -99,7 +99,7 @@ public class CartogramCommandTests
         Assert.Equal(-7, Label("n0").Position.X, 6);
         Assert.Equal(-5, Label("n0").Position.Y, 6);
         Assert.Empty(Entities<BlockReference>(b => XDataHelper.GetThirdXDataString(b) == "c2"));
-        Assert.True(Model().Cells.Single(c => c.Column == 2).IsEdge);
+        Assert.True(Model().Cells.Single(c => c.CellNumber == 2).IsLabelHidden);
         Assert.Contains(" : _USER UserDefined ", TestHost.Type("LIST"));
     }
 
@@ -148,8 +148,8 @@ public class CartogramCommandTests
         Assert.Contains("n0|node-block", leaders);
         Assert.Contains("c2|cell-block", leaders);
         var region = Model();
-        Assert.NotNull(region.Children[0].SouthEast);
-        Assert.NotNull(region.Cells.Single(c => c.Column == 2).Position);
+        Assert.NotNull(region.Nodes[0].LabelOffset);
+        Assert.NotNull(region.Cells.Single(c => c.CellNumber == 2).LabelOffset);
     }
 
     [Fact]

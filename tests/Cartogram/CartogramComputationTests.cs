@@ -51,8 +51,8 @@ public class CartogramComputationTests
     {
         MakeSurfaces();
         var region = Run((Channel)method);
-        Assert.Equal(fill, region.MaxX, 2);
-        Assert.Equal(cut, region.MinXBound, 2);
+        Assert.Equal(fill, region.TotalFillVolume, 2);
+        Assert.Equal(cut, region.TotalCutVolume, 2);
         Assert.Equal(2, region.Cells.Count);
     }
 
@@ -66,8 +66,8 @@ public class CartogramComputationTests
         TestHost.Type("TINSURFACE", "Факт", "0,0,0 20,0,0 20,20,0", "0,0,0 20,20,0 0,20,0", "");
         TestHost.Type("TINSURFACE", "Проект", "0,0,-2 20,0,-2 20,20,2", "0,0,-2 20,20,2 0,20,0", "");
         var region = Run(Channel.None);
-        Assert.Equal(66.667, region.MaxX, 2);
-        Assert.Equal(300, region.MinXBound, 2);
+        Assert.Equal(66.667, region.TotalFillVolume, 2);
+        Assert.Equal(300, region.TotalCutVolume, 2);
     }
 }
 
@@ -107,11 +107,11 @@ public class CartogramCellTests
     {
         MakeSurfaces(60);
         var region = Run(20);
-        var cells = region.Cells.OrderBy(c => c.Column).ToList();
-        Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, cells.Select(c => c.Column));
-        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0), (2, 1), (2, 0) }, cells.Select(c => (c.Row, c.Band)));
-        Assert.All(cells, c => Assert.Equal(400, c.Feature.NetArea, 6));
-        Assert.All(cells, c => Assert.Equal(400, c.Population, 6));
+        var cells = region.Cells.OrderBy(c => c.CellNumber).ToList();
+        Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, cells.Select(c => c.CellNumber));
+        Assert.Equal(new[] { (0, 1), (0, 0), (1, 1), (1, 0), (2, 1), (2, 0) }, cells.Select(c => (c.ColumnIndex, c.RowIndex)));
+        Assert.All(cells, c => Assert.Equal(400, c.Shape.NetArea, 6));
+        Assert.All(cells, c => Assert.Equal(400, c.FillVolume, 6));
         Assert.Equal(3, GridBuilder.BuildGrid(region, 0).Segments.Length);
     }
 
@@ -120,9 +120,9 @@ public class CartogramCellTests
     {
         MakeSurfaces(40);
         var region = Run(20);
-        region.Cells[0].Position = new Offset2D(1.5, -2);
-        region.Children[0].SouthEast = new Offset2D(3, 4);
-        region.Origin = new Offset2D(-1, 0.25);
+        region.Cells[0].LabelOffset = new Offset2D(1.5, -2);
+        region.Nodes[0].LabelOffset = new Offset2D(3, 4);
+        region.TableOffset = new Offset2D(-1, 0.25);
         var db = Host.Document.Database;
         using (var tr = db.TransactionManager.StartTransaction())
         {
@@ -133,8 +133,8 @@ public class CartogramCellTests
         {
             var loaded = ModelRecordStore.LoadModel(db, tr, region.Identifier);
             Assert.Equal(ModelJson.Serialize(region), ModelJson.Serialize(loaded));
-            Assert.Equal(-2, loaded.Cells[0].Position.Y);
-            Assert.Equal(3, loaded.Children[0].SouthEast.X);
+            Assert.Equal(-2, loaded.Cells[0].LabelOffset.Y);
+            Assert.Equal(3, loaded.Nodes[0].LabelOffset.X);
         }
     }
 

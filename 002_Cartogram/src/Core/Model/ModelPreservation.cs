@@ -10,14 +10,14 @@ namespace Cartogram2
             if (source == null || target == null) return;
             TransferNodeAttributes(source, target);
             var sourceCells = new Dictionary<int, GridCell>();
-            foreach (var cell in source.Cells) sourceCells[cell.Column] = cell;
+            foreach (var cell in source.Cells) sourceCells[cell.CellNumber] = cell;
             foreach (var cell in target.Cells)
             {
                 GridCell match;
-                if (sourceCells.TryGetValue(cell.Column, out match))
+                if (sourceCells.TryGetValue(cell.CellNumber, out match))
                 {
-                    cell.Position = CloneOffset(match.Position);
-                    cell.IsEdge = match.IsEdge;
+                    cell.LabelOffset = CloneOffset(match.LabelOffset);
+                    cell.IsLabelHidden = match.IsLabelHidden;
                 }
             }
         }
@@ -29,9 +29,9 @@ namespace Cartogram2
             double tolerance = step * 0.01;
             double bucketSize = tolerance > 0 ? tolerance : 1e-06;
             var buckets = new Dictionary<long, List<int>>();
-            for (int i = 0; i < target.Children.Count; i++)
+            for (int i = 0; i < target.Nodes.Count; i++)
             {
-                long key = BucketKey(target.Children[i].Spread, target.Children[i].Top, bucketSize);
+                long key = BucketKey(target.Nodes[i].X, target.Nodes[i].Y, bucketSize);
                 List<int> bucket;
                 if (!buckets.TryGetValue(key, out bucket))
                 {
@@ -40,25 +40,25 @@ namespace Cartogram2
                 }
                 bucket.Add(i);
             }
-            var used = new bool[target.Children.Count];
-            foreach (var node in source.Children)
+            var used = new bool[target.Nodes.Count];
+            foreach (var node in source.Nodes)
             {
                 if (!HasAttributes(node)) continue;
-                int index = FindNearestNode(target, buckets, used, node.Spread, node.Top, bucketSize, tolerance);
+                int index = FindNearestNode(target, buckets, used, node.X, node.Y, bucketSize, tolerance);
                 if (index < 0) continue;
                 used[index] = true;
-                var match = target.Children[index];
+                var match = target.Nodes[index];
                 match.NorthWest = CloneOffset(node.NorthWest);
                 match.NorthEast = CloneOffset(node.NorthEast);
                 match.SouthWest = CloneOffset(node.SouthWest);
-                match.SouthEast = CloneOffset(node.SouthEast);
-                match.IsValid = node.IsValid;
+                match.LabelOffset = CloneOffset(node.LabelOffset);
+                match.IsLabelHidden = node.IsLabelHidden;
             }
         }
 
         private static bool HasAttributes(MapBounds node)
         {
-            return node.NorthWest != null || node.NorthEast != null || node.SouthWest != null || node.SouthEast != null || node.IsValid;
+            return node.NorthWest != null || node.NorthEast != null || node.SouthWest != null || node.LabelOffset != null || node.IsLabelHidden;
         }
 
         private static int FindNearestNode(MapRegion region, Dictionary<long, List<int>> buckets, bool[] used, double x, double y, double bucketSize, double tolerance)
@@ -78,9 +78,9 @@ namespace Cartogram2
                     {
                         int index = bucket[i];
                         if (used[index]) continue;
-                        var candidate = region.Children[index];
-                        double ddx = candidate.Spread - x;
-                        double ddy = candidate.Top - y;
+                        var candidate = region.Nodes[index];
+                        double ddx = candidate.X - x;
+                        double ddy = candidate.Y - y;
                         double distance = ddx * ddx + ddy * ddy;
                         if (distance > maxDistance) continue;
                         if (best < 0 || distance < bestDistance || (distance == bestDistance && index < best))

@@ -62,7 +62,7 @@ namespace Cartogram
                 AddPolygonToResult(result, cartBr, Average(innerRingHeights));
                 return result;
             }
-            result.Rings.Add(innerRingIsoln);
+            result.ZeroLines.Add(innerRingIsoln);
  
             foreach (PolygonWithHoles singleIsoline in PolygonClipper.SplitShape(cartBr, innerRingIsoln))
             {
@@ -84,7 +84,7 @@ namespace Cartogram
         {
             if (values.Length == 0)
                 return 0.0;
-            double sum = (double) 0;
+            double sum = 0.0;
             for (int i = 0; i < values.Length; i++)
                 sum += values[i];
             return sum / values.Length;
@@ -122,7 +122,7 @@ namespace Cartogram
  
             double dX = zeroPoints[1].X - zeroPoints[0].X;
             double dY = zeroPoints[1].Y - zeroPoints[0].Y;
-            double tLength = (double)Math.Sqrt(dX * dX + dY * dY);
+            double tLength = Math.Sqrt(dX * dX + dY * dY);
             if (tLength < 0.000000000001)
                 return null;
  
@@ -144,15 +144,15 @@ namespace Cartogram
  
             if (value >= 0.0)
             {
-                result.Area += area * value;
-                result.Length += area;
-                result.Inside.Add(polygon);
+                result.FillVolume += area * value;
+                result.FillArea += area;
+                result.FillParts.Add(polygon);
                 return;
             }
  
-            result.Overlap += area * -value;
-            result.Cost += area;
-            result.Outside.Add(polygon);
+            result.CutVolume += area * -value;
+            result.CutArea += area;
+            result.CutParts.Add(polygon);
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Cartogram2;
-using MGeometry = Codes;
+using MGeometry = Clipper2Lib;
  
 namespace Cartogram
 {
@@ -33,7 +33,7 @@ namespace Cartogram
             double maxY;
             PolygonMath.GetBounds(cartBr.Outer, out minX, out minY, out maxX, out maxY);
  
-            MGeometry.Region localPoly = PolygonConverter.ToRegion(Sum(cartBr, -minX, -minY));
+            MGeometry.PathsD localPoly = PolygonConverter.ToRegion(Sum(cartBr, -minX, -minY));
             List<int> faceIndices = elevationRaster.QueryTrianglesInRect(minX, minY, maxX, maxY);
             List<int> designFaceIndices = designRaster.QueryTrianglesInRect(minX, minY, maxX, maxY);
  
@@ -54,7 +54,7 @@ namespace Cartogram
                     continue;
  
                 // prunik trojuhelniku rastru s kartogramem
-                MGeometry.Region precisePoly = PolygonConverter.Intersection(BuildPolygon(p1, p2, p3), localPoly);
+                MGeometry.PathsD precisePoly = PolygonConverter.Intersection(BuildPolygon(p1, p2, p3), localPoly);
  
                 if (precisePoly.Count == 0)
                     continue;
@@ -105,12 +105,12 @@ namespace Cartogram
             }
  
             // transformace do globalnich souradnic
-            for (int i = 0; i < result.Inside.Count; i++)
-                result.Inside[i] = Sum(result.Inside[i], minX, minY);
-            for (int i = 0; i < result.Outside.Count; i++)
-                result.Outside[i] = Sum(result.Outside[i], minX, minY);
-            for (int i = 0; i < result.Rings.Count; i++)
-                result.Rings[i] = Sum(result.Rings[i], minX, minY);
+            for (int i = 0; i < result.FillParts.Count; i++)
+                result.FillParts[i] = Sum(result.FillParts[i], minX, minY);
+            for (int i = 0; i < result.CutParts.Count; i++)
+                result.CutParts[i] = Sum(result.CutParts[i], minX, minY);
+            for (int i = 0; i < result.ZeroLines.Count; i++)
+                result.ZeroLines[i] = Sum(result.ZeroLines[i], minX, minY);
  
             return result;
         }
@@ -167,7 +167,7 @@ namespace Cartogram
                         ComputeValue(cartBr, heightFn, innerRingHeights, decimalPlaces));
                 return;
             }
-            result.Rings.Add(innerRingIsoln);
+            result.ZeroLines.Add(innerRingIsoln);
  
             foreach (PolygonWithHoles singleIsoline in PolygonClipper.SplitShape(cartBr, innerRingIsoln))
             {
@@ -222,7 +222,7 @@ namespace Cartogram
                 double dX = zeroPoint2.X - zeroPoint1.Value.X;
                 double dY = zeroPoint2.Y - zeroPoint1.Value.Y;
  
-                double t = (double)Math.Sqrt(dX * dX + dY * dY);
+                double t = Math.Sqrt(dX * dX + dY * dY);
                 if (t < 0.000000000001)
                     continue;
  
@@ -285,13 +285,13 @@ namespace Cartogram
             t = Math.Max(v.Y, Math.Max(w.Y, x.Y));
         }
  
-        private static MGeometry.Region BuildPolygon(Point3D v, Point3D w, Point3D x)
+        private static MGeometry.PathsD BuildPolygon(Point3D v, Point3D w, Point3D x)
         {
-            MGeometry.Region polygon = new MGeometry.Region();
-            MGeometry.Ring mPoint2dCollection = new MGeometry.Ring(3);
-            mPoint2dCollection.Add(new MGeometry.Vertex(v.X, v.Y));
-            mPoint2dCollection.Add(new MGeometry.Vertex(w.X, w.Y));
-            mPoint2dCollection.Add(new MGeometry.Vertex(x.X, x.Y));
+            MGeometry.PathsD polygon = new MGeometry.PathsD();
+            MGeometry.PathD mPoint2dCollection = new MGeometry.PathD(3);
+            mPoint2dCollection.Add(new MGeometry.PointD(v.X, v.Y));
+            mPoint2dCollection.Add(new MGeometry.PointD(w.X, w.Y));
+            mPoint2dCollection.Add(new MGeometry.PointD(x.X, x.Y));
             polygon.Add(mPoint2dCollection);
  
             return polygon;

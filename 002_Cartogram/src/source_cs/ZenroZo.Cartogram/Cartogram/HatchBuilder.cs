@@ -20,14 +20,14 @@ namespace Cartogram
             BlockTable blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
             BlockTableRecord modelSpace = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
             double annotationSize = AnnotationScale2.ToAnnotationSize(database, style.PlotScale);
-            double rotationDeg = region.Margin * 180 / Math.PI;
+            double rotationDeg = region.Rotation * 180 / Math.PI;
             Transparency overlayTransparency = ToTransparency(style.OverlayTransparencyPercent);
             List<PolygonWithHoles> cutShapes = new List<PolygonWithHoles>();
             List<PolygonWithHoles> fillShapes = new List<PolygonWithHoles>();
             foreach (Cartogram2.GridCell cell in region.Cells)
             {
-                cutShapes.AddRange(cell.Edges);
-                fillShapes.AddRange(cell.Neighbors);
+                cutShapes.AddRange(cell.CutParts);
+                fillShapes.AddRange(cell.FillParts);
             }
             AddHatchGroup(database, modelSpace, transaction, region, cutShapes, cutHatchLayer, cutOverlayLayer, style.HatchCut, style.CutHatchScaleMm, rotationDeg + style.CutHatchAngleDeg, annotationSize, style.HatchOverlayEnabled, style.CutOverlay.ColorIndex, overlayTransparency, Resources.StringTable.GetString427(), Resources.StringTable.GetString428());
             AddHatchGroup(database, modelSpace, transaction, region, fillShapes, fillHatchLayer, fillOverlayLayer, style.HatchFill, style.FillHatchScaleMm, rotationDeg + style.FillHatchAngleDeg, annotationSize, style.HatchOverlayEnabled, style.FillOverlay.ColorIndex, overlayTransparency, Resources.StringTable.GetString429(), Resources.StringTable.GetString430());

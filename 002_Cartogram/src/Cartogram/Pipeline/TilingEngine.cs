@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Cartogram.Sampling;
 using Cartogram2;
-using Codes;
+using Clipper2Lib;
 using Resources;
 
 namespace Cartogram
@@ -32,7 +32,7 @@ namespace Cartogram
                 throw new InvalidOperationException(StringTable.GetString406());
             }
 
-            Region combined = PolygonConverter.Intersection(PolygonConverter.ToRegion(first), PolygonConverter.ToRegion(second));
+            PathsD combined = PolygonConverter.Intersection(PolygonConverter.ToRegion(first), PolygonConverter.ToRegion(second));
             List<PolygonWithHoles> area = PolygonConverter.SplitToPolygons(hasReference
                 ? PolygonConverter.Intersection(combined, PolygonConverter.ToRegion(request.ReferenceRegions))
                 : combined);
@@ -64,22 +64,22 @@ namespace Cartogram
 
             MapRegion result = new MapRegion();
             result.Name = request.Title;
-            result.Code = request.Notes;
-            result.MinX = request.Grid.Origin.X;
-            result.MinY = request.Grid.Origin.Y;
+            result.SoilName = request.Notes;
+            result.OriginX = request.Grid.Origin.X;
+            result.OriginY = request.Grid.Origin.Y;
             result.CellWidth = request.Grid.CellWidth;
             result.CellHeight = request.Grid.CellHeight;
-            result.Margin = request.Grid.Angle;
-            result.Layer = request.Mode;
-            result.Level = request.Precision;
-            result.Ratio = request.MinFillRatio;
-            result.OffsetX = hasReference ? Math.Max(0d, referenceArea - coveredArea) : 0d;
-            result.Rank = Math.Max(0, builtCount - cells.Count);
+            result.Rotation = request.Grid.Angle;
+            result.Method = request.Mode;
+            result.RoundDigits = request.Precision;
+            result.MergeThreshold = request.MinFillRatio;
+            result.UncoveredArea = hasReference ? Math.Max(0d, referenceArea - coveredArea) : 0d;
+            result.DiscardedCells = Math.Max(0, builtCount - cells.Count);
 
             double unionArea, intersectionArea;
             OverlapMetrics.MeasureOverlap(request.FirstShape, request.SecondShape, out unionArea, out intersectionArea);
-            result.OffsetY = unionArea;
-            result.Scale = intersectionArea;
+            result.UnionArea = unionArea;
+            result.IntersectionArea = intersectionArea;
 
             if (hasReference)
             {
@@ -101,7 +101,7 @@ namespace Cartogram
             {
                 foreach (Point2D[] line in request.CutLines)
                 {
-                    result.Holes.Add(line);
+                    result.FeatureLines.Add(line);
                 }
             }
 
@@ -124,22 +124,22 @@ namespace Cartogram
                 }
 
                 Cartogram2.GridCell mapCell = new Cartogram2.GridCell();
-                mapCell.Column = ranks[i];
-                mapCell.Row = cell.Column;
-                mapCell.Band = cell.Row;
-                mapCell.Feature = cell.Shape;
-                mapCell.Population = metrics.Area;
-                mapCell.Area = metrics.Overlap;
-                mapCell.Value = metrics.Length;
-                mapCell.Offset = metrics.Cost;
-                mapCell.Neighbors = metrics.Inside;
-                mapCell.Edges = metrics.Outside;
-                mapCell.Rings = metrics.Rings;
+                mapCell.CellNumber = ranks[i];
+                mapCell.ColumnIndex = cell.Column;
+                mapCell.RowIndex = cell.Row;
+                mapCell.Shape = cell.Shape;
+                mapCell.FillVolume = metrics.FillVolume;
+                mapCell.CutVolume = metrics.CutVolume;
+                mapCell.FillArea = metrics.FillArea;
+                mapCell.CutArea = metrics.CutArea;
+                mapCell.FillParts = metrics.FillParts;
+                mapCell.CutParts = metrics.CutParts;
+                mapCell.ZeroLines = metrics.ZeroLines;
                 result.Cells.Add(mapCell);
-                result.MaxX += metrics.Area;
-                result.MinXBound += metrics.Overlap;
-                result.Height += metrics.Length;
-                result.Depth += metrics.Cost;
+                result.TotalFillVolume += metrics.FillVolume;
+                result.TotalCutVolume += metrics.CutVolume;
+                result.TotalFillArea += metrics.FillArea;
+                result.TotalCutArea += metrics.CutArea;
             }
 
             AddSamplePoints(result, request, area);
@@ -156,7 +156,7 @@ namespace Cartogram
             foreach (PolygonWithHoles shape in area)
             {
                 double shapeMinX, shapeMinY, shapeMaxX, shapeMaxY;
-                PolygonMath.GetBounds(request.Grid.ToWorld(shape).Outer, out shapeMinX, out shapeMinY, out shapeMaxX, out shapeMaxY);
+                PolygonMath.GetBounds(request.Grid.ToLocal(shape).Outer, out shapeMinX, out shapeMinY, out shapeMaxX, out shapeMaxY);
                 if (shapeMinX < minX)
                 {
                     minX = shapeMinX;
@@ -209,10 +209,10 @@ namespace Cartogram
 
             foreach (Cartogram2.GridCell cell in result.Cells)
             {
-                AddCorners(samples, cell.Feature.Outer, step);
-                for (int i = 0; i < cell.Feature.Holes.Length; i++)
+                AddCorners(samples, cell.Shape.Outer, step);
+                for (int i = 0; i < cell.Shape.Holes.Length; i++)
                 {
-                    AddCorners(samples, cell.Feature.Holes[i], step);
+                    AddCorners(samples, cell.Shape.Holes[i], step);
                 }
             }
 
@@ -220,8 +220,8 @@ namespace Cartogram
             foreach (Point2D point in samples.Points)
             {
                 MapBounds sample = new MapBounds();
-                sample.Spread = point.X;
-                sample.Top = point.Y;
+                sample.X = point.X;
+                sample.Y = point.Y;
                 double firstHeight, secondHeight;
                 if (request.FirstShape.TryFindNearestHeight(point.X, point.Y, searchRadius, out firstHeight)
                     && request.SecondShape.TryFindNearestHeight(point.X, point.Y, searchRadius, out secondHeight))
@@ -232,12 +232,12 @@ namespace Cartogram
                         secondHeight = Math.Round(secondHeight, request.Precision);
                     }
 
-                    sample.Left = firstHeight;
-                    sample.Right = secondHeight;
-                    sample.IsClosed = true;
+                    sample.FactElevation = firstHeight;
+                    sample.ProjectElevation = secondHeight;
+                    sample.HasElevations = true;
                 }
 
-                result.Children.Add(sample);
+                result.Nodes.Add(sample);
             }
         }
 

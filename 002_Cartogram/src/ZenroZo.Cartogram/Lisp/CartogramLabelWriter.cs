@@ -30,40 +30,40 @@ namespace Cartogram
             StyleSettings style = region.Style;
             foreach (Cartogram2.GridCell cell in region.Cells)
             {
-                if (cell.Feature == null || cell.IsEdge)
+                if (cell.Shape == null || cell.IsLabelHidden)
                 {
                     continue;
                 }
-                Point2D centroid = PolygonMath.Centroid(cell.Feature.Outer);
+                Point2D centroid = PolygonMath.Centroid(cell.Shape.Outer);
                 Point2D anchor = new Point2D(centroid.X, centroid.Y);
-                cell.Size = anchor.X;
-                cell.Ratio = anchor.Y;
-                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, cell.Position, scale, region.Margin);
-                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, new Point3d(labelPoint.X, labelPoint.Y, 0d), scale, region.Margin, layerId);
-                string key = XDataHelper.MakeNumberedTag(cell.Column);
+                cell.CentroidX = anchor.X;
+                cell.CentroidY = anchor.Y;
+                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, cell.LabelOffset, scale, region.Rotation);
+                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, new Point3d(labelPoint.X, labelPoint.Y, 0d), scale, region.Rotation, layerId);
+                string key = XDataHelper.MakeNumberedTag(cell.CellNumber);
                 XDataHelper.SetXDataWithTag(reference, region.Identifier, StringTable.GetString432(), key);
                 CellLabelWriter.FillAttributes(database, transaction, reference, blockId, BuildRegionTextValues(cell, style), null);
-                LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, new Point3d(labelPoint.X, labelPoint.Y, 0d), region.Margin, 0d, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString432()));
+                LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, new Point3d(labelPoint.X, labelPoint.Y, 0d), region.Rotation, 0d, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString432()));
             }
         }
         private static void DrawNodeLabels(Database database, BlockTableRecord modelSpace, Transaction transaction, MapRegion region, ObjectId blockId, ObjectId layerId, double scale, double textHeight, double markerRadius)
         {
             StyleSettings style = region.Style;
-            for (int index = 0; index < region.Children.Count; index++)
+            for (int index = 0; index < region.Nodes.Count; index++)
             {
-                MapBounds node = region.Children[index];
-                if (!node.IsClosed || node.IsValid)
+                MapBounds node = region.Nodes[index];
+                if (!node.HasElevations || node.IsLabelHidden)
                 {
                     continue;
                 }
-                Point2D anchor = new Point2D(node.Spread, node.Top);
+                Point2D anchor = new Point2D(node.X, node.Y);
                 string key = XDataHelper.MakeIndexedKey(index);
-                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, node.SouthEast, scale, region.Margin);
+                Point2D labelPoint = Transform.TransformPoint(anchor, 0d, 0d, node.LabelOffset, scale, region.Rotation);
                 Point3d insertPoint = new Point3d(labelPoint.X, labelPoint.Y, 0d);
-                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, insertPoint, scale, region.Margin, layerId);
+                BlockReference reference = CellLabelWriter.InsertBlockReference(modelSpace, transaction, blockId, insertPoint, scale, region.Rotation, layerId);
                 XDataHelper.SetXDataWithTag(reference, region.Identifier, StringTable.GetString149(), key);
                 CellLabelWriter.FillAttributes(database, transaction, reference, blockId, BuildContourTextValues(node, style), BuildColorOverrides(node, style));
-                if (!LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, insertPoint, region.Margin, CellLabelWriter.CalculateLabelWidth(style) * scale, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString149())))
+                if (!LeaderLineWriter.TryAddLeaderLine(modelSpace, transaction, anchor, insertPoint, region.Rotation, CellLabelWriter.CalculateLabelWidth(style) * scale, textHeight, layerId, region.Identifier, XDataHelper.ConcatKeys(key, StringTable.GetString149())))
                 {
                     continue;
                 }
@@ -74,15 +74,15 @@ namespace Cartogram
         {
             return new Dictionary<string, string>(3)
             {
-                [StringTable.GetString410()] = FormatNumber(node.Right, style.ElevationDigits),
-                [StringTable.GetString411()] = FormatNumber(node.Left, style.ElevationDigits),
-                [StringTable.GetString412()] = FormatWork(node.Span, style)
+                [StringTable.GetString410()] = FormatNumber(node.ProjectElevation, style.ElevationDigits),
+                [StringTable.GetString411()] = FormatNumber(node.FactElevation, style.ElevationDigits),
+                [StringTable.GetString412()] = FormatWork(node.WorkElevation, style)
             };
         }
         private static IDictionary<string, short> BuildColorOverrides(MapBounds node, StyleSettings style)
         {
             Dictionary<string, short> colors = new Dictionary<string, short>(1);
-            if (node.Span < 0d)
+            if (node.WorkElevation < 0d)
             {
                 colors[StringTable.GetString412()] = style.WorkCutColorIndex;
             }
@@ -92,11 +92,11 @@ namespace Cartogram
         {
             Dictionary<string, string> values = new Dictionary<string, string>(4)
             {
-                [StringTable.GetString413()] = cell.Column.ToString(CultureInfo.InvariantCulture)
+                [StringTable.GetString413()] = cell.CellNumber.ToString(CultureInfo.InvariantCulture)
             };
-            values[StringTable.GetString415()] = StringTable.GetString322() + cell.Population.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
-            values[StringTable.GetString416()] = StringTable.GetString321() + cell.Area.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
-            values[StringTable.GetString417()] = cell.Value.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture) + StringTable.GetString435() + cell.Offset.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
+            values[StringTable.GetString415()] = StringTable.GetString322() + cell.FillVolume.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
+            values[StringTable.GetString416()] = StringTable.GetString321() + cell.CutVolume.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
+            values[StringTable.GetString417()] = cell.FillArea.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture) + StringTable.GetString435() + cell.CutArea.ToString(StringTable.GetString434() + style.VolumeDigits.ToString(), CultureInfo.InvariantCulture);
             return values;
         }
         private static string FormatNumber(double value, int digits)

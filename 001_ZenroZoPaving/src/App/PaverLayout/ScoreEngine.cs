@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using ZenroZo.Paving.Core.Layout;
+using Clipper2Lib;
 using Enumerations;
 using Strings;
 
@@ -34,12 +35,12 @@ public static class LayoutEngine
         LayoutPlan plan = CreatePlan(input);
         if (input.Mode == PanelMode.Second)
         {
-            if (input.Settings.Divisions > 500000)
+            if (input.Settings.RowCount > 500000)
             {
-                return input.Settings.Divisions;
+                return input.Settings.RowCount;
             }
             double count = 0.0;
-            for (int ring = 0; ring < input.Settings.Divisions; ring++)
+            for (int ring = 0; ring < input.Settings.RowCount; ring++)
             {
                 double inner = plan.StartCoord + ring * (plan.PieceDepth + input.JointWidth);
                 double outer = inner + plan.PieceDepth;
@@ -83,7 +84,7 @@ public static class LayoutEngine
     {
         LayoutPlan plan = CreatePlan(input);
         long estimate = EstimatePieceCount(input);
-        if (estimate > 500000L)
+        if (estimate > LayoutGenerator.MaxSegmentCount)
         {
             throw new LayoutLimitException(estimate);
         }
@@ -95,7 +96,7 @@ public static class LayoutEngine
             layoutInput.Areas = outlines;
             layoutInput.Origin = input.Origin - plan.Translation;
             Vector2 tangent = plan.Segments[0].TangentAt(false);
-            layoutInput.Origin = layoutInput.Origin + tangent * input.Settings.Scale;
+            layoutInput.Origin = layoutInput.Origin + tangent * input.Settings.StartOffset;
             Action<TilePiece> labeler = CreateLabeler(layoutInput);
             LayoutResult patternResult = LayoutGenerator.BuildLayout(layoutInput, calculator);
             for (int j = 0; j < patternResult.Pieces.Count; j++)
@@ -118,7 +119,7 @@ public static class LayoutEngine
         result.Outlines = outlines.Select((Vector2[] path) => path.Select((Vector2 point) => point + plan.Translation).ToArray()).ToList();
         ValidateCoverage(plan);
         double overlap = 0.0;
-        for (int ring = 0; ring < input.Settings.Divisions; ring++)
+        for (int ring = 0; ring < input.Settings.RowCount; ring++)
         {
             double inner = plan.StartCoord + ring * (plan.PieceDepth + input.JointWidth);
             double outer = inner + plan.PieceDepth;
@@ -178,11 +179,11 @@ public static class LayoutEngine
         {
             throw Fail("Vault spacing is invalid.");
         }
-        if (!IsFinite(input.Rotation) || !IsFinite(input.Origin.X) || !IsFinite(input.Origin.Y) || !IsFinite(input.Settings.Scale))
+        if (!IsFinite(input.Rotation) || !IsFinite(input.Origin.X) || !IsFinite(input.Origin.Y) || !IsFinite(input.Settings.StartOffset))
         {
             throw Fail("Layout origin, angle or offset is invalid.");
         }
-        if (!Enum.IsDefined(typeof(ViewLayer), input.Settings.Finish))
+        if (!Enum.IsDefined(typeof(ViewLayer), input.Settings.Side))
         {
             throw Fail("Mold pattern is invalid.");
         }
@@ -200,7 +201,7 @@ public static class LayoutEngine
         double width;
         if (input.Mode == PanelMode.Second)
         {
-            if (input.Settings.Divisions < 1)
+            if (input.Settings.RowCount < 1)
             {
                 throw Fail("Vault count per ring must be greater than zero.");
             }
@@ -219,17 +220,17 @@ public static class LayoutEngine
                 plan.PieceWidth = input.TileHeight;
                 plan.PieceDepth = input.TileWidth;
             }
-            width = plan.PieceDepth * input.Settings.Divisions + input.JointWidth * (input.Settings.Divisions - 1);
+            width = plan.PieceDepth * input.Settings.RowCount + input.JointWidth * (input.Settings.RowCount - 1);
         }
         else
         {
-            width = input.Settings.Gap;
+            width = input.Settings.BandWidth;
         }
         if (!IsFinite(width) || width < 0.0001)
         {
             throw Fail("Mold width is invalid.");
         }
-        plan.StartCoord = ((input.Settings.Finish == ViewLayer.First) ? 0.0 : ((input.Settings.Finish == ViewLayer.Second) ? (0.0 - width) : ((0.0 - width) / 2.0)));
+        plan.StartCoord = ((input.Settings.Side == ViewLayer.First) ? 0.0 : ((input.Settings.Side == ViewLayer.Second) ? (0.0 - width) : ((0.0 - width) / 2.0)));
         plan.EndCoord = plan.StartCoord + width;
         foreach (Segment segment in segments)
         {
@@ -250,14 +251,14 @@ public static class LayoutEngine
     private static List<Segment> BuildSegments(LayoutInput input, out Vector2 origin, out bool isClosed)
     {
         Polyline2 road = input?.Settings?.Border;
-        if (road?.Points == null || road.Lengths == null || road.Points.Count < 2)
+        if (road?.Points == null || road.Bulges == null || road.Points.Count < 2)
         {
             throw Fail("Mold road must contain at least two vertices.");
         }
         isClosed = road.IsClosed;
         int pointCount = road.Points.Count;
         int segmentCount = (isClosed ? pointCount : (pointCount - 1));
-        if (road.Lengths.Count != 0 && road.Lengths.Count != segmentCount && (road.Lengths.Count != pointCount || isClosed || !(Math.Abs(road.Lengths[pointCount - 1]) <= 1E-07)))
+        if (road.Bulges.Count != 0 && road.Bulges.Count != segmentCount && (road.Bulges.Count != pointCount || isClosed || !(Math.Abs(road.Bulges[pointCount - 1]) <= 1E-07)))
         {
             throw Fail("Mold road arc array must contain exactly one value per segment.");
         }
@@ -269,7 +270,7 @@ public static class LayoutEngine
             }
         }
 
-        foreach (double bulge in road.Lengths)
+        foreach (double bulge in road.Bulges)
         {
             if (!IsFinite(bulge))
             {
@@ -282,11 +283,11 @@ public static class LayoutEngine
         double distance = 0.0;
         for (int i = 0; i < segmentCount; i++)
         {
-            int index = (input.Settings.IsFixed ? (segmentCount - i - 1) : i);
+            int index = (input.Settings.IsReversed ? (segmentCount - i - 1) : i);
             Vector2 start = road.Points[index] - origin;
             Vector2 end = road.Points[(index + 1) % pointCount] - origin;
-            double bulgeValue = ((road.Lengths.Count == 0) ? 0.0 : road.Lengths[index]);
-            if (input.Settings.IsFixed)
+            double bulgeValue = ((road.Bulges.Count == 0) ? 0.0 : road.Bulges[index]);
+            if (input.Settings.IsReversed)
             {
                 Vector2 swap = start;
                 start = end;
@@ -361,7 +362,7 @@ public static class LayoutEngine
                 points.RemoveAt(0);
             }
             profile.AddRange(points);
-            if (profile.Count > 50000)
+            if (profile.Count > MaxProfilePoints)
             {
                 throw Fail("Mold road profile is too dense.");
             }
@@ -393,9 +394,9 @@ public static class LayoutEngine
         {
             throw Fail("Mold road segment points traverse in an inconsistent direction.");
         }
-        double angleStep = 2.0 * Math.Acos(Math.Max(-1.0, Math.Min(1.0, 1.0 - 5E-05 / radius)));
+        double angleStep = 2.0 * Math.Acos(Math.Max(-1.0, Math.Min(1.0, 1.0 - ChordTolerance / radius)));
         double stepCount = Math.Ceiling(Math.Abs(sweep) / Math.Max(angleStep, 1E-12));
-        if (stepCount > 50000.0)
+        if (stepCount > MaxProfilePoints)
         {
             throw Fail("Mold road arc is too fine for manufacturing output.");
         }
@@ -526,7 +527,7 @@ public static class LayoutEngine
 
     private static void ValidateCoverage(LayoutPlan plan)
     {
-        ClusterList clusters = new ClusterList();
+        PathsD clusters = new PathsD();
         double total = 0.0;
         for (int i = 0; i < plan.Segments.Count; i++)
         {
@@ -540,7 +541,7 @@ public static class LayoutEngine
             total += area;
             clusters.Add(ToCluster(strip));
         }
-        double union = Math.Abs(Clusterer.Area(Clusterer.Union(clusters, null, FillMode.First, 6)));
+        double union = Math.Abs(Clipper.Area(Clipper.Union(clusters, null, FillRule.NonZero, 6)));
         if (total - union > Math.Max(1E-05, total * 1E-06))
         {
             throw Fail("Mold road serialization overlaps itself or contains local double coverage.");
@@ -564,7 +565,7 @@ public static class LayoutEngine
         phase = PositiveModulo(phase, pitch);
         long first = (long)Math.Floor((min - phase - plan.PieceWidth) / pitch);
         long last = (long)Math.Ceiling((max - phase) / pitch);
-        if (last - first > 500000)
+        if (last - first > LayoutGenerator.MaxSegmentCount)
         {
             throw new LayoutLimitException(last - first);
         }
@@ -684,7 +685,7 @@ public static class LayoutEngine
         ArcRange(plan, index, inner, outer, out var startAngle, out var endAngle);
         long first = (long)Math.Floor((startAngle - phase) / angleStep) - 1;
         long last = (long)Math.Ceiling((endAngle - phase) / angleStep) + 1;
-        if (last - first > 500000)
+        if (last - first > LayoutGenerator.MaxSegmentCount)
         {
             throw new LayoutLimitException(last - first);
         }
@@ -745,7 +746,7 @@ public static class LayoutEngine
                     IsSliver = (clipped && (area < fullArea / 3.0 - 1E-09 || Geometry2.MinInteriorAngle(polygon.ToArray()) < 44.999999999))
                 });
                 part++;
-                if (result.Pieces.Count > 500000)
+                if (result.Pieces.Count > LayoutGenerator.MaxSegmentCount)
                 {
                     throw new LayoutLimitException(result.Pieces.Count);
                 }
@@ -840,7 +841,7 @@ public static class LayoutEngine
     private static double RingPhase(LayoutInput input, int ring, double pitch)
     {
         int runs = ((input.Scheme == LayoutScheme.RunningHalf) ? 2 : ((input.Scheme == LayoutScheme.RunningThird) ? 3 : 1));
-        return PositiveModulo(input.Settings.Scale, pitch) + pitch * (ring % runs) / runs;
+        return PositiveModulo(input.Settings.StartOffset, pitch) + pitch * (ring % runs) / runs;
     }
 
     private static string PieceId(int index, int ring, long position)
@@ -848,14 +849,14 @@ public static class LayoutEngine
         return ":" + index.ToString(CultureInfo.InvariantCulture) + ":" + ring.ToString(CultureInfo.InvariantCulture) + ":" + position.ToString(CultureInfo.InvariantCulture);
     }
 
-    private static PointCluster ToCluster(IEnumerable<Vector2> points)
+    private static PathD ToCluster(IEnumerable<Vector2> points)
     {
-        PointCluster cluster = new PointCluster();
+        PathD cluster = new PathD();
         foreach (Vector2 point in points)
         {
-            cluster.Add(new ClusterPoint(point.X, point.Y));
+            cluster.Add(new PointD(point.X, point.Y));
         }
-        if (Clusterer.Area(cluster) < 0.0)
+        if (Clipper.Area(cluster) < 0.0)
         {
             cluster.Reverse();
         }

@@ -31,7 +31,7 @@ namespace Cartogram
                 var key = XDataHelper.GetThirdXDataString(block);
                 if (!ElevationEditor.TryGetElevation(region, kind, key, out var anchor)) continue;
                 blocks.Add(block);
-                sizes.Add(new Dimensions { Grade = new Point2D((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5), Area = width, Width = height });
+                sizes.Add(new Dimensions { Center = new Point2D((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5), Width = width, Height = height });
                 centers.Add(new Point2D((extents.MinPoint.X + extents.MaxPoint.X) * 0.5, (extents.MinPoint.Y + extents.MaxPoint.Y) * 0.5));
                 anchors.Add(anchor);
                 kinds.Add(kind);
@@ -51,17 +51,17 @@ namespace Cartogram
                 }
                 placements.Add(new PlacementInfo
                 {
-                    Start = anchors[index],
-                    End = centers[index],
-                    Length = sizes[index].Area,
-                    Radius = sizes[index].Width,
-                    Control1 = new Point2D(offsetX, offsetY),
-                    IsClosed = hasPosition[index],
-                    Label = kinds[index],
-                    Control2 = new Point2D(blocks[index].Position.X - centers[index].X, blocks[index].Position.Y - centers[index].Y),
-                    StartAngle = GetLeaderOffset(region, kinds[index], blocks[index]),
-                    EndAngle = region.Margin,
-                    Scale = GetLabelHeight(region, kinds[index], annotationScale)
+                    Anchor = anchors[index],
+                    Center = centers[index],
+                    Width = sizes[index].Width,
+                    Height = sizes[index].Height,
+                    AutoShift = new Point2D(offsetX, offsetY),
+                    HasPosition = hasPosition[index],
+                    Kind = kinds[index],
+                    InsertionOffset = new Point2D(blocks[index].Position.X - centers[index].X, blocks[index].Position.Y - centers[index].Y),
+                    LeaderOffset = GetLeaderOffset(region, kinds[index], blocks[index]),
+                    Rotation = region.Rotation,
+                    LabelHeight = GetLabelHeight(region, kinds[index], annotationScale)
                 });
             }
             List<Point2D> spread = null;
@@ -110,7 +110,7 @@ namespace Cartogram
             BlockTableRecord space, Transaction tr, MapRegion region,
             BlockReference block, Point2D anchor, string kind, string key, double labelHeight)
         {
-            LeaderLineWriter.TryAddLeaderLine(space, tr, anchor, block.Position, region.Margin, GetLeaderOffset(region, kind, block), labelHeight,
+            LeaderLineWriter.TryAddLeaderLine(space, tr, anchor, block.Position, region.Rotation, GetLeaderOffset(region, kind, block), labelHeight,
                 block.LayerId, region.Identifier, XDataHelper.ConcatKeys(key, kind));
         }
         private static double GetLabelHeight(MapRegion region, string kind, double scale) =>
@@ -128,12 +128,12 @@ namespace Cartogram
                 if (column < 0) return false;
                 foreach (Cartogram2.GridCell cell in region.Cells)
                 {
-                    if (cell.Column == column) return cell.Position != null;
+                    if (cell.CellNumber == column) return cell.LabelOffset != null;
                 }
                 return false;
             }
             int node = XDataHelper.ParseIndexSuffix(key, 'n');
-            return node >= 0 && node < region.Children.Count && region.Children[node].SouthEast != null;
+            return node >= 0 && node < region.Nodes.Count && region.Nodes[node].LabelOffset != null;
         }
         private static void EraseLeaderLines(
             Database db, Transaction tr, MapRegion region)
@@ -226,20 +226,20 @@ namespace Cartogram
             MapRegion region, StyleSettings style, Point2D position, double scale)
         {
             if (!CartogramTableBuilder.TryBuildLayout(region, scale, out var origin, out var report)) return 0;
-            var solved = Cartogram2.Transform.SolveHandleOffset(origin, 0, 0, region.Origin, scale, region.Margin, position, style.VolumeHeightMm);
-            if (ReferenceEquals(solved, region.Origin)) return 0;
-            region.Origin = solved;
+            var solved = Cartogram2.Transform.SolveHandleOffset(origin, 0, 0, region.TableOffset, scale, region.Rotation, position, style.VolumeHeightMm);
+            if (ReferenceEquals(solved, region.TableOffset)) return 0;
+            region.TableOffset = solved;
             return 1;
         }
         private static int ApplyNodeOffset(
             MapRegion region, StyleSettings style, string key, Point2D position, double scale)
         {
             int index = XDataHelper.ParseIndexSuffix(key, 'n');
-            if (index < 0 || index >= region.Children.Count) return 0;
-            var node = region.Children[index];
-            var solved = Cartogram2.Transform.SolveHandleOffset(new Point2D(node.Spread, node.Top), 0, 0, node.SouthEast, scale, region.Margin, position, style.ElevationHeightMm);
-            if (ReferenceEquals(node.SouthEast, solved)) return 0;
-            node.SouthEast = solved;
+            if (index < 0 || index >= region.Nodes.Count) return 0;
+            var node = region.Nodes[index];
+            var solved = Cartogram2.Transform.SolveHandleOffset(new Point2D(node.X, node.Y), 0, 0, node.LabelOffset, scale, region.Rotation, position, style.ElevationHeightMm);
+            if (ReferenceEquals(node.LabelOffset, solved)) return 0;
+            node.LabelOffset = solved;
             return 1;
         }
         private static int ApplyCellOffset(
@@ -250,25 +250,25 @@ namespace Cartogram
             Cartogram2.GridCell cell = null;
             foreach (Cartogram2.GridCell candidate in region.Cells)
             {
-                if (candidate.Column == column) { cell = candidate; break; }
+                if (candidate.CellNumber == column) { cell = candidate; break; }
             }
             if (cell == null) return 0;
             var anchor = GetLabelAnchor(cell);
             if (anchor == null) return 0;
-            var solved = Cartogram2.Transform.SolveHandleOffset(anchor.Value, 0, 0, cell.Position, scale, region.Margin, position, style.VolumeHeightMm);
-            if (ReferenceEquals(cell.Position, solved)) return 0;
-            cell.Position = solved;
+            var solved = Cartogram2.Transform.SolveHandleOffset(anchor.Value, 0, 0, cell.LabelOffset, scale, region.Rotation, position, style.VolumeHeightMm);
+            if (ReferenceEquals(cell.LabelOffset, solved)) return 0;
+            cell.LabelOffset = solved;
             return 1;
         }
         public static Point2D? GetLabelAnchor(Cartogram2.GridCell cell)
         {
-            if (cell.Size == 0 && cell.Ratio == 0)
+            if (cell.CentroidX == 0 && cell.CentroidY == 0)
             {
-                if (cell.Feature == null) return null;
-                var centroid = PolygonMath.Centroid(cell.Feature.Outer);
+                if (cell.Shape == null) return null;
+                var centroid = PolygonMath.Centroid(cell.Shape.Outer);
                 return new Point2D(centroid.X, centroid.Y);
             }
-            return new Point2D(cell.Size, cell.Ratio);
+            return new Point2D(cell.CentroidX, cell.CentroidY);
         }
         private static bool TryGetPosition(Entity entity, out Point2D position)
         {
