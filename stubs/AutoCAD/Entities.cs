@@ -418,7 +418,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Elevation { get; set; }
         public int NumberOfLoops => _loops.Count;
 
-        public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
+        // As in AutoCAD, the pattern's lines are built when the pattern is set, from the angle and spacing of that moment.
+        private double _linesAngle, _linesSpace;
+        public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; _linesAngle = PatternAngle; _linesSpace = PatternSpace; }
 
         public void AppendLoop(HatchLoopTypes type, Point2dCollection vertices, DoubleCollection bulges)
         {
@@ -445,7 +447,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal override string Describe() =>
-            PatternName + " " + PatternType + " " + string.Join(" | ", _loops.Select(l => l.IsPolyline
+            PatternName + " " + PatternType + (PatternType == HatchPatternType.UserDefined ? FormattableString.Invariant($" lines {_linesAngle * 180 / Math.PI:0.###}° {_linesSpace:0.###}") : "") + " " + string.Join(" | ", _loops.Select(l => l.IsPolyline
                 ? string.Join("; ", l.Polyline.Select(v => FormattableString.Invariant($"{v.Vertex.X:0.###},{v.Vertex.Y:0.###}") + (v.Bulge != 0 ? FormattableString.Invariant($" b={v.Bulge:0.###}") : "")))
                 : l.Curves.Count + " curves"));
     }

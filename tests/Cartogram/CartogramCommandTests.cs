@@ -100,7 +100,7 @@ public class CartogramCommandTests
         Assert.Equal(-5, Label("n0").Position.Y, 6);
         Assert.Empty(Entities<BlockReference>(b => XDataHelper.GetThirdXDataString(b) == "c2"));
         Assert.True(Model().Cells.Single(c => c.CellNumber == 2).IsLabelHidden);
-        Assert.Contains(" : _USER UserDefined ", TestHost.Type("LIST"));
+        Assert.Contains(" : _USER UserDefined lines 45° 1 ", TestHost.Type("LIST")); // the style's 45° and 2 mm at 1:500
     }
 
     [Fact]

@@ -45,8 +45,8 @@ namespace ZenroZo.Paving.Cad
             foreach (var group in byColor)
             {
                 var hatch = new Hatch();
-                hatch.LayerId = layerId;
                 hatch.SetDatabaseDefaults();
+                hatch.LayerId = layerId;
                 hatch.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
                 hatch.Color = Autodesk.AutoCAD.Colors.Color.FromRgb(
                     (byte)((group.Key >> 16) & 0xFF),
@@ -65,8 +65,8 @@ namespace ZenroZo.Paving.Cad
             PavingRegionModel model)
         {
             var hatch = new Hatch();
-            hatch.LayerId = layerId;
             hatch.SetDatabaseDefaults();
+            hatch.LayerId = layerId;
             hatch.SetHatchPattern(HatchPatternType.PreDefined, "SOLID");
             // Стиль Normal: вложенные контуры остаются выемками в заливке.
             hatch.HatchStyle = HatchStyle.Normal;

@@ -85,9 +85,9 @@ internal static class HatchDrawer
         space.AppendEntity(hatch);
         tr.AddNewlyCreatedDBObject(hatch, true);
 
-        hatch.SetHatchPattern(HatchPatternType.UserDefined, "_USER");
         hatch.PatternAngle = angleDeg * System.Math.PI / 180.0;
         hatch.PatternSpace = scaleMm * scale;
+        hatch.SetHatchPattern(HatchPatternType.UserDefined, "_USER");
         hatch.Associative = false;
 
         // Outer first, holes after.

@@ -65,9 +65,9 @@ namespace Cartogram
             }
             modelSpace.AppendEntity(hatch);
             transaction.AddNewlyCreatedDBObject(hatch, true);
-            hatch.SetHatchPattern(HatchPatternType.UserDefined, Resources.StringTable.GetString431());
             hatch.PatternAngle = angleDeg * Math.PI / 180;
             hatch.PatternSpace = scale * annotationSize;
+            hatch.SetHatchPattern(HatchPatternType.UserDefined, Resources.StringTable.GetString431());
             hatch.Associative = false;
             AppendLoop(hatch, polygon.Outer, HatchLoopTypes.Outermost);
             for (int i = 0; i < polygon.Holes.Length; i++)
